@@ -1,0 +1,16 @@
+namespace ZenbeRix
+{
+  // Use an enumeration to express what activation state you are in
+  public enum ActivationState
+  {
+    /// <summary>
+    /// The native state number is cast straight to this enum, so the values must stay in step with
+    /// the native component.
+    /// </summary>
+    Unknown = 0,
+    TrialPeriod,
+    TrialExpired,
+    Activated,
+    Deactivated
+  };
+}

@@ -1,0 +1,64 @@
+using System;
+using System.Reflection;
+using Microsoft.Win32;
+
+namespace ZenbeRix
+{
+  /// <summary>The Program class provides helper functions relating to this executable.</summary>
+  public class Program
+  {
+    /// <summary>Gets the path to the log file beside the executable.</summary>
+    /// <returns>The path.</returns>
+    public static string GetExecutablePath()
+    {
+      string path = GetProgramPath();
+
+      // Replaces every ".exe" in the path, case-sensitively. "C:\App\Tool.exe" becomes
+      // "C:\App\Tool.log", but ".EXE" is left unchanged.
+      path = path.Replace(".exe", ".log");
+      
+      return path;
+    }
+
+    /// <summary>Gets the install path.</summary>
+    /// <remarks>Should match the ProductInstallDir in the installer files.</remarks>
+    /// <returns></returns>
+    public static string GetInstallPath()
+    {
+      string dir = null;
+
+      try
+      {
+        // OpenSubKey returns null when the key is absent, which is handled below.
+        RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Bears on the Loose\TimeTraveler");
+        if (key != null)
+        {
+          // A value that is not a string throws InvalidCastException, which is caught and leads to
+          // the fallback.
+          dir = (string)key.GetValue("InstallDir");
+        }
+      }
+      catch (Exception e)
+      {
+        Recorder.LogMessage(Recorder.Severity.Warning,
+          "Failed to get TimeTraveler registry key form HCLM: " + e);
+      }
+      // The default is used when the key or value is missing or could not be read.
+      if (null == dir)
+        dir = @"C:\Program Files\Bears on the Loose\TimeTraveler";
+
+      return dir;
+    }
+
+    /// <summary>Gets the program path.</summary>
+    /// <returns></returns>
+    private static string GetProgramPath()
+    {
+      // The first module's FullyQualifiedName is the file path it was loaded from.
+      Module[] mods = Assembly.GetExecutingAssembly().GetModules(false);
+      Module mod = mods[0];
+
+      return mod.FullyQualifiedName;
+    }
+  }
+}

@@ -1,0 +1,27 @@
+namespace TimeTraveler
+{
+    using System;
+    using System.ServiceProcess;
+
+    using TimeInformation;
+
+
+    public class ResumeVersioningCommand : Command
+    {
+        string m_drive;
+        public ResumeVersioningCommand(string drive, MessagePublisher publisher) :
+                                    base(new TimeSpan(Int64.MinValue), publisher, "LogResumeVersioningFail")
+        {
+            m_drive = drive;
+        }
+
+        /// <summary>
+        /// The service call returns no status, so success here only means the call did not throw.
+        /// </summary>
+        public override bool Execute(TimeGatewayClient client, ref string errorMessage)
+        {
+            client.ResumeVersioning(m_drive);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.Drawing;
+
+namespace TimeTraveler
+{
+    /// <summary>
+    /// Scales pixel values from the 96 DPI design base to the DPI of the given Graphics. At 96 DPI
+    /// the stored factors stay zero and every method returns its input unchanged.
+    /// </summary>
+    class DpiScale
+    {
+        public DpiScale(Graphics graphics)
+        {
+            // These fields start at zero on every new instance, so this early return never fires
+            // as written.
+            if (m_dpiX != 0f
+             && m_dpiY != 0f)
+            {
+                return;
+            }
+            if ((graphics.DpiX == s_defaultDpi)
+             && (graphics.DpiY == s_defaultDpi))
+            {
+                return;
+            }
+
+            // Physical conversion.
+            m_dpiX = graphics.DpiX;
+            m_dpiY = graphics.DpiY;
+        }
+
+        public Point LogicalToPhysical (Point logicalPoint)
+        {
+            if (m_dpiX == 0f
+             || m_dpiY == 0f)
+            {
+                return logicalPoint;
+            }
+            Point point = new Point();
+            // Divides by the device DPI, the opposite direction to the Size overload and to
+            // ScaleX. At 192 DPI, a point at (100, 50) becomes (50, 25).
+            point.X = (int) ((s_defaultDpi / m_dpiX) * logicalPoint.X);
+            point.Y = (int) ((s_defaultDpi / m_dpiY) * logicalPoint.Y);
+            return point;
+        }
+
+        public Size LogicalToPhysical (Size logicalSize)
+        {
+            if (m_dpiX == 0f
+             || m_dpiY == 0f)
+            {
+                return logicalSize;
+            }
+            Size size = new Size();
+            size.Width = (int) ((m_dpiX / s_defaultDpi) * logicalSize.Width);
+            size.Height = (int) ((m_dpiY / s_defaultDpi) * logicalSize.Height);
+            return size;
+        }
+
+        public int ScaleX(int X)
+        {
+            if (m_dpiX == 0f)
+            {
+                return X;
+            }
+            // Truncates toward zero. At 120 DPI, ScaleX(25) is 31, not 31.25.
+            return (int)(X * m_dpiX / s_defaultDpi);
+        }
+
+        public int ScaleY(int Y)
+        {
+            if (m_dpiY == 0f)
+            {
+                return Y;
+            }
+            return (int)(Y * m_dpiY / s_defaultDpi);
+        }
+
+        private const float s_defaultDpi = 96f;
+
+        private float m_dpiX;
+        private float m_dpiY;
+    }
+}

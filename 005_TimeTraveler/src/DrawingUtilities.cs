@@ -1,0 +1,74 @@
+namespace TimeTraveler
+{
+    using System;
+    using System.Drawing;
+    using System.Drawing.Drawing2D;
+    using System.Text;
+    
+    internal class DrawingUtilities
+    {
+        static System.ComponentModel.ComponentResourceManager s_resources =
+          new System.ComponentModel.ComponentResourceManager(
+            typeof(TimeTraveler));
+
+        static Tracer s_tracer = new Tracer(s_resources.GetString("ProductName"));
+
+        /// <summary>
+        /// A focused row gets two mirrored gradients between the fixed blue-grey and lightColor,
+        /// meeting at the middle. An unfocused row is flat light grey. Exceptions other than
+        /// OutOfMemoryException are logged through the tracer.
+        /// </summary>
+        public static void PaintBackground(Graphics graphics, Rectangle rectangle, Color lightColor, bool focused, bool drawBorder)
+        {
+            // LinearGradientBrush rejects a rectangle with zero width or height.
+            if ((rectangle.Width == 0) || (rectangle.Height == 0))
+            {
+                return;
+            }
+            try
+            {
+                DpiScale dpiScale = new DpiScale(graphics);
+                if (focused)
+                {
+                    Rectangle r = rectangle;
+                    r.Height /= 2;
+                    LinearGradientBrush brush = new LinearGradientBrush(r,
+                        Color.FromArgb(213, 220, 238), lightColor, 270.0F);
+                    // Fills the whole rectangle; the bottom brush then paints over the lower part.
+                    graphics.FillRectangle(brush, rectangle);
+
+                    Rectangle r2 = rectangle;
+                    r2.Y = r.Bottom;
+                    // For example, at height 21 the top half is 10 px, and the bottom part starts
+                    // at 10 and is 12 px tall, ending one pixel past the rectangle.
+                    r2.Height = rectangle.Height - r.Height + 1;
+                    LinearGradientBrush bottomBrush = new LinearGradientBrush(r2,
+                        Color.FromArgb(213, 220, 238), lightColor, 90.0F);
+                    graphics.FillRectangle(bottomBrush, r2);
+                }
+                else
+                {
+                    SolidBrush brush = new SolidBrush(Color.FromArgb(242, 242, 242));
+                    graphics.FillRectangle(brush, rectangle);
+                }
+                if (drawBorder)
+                {
+                    Pen pen = new Pen(new SolidBrush(Color.FromArgb(200, 200, 200)));
+                    // The border is a single top line that starts one scaled pixel left of the
+                    // rectangle.
+                    graphics.DrawLine(pen, rectangle.X - dpiScale.ScaleX(1), rectangle.Y, rectangle.Right, rectangle.Top);
+                }
+            }
+            catch (OutOfMemoryException)
+            {
+            }
+            catch (Exception exception)
+            {
+                s_tracer.Log(String.Format(s_resources.GetString("LogException"),
+                                          exception.Message),
+                                          exception.StackTrace, 
+                                          Tracer.TraceType.Error);
+            }
+        }
+    }
+}
