@@ -18,7 +18,14 @@ namespace ZenbeRix
       Info = 0,
       Warning,
       Error,
-      Critical
+      Critical,
+      // Names used by callers, at the level they mean.
+      Debug = Info,
+      Debug_Info = Info,
+      Information = Info,
+      kInformational = Info,
+      kError = Error,
+      Panic = Critical
     }
 
     [DllImport("SOLNEFEN.dll",

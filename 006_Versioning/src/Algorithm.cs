@@ -196,7 +196,7 @@ namespace Versioning
             // A failure is logged and written to the event log, not thrown, so callers carry on as
             // if the snapshot was taken.
             if (!TimeConnector.CreateSnapshot(volumeName,
-                   WcfSnapshotInformation.TriggerType.kFileBased, rule,
+                   WcfSnapshotInformation.TriggerType.UserEvent, rule,
                    out snapshotId, out message))
             {
                 string entry = "Failed to create snapshot: " + message;

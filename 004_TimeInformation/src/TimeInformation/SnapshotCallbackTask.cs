@@ -37,7 +37,7 @@ namespace TimeInformation
 				{
 					Recorder.LogMessage(Recorder.Severity.Information, "Creating snapshot for task " + taskName);
 					
-					success = TimeConnector.CreateSnapshot(m_volumeName, TimeInformation.WcfSnapshotInformation.TriggerType.Periodic, taskName, out rc, out resultDescription);
+					success = TimeConnector.CreateSnapshot(m_volumeName, global::TimeInformation.WcfSnapshotInformation.TriggerType.ScheduleEvent, taskName, out rc, out resultDescription);
 					if (!success)
 					{
 						Recorder.LogMessage(Recorder.Severity.Warning, "CreateSnapshot failed: " + resultDescription);

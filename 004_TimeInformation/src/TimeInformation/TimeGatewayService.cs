@@ -5,7 +5,7 @@ using System.ServiceModel;
 using Microsoft.Win32;
 using ZenbeRix;
 
-using Scheduler;
+using static TimeInformation.Scheduler;
 
 namespace TimeInformation
 {
@@ -197,7 +197,7 @@ namespace TimeInformation
                  // Looks the task up by volume name. A task that is not a TimeBasedTask makes
                  // timeTask null; the resulting exception is caught below, reported in
                  // errorMessage, and false is returned.
-                 if ( Scheduler.Scheduler.Instance().GetTask (volumeName, out task))
+                 if ( Scheduler.Instance().GetTask (volumeName, out task))
                  {
                      TimeBasedTask timeTask = task as TimeBasedTask;
                      volumeSchedule.m_volumeName = timeTask.Callback.Identifier ();
@@ -230,7 +230,7 @@ namespace TimeInformation
             bool found = false;
             try
             {
-                found = Scheduler.Scheduler.Instance().RemoveTask(scheduleName);
+                found = Scheduler.Instance().RemoveTask(scheduleName);
             }
             catch (Exception e)
             {
@@ -311,7 +311,7 @@ namespace TimeInformation
                     volumeSchedule.m_startAt,
                     volumeSchedule.m_stopAt);
 
-                success = Scheduler.Scheduler.Instance().AddTask(schedulerTask);
+                success = Scheduler.Instance().AddTask(schedulerTask);
 
             }
             catch (Exception e)
