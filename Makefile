@@ -4,13 +4,30 @@ STUBS    := $(patsubst stubs/native/%.c,$(NATIVE)/lib%.so,$(wildcard stubs/nativ
 XUNIT    := $(shell dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 export LD_LIBRARY_PATH := $(CURDIR)/$(NATIVE):$(LD_LIBRARY_PATH)
 
-.PHONY: build test
+SERVICE  := $(CURDIR)/bin/TimeInformationService/TimeInformationService.exe
+# The service's working directory, and the volumes the VSS stand-in serves (letter=directory;...).
+RUN      ?= $(CURDIR)/run
+VOLUMES  ?= C=$(RUN)/volumes/C
+INSTALL  := C:\Program Files\Bears on the Loose\TimeTraveler
+
+.PHONY: build test service stop-service
 build: $(STUBS)
 	dotnet build TimeTraveler.sln -nologo -v q
 
-$(NATIVE)/lib%.so: stubs/native/%.c
+$(NATIVE)/lib%.so: stubs/native/%.c stubs/native/volumes.h
 	@mkdir -p $(NATIVE)
-	gcc -shared -fPIC -O2 -Wall -o $@ $< -lpthread
+	gcc -shared -fPIC -O2 -Wall -Wno-unused-function -Wno-format-truncation -o $@ $< -lpthread
 
 test: build
-	cd bin/Tests && xvfb-run -a mono $(XUNIT) Tests.dll -parallel none
+	cd bin/Tests && xvfb-run -a mono $(XUNIT) Tests.dll -parallel none -noshadow
+
+# Starts TimeInformationService under mono-service in $(RUN). Without the registry key that the
+# installer writes, the service's install path is the Windows default, which on Linux is a file
+# name prefix in the working directory: its RuleSetGeneral.xml, Schedule.xml and log sit there.
+service: build
+	mkdir -p "$(RUN)" $(foreach v,$(subst ;, ,$(VOLUMES)),"$(word 2,$(subst =, ,$(v)))")
+	test -f "$(RUN)/$(INSTALL)\RuleSetGeneral.xml" || cp bin/TimeInformationService/RuleSetGeneral.xml "$(RUN)/$(INSTALL)\RuleSetGeneral.xml"
+	cd "$(RUN)" && TIMETRAVELER_VOLUMES="$(VOLUMES)" mono-service -l:"$(RUN)/service.lock" -d:"$(RUN)" "$(SERVICE)"
+
+stop-service:
+	kill $$(cat "$(RUN)/service.lock")

@@ -228,7 +228,7 @@ namespace TimeInformation
                         {
                             // The cleaning is given the full snapshot list for each volume, keyed
                             // by drive letter.
-                            SnapshotMetaData.Clean(v.m_driveLetter, snapshots);
+                            SnapshotMetaData.Clean(v.m_driveLetter, snapshots ?? new List<WcfSnapshotInformation>());
                         }
                         else
                         {

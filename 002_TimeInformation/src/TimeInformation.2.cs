@@ -220,7 +220,7 @@ namespace TimeInformation
                 string drive = GetDriveFromVolumeName(volumeName);
                 if (drive == string.Empty)
                 {
-                    errorMessage = s_resources.GetString("VolumeNotFound");
+                    errorMessage = String.Format(s_resources.GetString("VolumeNotFound"), volumeName);
                     return false;
                 }
 
@@ -235,6 +235,8 @@ namespace TimeInformation
                 }
 
                 snapshotInformation = new List<WcfSnapshotInformation>();
+                // A volume with no snapshot has a null list.
+                if (m_snapshots[drive] != null)
                 foreach (WcfSnapshotInformation m in m_snapshots[drive])
                     snapshotInformation.Add(m);
             }

@@ -159,7 +159,7 @@ namespace TimeInformation
             m_snapshots.Clear();
             try
             {
-                StreamReader file = File.OpenText(Program.GetInstallPath() + c_fileName);
+                StreamReader file = File.OpenText(Program.GetInstallPath() + "\\" + c_fileName);
                 String line = file.ReadLine();
                 while (line != null)
                 {
@@ -207,7 +207,7 @@ namespace TimeInformation
             {
                 // CreateText truncates the file, so each write replaces the whole file with the
                 // current map.
-                StreamWriter file = File.CreateText(Program.GetInstallPath() + c_fileName);
+                StreamWriter file = File.CreateText(Program.GetInstallPath() + "\\" + c_fileName);
                 foreach (KeyValuePair<string, Dictionary<string, MetaData>> pair in m_snapshots)
                 {
                     foreach (KeyValuePair<string, MetaData> pair2 in pair.Value)
