@@ -6,8 +6,9 @@ export LD_LIBRARY_PATH := $(CURDIR)/$(NATIVE):$(LD_LIBRARY_PATH)
 
 SERVICE  := $(CURDIR)/bin/TimeInformationService/TimeInformationService.exe
 # The service's working directory, and the volumes the VSS stand-in serves (letter=directory;...).
+# The service's file versioning watches "<letter>:\", which on Linux is that directory in $(RUN).
 RUN      ?= $(CURDIR)/run
-VOLUMES  ?= C=$(RUN)/volumes/C
+VOLUMES  ?= C=$(RUN)/C:\;D=$(RUN)/D:\$(nothing)
 INSTALL  := C:\Program Files\Bears on the Loose\TimeTraveler
 
 .PHONY: build test service stop-service
@@ -25,9 +26,9 @@ test: build
 # installer writes, the service's install path is the Windows default, which on Linux is a file
 # name prefix in the working directory: its RuleSetGeneral.xml, Schedule.xml and log sit there.
 service: build
-	mkdir -p "$(RUN)" $(foreach v,$(subst ;, ,$(VOLUMES)),"$(word 2,$(subst =, ,$(v)))")
+	mkdir -p "$(RUN)" $(foreach v,$(subst ;, ,$(VOLUMES)),'$(word 2,$(subst =, ,$(v)))')
 	test -f "$(RUN)/$(INSTALL)\RuleSetGeneral.xml" || cp bin/TimeInformationService/RuleSetGeneral.xml "$(RUN)/$(INSTALL)\RuleSetGeneral.xml"
-	cd "$(RUN)" && TIMETRAVELER_VOLUMES="$(VOLUMES)" mono-service -l:"$(RUN)/service.lock" -d:"$(RUN)" "$(SERVICE)"
+	cd "$(RUN)" && TIMETRAVELER_VOLUMES='$(VOLUMES)' mono-service -l:"$(RUN)/service.lock" -d:"$(RUN)" "$(SERVICE)"
 
 stop-service:
 	kill $$(cat "$(RUN)/service.lock")

@@ -65,9 +65,9 @@ namespace Versioning
         {
             try
             {
-                // The name must be the simple class name in the Versioning namespace of this
-                // assembly.
-                Type algorithm = Type.GetType("Versioning." + algorithmName);
+                // The display name ("Significant Versions") names the class
+                // Versioning.SignificantVersionsAlgorithm of this assembly.
+                Type algorithm = Type.GetType("Versioning." + algorithmName.Replace(" ", "") + "Algorithm");
                 if (algorithm != null)
                 {
                     // we know that this exists because we test it in the configuration
@@ -92,7 +92,7 @@ namespace Versioning
             catch (Exception x)
             {
                 string error = String.Format(s_resources.GetString("ValidateParameterFailed"),
-                    x.Message);
+                    name, (x.InnerException ?? x).Message);
                 Recorder.LogMessage(Recorder.Severity.kError, error);
                 // Writes to the Windows event log under that source as well as to the Recorder
                 // log.

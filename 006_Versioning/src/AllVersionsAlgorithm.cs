@@ -123,7 +123,7 @@ namespace Versioning
             // Always throws: this policy accepts no parameters.
             throw new VersioningException(
                 String.Format(s_resources.GetString("AlgorithmNoParameter"),
-                    Name));
+                    Name, name));
         }
 
         public class ConcreteFactory : Factory

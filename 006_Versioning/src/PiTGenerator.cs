@@ -98,7 +98,9 @@ namespace Versioning
 					File.Delete(backupFile);
 				}
 
-				File.Move(m_configurationPath, backupFile);
+				// A first save has no configuration to back up.
+				if (File.Exists(m_configurationPath))
+					File.Move(m_configurationPath, backupFile);
 				File.Delete(m_configurationPath);
 				File.Move(tempFile, m_configurationPath);
 

@@ -125,7 +125,7 @@ namespace Versioning
 			}
 			if (!AlgorithmFactory.CanCreate(AlgorithmName))
 			{
-				throw new VersioningException(String.Format(s_resources.GetString("InvalidRuleSetUnknownAlgorithm"), Name));
+				throw new VersioningException(String.Format(s_resources.GetString("InvalidRuleSetUnknownAlgorithm"), AlgorithmName));
 			}
 			if (AlgorithmName != NoVersionAlgorithm.Name)
 			{

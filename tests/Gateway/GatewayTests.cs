@@ -11,44 +11,10 @@ using Trigger = TimeInformation.WcfSnapshotInformation.TriggerType;
 namespace Tests.Gateway
 {
     [Collection("service")]
-    public class GatewayTests
+    public class GatewayTests : ServiceClient
     {
-        readonly ServiceFixture m_service;
-        readonly ITimeGateway m_gateway;
-
-        public GatewayTests(ServiceFixture service)
+        public GatewayTests(ServiceFixture service) : base(service)
         {
-            m_service = service;
-            m_gateway = service.Gateway;
-        }
-
-        VolumeInformation Volume(string letter)
-        {
-            List<VolumeInformation> volumes = null;
-            string error = null;
-            Assert.True(m_gateway.GetVolumeInformation(ref volumes, ref error), error);
-            return volumes.Single(v => v.m_driveLetter == letter);
-        }
-
-        List<WcfSnapshotInformation> Snapshots(string letter)
-        {
-            List<WcfSnapshotInformation> snapshots = null;
-            string error = null;
-            Assert.True(m_gateway.GetVolumeSnapshots(Volume(letter).m_name, ref snapshots, ref error), error);
-            return snapshots ?? new List<WcfSnapshotInformation>();
-        }
-
-        ArrayList PointsInTime(string drive)
-        {
-            ArrayList points = null;
-            string error = null;
-            Assert.True(m_gateway.GetPointsInTime(drive, ref points, ref error), error);
-            return points;
-        }
-
-        void Write(string letter, string name, string text)
-        {
-            File.WriteAllText(Path.Combine(m_service.Volume(letter), name), text);
         }
 
         [Fact]

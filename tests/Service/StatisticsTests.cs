@@ -14,6 +14,8 @@ namespace Tests.Service
         {
             Statistics.Data data = new Statistics.Data();
             DateTime t = new DateTime(2026, 5, 1, 10, 0, 0);
+            // A volume whose snapshots are all gone is written as an empty element.
+            data.m_diffAreas["B"] = new Dictionary<string, SortedList<DateTime, ulong>>();
             data.m_diffAreas["C"] = new Dictionary<string, SortedList<DateTime, ulong>>();
             data.m_diffAreas["C"]["{a}"] = new SortedList<DateTime, ulong> { { t, 10 }, { t.AddMinutes(5), 4096 } };
             data.m_diffAreas["C"]["{b}"] = new SortedList<DateTime, ulong> { { t, 7 } };
@@ -25,7 +27,7 @@ namespace Tests.Service
             serializer.Serialize(text, data);
             Statistics.Data read = (Statistics.Data)serializer.Deserialize(new StringReader(text.ToString()));
 
-            Assert.Equal(new[] { "C", "D" }, read.m_diffAreas.Keys);
+            Assert.Equal(new[] { "B", "C", "D" }, read.m_diffAreas.Keys);
             Assert.Equal(new[] { 10UL, 4096UL }, read.m_diffAreas["C"]["{a}"].Values);
             Assert.Equal(t.AddMinutes(5), read.m_diffAreas["C"]["{a}"].Keys[1]);
             Assert.Equal(7UL, read.m_diffAreas["C"]["{b}"][t]);

@@ -29,7 +29,7 @@ namespace Tests.Versioning
         {
             Assert.Equal("Rule Set has no name", Assert.Throws<VersioningException>(() => Set("", "All Versions", "C", "*.txt").Validate()).Message);
             Assert.Equal("Rule Set has no algorithm", Assert.Throws<VersioningException>(() => Set("a", null, "C", "*.txt").Validate()).Message);
-            Assert.Equal("Unknown algorithm 'a'", Assert.Throws<VersioningException>(() => Set("a", "Every Version", "C", "*.txt").Validate()).Message);
+            Assert.Equal("Unknown algorithm 'Every Version'", Assert.Throws<VersioningException>(() => Set("a", "Every Version", "C", "*.txt").Validate()).Message);
             Assert.Equal("Rule Set has no rules", Assert.Throws<VersioningException>(() => Set("a", "Significant Versions", "C").Validate()).Message);
             // A rule may not name a drive, nor hold characters a path cannot.
             Assert.Throws<VersioningException>(() => Set("a", "All Versions", "C", @"C:\docs\*.txt").Validate());

@@ -131,7 +131,12 @@ namespace TimeInformation
                     {
                         m_diffAreas[volumeName] = new Dictionary<string, SortedList<DateTime, ulong>>();
                     }
+                    // An empty <Volume/> has no end element to step past.
+                    reader.MoveToElement();
+                    bool empty = reader.IsEmptyElement;
                     reader.Read();
+                    if (empty)
+                        continue;
 
                     while (reader.IsStartElement("Snapshot"))
                     {

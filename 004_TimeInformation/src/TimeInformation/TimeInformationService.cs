@@ -186,8 +186,8 @@ namespace TimeInformation
                     Recorder.LogMessage(Recorder.Severity.Error, "Failed to get activation state: " + errorMessage);
                     // Only an error whose text contains "Failed to contact the activation server"
                     // keeps the loop going, with no delay, so an unreachable server is polled
-                    // back-to-back; any other failure ends it.
-                    if (!errorMessage.Contains("Failed to contact the activation server"))
+                    // back-to-back; any other failure, or one with no text, ends it.
+                    if (errorMessage == null || !errorMessage.Contains("Failed to contact the activation server"))
                     {
                         getNextActivation = false;
                     }
