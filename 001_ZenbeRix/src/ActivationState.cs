@@ -11,6 +11,16 @@ namespace ZenbeRix
     TrialPeriod,
     TrialExpired,
     Activated,
-    Deactivated
+    Deactivated,
+    // Names the band uses, at the state they mean.
+    NotActivated = Unknown,
+    TempTrial = TrialPeriod,
+    Trial = TrialPeriod,
+    Dormant = TrialExpired,
+    TrialSubscribed = Activated,
+    Activation = Activated,
+    ActivatedForever = Activated,
+    Archive = Activated,
+    Expired = Deactivated
   };
 }

@@ -8,13 +8,13 @@ namespace TimeTraveler
 
     public class GetVolumeInformationCommand : Command
     {
-        TimeInformation.VolumeInformation[] m_volumes;
+        global::TimeInformation.VolumeInformation[] m_volumes;
         public GetVolumeInformationCommand(MessagePublisher publisher) :
             base(new TimeSpan(Int64.MinValue), publisher, "LogGetVolumeInformationFail")
         {
         }
 
-        public TimeInformation.VolumeInformation[] Volumes
+        public global::TimeInformation.VolumeInformation[] Volumes
         {
             set
             {
@@ -32,7 +32,7 @@ namespace TimeTraveler
         /// </summary>
         public override bool Execute(TimeGatewayClient client, ref string errorMessage)
         {
-            TimeInformation.VolumeInformation[] volumes = null;
+            global::TimeInformation.VolumeInformation[] volumes = null;
             bool ret = client.GetVolumeInformation(ref volumes, ref errorMessage);
             if (true == ret)
             {

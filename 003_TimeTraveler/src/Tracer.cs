@@ -26,7 +26,14 @@ namespace TimeTraveler
         {
             Info = 0,
             Warning,
-            Error
+            Error,
+            // Names callers use, at the level they mean.
+            Debug = Info,
+            Verbose = Info,
+            MethodCall = Info,
+            FileAndConsole = Info,
+            FileOnly = Info,
+            Exception = Error
         };
 
         /// <summary>
@@ -37,11 +44,11 @@ namespace TimeTraveler
         {
             switch (traceType)
             {
-                case TimeTraveler.Tracer.TraceType.Info:
+                case TraceType.Info:
                     return EventLogEntryType.Information;
-                case TimeTraveler.Tracer.TraceType.Warning:
+                case TraceType.Warning:
                     return EventLogEntryType.Warning;
-                case TimeTraveler.Tracer.TraceType.Error:
+                case TraceType.Error:
                     return EventLogEntryType.Error;
             }
             return EventLogEntryType.Error;

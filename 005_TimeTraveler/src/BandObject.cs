@@ -155,11 +155,11 @@ namespace TimeTraveler {
             if ((dbi.dwMask & DBIM.MODEFLAGS) != 0) {
                 // The band always reports the same mode flags: variable height with no gripper and
                 // no margins, whatever size properties are set.
-                dbi.dwModeFlags = DBIMF.DBIMF_FIXED |
-                    DBIMF.DBIMF_VARIABLEHEIGHT |
-                    DBIMF.DBIMF_DEBOSSED |
-                    DBIMF.DBIMF_NOGRIPPER |
-                    DBIMF.DBIMF_NOMARGINS;
+                dbi.dwModeFlags = DBIMF.FIXED |
+                    DBIMF.VARIABLEHEIGHT |
+                    DBIMF.DEBOSSED |
+                    DBIMF.NOGRIPPER |
+                    DBIMF.NOMARGINS;
             }
 
             if ((dbi.dwMask & DBIM.BKCOLOR) != 0) {
@@ -214,6 +214,44 @@ namespace TimeTraveler {
         }
 
         #region IObjectWithSite Members
+
+        /// <summary>
+        /// Explorer hands in its site when it shows the band and null when it takes the band away.
+        /// The site is the band's IInputObjectSite, and its services give the browser window
+        /// (Explorer) and the shell browser that GetViewSelection reads.
+        /// </summary>
+        public virtual void SetSite(Object pUnkSite) {
+            if (Explorer != null) {
+                OnExplorerDetaching(EventArgs.Empty);
+            }
+            BandObjectSite = pUnkSite as IInputObjectSite;
+            Explorer = null;
+            m_shellBrowser = null;
+            if (BandObjectSite == null) {
+                return;
+            }
+
+            try {
+                IServiceProviderCOM serviceProvider = (IServiceProviderCOM) pUnkSite;
+                Guid service = ExplorerGUIDs.IID_IWebBrowserApp;
+                Guid riid = ExplorerGUIDs.IID_IUnknown;
+                object browser;
+                serviceProvider.QueryService(ref service, ref riid, out browser);
+                Explorer = browser as WebBrowserClass;
+
+                service = ExplorerGUIDs.SID_STopLevelBrowser;
+                riid = ExplorerGUIDs.IID_IShellBrowser;
+                serviceProvider.QueryService(ref service, ref riid, out browser);
+                m_shellBrowser = browser as IShellBrowser;
+            }
+            catch (Exception e) {
+                m_tracer.Log(String.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogException"), e.Message), Tracer.TraceType.Error);
+            }
+
+            if (Explorer != null) {
+                OnExplorerAttached(EventArgs.Empty);
+            }
+        }
 
         /// <summary>
         /// With no site, an E_FAIL COMException reaches the caller. A failed query is only logged,

@@ -501,7 +501,7 @@ namespace TimeTraveler
                 }
                 // The snapshot is recorded as a manual trigger under the current Windows account
                 // name.
-                op.Result = m_timeGateway.CreateSnapshot(m_volumes[m_currentVolume].m_name, SnapshotInformation.TriggerType.Manual,
+                op.Result = m_timeGateway.CreateSnapshot(m_volumes[m_currentVolume].m_name, SnapshotInformation.TriggerType.UserRequest,
                                                           WindowsIdentity.GetCurrent().Name.ToString(), ref errorMessage);
                 op.ErrorMessage = errorMessage;
                 if (op.Result)

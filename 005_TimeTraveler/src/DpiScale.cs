@@ -28,6 +28,10 @@ namespace TimeTraveler
             m_dpiY = graphics.DpiY;
         }
 
+        public DpiScale(ref Graphics graphics) : this(graphics)
+        {
+        }
+
         public Point LogicalToPhysical (Point logicalPoint)
         {
             if (m_dpiX == 0f

@@ -57,6 +57,26 @@ namespace TimeTraveler
 		#endregion
 
 		#region IObjectWithSite Methods ---------------------------------------
+		/// <summary>
+		/// Explorer hands its browser to the helper when a window opens, and null when it closes.
+		/// The keyboard hook for Ctrl+T lives as long as the site.
+		/// </summary>
+		void IObjectWithSite.SetSite (Object newSite)
+		{
+			this.site = newSite;
+			this.explorer = newSite as WebBrowserClass;
+			if (newSite == null)
+			{
+				UnHook ();
+				return;
+			}
+
+			ShowTimeTraveler ();
+			Hook (WH_KEYBOARD);
+		}
+
+		private const int WH_KEYBOARD = 2;
+
 		void IObjectWithSite.GetSite (ref Guid riid, out Object outSite)
 		{
 			// Returns the stored site object as is, without checking riid.

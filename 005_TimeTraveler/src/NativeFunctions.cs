@@ -29,6 +29,23 @@ namespace TimeTraveler
     }
 
     /// <summary>
+    /// HRESULT success codes: OK handled, FALSE not handled.
+    /// </summary>
+    public enum S
+    {
+        OK = 0,
+        FALSE = 1
+    }
+
+    /// <summary>
+    /// Window messages.
+    /// </summary>
+    public static class Win32
+    {
+        public const uint WM_KEYDOWN = 0x0100;
+    }
+
+    /// <summary>
     /// COM interface IDs used for interface lookups.
     /// </summary>
     abstract class ExplorerGUIDs
@@ -36,6 +53,8 @@ namespace TimeTraveler
         public static Guid IID_IWebBrowserApp = new Guid( "{0002DF05-0000-0000-C000-000000000046}" );
         public static Guid IID_IUnknown = new Guid( "{00000000-0000-0000-C000-000000000046}" );
         public static Guid IID_IDataObject = new Guid( "{0000010e-0000-0000-C000-000000000046}" );
+        public static Guid IID_IShellBrowser = new Guid( "{000214E2-0000-0000-C000-000000000046}" );
+        public static Guid SID_STopLevelBrowser = new Guid( "{4C96BE40-915C-11CF-99D3-00AA004AE837}" );
     }
     
     /// <summary>

@@ -6,8 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-using ZenbeRix.Diagnostic;
-
 using TimeTraveler;
 using TimeInformation;
 
@@ -20,29 +18,6 @@ using IServiceProvider = SHDocVw.IServiceProvider;
 
 namespace TimeTraveler
 {   
-    #region Interface: MessagePublisher
-
-    /// <summary>
-    /// The MessagePublisher interface describes an object that can publish messages
-    /// </summary>
-    public interface MessagePublisher
-    {
-        /// <summary>
-        /// Publish a message to be displayed.
-        /// </summary>
-        /// <param name="message">The message to display. A null string clears any message currently
-        /// being displayed.</param>
-        /// <param name="alert">true if the message is an error message (or the next message is going to be an error mesage), false otherwise.</param>
-        void Publish(string message, bool alert);
-        /// <summary>
-        /// Change the Busy state.
-        /// </summary>
-        /// <param name="onOrOff">true if they the process state is now Busy</param>
-        void Busy(bool onOrOff);
-    }
-
-    #endregion
-
     #region Interface: IConfigurationView
 
     /// <summary>
@@ -86,6 +61,7 @@ namespace TimeTraveler
   [Serializable]
   [Flags]
   public enum BandObjectStyle : uint {
+    None       = 0x00000000,
     Vertical   = 0x00000001,
     Horizontal = 0x00000002,
     ExplorerToolbar = 0x00000004,

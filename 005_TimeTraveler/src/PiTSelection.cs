@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using BOTL;
 
 namespace TimeTraveler
 {

@@ -1603,7 +1603,7 @@ namespace TimeTraveler
 
                // A sequence number of 0 is not treated as a restore point; only system restore
                // snapshots with a nonzero sequence are recolored.
-               if(snapshots[i].m_triggerType == SnapshotInformation.TriggerType.SystemRestore && snapshots[i].m_sequenceNumber != 0)
+               if(snapshots[i].m_triggerType == SnapshotInformation.TriggerType.SystemEvent && snapshots[i].m_sequenceNumber != 0)
                {
                   if(pointsInTimeState[i] == TimeTravelerBar.PointInTimeState.SelectionDoesNotExist)
                   {
@@ -1744,6 +1744,69 @@ namespace TimeTraveler
          Trace.TraceError("ChangeExplorerBackgroundColor()");
                ExplorerPlugIn.SetBackgroundColor(IsCurrentLocationHistory(),null,Explorer.HWND);
             }
+
+      /// <summary>
+      /// Runs when the bar is loaded, and again after an activation or deactivation to update the
+      /// bar: when the activation state lets the bar work, it follows Explorer's navigation and
+      /// shows the history of the current location; otherwise it stops following it.
+      /// </summary>
+      private void TimeTravelerLoad(object sender, EventArgs arguments)
+      {
+         try
+         {
+            if(Explorer == null)
+            {
+               return;
+            }
+
+            // Unsubscribed first, so a second load does not subscribe the handlers twice.
+            Explorer.NavigateComplete -= new DWebBrowserEvents_NavigateCompleteEventHandler(ExplorerNavigateComplete);
+            Explorer.NavigateComplete2 -= new DWebBrowserEvents2_NavigateComplete2EventHandler(ExplorerNavigateComplete2);
+            Explorer.DocumentComplete -= new DWebBrowserEvents2_DocumentCompleteEventHandler(ExplorerDocumentComplete);
+            Explorer.DownloadComplete -= new DWebBrowserEvents2_DownloadCompleteEventHandler(DownloadComplete);
+
+            if(!ProcessActivationState())
+            {
+               return;
+            }
+
+            Explorer.NavigateComplete += new DWebBrowserEvents_NavigateCompleteEventHandler(ExplorerNavigateComplete);
+            Explorer.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(ExplorerNavigateComplete2);
+            Explorer.DocumentComplete += new DWebBrowserEvents2_DocumentCompleteEventHandler(ExplorerDocumentComplete);
+            Explorer.DownloadComplete += new DWebBrowserEvents2_DownloadCompleteEventHandler(DownloadComplete);
+
+            // Show the history of the location Explorer is already at.
+            ExplorerNavigateComplete(Explorer.LocationURL);
+            EnableSelectionDelegatesProxy();
+         }
+         catch(OutOfMemoryException)
+         {
+         }
+         catch(Exception excep)
+         {
+            ReportError(string.Format(s_resources.GetString("LogException"),excep.ToString()));
+         }
+      }
+
+      /// <summary>
+      /// Follows the selection of the folder view; opening or dragging an item suspends it until
+      /// the next download completes.
+      /// </summary>
+      private void EnableSelectionDelegates()
+      {
+         m_shellFolderView.SelectionChanged += new DShellFolderViewEvents_SelectionChangedEventHandler(SelectionChanged);
+         m_shellFolderView.VerbInvoked += new DShellFolderViewEvents_VerbInvokedEventHandler(VerbInvoked);
+         m_shellFolderView.DefaultVerbInvoked += new DShellFolderViewEvents_DefaultVerbInvokedEventHandler(DefaultVerbInvoked);
+         m_shellFolderView.BeginDrag += new DShellFolderViewEvents_BeginDragEventHandler(BeginDrag);
+      }
+
+      private void DisableSelectionDelegates()
+      {
+         m_shellFolderView.SelectionChanged -= new DShellFolderViewEvents_SelectionChangedEventHandler(SelectionChanged);
+         m_shellFolderView.VerbInvoked -= new DShellFolderViewEvents_VerbInvokedEventHandler(VerbInvoked);
+         m_shellFolderView.DefaultVerbInvoked -= new DShellFolderViewEvents_DefaultVerbInvokedEventHandler(DefaultVerbInvoked);
+         m_shellFolderView.BeginDrag -= new DShellFolderViewEvents_BeginDragEventHandler(BeginDrag);
+      }
 
       // Activate the bar and, if succesful, turn on the rest of the GUI
       private bool ProcessActivationState()

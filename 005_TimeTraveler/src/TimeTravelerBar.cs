@@ -2058,6 +2058,103 @@ namespace TimeTraveler
       }
 
       /// <summary>
+      /// Sets the scale of the time line (seconds per pixel, or whole pixels per second when a
+      /// second spans more than a pixel) from the first point to the last, and gives the ticks of
+      /// the time scale: the smallest marker step whose labels do not overlap, each tick at the
+      /// first whole step after the first point. Points and labels are null when the time line
+      /// spans no time.
+      /// </summary>
+      private void ComputeTimeScalePoints(
+         Rectangle rectangle,
+         ref Graphics graphics,
+         out Point[] points,
+         out string[] labels)
+      {
+         points = null;
+         labels = null;
+         m_nbSecondsPerPixel = 0;
+         m_nbPixelsPerSecond = 0;
+
+         DateTime first = FirstPointInTime;
+         DateTime last = LastPointInTime;
+         int width = rectangle.Width - DpiScaleX(2);
+         if (m_pointsInTime == null || m_pointsInTime.Length == 0 || last <= first || width <= 0)
+         {
+            return;
+         }
+
+         double totalSeconds = (last - first).TotalSeconds;
+         if (totalSeconds >= width)
+         {
+            m_nbSecondsPerPixel = totalSeconds / width;
+         }
+         else
+         {
+            m_nbPixelsPerSecond = (long)(width / totalSeconds);
+         }
+         double pixelsPerSecond = (m_nbSecondsPerPixel == 0) ? m_nbPixelsPerSecond : 1 / m_nbSecondsPerPixel;
+
+         // Marker steps, smallest first: minutes, hours, days, then weeks.
+         MarkerUnit[] units = { MarkerUnit.Seconds, MarkerUnit.Seconds, MarkerUnit.Seconds, MarkerUnit.Seconds,
+            MarkerUnit.Time, MarkerUnit.Time, MarkerUnit.Time, MarkerUnit.Time,
+            MarkerUnit.Days, MarkerUnit.Days, MarkerUnit.Weeks, MarkerUnit.Weeks, MarkerUnit.Weeks };
+         TimeSpan[] steps = { TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(15), TimeSpan.FromMinutes(30),
+            TimeSpan.FromHours(1), TimeSpan.FromHours(3), TimeSpan.FromHours(6), TimeSpan.FromHours(12),
+            TimeSpan.FromDays(1), TimeSpan.FromDays(2), TimeSpan.FromDays(7), TimeSpan.FromDays(14), TimeSpan.FromDays(28) };
+         int choice = 0;
+         while (choice < steps.Length - 1 &&
+            steps[choice].TotalSeconds * pixelsPerSecond <
+               graphics.MeasureString(TimeScaleLabel(units[choice], first), m_timeScaleFont).Width + DpiScaleX(10))
+         {
+            choice++;
+         }
+         MarkerUnit markerUnit = units[choice];
+         TimeSpan step = steps[choice];
+
+         // The first tick falls on a whole step: 10:07 with a 15 minute step gives 10:15.
+         DateTime tick = RoundUpTime(markerUnit, first);
+         while ((markerUnit == MarkerUnit.Seconds && tick.Minute % step.Minutes != 0) ||
+            (markerUnit == MarkerUnit.Time && tick.Hour % step.Hours != 0))
+         {
+            tick = tick.Add(markerUnit == MarkerUnit.Seconds ? TimeSpan.FromMinutes(1) : TimeSpan.FromHours(1));
+         }
+
+         List<Point> tickPoints = new List<Point>();
+         List<string> tickLabels = new List<string>();
+         for (; tick < last; tick = tick.Add(step))
+         {
+            string label = TimeScaleLabel(markerUnit, tick);
+            int x = rectangle.X + DpiScaleX(1) + (int)((tick - first).TotalSeconds * pixelsPerSecond);
+            // A label that would run past the end of the time line is left out.
+            if (x + graphics.MeasureString(label, m_timeScaleFont).Width / 2 > rectangle.Right)
+            {
+               break;
+            }
+            tickPoints.Add(new Point(x, rectangle.Y + rectangle.Height));
+            tickLabels.Add(label);
+         }
+         points = tickPoints.ToArray();
+         labels = tickLabels.ToArray();
+      }
+
+      /// <summary>
+      /// A tick's label: its time for minute and hour steps, its day for day steps, its date for
+      /// week steps.
+      /// </summary>
+      private static string TimeScaleLabel(MarkerUnit markerUnit, DateTime time)
+      {
+         switch (markerUnit)
+         {
+            case MarkerUnit.Days:
+               return time.ToString("ddd d");
+            case MarkerUnit.Weeks:
+               return time.ToString("MMM d");
+            default:
+               return time.ToShortTimeString();
+         }
+      }
+
+      /// <summary>
       /// Of the existing points whose 3-pixel band contains the mouse X, the highest index wins.
       /// </summary>
       private void SetLastHoveredValue()

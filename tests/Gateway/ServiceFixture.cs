@@ -59,6 +59,9 @@ namespace Tests.Gateway
             m_factory = new ChannelFactory<ITimeGateway>(new NetTcpBinding(SecurityMode.Transport),
                 "net.tcp://localhost:8000/TimeGatewayService");
             Gateway = m_factory.CreateChannel();
+            // Mono's net.tcp listener hangs connections that open at once before its first one has
+            // been served; the band opens several, so one call goes first.
+            Gateway.GetMountPoint();
         }
 
         public void Stop()

@@ -153,7 +153,7 @@ namespace TimeInformation {
         
         private long m_timeField;
         
-        private TimeInformation.WcfSnapshotInformation.TriggerType m_triggerTypeField;
+        private global::TimeInformation.WcfSnapshotInformation.TriggerType m_triggerTypeField;
         
         public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
             get {
@@ -225,7 +225,7 @@ namespace TimeInformation {
         }
         
         [System.Runtime.Serialization.DataMemberAttribute()]
-        public TimeInformation.WcfSnapshotInformation.TriggerType m_triggerType {
+        public global::TimeInformation.WcfSnapshotInformation.TriggerType m_triggerType {
             get {
                 return this.m_triggerTypeField;
             }

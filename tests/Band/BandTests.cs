@@ -1,0 +1,129 @@
+extern alias band;
+
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using band::TimeTraveler;
+using Xunit;
+using Bar = band::TimeTraveler.TimeTravelerBar;
+
+namespace Tests.Band
+{
+    [Collection("service")]
+    public class BandTests
+    {
+        public BandTests(Tests.Gateway.ServiceFixture service)
+        {
+        }
+
+        [Fact]
+        public void TheBandIsCreatedWithItsResourcesAndItsGatewayReachesTheService()
+        {
+            using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
+            {
+                Assert.Equal("Time\u00a9", timeTraveler.Title);
+                Assert.NotEmpty(timeTraveler.Controls);
+            }
+
+            TimeGateway gateway = new TimeGateway();
+            band::TimeInformation.VolumeInformation[] volumes = null;
+            bool published;
+            Assert.True(gateway.PopulateVolumes(ref volumes, null, out published));
+            Assert.Equal(new[] { "C", "D", "E" }, volumes.Select(v => v.m_driveLetter));
+            gateway.Close();
+        }
+    }
+
+    public class BandRulesTests
+    {
+        [Fact]
+        public void HistoryUrlsGiveTheirDriveAndTheirPathBelowTheSnapshot()
+        {
+            string url = "file:///srv/run/Mounts/C$/@GMT-2026.12.13-17.21.01/docs/report.txt";
+            Assert.True(TimePath.IsHistoryPath(url));
+            Assert.Equal("C", TimePath.GetDriveFromUrl(url));
+            Assert.Equal("docs/report.txt", TimePath.StripHistory(url));
+            Assert.Equal(@"C:\docs\report.txt", TimePath.PathWithoutHistory("C$/@GMT-2026.12.13-17.21.01/docs/report.txt"));
+            Assert.Equal("", TimePath.StripHistory("D:/@GMT-2026.12.13-17.21.01"));
+            Assert.False(TimePath.IsHistoryPath("file:///C:/Users"));
+            Assert.Equal("file:///C:/100%/My Documents", TimePath.DemanglePathFromExplorer("file:///C:/100%/My%20Documents"));
+        }
+
+        [Fact]
+        public void SizesAreShownInTheirUnitAndReadBackInBytes()
+        {
+            double unitSize, unit;
+            string unitName;
+            Assert.Equal(1.5.ToString("F") + " KB", ConversionUtilities.FormatSize(1536, out unitSize, out unitName));
+            ConversionUtilities.FormatSize(5.0 * 1024 * 1024 * 1024, out unitSize, out unitName, out unit);
+            Assert.Equal("GB", unitName);
+            Assert.Equal(5.0, unitSize);
+            Assert.Equal(1024.0 * 1024 * 1024, unit);
+            Assert.Equal("", ConversionUtilities.FormatSize(-1, out unitSize, out unitName));
+            Assert.Equal(3L * 1024 * 1024, ConversionUtilities.ToBytes(3, "MB"));
+            Assert.Equal(-1, ConversionUtilities.ToBytes(-1, "GB"));
+
+            // The bar's points in time leave out the "now" entry that ends the list.
+            ArrayList points = new ArrayList { new DateTime(2026, 1, 1), new DateTime(2026, 1, 2), DateTime.MaxValue };
+            DateTime[] values;
+            ConversionUtilities.ConvertPointsInTime(ref points, out values);
+            Assert.Equal(new[] { new DateTime(2026, 1, 1), new DateTime(2026, 1, 2) }, values);
+        }
+
+        [Fact]
+        public void ComparisonProgramsAreFoundByAnyOfTheirExtensions()
+        {
+            Association association = new Association();
+            Item word = new Item("doc,docx", "/usr/bin/diff", "<path>");
+            association.AddItem(word);
+            association.AddItem(new Item("txt log", "/usr/bin/cmp", "<path>"));
+            Assert.Same(word, association.GetItem("DOCX"));
+            Assert.Equal("/usr/bin/cmp", association.GetItem("log").m_executable);
+            Assert.Null(association.GetItem("pdf"));
+
+            DuplicateException duplicate = Assert.Throws<DuplicateException>(() => association.AddItem(new Item("pdf,doc", "x", "")));
+            Assert.Contains("doc", duplicate.Message);
+            Assert.Null(association.GetItem("pdf"));
+
+            association.DeleteItem(word);
+            Assert.Null(association.GetItem("doc"));
+            string message;
+            Assert.False(association.ContainsExtension("docx", out message));
+        }
+
+        static string[] TimeScale(DateTime first, DateTime second, out Point[] points)
+        {
+            TraceForm traceForm = new TraceForm();
+            Bar bar = new Bar(null, ref traceForm);
+            bar.SetPointsInTime(new[] { first, second }, new Bar.PointInTimeState[3], null, 0);
+            object[] arguments = { new Rectangle(10, 20, 600, 20), Graphics.FromImage(new Bitmap(700, 60)), null, null };
+            typeof(Bar).GetMethod("ComputeTimeScalePoints", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bar, arguments);
+            points = (Point[])arguments[2];
+            return (string[])arguments[3];
+        }
+
+        [Fact]
+        public void TheTimeScaleTakesTheSmallestStepWhoseLabelsFit()
+        {
+            Point[] points;
+            // Two hours over 600 pixels: ticks on whole quarter or half hours.
+            string[] labels = TimeScale(DateTime.Now.AddHours(-2), DateTime.Now.AddHours(-1), out points);
+            Assert.InRange(labels.Length, 2, 8);
+            Assert.All(labels, l => Assert.Contains(DateTime.Parse(l).Minute, new[] { 0, 15, 30, 45 }));
+            Assert.All(points, p => Assert.InRange(p.X, 10, 610));
+            Assert.True(points.Zip(points.Skip(1), (a, b) => b.X - a.X).All(d => d > 30));
+
+            // Two months: one tick a week, named by its date.
+            labels = TimeScale(DateTime.Now.AddDays(-60), DateTime.Now.AddDays(-30), out points);
+            Assert.InRange(labels.Length, 7, 9);
+            Assert.All(labels, l => Assert.Matches(new Regex(@"^\w+ \d{1,2}$"), l));
+
+            // No time between the first point and now: no scale.
+            labels = TimeScale(DateTime.Now.AddDays(1), DateTime.Now.AddDays(2), out points);
+            Assert.Null(labels);
+        }
+    }
+}
