@@ -11,7 +11,7 @@ RUN      ?= $(CURDIR)/run
 VOLUMES  ?= C=$(RUN)/C:\;D=$(RUN)/D:\$(nothing)
 INSTALL  := C:\Program Files\Bears on the Loose\TimeTraveler
 
-.PHONY: build test service stop-service
+.PHONY: build test service stop-service explorer
 build: $(STUBS)
 	dotnet build TimeTraveler.sln -nologo -v q
 
@@ -32,3 +32,8 @@ service: build
 
 stop-service:
 	kill $$(cat "$(RUN)/service.lock")
+
+# Starts the Explorer stand-in (stubs/ExplorerHost) with the band on FOLDER; the service must be running.
+FOLDER   ?= $(RUN)
+explorer: build
+	cd bin/ExplorerHost && mono ExplorerHost.exe '$(FOLDER)'

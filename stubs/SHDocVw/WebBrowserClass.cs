@@ -26,7 +26,7 @@ namespace SHDocVw
         /// <summary>Raised when the band asks to show (true) or hide (false) the bar of that class id.</summary>
         public event Action<string, bool> BrowserBarShown;
 
-        /// <summary>The location shown, a file URL.</summary>
+        /// <summary>The location shown, as a URL: a path navigated to becomes a file URL.</summary>
         public string LocationURL { get; private set; }
 
         /// <summary>The window's handle, set by the host.</summary>
@@ -48,7 +48,7 @@ namespace SHDocVw
             {
                 throw new System.Runtime.InteropServices.COMException("Cannot open " + URL);
             }
-            LocationURL = URL;
+            LocationURL = URL.Contains("://") ? URL : "file://" + URL;
             Document = view;
             object location = URL;
             if (NavigateComplete != null)

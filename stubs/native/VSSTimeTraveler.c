@@ -435,6 +435,27 @@ int getNetShares(const char *serverName, char16_t ***shares, unsigned *count, ch
     return 1;
 }
 
+/* Explorer's own windows and colours: on Linux there is no Explorer list or tree view to hand out,
+ * nor an OLE system colour table, so these answer none. */
+void *getExplorerListViewHandle(void *explorerHandle)
+{
+    (void)explorerHandle;
+    return NULL;
+}
+
+void *getExplorerTreeViewHandle(void *explorerHandle)
+{
+    (void)explorerHandle;
+    return NULL;
+}
+
+int getSystemColorForOle(int index, int *oleColor)
+{
+    (void)index;
+    *oleColor = 0;
+    return 0;
+}
+
 void deleteVolumeInformation(VolumeInformation **pointer)
 {
     VolumeInformation *v = *pointer;
