@@ -127,3 +127,38 @@ namespace Tests.Band
         }
     }
 }
+
+namespace Tests.Band
+{
+    [Collection("service")]
+    public class ActivationTests
+    {
+        public ActivationTests(Tests.Gateway.ServiceFixture service)
+        {
+        }
+
+        static string Click(band::TimeTraveler.ActivationForm form, string email, string productKey)
+        {
+            System.Windows.Forms.Control control = form.Controls[0];
+            control.Controls.Find("m_emailBox", true)[0].Text = email;
+            control.Controls.Find("m_productKeyBox", true)[0].Text = productKey;
+            control.GetType().GetMethod("ActivationButtonClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { null, EventArgs.Empty });
+            return control.Controls.Find("m_messageLabel", true)[0].Text;
+        }
+
+        [Fact]
+        public void TheActivationFormAsksForBothFieldsAndShowsTheRefusal()
+        {
+            using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
+            {
+                TraceForm traceForm = new TraceForm();
+                using (band::TimeTraveler.ActivationForm form = new band::TimeTraveler.ActivationForm(false, null, null, timeTraveler, ref traceForm))
+                {
+                    Assert.Equal("Enter the e-mail address and the product key.", Click(form, "someone@example.com", " "));
+                    // The licence stand-in refuses every activation, and the user is told.
+                    Assert.Contains("refused", Click(form, "someone@example.com", "AAAA-BBBB-CCCC-DDDD"));
+                }
+            }
+        }
+    }
+}

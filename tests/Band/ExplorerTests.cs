@@ -18,8 +18,11 @@ namespace Tests.Band
         {
         }
 
-        /// <summary>Runs the Explorer stand-in on the folder until its trace shows the text, or 30 seconds.</summary>
-        static string Explore(string folder, string until)
+        /// <summary>
+        /// Runs the Explorer stand-in on the folder until its trace shows the text, or 30 seconds; then, if
+        /// given, runs the action and waits until the text shows once more.
+        /// </summary>
+        static string Explore(string folder, string until, Action then = null)
         {
             string bin = Path.GetDirectoryName(typeof(ExplorerTests).Assembly.Location);
             ProcessStartInfo start = new ProcessStartInfo("mono", "ExplorerHost.exe \"" + folder + "\"");
@@ -34,6 +37,12 @@ namespace Tests.Band
                 explorer.BeginErrorReadLine();
                 for (int i = 0; i < 300 && !trace.ToString().Contains(until); i++)
                     Thread.Sleep(100);
+                if (then != null)
+                {
+                    then();
+                    for (int i = 0; i < 300 && trace.ToString().Split(new[] { until }, StringSplitOptions.None).Length < 3; i++)
+                        Thread.Sleep(100);
+                }
                 explorer.Kill();
                 explorer.WaitForExit();
             }
@@ -53,10 +62,13 @@ namespace Tests.Band
             // state (refused by the licence stand-in: Unknown, which the band reads as NotActivated)
             // and for the drive's history, then computes the folder's present path. That is where
             // Linux stops it: below the mount point the path keeps no drive, so it is no URI.
-            string trace = Explore(mountPoint + "/docs", "Cannot read docs as a URI");
+            // A snapshot taken meanwhile reaches the band through its PointInTimeListener: it reads the
+            // history again, and stops at the same place.
+            string trace = Explore(mountPoint + "/docs", "Cannot read docs as a URI",
+                () => Assert.True(m_gateway.CreateSnapshot("D", ref error), error));
             Assert.Contains("ActivationState is Unknown", trace);
             Assert.Contains("Explorer Path is file://" + mountPoint + "/docs", trace);
-            Assert.Contains("Cannot read docs as a URI", trace);
+            Assert.Equal(3, trace.Split(new[] { "Cannot read docs as a URI" }, StringSplitOptions.None).Length);
 
             // A plain Linux folder has no drive letter for the band's path code: the bar is emptied.
             Directory.CreateDirectory(Path.Combine(m_service.Volume("C"), "docs"));
