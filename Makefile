@@ -15,7 +15,7 @@ INSTALL  := C:\Program Files\Bears on the Loose\TimeTraveler
 build: $(STUBS)
 	dotnet build TimeTraveler.sln -nologo -v q
 
-$(NATIVE)/lib%.so: stubs/native/%.c stubs/native/volumes.h
+$(NATIVE)/lib%.so: stubs/native/%.c stubs/native/volumes.h stubs/native/utf16.h
 	@mkdir -p $(NATIVE)
 	gcc -shared -fPIC -O2 -Wall -Wno-unused-function -Wno-format-truncation -o $@ $< -lpthread
 
