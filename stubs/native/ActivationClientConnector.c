@@ -1,17 +1,10 @@
 /* Stand-in for ActivationClientConnector.dll, the client of the product's licence server.
  * There is no licence server here: every query and every activation or deactivation is refused. */
-#include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
-#include <uchar.h>
+#include "utf16.h"
 
 static int refuse(char16_t **error)
 {
-    static const char text[] = "The activation server refused the request.";
-    *error = malloc(sizeof text * sizeof(char16_t));
-    for (size_t i = 0; i < sizeof text; i++)
-        (*error)[i] = (char16_t)text[i];
-    return 0;
+    return fail(error, "The activation server refused the request.");
 }
 
 int getActivationState(uint32_t *state, int64_t *expirationTime, char16_t **error)
