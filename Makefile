@@ -36,4 +36,4 @@ stop-service:
 # Starts the Explorer stand-in (stubs/ExplorerHost) with the band on FOLDER; the service must be running.
 FOLDER   ?= $(RUN)
 explorer: build
-	cd bin/ExplorerHost && mono ExplorerHost.exe '$(FOLDER)'
+	cd bin/ExplorerHost && mono ExplorerHost.exe '$(value FOLDER)'

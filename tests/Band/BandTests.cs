@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using band::TimeTraveler;
 using Xunit;
 using Bar = band::TimeTraveler.TimeTravelerBar;
@@ -34,6 +35,97 @@ namespace Tests.Band
             Assert.True(gateway.PopulateVolumes(ref volumes, null, out published));
             Assert.Equal(new[] { "C", "D", "E" }, volumes.Select(v => v.m_driveLetter));
             gateway.Close();
+        }
+    }
+
+    /// <summary>
+    /// The bar's own jobs, on the band's bar filled as SetBar fills it (on Linux the band itself
+    /// stops before that, in TimeTraveler.SetPointsInTimeState, see ExplorerTests).
+    /// </summary>
+    [Collection("service")]
+    public class TimelineTests
+    {
+        public TimelineTests(Tests.Gateway.ServiceFixture service)
+        {
+        }
+
+        static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        static void Call(object owner, string name, params object[] arguments)
+        {
+            owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, arguments);
+        }
+
+        static void Key(Bar bar, Keys key)
+        {
+            Call(bar, "OnKeyDown", new KeyEventArgs(key | Keys.Control | Keys.Alt));
+        }
+
+        [Fact]
+        public void DraggingOffTheThumbZoomsInTheBandZoomsOutAndTheKeysReachTheBand()
+        {
+            using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
+            {
+                Bar bar = (Bar)Field(timeTraveler, "m_timeNavigationTrackBar");
+                bar.Size = new Size(600, 60);
+                DateTime now = DateTime.Now;
+                DateTime[] points = { now.AddHours(-4), now.AddHours(-3), now.AddHours(-2), now.AddHours(-1) };
+                bar.SetPointsInTime(points, new Bar.PointInTimeState[5], null, 4);
+                using (Bitmap bitmap = new Bitmap(600, 60))
+                    Call(bar, "OnPaint", new PaintEventArgs(Graphics.FromImage(bitmap), bar.ClientRectangle));
+
+                // A press on the timeline away from the thumb, dragged over the first points.
+                Call(bar, "TimeTravelerBarMouseDown", bar, new MouseEventArgs(MouseButtons.Left, 1, 5, 30, 0));
+                Call(bar, "TimeTravelerBarMouseMove", bar, new MouseEventArgs(MouseButtons.Left, 0, 420, 30, 0));
+                Call(bar, "TimeTravelerBarMouseUp", bar, new MouseEventArgs(MouseButtons.Left, 1, 420, 30, 0));
+                Assert.NotNull(bar.View);
+                Assert.True(bar.View[0] < bar.View[1]);
+                Control zoomButton = (Control)Field(timeTraveler, "m_zoomButton");
+                // Mono keeps a control's own visibility in is_visible (Visible also asks its parents).
+                Assert.True((bool)typeof(Control).GetField("is_visible", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(zoomButton));
+
+                // The zoom button's job: back to the whole history.
+                timeTraveler.ZoomOutNotification(false);
+                Assert.Null(bar.View);
+
+                // Ctrl+Alt+V turns the change detector's version times on and off.
+                object changeDetector = Field(timeTraveler, "m_changeDetector");
+                bool versionTimes = (bool)changeDetector.GetType().GetProperty("DisplayFileVersionTimes").GetValue(changeDetector);
+                Key(bar, Keys.V);
+                Assert.NotEqual(versionTimes, changeDetector.GetType().GetProperty("DisplayFileVersionTimes").GetValue(changeDetector));
+
+                // Ctrl+Alt+T starts the stress test, which steps the bar once a second; Ctrl+Alt+S stops it.
+                IntPtr handle = bar.Handle;
+                Key(bar, Keys.T);
+                Tests.Gateway.ServiceFixture.Eventually(() => bar.TimeValue != 4);
+                Key(bar, Keys.S);
+                Assert.False((bool)Field(bar, "m_testRunning"));
+            }
+        }
+    }
+
+    [Collection("service")]
+    public class HelpLinkTests
+    {
+        public HelpLinkTests(Tests.Gateway.ServiceFixture service)
+        {
+        }
+
+        [Fact]
+        public void TheHelpLinkTellsTheUserWhenTheHelpFileCannotBeOpened()
+        {
+            using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
+            {
+                // No install folder in the registry and no TimeTraveler.chm: the bar says so.
+                typeof(band::TimeTraveler.TimeTraveler).GetMethod("HelpLinkClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(timeTraveler, new object[] { null, EventArgs.Empty });
+                ToolTip statusTooltip = (ToolTip)typeof(band::TimeTraveler.TimeTraveler).GetField("m_statusTooltip", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timeTraveler);
+                Control status = (Control)typeof(band::TimeTraveler.TimeTraveler).GetField("m_status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timeTraveler);
+                Assert.Equal("The help file could not be opened.", statusTooltip.GetToolTip(status));
+            }
         }
     }
 
