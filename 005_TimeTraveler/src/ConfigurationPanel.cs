@@ -460,8 +460,7 @@ namespace TimeTraveler
         private void ReportError(string error)
         {
             Trace.TraceError(error);
-            // The control's Name is used as the event log source.
-            EventLog.WriteEntry(Name, error, EventLogEntryType.Error);
+            EventLog.WriteEntry(s_resources.GetString("ProductName"), error, EventLogEntryType.Error);
         }
 
         private ToolTip m_tooltip;

@@ -292,7 +292,7 @@ namespace TimeTraveler
             catch (Exception exception)
             {
                 System.Diagnostics.Trace.TraceError(exception.ToString());
-                System.Diagnostics.EventLog.WriteEntry(Name, exception.ToString(), System.Diagnostics.EventLogEntryType.Error);
+                System.Diagnostics.EventLog.WriteEntry(s_resources.GetString("ProductName"), exception.ToString(), System.Diagnostics.EventLogEntryType.Error);
             }
         }
 

@@ -1,0 +1,323 @@
+extern alias band;
+
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using BandControl = band::TimeTraveler.TimeTraveler;
+
+namespace Tests.Configuration
+{
+    /// <summary>
+    /// The configuration window, created as the band's config button creates it, on the test service's
+    /// volumes; the window's work is run on this thread by pumping its messages.
+    /// </summary>
+    [Collection("service")]
+    public class ConfigurationTests : Tests.Gateway.ServiceClient
+    {
+        BandControl m_band;
+        Form m_form;
+
+        public ConfigurationTests(Tests.Gateway.ServiceFixture service) : base(service)
+        {
+        }
+
+        /// <summary>
+        /// Opens the window, runs the job and closes it, all on the test's thread: Mono queues a
+        /// window's messages on the thread that made it.
+        /// </summary>
+        void WithForm(Action job)
+        {
+            // As the band's config button creates it, but not shown: painting windows from the test
+            // process hangs in libgdiplus, so the window runs unmapped, its model started by Load.
+            m_band = new BandControl();
+            band::TimeTraveler.TraceForm traceForm = new band::TimeTraveler.TraceForm();
+            m_form = new band::TimeTraveler.ConfigurationForm("D", m_band, ref traceForm);
+            try
+            {
+                Assert.NotEqual(IntPtr.Zero, m_form.Handle);
+                Call(m_form, "OnLoad", EventArgs.Empty);
+                Pump(() => Text("m_subPanelTitle").Contains("drive"));
+                job();
+            }
+            finally
+            {
+                m_form.Close();
+                m_band.Dispose();
+            }
+        }
+
+        static object Field(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+                if (field != null)
+                    return field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        static void Call(object owner, string name, params object[] arguments)
+        {
+            owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, arguments);
+        }
+
+        /// <summary>
+        /// Runs the window's messages until the condition holds, or 30 seconds. The condition is
+        /// asked once a second: asked without pause, the service's calls would keep its snapshot
+        /// cache from refreshing.
+        /// </summary>
+        static void Pump(Func<bool> until, string what = null)
+        {
+            for (int i = 0; i < 300 && (i % 10 != 0 || !until()); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            Assert.True(until(), what);
+        }
+
+        string Text(string name)
+        {
+            object panel = ((TabControl)Field(m_form, "m_tabControl")).SelectedTab.Controls[0];
+            return ((Control)Field(panel, name)).Text;
+        }
+
+        void Select(string title)
+        {
+            TabControl tabs = (TabControl)Field(m_form, "m_tabControl");
+            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == title);
+        }
+
+        [Fact]
+        public void TheStoragePageShowsEachVolumeAndStepsBetweenThem()
+        {
+            WithForm(() =>
+            {
+                Assert.Equal("There are 3 volumes.", Text("m_nbVolumesLabel"));
+                Assert.Equal("Storage for drive D", Text("m_subPanelTitle"));
+                object panel = Field(m_form, "m_storagePanel");
+                Call(panel, "NextButtonClick", null, EventArgs.Empty);
+                Pump(() => Text("m_subPanelTitle") == "Storage for drive E");
+                double size;
+                string unit;
+                string capacity = band::TimeTraveler.ConversionUtilities.FormatSize(Volume("E").m_volumeSize, out size, out unit);
+                Assert.Equal(capacity, ((Label[])Field(Field(m_form, "m_storageControl"), "m_configureTableLabels"))[1].Text);
+                Call(panel, "PreviousButtonClick", null, EventArgs.Empty);
+                Pump(() => Text("m_subPanelTitle") == "Storage for drive D");
+            });
+        }
+
+        /// <summary>Runs the action, answering the message box that it shows; false if it showed none.</summary>
+        static bool Answer(DialogResult answer, Action action)
+        {
+            bool answered = false;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 500 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    timer.Stop();
+                    box.DialogResult = answer;
+                    answered = true;
+                }
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+            return answered;
+        }
+
+        string Status(string panel)
+        {
+            // A message too long for the status line is cut there, and whole in its tooltip.
+            object configurationPanel = Field(m_form, panel);
+            Control label = (Control)Field(configurationPanel, "m_messageLabel");
+            ToolTip tooltip = (ToolTip)Field(configurationPanel, "m_tooltip");
+            return tooltip != null ? tooltip.GetToolTip(label) : label.Text.Trim();
+        }
+
+        [Fact]
+        public void TheMaximumShadowStorageIsSetOnTheVolume()
+        {
+            WithForm(() =>
+            {
+                // A shadow copy first, so that some storage is allocated.
+                string error = null;
+                Write("D", "warning.txt", "some text");
+                Assert.True(m_gateway.CreateSnapshot("D", ref error), error);
+                Pump(() => Snapshots("D").Count > 0);
+
+                object storage = Field(m_form, "m_storageControl");
+                NumericUpDown size = (NumericUpDown)Field(storage, "m_sizeControl");
+                DomainUpDown unit = (DomainUpDown)Field(storage, "m_unitDomainUpDown");
+                size.Value = 700;
+                unit.SelectedItem = "MB";
+                Call(storage, "ApplyButtonClick", null, EventArgs.Empty);
+                Pump(() => Volume("D").m_maxForShadowCopiesSize == 700L * 1024 * 1024);
+                Assert.True(Volume("D").m_allocatedForShadowCopiesSize > 0);
+
+                // Below what the shadow copies already take, the user is warned; No leaves it.
+                Pump(() => ((Control)Field(storage, "m_applyButton")).Enabled == false);
+                size.Value = 1;
+                unit.SelectedItem = "Bytes";
+                Assert.True(Answer(DialogResult.No, () => Call(storage, "ApplyButtonClick", null, EventArgs.Empty)));
+                Assert.Equal(700L * 1024 * 1024, Volume("D").m_maxForShadowCopiesSize);
+            });
+        }
+
+        [Fact]
+        public void AScheduleIsAddedCheckedAndRemoved()
+        {
+            WithForm(() =>
+            {
+                object schedule = Field(m_form, "m_scheduleControl");
+                string volume = Volume("D").m_name;
+                Func<TimeInformation.VolumeSchedule> read = () =>
+                {
+                    TimeInformation.VolumeSchedule current;
+                    string error = null;
+                    m_gateway.GetVolumeSchedule(volume, out current, ref error);
+                    return current;
+                };
+
+                // Every 5 minutes, sent to the service in seconds.
+                Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
+                ((NumericUpDown)Field(schedule, "m_runEveryNumericUpDown")).Value = 5;
+                Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                Pump(() => read().m_frequency == 300);
+                Assert.Equal("Drive D: every 5 minutes", read().m_scheduleName);
+                Assert.Equal("Seconds", read().m_period);
+
+                // A stop time with no start time is refused.
+                ((DateTimePicker)Field(schedule, "m_startAtDateTimePicker")).Checked = false;
+                ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = true;
+                Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                Assert.Equal("A stop time needs a start time.", Status("m_schedulePanel"));
+                ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = false;
+
+                // None removes it.
+                Call(schedule, "NoneScheduleSelected", null, EventArgs.Empty);
+                Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                Pump(() => string.IsNullOrEmpty(read().m_scheduleName));
+            });
+        }
+
+        [Fact]
+        public void AShadowCopyIsCreatedListedAndItsDeletionNeedsASelection()
+        {
+            WithForm(() =>
+            {
+                object shadowCopies = Field(m_form, "m_shadowCopiesControl");
+                System.Windows.Forms.ListView list = (System.Windows.Forms.ListView)Field(shadowCopies, "m_shadowCopyListView");
+                int before = Snapshots("D").Count;
+                Call(shadowCopies, "CreateButtonClick", null, EventArgs.Empty);
+                Pump(() => Snapshots("D").Count > before, "created " + before);
+                string id = Snapshots("D").Last().m_snapshotId;
+                // The list is read again when the service has it (the Refresh button).
+                Call(Field(m_form, "m_shadowCopiesPanel"), "RefreshButtonClick", null, EventArgs.Empty);
+                Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[5].Text == id), "listed");
+
+                // Delete the selected one, confirmed.
+                Assert.NotEqual(IntPtr.Zero, list.Handle);
+                list.Items.Cast<ListViewItem>().Single(i => i.SubItems[5].Text == id).Selected = true;
+                Assert.True(Answer(DialogResult.Yes, () => Call(shadowCopies, "DeleteSelection")));
+                Pump(() => !Snapshots("D").Any(s => s.m_snapshotId == id), "deleted");
+
+                // Delete with nothing selected: the user is asked to select one.
+                list.SelectedItems.Clear();
+                Call(shadowCopies, "DeleteSelection");
+                Assert.Equal("Select a shadow copy first.", Status("m_shadowCopiesPanel"));
+            });
+        }
+
+        [Fact]
+        public void VersioningRulesAreAppliedToTheService()
+        {
+            WithForm(() =>
+            {
+                object versioning = Field(m_form, "m_versioningControl");
+                ((RadioButton)Field(versioning, "m_allChangesButton")).Checked = true;
+                DataGridView view = (DataGridView)Field(versioning, "m_view");
+                view.Rows.Clear();
+                Type ruleType = versioning.GetType().GetNestedType("RuleType", BindingFlags.NonPublic);
+                view.Rows.Add(Enum.Parse(ruleType, "Inclusion"), "*.txt");
+                view.Rows.Add(Enum.Parse(ruleType, "Exclusion"), @"*\temp\*");
+                Call(versioning, "ApplyButtonClick", null, EventArgs.Empty);
+                Pump(() => ReadRuleSet("D") != null && ReadRuleSet("D").AlgorithmName == "All Versions");
+                Assert.Equal(new[] { "*.txt" }, ReadRuleSet("D").Rules.Cast<string>());
+            });
+        }
+
+        Control Find(Control parent, string typeName)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                Control found = control.GetType().Name == typeName ? control : Find(control, typeName);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void ComparisonProgramsAreAddedAndDeletedInTheAssociationFile()
+        {
+            WithForm(() =>
+            {
+                Control comparison = Find(m_form, "ComparisonControl");
+                Call(comparison, "ComparisonControlLoad", null, EventArgs.Empty);
+                DataGridView view = (DataGridView)Field(comparison, "m_view");
+                string file = band::TimeTraveler.Association.GetConfigurationFilePath();
+
+                // A new row with both cells is saved when the selection moves.
+                int row = view.Rows.Add("ttcmp", "/usr/bin/diff");
+                comparison.GetType().GetField("m_editedRow", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(comparison, row);
+                Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
+                Assert.Contains("ttcmp", System.IO.File.ReadAllText(file));
+
+                // An empty extension is refused.
+                object[] arguments = { "", null };
+                Assert.False((bool)comparison.GetType().GetMethod("ExtensionsValidation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(comparison, arguments));
+                Assert.NotNull(arguments[1]);
+
+                // Deleting the selected row deletes its program. (Mono's grid, unlike Windows', empties
+                // the selection before it tells of the removal, so the removal is told here.)
+                view.ClearSelection();
+                view.Rows[row].Selected = true;
+                Assert.Equal(1, view.SelectedRows.Count);
+                Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
+                Call(comparison, "ViewRowsRemoved", null, new DataGridViewRowsRemovedEventArgs(row, 1));
+                Assert.DoesNotContain("ttcmp", System.IO.File.ReadAllText(file));
+            });
+        }
+
+        [Fact]
+        public void TheGeneralPageShowsTheProductAndActivationAndTogglesAutoLoad()
+        {
+            WithForm(() =>
+            {
+                Control general = Find(m_form, "GeneralConfigurationControl");
+                // The licence stand-in refuses: the state is unknown.
+                Assert.Equal("TimeTraveler activition state is unknown", ((Label)Field(general, "m_activationLabel")).Text);
+                Assert.Contains("TimeTraveler", ((Label)Field(general, "m_productLabel")).Text);
+                bool autoLoad = band::TimeTraveler.AutoLoad.AutoLoadEnabled();
+                Call(general, "AutoLoadBoCheckedChanged", null, EventArgs.Empty);
+                Assert.NotEqual(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
+                Call(general, "AutoLoadBoCheckedChanged", null, EventArgs.Empty);
+                Assert.Equal(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
+            });
+        }
+
+        global::Versioning.RuleSet ReadRuleSet(string drive)
+        {
+            System.IO.MemoryStream stream;
+            m_gateway.GetVersioningInfo(out stream);
+            global::Versioning.RuleSets ruleSets = (global::Versioning.RuleSets)new System.Xml.Serialization.XmlSerializer(typeof(global::Versioning.RuleSets)).Deserialize(stream);
+            return ruleSets.Cast<global::Versioning.RuleSet>().FirstOrDefault(r => r.Drive == drive);
+        }
+    }
+}
