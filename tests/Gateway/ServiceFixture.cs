@@ -88,10 +88,14 @@ namespace Tests.Gateway
         }
 
         /// <summary>Waits until the condition holds (the service learns of changes through its watchers).</summary>
+        /// <summary>
+        /// Asks once a second: asked more often, the service's calls can keep its file watchers from
+        /// refreshing the snapshot cache (they wait at most 5 seconds for its lock).
+        /// </summary>
         public static void Eventually(Func<bool> condition, int seconds = 20)
         {
-            for (int i = 0; i < seconds * 5 && !condition(); i++)
-                Thread.Sleep(200);
+            for (int i = 0; i < seconds && !condition(); i++)
+                Thread.Sleep(1000);
             Assert.True(condition());
         }
 
