@@ -1238,7 +1238,12 @@ namespace TimeTraveler
                   Point location = m_activationLabel.Location;
                   location.X = m_timeLineRectangle.Location.X +
                      (m_timeLineRectangle.Width - size.Width) / 2;
-                  m_activationLabel.Location = location;
+                  // Mono's LinkLabel lays its links out and repaints on every bounds set, even to the
+                  // same place, and its repaint paints this bar again: set only a new place.
+                  if(m_activationLabel.Location != location)
+                  {
+                     m_activationLabel.Location = location;
+                  }
                   m_activationLabel.Show();
                }
 
