@@ -4,11 +4,11 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using band::TimeTraveler;
 using Xunit;
+using static Tests.Private;
 using Bar = band::TimeTraveler.TimeTravelerBar;
 
 namespace Tests.Band
@@ -49,16 +49,6 @@ namespace Tests.Band
         {
         }
 
-        static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-        }
-
-        static void Call(object owner, string name, params object[] arguments)
-        {
-            owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, arguments);
-        }
-
         static void Key(Bar bar, Keys key)
         {
             Call(bar, "OnKeyDown", new KeyEventArgs(key | Keys.Control | Keys.Alt));
@@ -85,7 +75,7 @@ namespace Tests.Band
                 Assert.True(bar.View[0] < bar.View[1]);
                 Control zoomButton = (Control)Field(timeTraveler, "m_zoomButton");
                 // Mono keeps a control's own visibility in is_visible (Visible also asks its parents).
-                Assert.True((bool)typeof(Control).GetField("is_visible", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(zoomButton));
+                Assert.True((bool)Field(zoomButton, "is_visible"));
 
                 // The zoom button's job: back to the whole history.
                 timeTraveler.ZoomOutNotification(false);
@@ -98,7 +88,8 @@ namespace Tests.Band
                 Assert.NotEqual(versionTimes, changeDetector.GetType().GetProperty("DisplayFileVersionTimes").GetValue(changeDetector));
 
                 // Ctrl+Alt+T starts the stress test, which steps the bar once a second; Ctrl+Alt+S stops it.
-                IntPtr handle = bar.Handle;
+                // The stress test posts each step to the bar's window.
+                Assert.NotEqual(IntPtr.Zero, bar.Handle);
                 Key(bar, Keys.T);
                 Tests.Gateway.ServiceFixture.Eventually(() => bar.TimeValue != 4);
                 Key(bar, Keys.S);
@@ -120,11 +111,9 @@ namespace Tests.Band
             using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
             {
                 // No install folder in the registry and no TimeTraveler.chm: the bar says so.
-                typeof(band::TimeTraveler.TimeTraveler).GetMethod("HelpLinkClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(timeTraveler, new object[] { null, EventArgs.Empty });
-                ToolTip statusTooltip = (ToolTip)typeof(band::TimeTraveler.TimeTraveler).GetField("m_statusTooltip", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timeTraveler);
-                Control status = (Control)typeof(band::TimeTraveler.TimeTraveler).GetField("m_status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timeTraveler);
-                Assert.Equal("The help file could not be opened.", statusTooltip.GetToolTip(status));
+                Call(timeTraveler, "HelpLinkClick", null, EventArgs.Empty);
+                ToolTip statusTooltip = (ToolTip)Field(timeTraveler, "m_statusTooltip");
+                Assert.Equal("The help file could not be opened.", statusTooltip.GetToolTip((Control)Field(timeTraveler, "m_status")));
             }
         }
     }
@@ -192,7 +181,7 @@ namespace Tests.Band
             Bar bar = new Bar(null, ref traceForm);
             bar.SetPointsInTime(new[] { first, second }, new Bar.PointInTimeState[3], null, 0);
             object[] arguments = { new Rectangle(10, 20, 600, 20), Graphics.FromImage(new Bitmap(700, 60)), null, null };
-            typeof(Bar).GetMethod("ComputeTimeScalePoints", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bar, arguments);
+            Call(bar, "ComputeTimeScalePoints", arguments);
             points = (Point[])arguments[2];
             return (string[])arguments[3];
         }
@@ -234,7 +223,7 @@ namespace Tests.Band
             System.Windows.Forms.Control control = form.Controls[0];
             control.Controls.Find("m_emailBox", true)[0].Text = email;
             control.Controls.Find("m_productKeyBox", true)[0].Text = productKey;
-            control.GetType().GetMethod("ActivationButtonClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { null, EventArgs.Empty });
+            Call(control, "ActivationButtonClick", null, EventArgs.Empty);
             return control.Controls.Find("m_messageLabel", true)[0].Text;
         }
 

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Tests.Private;
 using BandControl = band::TimeTraveler.TimeTraveler;
 
 namespace Tests.Configuration
@@ -30,8 +31,8 @@ namespace Tests.Configuration
         /// </summary>
         void WithForm(Action job)
         {
-            // As the band's config button creates it, but not shown: painting windows from the test
-            // process hangs in libgdiplus, so the window runs unmapped, its model started by Load.
+            // As the band's config button creates it, but not shown (see the README), its model
+            // started by Load.
             m_band = new BandControl();
             band::TimeTraveler.TraceForm traceForm = new band::TimeTraveler.TraceForm();
             m_form = new band::TimeTraveler.ConfigurationForm("D", m_band, ref traceForm);
@@ -47,22 +48,6 @@ namespace Tests.Configuration
                 m_form.Close();
                 m_band.Dispose();
             }
-        }
-
-        static object Field(object owner, string name)
-        {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
-                if (field != null)
-                    return field.GetValue(owner);
-            }
-            throw new MissingFieldException(owner.GetType().Name, name);
-        }
-
-        static void Call(object owner, string name, params object[] arguments)
-        {
-            owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, arguments);
         }
 
         /// <summary>
@@ -84,12 +69,6 @@ namespace Tests.Configuration
         {
             object panel = ((TabControl)Field(m_form, "m_tabControl")).SelectedTab.Controls[0];
             return ((Control)Field(panel, name)).Text;
-        }
-
-        void Select(string title)
-        {
-            TabControl tabs = (TabControl)Field(m_form, "m_tabControl");
-            tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == title);
         }
 
         [Fact]
@@ -215,7 +194,7 @@ namespace Tests.Configuration
                 System.Windows.Forms.ListView list = (System.Windows.Forms.ListView)Field(shadowCopies, "m_shadowCopyListView");
                 int before = Snapshots("D").Count;
                 Call(shadowCopies, "CreateButtonClick", null, EventArgs.Empty);
-                Pump(() => Snapshots("D").Count > before, "created " + before);
+                Pump(() => Snapshots("D").Count > before, "created");
                 string id = Snapshots("D").Last().m_snapshotId;
                 // The list is read again when the service has it (the Refresh button).
                 Call(Field(m_form, "m_shadowCopiesPanel"), "RefreshButtonClick", null, EventArgs.Empty);
@@ -281,7 +260,7 @@ namespace Tests.Configuration
 
                 // An empty extension is refused.
                 object[] arguments = { "", null };
-                Assert.False((bool)comparison.GetType().GetMethod("ExtensionsValidation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(comparison, arguments));
+                Assert.False((bool)Call(comparison, "ExtensionsValidation", arguments));
                 Assert.NotNull(arguments[1]);
 
                 // Deleting the selected row deletes its program. (Mono's grid, unlike Windows', empties
@@ -314,10 +293,7 @@ namespace Tests.Configuration
 
         global::Versioning.RuleSet ReadRuleSet(string drive)
         {
-            System.IO.MemoryStream stream;
-            m_gateway.GetVersioningInfo(out stream);
-            global::Versioning.RuleSets ruleSets = (global::Versioning.RuleSets)new System.Xml.Serialization.XmlSerializer(typeof(global::Versioning.RuleSets)).Deserialize(stream);
-            return ruleSets.Cast<global::Versioning.RuleSet>().FirstOrDefault(r => r.Drive == drive);
+            return GetVersioningInfo().Cast<global::Versioning.RuleSet>().FirstOrDefault(r => r.Drive == drive);
         }
     }
 }

@@ -64,13 +64,6 @@ namespace Tests.Gateway
             return m_gateway.SetVersioningInfo(stream, ref error);
         }
 
-        RuleSets GetVersioningInfo()
-        {
-            MemoryStream stream;
-            m_gateway.GetVersioningInfo(out stream);
-            return (RuleSets)new System.Xml.Serialization.XmlSerializer(typeof(RuleSets)).Deserialize(stream);
-        }
-
         IEnumerable<string> Rules(string letter)
         {
             return Snapshots(letter).Select(s => s.m_rule);

@@ -87,9 +87,9 @@ namespace Tests.Gateway
             }
         }
 
-        /// <summary>Waits until the condition holds (the service learns of changes through its watchers).</summary>
         /// <summary>
-        /// Asks once a second: asked more often, the service's calls can keep its file watchers from
+        /// Waits until the condition holds (the service learns of changes through its watchers). Asks
+        /// once a second: asked more often, the service's calls can keep its file watchers from
         /// refreshing the snapshot cache (they wait at most 5 seconds for its lock).
         /// </summary>
         public static void Eventually(Func<bool> condition, int seconds = 20)
@@ -140,6 +140,13 @@ namespace Tests.Gateway
             string error = null;
             Assert.True(m_gateway.GetPointsInTime(drive, ref points, ref error), error);
             return points;
+        }
+
+        protected global::Versioning.RuleSets GetVersioningInfo()
+        {
+            MemoryStream stream;
+            m_gateway.GetVersioningInfo(out stream);
+            return (global::Versioning.RuleSets)new System.Xml.Serialization.XmlSerializer(typeof(global::Versioning.RuleSets)).Deserialize(stream);
         }
 
         protected void Write(string letter, string name, string text)
