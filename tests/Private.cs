@@ -1,10 +1,16 @@
 using System;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// Reaches the program's own private fields and handlers, as its controls and events reach them.
+    /// Reaches the program's own private fields and handlers, as its controls and events reach them,
+    /// and runs its windows' messages on the test's thread (Mono queues them on the thread that made
+    /// the window).
     /// </summary>
     static class Private
     {
@@ -26,6 +32,41 @@ namespace Tests
         public static object Call(object owner, string name, params object[] arguments)
         {
             return owner.GetType().GetMethod(name, Members).Invoke(owner, arguments);
+        }
+
+        /// <summary>
+        /// Runs the window's messages until the condition holds, or 30 seconds. The condition is
+        /// asked once a second: asked without pause, the service's calls would keep its snapshot
+        /// cache from refreshing.
+        /// </summary>
+        public static void Pump(Func<bool> until, string what = null)
+        {
+            for (int i = 0; i < 300 && (i % 10 != 0 || !until()); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            Assert.True(until(), what);
+        }
+
+        /// <summary>Runs the action, answering the message box that it shows; its text, or null if it showed none.</summary>
+        public static string Answer(DialogResult answer, Action action)
+        {
+            string text = null;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 500 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    timer.Stop();
+                    text = (string)Field(box, "msgbox_text");
+                    box.DialogResult = answer;
+                }
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+            return text;
         }
     }
 }

@@ -29,9 +29,9 @@ namespace TimeTraveler
 				try
 				{
 					// Forward slashes are normalized so attribute checks and the tool's command
-					// line see Windows separators.
-					source = source.Replace ('/', '\\');
-					destination = destination.Replace ('/', '\\');
+					// line see the system's separators.
+					source = source.Replace ('/', Path.DirectorySeparatorChar);
+					destination = destination.Replace ('/', Path.DirectorySeparatorChar);
 
 					string comparisonCommand = string.Empty;
 					Item item = null;

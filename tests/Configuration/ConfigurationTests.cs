@@ -50,21 +50,6 @@ namespace Tests.Configuration
             }
         }
 
-        /// <summary>
-        /// Runs the window's messages until the condition holds, or 30 seconds. The condition is
-        /// asked once a second: asked without pause, the service's calls would keep its snapshot
-        /// cache from refreshing.
-        /// </summary>
-        static void Pump(Func<bool> until, string what = null)
-        {
-            for (int i = 0; i < 300 && (i % 10 != 0 || !until()); i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(100);
-            }
-            Assert.True(until(), what);
-        }
-
         string Text(string name)
         {
             object panel = ((TabControl)Field(m_form, "m_tabControl")).SelectedTab.Controls[0];
@@ -88,26 +73,6 @@ namespace Tests.Configuration
                 Call(panel, "PreviousButtonClick", null, EventArgs.Empty);
                 Pump(() => Text("m_subPanelTitle") == "Storage for drive D");
             });
-        }
-
-        /// <summary>Runs the action, answering the message box that it shows; false if it showed none.</summary>
-        static bool Answer(DialogResult answer, Action action)
-        {
-            bool answered = false;
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 500 };
-            timer.Tick += delegate
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                {
-                    timer.Stop();
-                    box.DialogResult = answer;
-                    answered = true;
-                }
-            };
-            timer.Start();
-            action();
-            timer.Dispose();
-            return answered;
         }
 
         string Status(string panel)
@@ -143,7 +108,7 @@ namespace Tests.Configuration
                 Pump(() => ((Control)Field(storage, "m_applyButton")).Enabled == false);
                 size.Value = 1;
                 unit.SelectedItem = "Bytes";
-                Assert.True(Answer(DialogResult.No, () => Call(storage, "ApplyButtonClick", null, EventArgs.Empty)));
+                Assert.NotNull(Answer(DialogResult.No, () => Call(storage, "ApplyButtonClick", null, EventArgs.Empty)));
                 Assert.Equal(700L * 1024 * 1024, Volume("D").m_maxForShadowCopiesSize);
             });
         }
@@ -203,7 +168,7 @@ namespace Tests.Configuration
                 // Delete the selected one, confirmed.
                 Assert.NotEqual(IntPtr.Zero, list.Handle);
                 list.Items.Cast<ListViewItem>().Single(i => i.SubItems[5].Text == id).Selected = true;
-                Assert.True(Answer(DialogResult.Yes, () => Call(shadowCopies, "DeleteSelection")));
+                Assert.NotNull(Answer(DialogResult.Yes, () => Call(shadowCopies, "DeleteSelection")));
                 Pump(() => !Snapshots("D").Any(s => s.m_snapshotId == id), "deleted");
 
                 // Delete with nothing selected: the user is asked to select one.
