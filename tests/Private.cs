@@ -49,23 +49,32 @@ namespace Tests
             Assert.True(until(), what);
         }
 
-        /// <summary>Runs the action, answering the message box that it shows; its text, or null if it showed none.</summary>
-        public static string Answer(DialogResult answer, Action action)
+        /// <summary>Runs the action; the first window of that type that it shows gets the answer.</summary>
+        public static void Answer(string window, Action<Form> answer, Action action)
         {
-            string text = null;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 500 };
             timer.Tick += delegate
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                foreach (Form shown in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == window).ToList())
                 {
                     timer.Stop();
-                    text = (string)Field(box, "msgbox_text");
-                    box.DialogResult = answer;
+                    answer(shown);
                 }
             };
             timer.Start();
             action();
             timer.Dispose();
+        }
+
+        /// <summary>Runs the action, answering the message box that it shows; its text, or null if it showed none.</summary>
+        public static string Answer(DialogResult result, Action action)
+        {
+            string text = null;
+            Answer("MessageBoxForm", box =>
+            {
+                text = (string)Field(box, "msgbox_text");
+                box.DialogResult = result;
+            }, action);
             return text;
         }
     }

@@ -111,6 +111,18 @@ namespace Tests.Band
                 Association.Instance.DeleteItem(item);
             }
         }
+    }
+
+    /// <summary>
+    /// On a service of its own: the service takes restore points less than a minute apart for one
+    /// (TimeConnector.GetMetaData), as the gateway tests' restore point would be.
+    /// </summary>
+    [Collection("system restore")]
+    public class SystemRestoreTests : Tests.Gateway.ServiceClient
+    {
+        public SystemRestoreTests(Tests.Gateway.ServiceFixture service) : base(service)
+        {
+        }
 
         [Fact]
         public void TheSystemIsRestoredFromARestorePointMarkerUpToTheRestart()
@@ -156,5 +168,10 @@ namespace Tests.Band
                 Assert.Equal("before", File.ReadAllText(Path.Combine(m_service.Volume("C"), "system.ini")));
             }
         }
+    }
+
+    [CollectionDefinition("system restore")]
+    public class SystemRestoreCollection : ICollectionFixture<Tests.Gateway.ServiceFixture>
+    {
     }
 }

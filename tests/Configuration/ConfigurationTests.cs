@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 using static Tests.Private;
 using BandControl = band::TimeTraveler.TimeTraveler;
@@ -31,15 +32,13 @@ namespace Tests.Configuration
         /// </summary>
         void WithForm(Action job)
         {
-            // As the band's config button creates it, but not shown (see the README), its model
-            // started by Load.
+            // As the band's config button creates and shows it, its model started by Load.
             m_band = new BandControl();
             band::TimeTraveler.TraceForm traceForm = new band::TimeTraveler.TraceForm();
             m_form = new band::TimeTraveler.ConfigurationForm("D", m_band, ref traceForm);
             try
             {
-                Assert.NotEqual(IntPtr.Zero, m_form.Handle);
-                Call(m_form, "OnLoad", EventArgs.Empty);
+                m_form.Visible = true;
                 Pump(() => Text("m_subPanelTitle").Contains("drive"));
                 job();
             }
@@ -165,9 +164,19 @@ namespace Tests.Configuration
                 Call(Field(m_form, "m_shadowCopiesPanel"), "RefreshButtonClick", null, EventArgs.Empty);
                 Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[5].Text == id), "listed");
 
-                // Delete the selected one, confirmed.
+                // Its size history, from the list's menu: the graph window.
                 Assert.NotEqual(IntPtr.Zero, list.Handle);
-                list.Items.Cast<ListViewItem>().Single(i => i.SubItems[5].Text == id).Selected = true;
+                ListViewItem item = list.Items.Cast<ListViewItem>().Single(i => i.SubItems[5].Text == id);
+                item.Selected = true;
+                Call(shadowCopies, "ContextMenuItemClicked", null, new ToolStripItemClickedEventArgs(new ToolStripMenuItem("Show storage usage")));
+                Func<Form> graph = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "GraphForm");
+                Pump(() => graph() != null, "graph");
+                ZedGraph.GraphPane pane = ((ZedGraph.ZedGraphControl)graph().Controls[0]).GraphPane;
+                Assert.Equal("Shadow Copy of " + item.SubItems[0].Text, pane.Title.Text);
+                Assert.NotEmpty(pane.CurveList[0].Points as ZedGraph.PointPairList);
+                graph().Close();
+
+                // Delete the selected one, confirmed.
                 Assert.NotNull(Answer(DialogResult.Yes, () => Call(shadowCopies, "DeleteSelection")));
                 Pump(() => !Snapshots("D").Any(s => s.m_snapshotId == id), "deleted");
 
@@ -190,9 +199,28 @@ namespace Tests.Configuration
                 Type ruleType = versioning.GetType().GetNestedType("RuleType", BindingFlags.NonPublic);
                 view.Rows.Add(Enum.Parse(ruleType, "Inclusion"), "*.txt");
                 view.Rows.Add(Enum.Parse(ruleType, "Exclusion"), @"*\temp\*");
+
+                // The browse button of a rule being edited picks from the machine's file types (here
+                // one written for the test in Mono's registry).
+                using (RegistryKey type = Registry.ClassesRoot.CreateSubKey(".ttx"))
+                    type.SetValue("", "TimeTraveler.Test");
+                using (RegistryKey type = Registry.ClassesRoot.CreateSubKey("TimeTraveler.Test"))
+                    type.SetValue("", "TimeTraveler test document");
+                ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 3;
+                view.CurrentCell = view.Rows[0].Cells[1];
+                view.BeginEdit(false);
+                Answer("FileExtensionForm", picker =>
+                {
+                    ((System.Windows.Forms.ListView)Field(picker, "m_list")).Items.Cast<ListViewItem>().Single(i => i.Text == ".ttx").Selected = true;
+                    Call(picker, "SelectButtonClick", null, EventArgs.Empty);
+                }, () => Call(versioning, "ButtonClick", null, EventArgs.Empty));
+                view.EndEdit();
+                Registry.ClassesRoot.DeleteSubKeyTree(".ttx");
+                Registry.ClassesRoot.DeleteSubKeyTree("TimeTraveler.Test");
+
                 Call(versioning, "ApplyButtonClick", null, EventArgs.Empty);
                 Pump(() => ReadRuleSet("D") != null && ReadRuleSet("D").AlgorithmName == "All Versions");
-                Assert.Equal(new[] { "*.txt" }, ReadRuleSet("D").Rules.Cast<string>());
+                Assert.Equal(new[] { "*.ttx" }, ReadRuleSet("D").Rules.Cast<string>());
             });
         }
 
@@ -253,6 +281,12 @@ namespace Tests.Configuration
                 Assert.NotEqual(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
                 Call(general, "AutoLoadBoCheckedChanged", null, EventArgs.Empty);
                 Assert.Equal(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
+
+                // The Activation button opens the activation form.
+                Call(general, "ActivationButtonClick", null, EventArgs.Empty);
+                Form activation = Application.OpenForms.OfType<band::TimeTraveler.ActivationForm>().Single();
+                Assert.True(activation.Visible);
+                activation.Close();
             });
         }
 
