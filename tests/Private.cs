@@ -28,10 +28,13 @@ namespace Tests
             throw new MissingFieldException(owner.GetType().Name, name);
         }
 
-        /// <summary>Calls the method; out arguments come back in the array passed.</summary>
+        /// <summary>Calls the method, declared by the owner's type or one of its bases; out arguments come back in the array passed.</summary>
         public static object Call(object owner, string name, params object[] arguments)
         {
-            return owner.GetType().GetMethod(name, Members).Invoke(owner, arguments);
+            Type type = owner.GetType();
+            while (type.GetMethod(name, Members) == null)
+                type = type.BaseType;
+            return type.GetMethod(name, Members).Invoke(owner, arguments);
         }
 
         /// <summary>

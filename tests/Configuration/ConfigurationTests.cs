@@ -236,7 +236,7 @@ namespace Tests.Configuration
         }
 
         [Fact]
-        public void ComparisonProgramsAreAddedAndDeletedInTheAssociationFile()
+        public void ComparisonProgramsAreAddedEditedAndDeletedInTheAssociationFile()
         {
             WithForm(() =>
             {
@@ -250,6 +250,19 @@ namespace Tests.Configuration
                 comparison.GetType().GetField("m_editedRow", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(comparison, row);
                 Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
                 Assert.Contains("ttcmp", System.IO.File.ReadAllText(file));
+
+                // Its program is edited: picked in the file dialog of the cell's browse button.
+                ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 5;
+                view.CurrentCell = view.Rows[row].Cells[1];
+                view.BeginEdit(false);
+                Answer("DialogForm", dialog =>
+                {
+                    object browser = Field(dialog, "owner");
+                    ((ComboBox)Field(browser, "fileNameComboBox")).Text = "/usr/bin/cmp";
+                    Call(browser, "OnClickOpenSaveButton", null, EventArgs.Empty);
+                }, () => Call(comparison, "ButtonClick", null, EventArgs.Empty));
+                view.EndEdit();
+                Assert.Contains("m_executable=\"/usr/bin/cmp\"", System.IO.File.ReadAllLines(file).Single(line => line.Contains("\"ttcmp\"")));
 
                 // An empty extension is refused.
                 object[] arguments = { "", null };
