@@ -5,6 +5,7 @@
  * come from the setting TIMETRAVELER_SHARES, e.g. "Documents=C:\Users\Documents;Music=D:\Music". */
 #include "volumes.h"
 #include <pthread.h>
+#include <utime.h>
 #include <sys/statvfs.h>
 
 #define DIFF_AREA_MAX "DiffAreaMaximumSize"
@@ -79,6 +80,15 @@ static int delete_snapshot_files(char letter, const char *id)
     return rc == 0 ? remove_tree(path) : rc;
 }
 
+/* VSS goes on writing a snapshot's store file after making it; here the record is touched once more. */
+static void *touch_later(void *path)
+{
+    sleep(2);
+    utime(path, NULL);
+    free(path);
+    return NULL;
+}
+
 /* Copies the volume into a new snapshot with the given time and attributes; sets id (38 chars). */
 static int take_snapshot(const volume_t *volume, int64_t time, const char *attributes, char *id, char16_t **error)
 {
@@ -107,6 +117,9 @@ static int take_snapshot(const volume_t *volume, int64_t time, const char *attri
         return fail(error, "Cannot write %s: %s", path, strerror(errno));
     fprintf(info, "%" PRId64 "\n%s\n", time, attributes);
     fclose(info);
+    pthread_t toucher;
+    if (pthread_create(&toucher, NULL, touch_later, strdup(path)) == 0)
+        pthread_detach(toucher);
 
     /* Like VSS, the oldest snapshots go when the storage exceeds its maximum. */
     struct statvfs fs;

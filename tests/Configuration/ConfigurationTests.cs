@@ -164,7 +164,10 @@ namespace Tests.Configuration
                 Call(Field(m_form, "m_shadowCopiesPanel"), "RefreshButtonClick", null, EventArgs.Empty);
                 Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[5].Text == id), "listed");
 
-                // Its size history, from the list's menu: the graph window.
+                // Its size history, from the list's menu: the graph window (once the service has
+                // gathered the snapshot's size).
+                System.Collections.Generic.SortedList<DateTime, ulong> statistics;
+                Tests.Gateway.ServiceFixture.Eventually(() => m_gateway.GetSnapshotStatistics("D", id, out statistics), 60);
                 Assert.NotEqual(IntPtr.Zero, list.Handle);
                 ListViewItem item = list.Items.Cast<ListViewItem>().Single(i => i.SubItems[5].Text == id);
                 item.Selected = true;
