@@ -31,10 +31,13 @@ namespace Tests
         /// <summary>Calls the method, declared by the owner's type or one of its bases; out arguments come back in the array passed.</summary>
         public static object Call(object owner, string name, params object[] arguments)
         {
-            Type type = owner.GetType();
-            while (type.GetMethod(name, Members) == null)
-                type = type.BaseType;
-            return type.GetMethod(name, Members).Invoke(owner, arguments);
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                MethodInfo method = type.GetMethod(name, Members);
+                if (method != null)
+                    return method.Invoke(owner, arguments);
+            }
+            throw new MissingMethodException(owner.GetType().Name, name);
         }
 
         /// <summary>

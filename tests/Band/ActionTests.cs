@@ -138,12 +138,9 @@ namespace Tests.Band
             using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
             {
                 // The bar as SetBar fills it: the restore point, then now.
-                Bar bar = (Bar)Field(timeTraveler, "m_timeNavigationTrackBar");
-                bar.Size = new Size(600, 60);
                 SnapshotInformation[] snapshots = { new SnapshotInformation { m_time = time, m_sequenceNumber = restorePoint.m_sequenceNumber } };
-                bar.SetPointsInTime(new[] { time }, new[] { Bar.PointInTimeState.RestorePoint, Bar.PointInTimeState.LightBlue }, snapshots, 1);
-                using (Bitmap bitmap = new Bitmap(600, 60))
-                    Call(bar, "OnPaint", new PaintEventArgs(Graphics.FromImage(bitmap), bar.ClientRectangle));
+                Bar bar = TimelineTests.FilledBar(timeTraveler, new[] { time },
+                    new[] { Bar.PointInTimeState.RestorePoint, Bar.PointInTimeState.LightBlue }, snapshots, 1);
                 Assert.NotEqual(IntPtr.Zero, timeTraveler.Handle);
 
                 // A right click on the restore point's marker offers the system restore.

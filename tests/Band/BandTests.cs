@@ -49,6 +49,18 @@ namespace Tests.Band
         {
         }
 
+        /// <summary>The band's bar, filled as SetBar fills it and painted once (which places its markers).</summary>
+        internal static Bar FilledBar(band::TimeTraveler.TimeTraveler timeTraveler, DateTime[] points,
+            Bar.PointInTimeState[] states, SnapshotInformation[] snapshots, int value)
+        {
+            Bar bar = (Bar)Field(timeTraveler, "m_timeNavigationTrackBar");
+            bar.Size = new Size(600, 60);
+            bar.SetPointsInTime(points, states, snapshots, value);
+            using (Bitmap bitmap = new Bitmap(600, 60))
+                Call(bar, "OnPaint", new PaintEventArgs(Graphics.FromImage(bitmap), bar.ClientRectangle));
+            return bar;
+        }
+
         static void Key(Bar bar, Keys key)
         {
             Call(bar, "OnKeyDown", new KeyEventArgs(key | Keys.Control | Keys.Alt));
@@ -59,13 +71,9 @@ namespace Tests.Band
         {
             using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
             {
-                Bar bar = (Bar)Field(timeTraveler, "m_timeNavigationTrackBar");
-                bar.Size = new Size(600, 60);
                 DateTime now = DateTime.Now;
                 DateTime[] points = { now.AddHours(-4), now.AddHours(-3), now.AddHours(-2), now.AddHours(-1) };
-                bar.SetPointsInTime(points, new Bar.PointInTimeState[5], null, 4);
-                using (Bitmap bitmap = new Bitmap(600, 60))
-                    Call(bar, "OnPaint", new PaintEventArgs(Graphics.FromImage(bitmap), bar.ClientRectangle));
+                Bar bar = FilledBar(timeTraveler, points, new Bar.PointInTimeState[5], null, 4);
 
                 // A press on the timeline away from the thumb, dragged over the first points.
                 Call(bar, "TimeTravelerBarMouseDown", bar, new MouseEventArgs(MouseButtons.Left, 1, 5, 30, 0));
