@@ -20,7 +20,7 @@ $(NATIVE)/lib%.so: stubs/native/%.c stubs/native/volumes.h stubs/native/utf16.h
 	gcc -shared -fPIC -O2 -Wall -Wno-unused-function -Wno-format-truncation -o $@ $< -lpthread
 
 test: build
-	cd bin/Tests && xvfb-run -a mono $(XUNIT) Tests.dll -parallel none -noshadow
+	cd bin/Tests && xvfb-run -a mono $(XUNIT) Tests.dll -parallel none -noshadow -verbose
 
 # Starts TimeInformationService under mono-service in $(RUN). Without the registry key that the
 # installer writes, the service's install path is the Windows default, which on Linux is a file

@@ -257,7 +257,7 @@ namespace Tests.Configuration
                 // Its program is edited: picked in the file dialog of the cell's browse button.
                 ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 5;
                 view.CurrentCell = view.Rows[row].Cells[1];
-                view.BeginEdit(false);
+                Pump(() => view.IsCurrentCellInEditMode || view.BeginEdit(false), "the program's cell is edited");
                 Answer("DialogForm", dialog =>
                 {
                     object browser = Field(dialog, "owner");
