@@ -23,7 +23,6 @@ namespace Tests.Gateway
         public readonly string Run = Path.Combine(Path.GetTempPath(), "timetraveler-" + Guid.NewGuid().ToString("N"));
         readonly string[] m_volumes;
         ChannelFactory<ITimeGateway> m_factory;
-        Timer m_kick;
 
         public ServiceFixture() : this("C", "D", "E")
         {
@@ -57,10 +56,6 @@ namespace Tests.Gateway
 
             for (int i = 0; i < 300 && !Listening(); i++)
                 Thread.Sleep(100);
-            // Mono's net.tcp listener misses a connection that comes while it starts waiting for the
-            // next one, and serves it only when another one comes (or ten minutes later): a connection
-            // every two seconds lets such a client of the test through.
-            m_kick = new Timer(state => Listening(), null, 2000, 2000);
             m_factory = new ChannelFactory<ITimeGateway>(new NetTcpBinding(SecurityMode.Transport),
                 "net.tcp://localhost:8000/TimeGatewayService");
             Gateway = m_factory.CreateChannel();
@@ -71,7 +66,6 @@ namespace Tests.Gateway
 
         public void Stop()
         {
-            m_kick.Dispose();
             m_factory.Abort();
             Process service = Process.GetProcessById(int.Parse(File.ReadAllText(RunFile("service.lock")).Trim()));
             Process.Start("kill", service.Id.ToString()).WaitForExit();
