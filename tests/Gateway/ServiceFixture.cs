@@ -102,7 +102,19 @@ namespace Tests.Gateway
         public void Dispose()
         {
             Stop();
-            Directory.Delete(Run, true);
+            // Files can still be written in the working directory as the service stops.
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Directory.Delete(Run, true);
+                    return;
+                }
+                catch (IOException) when (i < 10)
+                {
+                    Thread.Sleep(500);
+                }
+            }
         }
     }
 
