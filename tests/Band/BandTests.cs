@@ -71,6 +71,10 @@ namespace Tests.Band
         {
             using (band::TimeTraveler.TimeTraveler timeTraveler = new band::TimeTraveler.TimeTraveler())
             {
+                // As at its load in Explorer, the band first asks its activation state through its
+                // gateway. (Its dispose then reuses that connection: Mono's net.tcp listener can lose a
+                // connection that opens while the band's threads close theirs, see the README.)
+                Call(timeTraveler, "ProcessActivationState");
                 DateTime now = DateTime.Now;
                 DateTime[] points = { now.AddHours(-4), now.AddHours(-3), now.AddHours(-2), now.AddHours(-1) };
                 Bar bar = FilledBar(timeTraveler, points, new Bar.PointInTimeState[5], null, 4);
