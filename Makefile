@@ -19,8 +19,13 @@ $(NATIVE)/lib%.so: stubs/native/%.c stubs/native/volumes.h stubs/native/utf16.h
 	@mkdir -p $(NATIVE)
 	gcc -shared -fPIC -O2 -Wall -Wno-unused-function -Wno-format-truncation -o $@ $< -lpthread
 
+# The tests keep their per-user files (Association.xml, Mono's registry, its file dialog's settings)
+# in a home of their own, made anew for each run, so that a run leaves the user's settings as they were.
+TESTHOME := $(CURDIR)/bin/Tests/home
 test: build
-	cd bin/Tests && xvfb-run -a mono $(XUNIT) Tests.dll -parallel none -noshadow -verbose
+	rm -rf "$(TESTHOME)" && mkdir -p "$(TESTHOME)"
+	cd bin/Tests && HOME="$(TESTHOME)" XDG_DATA_HOME="$(TESTHOME)/.local/share" MONO_REGISTRY_PATH="$(TESTHOME)/registry" \
+	  xvfb-run -a mono $(XUNIT) Tests.dll -parallel none -noshadow -verbose
 
 # Starts TimeInformationService under mono-service in $(RUN). Without the registry key that the
 # installer writes, the service's install path is the Windows default, which on Linux is a file

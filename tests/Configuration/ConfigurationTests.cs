@@ -210,14 +210,11 @@ namespace Tests.Configuration
                 using (RegistryKey type = Registry.ClassesRoot.CreateSubKey("TimeTraveler.Test"))
                     type.SetValue("", "TimeTraveler test document");
                 ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 3;
-                view.CurrentCell = view.Rows[0].Cells[1];
-                view.BeginEdit(false);
-                Answer("FileExtensionForm", picker =>
+                Edit(view, 0, 1, () => Answer("FileExtensionForm", picker =>
                 {
                     ((System.Windows.Forms.ListView)Field(picker, "m_list")).Items.Cast<ListViewItem>().Single(i => i.Text == ".ttx").Selected = true;
                     Call(picker, "SelectButtonClick", null, EventArgs.Empty);
-                }, () => Call(versioning, "ButtonClick", null, EventArgs.Empty));
-                view.EndEdit();
+                }, () => Call(versioning, "ButtonClick", null, EventArgs.Empty)));
                 Registry.ClassesRoot.DeleteSubKeyTree(".ttx");
                 Registry.ClassesRoot.DeleteSubKeyTree("TimeTraveler.Test");
 
@@ -243,29 +240,26 @@ namespace Tests.Configuration
         {
             WithForm(() =>
             {
+                // Its tab shows the page: the control loads the file's programs then, after Mono's
+                // grid has bound, which removes and adds its new row again (taken as a deletion of
+                // the selection, had the test loaded and selected rows before).
+                ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 5;
                 Control comparison = Find(m_form, "ComparisonControl");
-                Call(comparison, "ComparisonControlLoad", null, EventArgs.Empty);
                 DataGridView view = (DataGridView)Field(comparison, "m_view");
                 string file = band::TimeTraveler.Association.GetConfigurationFilePath();
+                Pump(() => view.Rows.Count == band::TimeTraveler.Association.Instance.Items.Length + 1, "the file's programs are shown");
+                Func<string> saved = () => System.IO.File.ReadAllLines(file).SingleOrDefault(line => line.Contains("\"ttcmp\""));
 
-                // A new row with both cells is saved when the selection moves.
-                int row = view.Rows.Add("ttcmp", "/usr/bin/diff");
-                comparison.GetType().GetField("m_editedRow", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(comparison, row);
-                Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
-                Assert.Contains("ttcmp", System.IO.File.ReadAllText(file));
+                // Typed in the new row, a program is saved once both cells are filled; the program
+                // is picked in the file dialog of the cell's browse button.
+                int row = view.NewRowIndex;
+                Edit(view, row, 0, () => view.EditingControl.Text = "ttcmp");
+                Edit(view, row, 1, () => Browse(comparison, "/usr/bin/diff"));
+                Pump(() => saved() != null && saved().Contains("m_executable=\"/usr/bin/diff\""), "the new row is saved");
 
-                // Its program is edited: picked in the file dialog of the cell's browse button.
-                ((TabControl)Field(m_form, "m_tabControl")).SelectedIndex = 5;
-                view.CurrentCell = view.Rows[row].Cells[1];
-                Pump(() => view.IsCurrentCellInEditMode || view.BeginEdit(false), "the program's cell is edited");
-                Answer("DialogForm", dialog =>
-                {
-                    object browser = Field(dialog, "owner");
-                    ((ComboBox)Field(browser, "fileNameComboBox")).Text = "/usr/bin/cmp";
-                    Call(browser, "OnClickOpenSaveButton", null, EventArgs.Empty);
-                }, () => Call(comparison, "ButtonClick", null, EventArgs.Empty));
-                view.EndEdit();
-                Assert.Contains("m_executable=\"/usr/bin/cmp\"", System.IO.File.ReadAllLines(file).Single(line => line.Contains("\"ttcmp\"")));
+                // Edited, its old program is replaced.
+                Edit(view, row, 1, () => Browse(comparison, "/usr/bin/cmp"));
+                Pump(() => saved().Contains("m_executable=\"/usr/bin/cmp\""), "the edited row is saved");
 
                 // An empty extension is refused.
                 object[] arguments = { "", null };
@@ -281,6 +275,26 @@ namespace Tests.Configuration
                 Call(comparison, "ViewRowsRemoved", null, new DataGridViewRowsRemovedEventArgs(row, 1));
                 Assert.DoesNotContain("ttcmp", System.IO.File.ReadAllText(file));
             });
+        }
+
+        /// <summary>Edits the cell as the user does: made current, in edit mode, changed, left.</summary>
+        static void Edit(DataGridView view, int row, int column, Action change)
+        {
+            view.CurrentCell = view.Rows[row].Cells[column];
+            Pump(() => view.IsCurrentCellInEditMode || view.BeginEdit(false), "the cell is edited");
+            change();
+            view.EndEdit();
+        }
+
+        /// <summary>Clicks the browse button of the comparison page and picks the file in its dialog.</summary>
+        static void Browse(Control comparison, string program)
+        {
+            Answer("DialogForm", dialog =>
+            {
+                object browser = Field(dialog, "owner");
+                ((ComboBox)Field(browser, "fileNameComboBox")).Text = program;
+                Call(browser, "OnClickOpenSaveButton", null, EventArgs.Empty);
+            }, () => Call(comparison, "ButtonClick", null, EventArgs.Empty));
         }
 
         [Fact]
