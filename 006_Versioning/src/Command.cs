@@ -36,9 +36,8 @@ namespace Versioning
 			set { m_processFile = value; } 
 		} 
 		/// <summary>
-		/// Lower-cases the change text and turns slashes and mixed slash pairs into single
-		/// backslashes. The substring cut before the last space is overwritten, so the trailing
-		/// word stays in the result.
+		/// Lower-cases the change text without its trailing word (the part after the last space)
+		/// and turns slashes and mixed slash pairs into single backslashes.
 		/// </summary>
 		public static string GetFileNameFromChange(string change)
 		{
@@ -48,7 +47,7 @@ namespace Versioning
 			{
 				fileName = change.Substring(0, index);
 			}
-			fileName = change.ToLower();
+			fileName = (fileName ?? change).ToLower();
 			fileName = fileName.Replace('/', '\\');
 			//Replace only forward slash - / scenarios
 			fileName = fileName.Replace("//", "\\");

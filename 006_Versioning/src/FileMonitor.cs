@@ -213,9 +213,10 @@ namespace Versioning
         /// </summary>
         private void OnChanged(object source, FileSystemEventArgs arguments)
         {
-            // Runs before the lock, so it reads m_command without synchronization.
+            // Runs before the lock, so it reads m_command without synchronization; it is null
+            // after Terminate.
             Recorder.LogMessage(Recorder.Severity.kInformational, 
-                "Command is " + m_command.CommandName);
+                "Command is " + m_command?.CommandName);
             lock (this)
             {
                 // Being suspended only adds a log line; the change is still handled below.
@@ -248,7 +249,7 @@ namespace Versioning
                             return;
                         }
                     }
-                    if (!IsExcluded(arguments.FullPath))
+                    if (!IsExcluded(rule))
                     {
                         Recorder.LogMessage(Recorder.Severity.kInformational,
                             "Executing command " + m_command.CommandName);
@@ -272,7 +273,7 @@ namespace Versioning
         private void OnRenamed(object source, RenamedEventArgs arguments)
         {
             Recorder.LogMessage(Recorder.Severity.kInformational,
-                "Command is " + m_command.CommandName);
+                "Command is " + m_command?.CommandName);
             lock (this)
             {
                 if (m_suspended)
@@ -289,7 +290,7 @@ namespace Versioning
                     string rule = arguments.FullPath + " " + arguments.ChangeType;
                     Recorder.LogMessage(Recorder.Severity.kInformational, "File: " + rule);
                     string fileNameToCheck =
-                        Command.GetFileNameFromChange(arguments.FullPath);
+                        Command.GetFileNameFromChange(rule);
                     // Unanchored, so any name containing "~wrl", digits and one more character
                     // before "tmp" matches.
                     Regex powerPointWordTempFile = new Regex("~wrl[0-9]*.tmp");
@@ -299,7 +300,7 @@ namespace Versioning
                     Regex powerPointAutoBackupFile = new Regex("[a-f0-9]*.tmp");
                     Regex pptFileName = new Regex(".*.pptx");
                     string oldFileNameToCheck = Command.GetFileNameFromChange(
-                                arguments.OldFullPath);
+                                arguments.OldFullPath + " " + arguments.ChangeType);
                     Recorder.LogMessage(Recorder.Severity.kInformational,
                                 "FullPath is " + arguments.FullPath);
                     Recorder.LogMessage(Recorder.Severity.kInformational,
@@ -322,7 +323,7 @@ namespace Versioning
                         fileName = arguments.OldFullPath;
                     }
                     // The exclusion check uses the same path that is reported to the command.
-                    if (!IsExcluded(fileName))
+                    if (!IsExcluded(fileName + " " + arguments.ChangeType))
                     {
                         Recorder.LogMessage(Recorder.Severity.kInformational, 
                             "Executing command");
@@ -376,7 +377,7 @@ namespace Versioning
         /// <summary>
         /// Helper method - check whether or not the file is in the exclusions list.
         /// </summary>
-        /// <param name="fileName">The file name.</param>
+        /// <param name="fileName">The change: the file name, a space and the change type.</param>
         /// <returns></returns>
         private bool IsExcluded(string fileName)
         {

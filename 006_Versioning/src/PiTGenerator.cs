@@ -103,11 +103,6 @@ namespace Versioning
 					File.Move(m_configurationPath, backupFile);
 				File.Delete(m_configurationPath);
 				File.Move(tempFile, m_configurationPath);
-
-				// The mutex is already held here, and it is re-entrant for this thread, so Stop
-				// and the configuration reads below do not block.
-				Stop();
-				Start();
 			}
 			catch (OutOfMemoryException)
 			{
@@ -124,6 +119,10 @@ namespace Versioning
 
 				m_mutex.ReleaseMutex();
 			}
+			// Restarted once the mutex is released: Stop waits for the worker, which takes the
+			// mutex as it reads the configuration.
+			Stop();
+			Start();
 		}
 
 		private void MoveTempFile(string backupFile, string tempFile)
@@ -284,11 +283,13 @@ namespace Versioning
 			Recorder.LogMessage(Recorder.Severity.Information, "Stopping PiTGenerator");
 			try
 			{
-				m_mutex.WaitOne();
-
+				// The worker is joined before the mutex is taken, as it takes the mutex itself
+				// while it reads the configuration and starts the algorithms.
 				m_shutdown = true;
 				m_event.Set();
 				m_thread.Join();
+				m_mutex.WaitOne();
+
 				if (m_ruleSets != null)
 				{
 					Recorder.LogMessage(Recorder.Severity.Information, "Terminating rule sets");

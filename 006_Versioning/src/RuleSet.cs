@@ -227,8 +227,7 @@ namespace Versioning
 			}
 		}
 		/// <summary>
-		/// Parameters are compared by reference, so two sets with equal but separate dictionaries
-		/// count as different.
+		/// Compares the algorithm, drive, rules, exclusions and parameters; the name is not compared.
 		/// </summary>
 		static public bool Compare(RuleSet ruleSet1, RuleSet ruleSet2)
 		{
@@ -250,7 +249,7 @@ namespace Versioning
 			{
 				result = false;
 			}
-			else if (ruleSet1.Parameters != ruleSet2.Parameters)
+			else if (!CompareParameters(ruleSet1.Parameters, ruleSet2.Parameters))
 			{
 				result = false;
 			}
@@ -302,6 +301,30 @@ namespace Versioning
 				}
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// Equal when both are null, or both hold the same names with the same values.
+		/// </summary>
+		static private bool CompareParameters(Dictionary<string, string> parameters1, Dictionary<string, string> parameters2)
+		{
+			if (parameters1 == null || parameters2 == null)
+			{
+				return parameters1 == parameters2;
+			}
+			if (parameters1.Count != parameters2.Count)
+			{
+				return false;
+			}
+			foreach (KeyValuePair<string, string> param in parameters1)
+			{
+				string value;
+				if (!parameters2.TryGetValue(param.Key, out value) || value != param.Value)
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		/// <summary>

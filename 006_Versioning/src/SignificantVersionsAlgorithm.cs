@@ -255,8 +255,10 @@ namespace Versioning
                 TimeSpan difference = currentTime - m_timeOfLastActivity;
                 Recorder.LogMessage(Recorder.Severity.kInformational,
                                                 "Quiet time is " + difference.ToString());
-                // Nothing is checked within a minute of the last change.
-                if (difference < new TimeSpan(0, 1, 0))
+                // Nothing is checked within a minute of the last change, unless the activity period
+                // has passed since the first change since the last snapshot.
+                if (difference < new TimeSpan(0, 1, 0) &&
+                    currentTime - m_startActivityPeriod <= m_activityPeriod)
                 {
                     Recorder.LogMessage(Recorder.Severity.kInformational,
                         "Ignoring change because too close to previous one");
