@@ -155,14 +155,16 @@ namespace Versioning
             {
                 clone.m_rules = new List<string>();
             }
-            // Copies only the rules into the clone; exclusions are not copied.
             foreach (string rule in m_rules)
             {
                 clone.m_rules.Add(rule);
             }
-            // The new monitor receives the original's rule and exclusion lists, not the clone's
-            // copies.
-            clone.m_fileMonitor = new FileMonitor(m_volume, m_rules, m_exclusions, clone);
+            if (m_exclusions != null)
+            {
+                clone.m_exclusions = new List<string>(m_exclusions);
+            }
+            // The new monitor receives the clone's own copies of the rule and exclusion lists.
+            clone.m_fileMonitor = new FileMonitor(clone.m_volume, clone.m_rules, clone.m_exclusions, clone);
         }
 
         /// <summary>

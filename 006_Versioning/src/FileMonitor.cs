@@ -219,11 +219,11 @@ namespace Versioning
                 "Command is " + m_command?.CommandName);
             lock (this)
             {
-                // Being suspended only adds a log line; the change is still handled below.
                 if (m_suspended)
                 {
                     Recorder.LogMessage(Recorder.Severity.kInformational,
                         "FileMonitor is suspended, ignore change");
+                    return;
                 }
                 try
                 {
@@ -280,6 +280,7 @@ namespace Versioning
                 {
                     Recorder.LogMessage(Recorder.Severity.kInformational, 
                         "FileMonitor is suspended, ignore rename");
+                    return;
                 }
                 try
                 {

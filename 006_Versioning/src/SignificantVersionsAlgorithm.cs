@@ -166,10 +166,18 @@ namespace Versioning
 
             // if there's any changes to the file system since the inactivity log
             // then log then
-            if (m_nbFilesChanged != 0)
+            try
             {
-                // Snapshots any changes not yet captured, labelled as session end.
-                CreateSnapshot(ComposeRule(s_resources.GetString("VersioningSessionEnd")));
+                m_mutex.WaitOne();
+                if (m_nbFilesChanged != 0)
+                {
+                    // Snapshots any changes not yet captured, labelled as session end.
+                    CreateSnapshot(ComposeRule(s_resources.GetString("VersioningSessionEnd")));
+                }
+            }
+            finally
+            {
+                m_mutex.ReleaseMutex();
             }
             base.Terminate();
         }
