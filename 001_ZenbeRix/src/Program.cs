@@ -13,9 +13,9 @@ namespace ZenbeRix
     {
       string path = GetProgramPath();
 
-      // Replaces every ".exe" in the path, case-sensitively. "C:\App\Tool.exe" becomes
-      // "C:\App\Tool.log", but ".EXE" is left unchanged.
-      path = path.Replace(".exe", ".log");
+      // Replaces the file's extension, whatever its case: "C:\App\Tool.exe" and
+      // "C:\App\Tool.EXE" both become "C:\App\Tool.log".
+      path = System.IO.Path.ChangeExtension(path, ".log");
       
       return path;
     }
@@ -30,7 +30,7 @@ namespace ZenbeRix
       try
       {
         // OpenSubKey returns null when the key is absent, which is handled below.
-        RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Bears on the Loose\TimeTraveler");
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Bears on the Loose\TimeTraveler"))
         if (key != null)
         {
           // A value that is not a string throws InvalidCastException, which is caught and leads to
