@@ -1035,16 +1035,18 @@ namespace TimeInformation
             m_mutex.WaitOne();
             try
             {
-                // The share list is fetched once and then cached for the life of the process.
-                // Later calls return the same list object whatever serverName they pass, and a
-                // failed fetch leaves the cache empty so the next call tries again.
-                if (m_shares == null)
+                // The share list of the last server asked is cached for the life of the process.
+                // Later calls for that server return the same list object, a call for another
+                // server fetches its list, and a failed fetch leaves the cache empty so the next
+                // call tries again.
+                if (m_shares == null || m_sharesServer != serverName)
                 {
                     bool result = DoGetNetShares(serverName, out m_shares, out errorMessage);
                     if (!result)
                     {
                         return result;
                     }
+                    m_sharesServer = serverName;
                 }
                 shares = m_shares;
             }
@@ -1260,11 +1262,12 @@ namespace TimeInformation
         /// <summary>
         /// m_volumes, m_restorePoints and m_shares are caches shared by every caller in the
         /// process. They are filled on first use and guarded by m_mutex only where that mutex is
-        /// taken.
+        /// taken. m_shares holds the shares of the server m_sharesServer.
         /// </summary>
         private static List<VolumeInformation> m_volumes = null;
         private static List<SystemRestorePoint> m_restorePoints = null;
         private static ArrayList m_shares = null;
+        private static string m_sharesServer = null;
         private static DateTime m_lastRestorePointsUpdate = DateTime.MinValue;
         /// <summary>
         /// The mutex is created without initial ownership. Because it is named, other processes

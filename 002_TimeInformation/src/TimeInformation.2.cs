@@ -93,7 +93,8 @@ namespace TimeInformation
     {
         /// <summary>
         /// Mutex without a name is local to this process; it is still thread-affine, so every
-        /// WaitOne here must be released on the same thread in the finally that follows it.
+        /// WaitOne here must be released on the same thread, in the finally that follows it where
+        /// the code it guards can throw.
         /// </summary>
         Mutex m_mutex = new Mutex(false);
         List<VolumeInformation> m_volumes;
@@ -224,14 +225,19 @@ namespace TimeInformation
                     return false;
                 }
 
-                // Rules as in GetPointsInTime. If the refresh fails to add this drive, the index
-                // below throws KeyNotFoundException.
+                // Rules as in GetPointsInTime. If the full rebuild fails to add this drive, the
+                // volume is reported not found.
                 if (!m_snapshots.ContainsKey(drive) || (m_lastUpdate[drive] == DateTime.MinValue))
                 {
                     if (m_fileWatchers == null)
                         SetInformation();
                     else if (!SetInformation(drive, out errorMessage))
                         return false;
+                }
+                if (!m_snapshots.ContainsKey(drive))
+                {
+                    errorMessage = String.Format(s_resources.GetString("VolumeNotFound"), volumeName);
+                    return false;
                 }
 
                 snapshotInformation = new List<WcfSnapshotInformation>();
@@ -401,8 +407,12 @@ namespace TimeInformation
             // The drive is taken as the first character of the full path, matching the
             // single-letter keys built from m_driveLetter.
             string drive = arguments.FullPath.Substring(0, 1);
-            // Setting MinValue forces the refresh below past the one-second throttle.
+            // Setting MinValue forces the refresh below past the one-second throttle. The mark is
+            // written under m_mutex, which query threads hold while they read or rebuild the
+            // cache; it waits for them, so that no event goes unmarked.
+            m_mutex.WaitOne();
             m_lastUpdate[drive] = DateTime.MinValue;
+            m_mutex.ReleaseMutex();
             SetInformation(drive);
         }
 
@@ -410,7 +420,9 @@ namespace TimeInformation
         {
             Recorder.LogMessage(Recorder.Severity.Debug, "Shadow Copy has been changed.  Back store is " + arguments.FullPath);
             string drive = arguments.FullPath.Substring(0, 1);
+            m_mutex.WaitOne();
             m_lastUpdate[drive] = DateTime.MinValue;
+            m_mutex.ReleaseMutex();
             SetInformation(drive);
         }
 
@@ -418,7 +430,9 @@ namespace TimeInformation
         {
             Recorder.LogMessage(Recorder.Severity.Debug, "Shadow Copy has been deleted.  Back store was " + arguments.FullPath);
             string drive = arguments.FullPath.Substring(0, 1);
+            m_mutex.WaitOne();
             m_lastUpdate[drive] = DateTime.MinValue;
+            m_mutex.ReleaseMutex();
             SetInformation(drive);
         }
 

@@ -117,10 +117,11 @@ namespace TimeInformation
 
         /// <summary>
         /// Returns false and an empty record (None, "", 0) when the volume or the id is unknown.
+        /// The volume is looked up, as AddMetaData keys it, by its first character in upper case.
         /// </summary>
         public static bool GetMetaData(string volumeName, string snapshotId, out MetaData metaData)
         {
-            volumeName = volumeName.ToUpper();
+            volumeName = volumeName.Substring(0, Math.Min(volumeName.Length, 1)).ToUpper();
             metaData.m_trigger = WcfSnapshotInformation.TriggerType.None;
             metaData.m_rule = "";
             metaData.m_sequenceNumber = 0;
