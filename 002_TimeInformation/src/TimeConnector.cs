@@ -867,7 +867,7 @@ namespace TimeInformation
                     TimeConnector.deleteArray(ref pointerAddress);
                 }
             }
-            return true;
+            return false;
         }
 
         /// <summary>

@@ -138,7 +138,12 @@ namespace TimeInformation
                 // A different set of drive letters discards the watchers, so SetInformation()
                 // below rebuilds every drive's watcher and cache.
                 if ((volumeInformation != null) && VolumeListChanged(m_volumes, volumeInformation))
+                {
+                    if (m_fileWatchers != null)
+                        foreach (FileSystemWatcher watcher in m_fileWatchers.Values)
+                            watcher.Dispose();
                     m_fileWatchers = null;
+                }
 
                 if (volumeInformation == null)
                 {

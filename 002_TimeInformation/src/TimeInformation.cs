@@ -208,21 +208,24 @@ namespace TimeInformation
             {
                 // CreateText truncates the file, so each write replaces the whole file with the
                 // current map.
-                StreamWriter file = File.CreateText(Program.GetInstallPath() + "\\" + c_fileName);
-                foreach (KeyValuePair<string, Dictionary<string, MetaData>> pair in m_snapshots)
+                // The using closes the file when a write fails too, so later saves can open it.
+                using (StreamWriter file = File.CreateText(Program.GetInstallPath() + "\\" + c_fileName))
                 {
-                    foreach (KeyValuePair<string, MetaData> pair2 in pair.Value)
+                    foreach (KeyValuePair<string, Dictionary<string, MetaData>> pair in m_snapshots)
                     {
-                        // Each line has the form "C,<snapshot id>,<trigger>,<rule>". Only the
-                        // first character of the volume key is written, and the enum prints as its
-                        // name, which StringToTrigger reads back. An id or rule containing a comma
-                        // gives more than four fields, and Read then skips that line.
-                        String str = "" + pair.Key[0] + "," + pair2.Key + "," + pair2.Value.m_trigger + "," + pair2.Value.m_rule;
-                        Console.WriteLine(str);
-                        file.WriteLine(str);
+                        foreach (KeyValuePair<string, MetaData> pair2 in pair.Value)
+                        {
+                            // Each line has the form "C,<snapshot id>,<trigger>,<rule>". Only the
+                            // first character of the volume key is written, and the enum prints as its
+                            // name, which StringToTrigger reads back. An id or rule containing a comma
+                            // gives more than four fields, and Read then skips that line.
+                            String str = "" + pair.Key[0] + "," + pair2.Key + "," + pair2.Value.m_trigger + "," + pair2.Value.m_rule;
+                            Console.WriteLine(str);
+                            file.WriteLine(str);
+                        }
                     }
+                    file.Close();
                 }
-                file.Close();
             }
             catch (Exception ex)
             {
