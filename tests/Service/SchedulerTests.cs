@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Serialization;
 using TimeInformation;
 using Xunit;
@@ -42,6 +43,85 @@ namespace Tests.Service
             Assert.Equal(TimeSpan.MaxValue, NextRun(Task(day, day.AddDays(1), PeriodType.Seconds, 30, unset, unset), day.AddDays(3)));
         }
 
+        /// <summary>Counts its runs, and does what the case asks after each.</summary>
+        class Counting : Scheduler.TaskCallback
+        {
+            public volatile int Runs;
+            public Action After = delegate { };
+            public void Run(string taskName) { Runs++; After(); }
+            public string Identifier() { return "T"; }
+            public System.Xml.Schema.XmlSchema GetSchema() { return null; }
+            public void ReadXml(System.Xml.XmlReader reader) { }
+            public void WriteXml(System.Xml.XmlWriter writer) { }
+        }
+
+        [Fact]
+        public void ATaskDueInMoreThanSevenWeeksOrWithNoPeriodStarts()
+        {
+            // A timer waits at most about 49.7 days.
+            TimeBasedTask far = new TimeBasedTask("far", new Scheduler.SnapshotCallbackTask("C"), DateTime.Now.AddDays(60), PeriodType.Daily, 1);
+            TimeBasedTask weeks = new TimeBasedTask("weeks", new Scheduler.SnapshotCallbackTask("C"), PeriodType.Weekly, 8);
+            far.Start();
+            weeks.Start();
+            far.Stop();
+            weeks.Stop();
+            // A task with no period repeats nothing: no run is due any more.
+            TimeBasedTask none = new TimeBasedTask("none", new Scheduler.SnapshotCallbackTask("C"), PeriodType.None, 1);
+            Assert.True(System.Threading.Tasks.Task.Run(() => none.Start()).Wait(5000), "Start returns");
+            Assert.True(none.MarkForDeletion);
+        }
+
+        [Fact]
+        public void ATaskRunsAgainWhenItsNextRunIsDueAtOnceAndNotAfterItsStop()
+        {
+            // Stopped while its firing waits for the task, it does not run.
+            Counting callback = new Counting();
+            TimeBasedTask stopped = new TimeBasedTask("stopped", callback, DateTime.Now.AddMilliseconds(300), PeriodType.Daily, 1);
+            // Were it run, its stop date is past: it leaves its disposed timer alone.
+            callback.After = () => stopped.StopOn = DateTime.Now.AddDays(-1);
+            stopped.Start();
+            lock (stopped)
+            {
+                Thread.Sleep(1000);
+                stopped.Stop();
+            }
+            Thread.Sleep(500);
+            Assert.Equal(0, callback.Runs);
+
+            // Every second since four years ago: finding the next second takes longer than a
+            // second, so it is past when the timer is set again.
+            Counting every = new Counting();
+            TimeBasedTask seconds = new TimeBasedTask("seconds", every, DateTime.Now.AddMilliseconds(300), PeriodType.Daily, 1);
+            seconds.Start();
+            seconds.Period = PeriodType.Seconds;
+            seconds.StartOn = DateTime.Now.AddYears(-4);
+            seconds.StartAt = TimeSpan.Zero;
+            for (int i = 0; i < 150 && every.Runs < 2; i++)
+                Thread.Sleep(100);
+            seconds.Stop();
+            Assert.True(every.Runs >= 2, "runs: " + every.Runs);
+        }
+
+        [Fact]
+        public void ATaskAddedRightAfterTheStartJoinsTheSavedSchedule()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "schedule-" + Guid.NewGuid().ToString("N"));
+            Scheduler.Schedule saved = new Scheduler.Schedule();
+            saved.AddTask(new TimeBasedTask("c", new Scheduler.SnapshotCallbackTask("C"), PeriodType.Daily, 1));
+            using (FileStream file = File.Create(folder + "\\Schedule.xml"))
+                new XmlSerializer(typeof(Scheduler.Schedule)).Serialize(file, saved);
+
+            Scheduler scheduler = new Scheduler();
+            scheduler.SetFilePath(folder);
+            scheduler.Start();
+            scheduler.AddTask(new TimeBasedTask("d", new Scheduler.SnapshotCallbackTask("D"), PeriodType.Daily, 1));
+            Scheduler.Task task;
+            Assert.True(scheduler.GetTask("C", out task));
+            Assert.True(scheduler.GetTask("D", out task));
+            scheduler.Stop();
+            File.Delete(folder + "\\Schedule.xml");
+        }
+
         [Fact]
         public void AStopDateBeforeTheStartDateIsRefused()
         {
@@ -80,6 +160,9 @@ namespace Tests.Service
             Assert.False(read.GetTask("D", out task));
             Assert.True(read.GetTask("E", out task));
             Assert.Equal("daily", task.Name);
+            // A malformed task makes the whole file unreadable, not a schedule without it.
+            string malformed = text.ToString().Replace("<m_frequency>1</m_frequency>", "<m_frequency>one</m_frequency>");
+            Assert.Throws<InvalidOperationException>(() => serializer.Deserialize(new StringReader(malformed)));
         }
     }
 }

@@ -256,9 +256,10 @@ namespace TimeInformation
 									Task task = new TimeBasedTask();
 									task.ReadXml(xmlReader);
 									m_tasks.Add(task);
+									xmlReader.ReadEndElement();
 								}
-								
-								xmlReader.ReadEndElement();
+								else
+									xmlReader.Skip();
 								xmlReader.Read();
 							}
 						} while (more);
@@ -267,6 +268,9 @@ namespace TimeInformation
 					{
 						Recorder.LogMessage(Recorder.Severity.Error, "Error while reading the schedule file:" + e.Message);
 						EventLog.WriteEntry("TimeInformationService", DateTime.Now.ToLongTimeString() + " - Schedule::ReadXml() failed: " + e.Message + ".", EventLogEntryType.Error);
+						// The file is then corrupt for Deserialize: no partial schedule is taken
+						// for the whole one.
+						throw;
 					}
 				}
 			}
@@ -342,7 +346,13 @@ namespace TimeInformation
 		public void Start()
 		{
 			Recorder.LogMessage(Recorder.Severity.Information, "Starting Scheduler");
-			m_thread.Start();
+			// Returns once Run has loaded and started the saved schedule, so that the tasks added,
+			// looked up or removed from then on are those of that schedule.
+			lock(this)
+			{
+				m_thread.Start();
+				Monitor.Wait(this);
+			}
 		}
 
 		public bool GetTask(string identifier, out Task task)
@@ -386,10 +396,14 @@ namespace TimeInformation
 		{	
 			Recorder.LogMessage(Recorder.Severity.Information, "Entering Scheduler::Run()");
 			// The saved schedule is loaded on the scheduler thread and replaces the whole
-			// in-memory schedule. A task added before this point is dropped from the list, but its
-			// timer keeps running.
-			Deserialize();
-			m_schedule.Start();
+			// in-memory schedule, under the lock that Start waits on, so that no task is added
+			// before it is loaded.
+			lock(this)
+			{
+				Monitor.Pulse(this);
+				Deserialize();
+				m_schedule.Start();
+			}
 			
 			// Blocks until Stop sets the event; timers fire on pool threads meanwhile, so this
 			// thread is idle.

@@ -176,6 +176,14 @@ namespace TimeInformation
 				}
 			}
 
+			// A timer's due time lies between zero and 0xFFFFFFFE milliseconds (about 49.7 days). A
+			// later due time arms the timer at that limit, and Run re-arms it for the rest of the wait.
+			private static TimeSpan TimerDueTime(TimeSpan wait)
+			{
+				TimeSpan longest = TimeSpan.FromMilliseconds(0xFFFFFFFE);
+				return (wait < TimeSpan.Zero) ? TimeSpan.Zero : ((wait > longest) ? longest : wait);
+			}
+
 			private void VerifyArguments(TaskCallback callback, long frequency)
 			{
 				if ( callback == null )
@@ -262,12 +270,14 @@ namespace TimeInformation
 					hasInterval = true;
 				// Steps forward by period times frequency until the candidate is not in the past.
 				// When a daily window is set, the candidate must also fall inside it. Period None
-				// gives a zero step, so the loop would never end.
+				// gives a zero step: it repeats nothing, so no more runs are due.
 				while( 
 					next < now
 					|| hasInterval && (next.TimeOfDay < m_startAt || next.TimeOfDay > m_stopAt)
 				)
 				{
+					if (PeriodToMilliSeconds(m_period) == 0)
+						return TimeSpan.MaxValue;
 					// Converts milliseconds to ticks (10,000 per ms). For example, Hourly with
 					// frequency 2 gives 3,600,000 × 10,000 × 2 = 72,000,000,000 ticks, which is
 					// two hours.
@@ -321,7 +331,7 @@ namespace TimeInformation
 						{
 							// The period of -1 ms makes this a one-shot timer; Run re-arms it
 							// after each firing.
-							m_timer = new Timer( Run, m_callback, timeToAlarm, indefinitely );
+							m_timer = new Timer( Run, m_callback, TimerDueTime(timeToAlarm), indefinitely );
 						}
 					} while (timeToAlarm < TimeSpan.Zero);
 				}
@@ -334,6 +344,7 @@ namespace TimeInformation
 					if (m_timer != null)
 					{
 						m_timer.Dispose();
+						m_timer = null;
 					}
 				}
 			}
@@ -344,6 +355,9 @@ namespace TimeInformation
 			{
 				lock(this)
 				{
+					// A firing that waited for the lock while Stop disposed the timer does nothing.
+					if (m_timer == null)
+						return;
 					DateTime now = DateTime.Now;
 
 					// If the timer fires more than one second before the due time, it is re-armed
@@ -357,7 +371,7 @@ namespace TimeInformation
 							TimeSpan indefinitely = new TimeSpan(0,0,0,0,-1);
 							Recorder.LogMessage(Recorder.Severity.Information, "Rescheduling: due time for task <" 
 											+ Name + "> is " + m_dueTime.ToString());
-							m_timer.Change(timeToAlarm, indefinitely);
+							m_timer.Change(TimerDueTime(timeToAlarm), indefinitely);
 							return;
 						}
 					}
@@ -377,10 +391,8 @@ namespace TimeInformation
 						Recorder.LogMessage(Recorder.Severity.Information, "Due time for task <" + Name 
 							+ "> is " + m_dueTime.ToString());
 						timeToAlarm2 -= (DateTime.Now - now);
-						// If the remaining time is zero or below, the timer is not re-armed and
-						// the task stays idle until it is restarted.
-						if (timeToAlarm2 > TimeSpan.Zero)
-							m_timer.Change( timeToAlarm2, indefinitely );
+						// If the remaining time is zero or below, the timer fires at once.
+						m_timer.Change( TimerDueTime(timeToAlarm2), indefinitely );
 					}
 					else
 					{
