@@ -257,10 +257,10 @@ namespace TimeInformation
 									task.ReadXml(xmlReader);
 									m_tasks.Add(task);
 									xmlReader.ReadEndElement();
+									xmlReader.Read();
 								}
 								else
 									xmlReader.Skip();
-								xmlReader.Read();
 							}
 						} while (more);
 					}
