@@ -33,8 +33,12 @@ namespace Tests.Gateway
         public void PointsInTimeFollowTheSnapshotsOfADrive()
         {
             int before = PointsInTime("C").Count;
+            ulong count = Volume("C").m_numberOfShadowCopies;
             string error = null;
             Assert.True(m_gateway.CreateSnapshot("C", ref error), error);
+            // The new snapshot is listed at once, and counted in the volume's information.
+            Assert.Equal(before + 1, PointsInTime("C").Count);
+            Assert.Equal(count + 1, Volume("C").m_numberOfShadowCopies);
             Assert.True(m_gateway.CreateSnapshot(@"C:\", ref error), error);
             ServiceFixture.Eventually(() => PointsInTime("C").Count == before + 2);
             ArrayList points = PointsInTime("C");

@@ -101,18 +101,36 @@ namespace TimeInformation
         {
             string pointInTime;
             // The new point in time is discarded; callers get only success and errorMessage.
-            return TimeConnector.CreateSnapshot(volumeName, out pointInTime, out errorMessage);
+            bool success = TimeConnector.CreateSnapshot(volumeName, out pointInTime, out errorMessage);
+
+            if (success)
+            {
+                m_timeInformation.Evict();
+            }
+            return success;
         }
 
         public bool CreateSnapshotWithMeta(string volumeName, WcfSnapshotInformation.TriggerType triggerType, string rule, ref string errorMessage)
         {
             string pointInTime;
-            return TimeConnector.CreateSnapshot(volumeName, triggerType, rule, out pointInTime, out errorMessage);
+            bool success = TimeConnector.CreateSnapshot(volumeName, triggerType, rule, out pointInTime, out errorMessage);
+
+            if (success)
+            {
+                m_timeInformation.Evict();
+            }
+            return success;
         }
 
         public bool CreateRestorePoint(string description, ref string errorMessage)
         {
-            return TimeConnector.CreateRestorePoint(description, ref errorMessage);
+            bool success = TimeConnector.CreateRestorePoint(description, ref errorMessage);
+
+            if (success)
+            {
+                m_timeInformation.Evict();
+            }
+            return success;
         }
 
         public bool DeleteSnapshot(string snapshotId, ref uint nbDeletedSnapshots, ref string errorMessage)
