@@ -395,7 +395,7 @@ namespace TimeInformation
                 finally
                 {
                     // Runs even after the early return on a connector failure, so the watcher
-                    // comes back on and m_running is cleared.
+                    // comes back on (unless Stop turned it off meanwhile) and m_running is cleared.
                     EnableFileWatcher(drive);
                     m_running = false;
                 }
@@ -406,7 +406,7 @@ namespace TimeInformation
         {
             try
             {
-                if (m_fileWatcher != null && m_fileWatcher.ContainsKey(drive))
+                if (m_fileWatcher != null && m_fileWatcher.ContainsKey(drive) && !m_shutdown)
                 {
                     m_fileWatcher[drive].EnableRaisingEvents = true;
                 }

@@ -47,11 +47,11 @@ namespace TimeInformation
             {
                 // Any missing key yields null. The exception this raises is logged as a warning
                 // and does not roll back the install.
-                RegistryKey system = Registry.LocalMachine.OpenSubKey("System");
-                RegistryKey currentControlSet = system.OpenSubKey("CurrentControlSet");
-                RegistryKey services = currentControlSet.OpenSubKey("Services");
-                RegistryKey key = services.OpenSubKey(m_TimeInformationServiceInstaller.ServiceName, true);
-                key.SetValue("Description", "Provides a WCF interface to the system services used by TimeTraveler");
+                using (RegistryKey system = Registry.LocalMachine.OpenSubKey("System"))
+                using (RegistryKey currentControlSet = system.OpenSubKey("CurrentControlSet"))
+                using (RegistryKey services = currentControlSet.OpenSubKey("Services"))
+                using (RegistryKey key = services.OpenSubKey(m_TimeInformationServiceInstaller.ServiceName, true))
+                    key.SetValue("Description", "Provides a WCF interface to the system services used by TimeTraveler");
             }
             catch (Exception e)
             {
