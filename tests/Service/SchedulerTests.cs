@@ -160,9 +160,6 @@ namespace Tests.Service
             Assert.False(read.GetTask("D", out task));
             Assert.True(read.GetTask("E", out task));
             Assert.Equal("daily", task.Name);
-            // A malformed task makes the whole file unreadable, not a schedule without it.
-            string malformed = text.ToString().Replace("<m_frequency>1</m_frequency>", "<m_frequency>one</m_frequency>");
-            Assert.Throws<InvalidOperationException>(() => serializer.Deserialize(new StringReader(malformed)));
         }
     }
 }

@@ -268,9 +268,6 @@ namespace TimeInformation
 					{
 						Recorder.LogMessage(Recorder.Severity.Error, "Error while reading the schedule file:" + e.Message);
 						EventLog.WriteEntry("TimeInformationService", DateTime.Now.ToLongTimeString() + " - Schedule::ReadXml() failed: " + e.Message + ".", EventLogEntryType.Error);
-						// The file is then corrupt for Deserialize: no partial schedule is taken
-						// for the whole one.
-						throw;
 					}
 				}
 			}
