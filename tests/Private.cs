@@ -19,11 +19,22 @@ namespace Tests
         /// <summary>The field of that name, declared by the owner's type or one of its bases.</summary>
         public static object Field(object owner, string name)
         {
+            return FieldOf(owner, name).GetValue(owner);
+        }
+
+        /// <summary>Sets the field of that name, as the program's own code sets it.</summary>
+        public static void SetField(object owner, string name, object value)
+        {
+            FieldOf(owner, name).SetValue(owner, value);
+        }
+
+        static FieldInfo FieldOf(object owner, string name)
+        {
             for (Type type = owner.GetType(); type != null; type = type.BaseType)
             {
                 FieldInfo field = type.GetField(name, Members);
                 if (field != null)
-                    return field.GetValue(owner);
+                    return field;
             }
             throw new MissingFieldException(owner.GetType().Name, name);
         }

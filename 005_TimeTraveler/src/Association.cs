@@ -256,11 +256,14 @@ namespace TimeTraveler
       lock(this)
       {
         // An out-of-range index is ignored silently. Only the extension and executable are
-        // changed, and m_extensions is not updated to the new extension.
+        // changed; m_extensions trades the old extensions for the new ones.
         if (index >=0 && index < m_listAssociation.Count)
         {
+          foreach (string s in ((Item)m_listAssociation[index]).ParseExtension())
+            m_extensions.Remove(s);
           ((Item)m_listAssociation[index]).m_extension = newItem.m_extension;
           ((Item)m_listAssociation[index]).m_executable = newItem.m_executable;
+          m_extensions.AddRange(newItem.ParseExtension());
         }
       }}
       catch(Exception ex)

@@ -323,7 +323,7 @@ namespace TimeTraveler {
             try {
                 if (msg.message == Win32.WM_KEYDOWN) {
                     //Tab the next control
-                    if ((msg.wParam == (uint) Keys.Tab) || (msg.wParam == (uint) Keys.F6)) {
+                    if (((uint) msg.wParam == (uint) Keys.Tab) || ((uint) msg.wParam == (uint) Keys.F6)) {
                         // wrap is false, so past the last or first tab stop this returns false.
                         // The method then returns S_FALSE and the host moves focus out of the
                         // band.

@@ -395,8 +395,8 @@ namespace TimeTraveler
 		{
 			Trace.TraceInformation( "GetLastWriteTime for index " + index );
 
-			// cache
-			if ( point.m_lastModifiedTime == DateTime.MinValue )
+			// cache: each time is read once, when it is first asked for
+			if ( getCreationTime ? point.m_creationTime == DateTime.MinValue : point.m_lastModifiedTime == DateTime.MinValue )
 			{
 				// This is optimized for the current file
 				if ( index == m_pointsInTime.Count - 1 )
@@ -466,7 +466,7 @@ namespace TimeTraveler
 				}
 
 				Point test = new Point();
-				if ( !GetLastWriteTime( timelineIndex, ref localPath, ref test, true ) )
+				if ( !GetLastWriteTime( timelineIndex, ref localPath, ref test, false ) || !GetLastWriteTime( timelineIndex, ref localPath, ref test, true ) )
 				{
 					Trace.TraceWarning( "Failed to get creation time in ChangeDetector.ScanNewestNeighborsForChange()" );
 					return false;
@@ -527,7 +527,7 @@ namespace TimeTraveler
 						if ( points[ interval.Start ].m_lastModifiedTime == points[ interval.End ].m_lastModifiedTime )
 						{
 							GetLastWriteTime( interval.Start, ref localPath, ref points[ interval.Start ], true );
-							GetLastWriteTime( interval.End, ref localPath, ref points[ interval.Start ], true );
+							GetLastWriteTime( interval.End, ref localPath, ref points[ interval.End ], true );
 							if ( points[ interval.Start ].m_creationTime == points[ interval.End ].m_creationTime )
 							{
 								moveInterval( ref stack, ref interval );

@@ -74,18 +74,19 @@ namespace TimeTraveler
 					comparisonCommand = GetComparisonCommand (item, source, destination, time1, time2);
 					Trace.TraceInformation ("Comparison command is " + comparisonCommand);
 					ProcessStartInfo startInfo = new ProcessStartInfo ();
-					// Without an executable, or for WinWord.exe, the command line is split at its
-					// first space into program and arguments; a command with no space cannot be
-					// split and is reported as incorrect.
+					// Without an executable, or for WinWord.exe, the command line is split at the
+					// first space after its program into program and arguments; a command with no
+					// such space cannot be split and is reported as incorrect.
 					if (string.IsNullOrEmpty (item.m_executable) || item.m_executable == "WinWord.exe")
 					{						
 						// The process start method will not correctly parse the filename if quotes
 						// are used if an explicit filename is given. So if we have a command parameter
-						// and not an executable we need to split the command arguments apart.
-						int index = comparisonCommand.IndexOf(' ');
+						// and not an executable we need to split the command arguments apart, after
+						// a quoted program path, whose quotes are dropped.
+						int index = comparisonCommand.IndexOf(' ', comparisonCommand.StartsWith ("\"") ? Math.Max (comparisonCommand.IndexOf ('"', 1), 0) : 0);
 						if (index != -1)
 						{
-							startInfo.FileName = comparisonCommand.Substring (0, index);
+							startInfo.FileName = comparisonCommand.Substring (0, index).Trim ('"');
 							startInfo.Arguments = comparisonCommand.Substring (index + 1, comparisonCommand.Length - index - 1);
 						}
 						else

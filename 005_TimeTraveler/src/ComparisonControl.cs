@@ -110,8 +110,14 @@ namespace TimeTraveler {
                                 // rows it is the placeholder new row, which cannot be removed.
                                 if ((m_invalidRow != -1) && (m_invalidRow < m_view.Rows.Count - 1)) {
                                         Trace.TraceInformation ("Deleting row " + m_invalidRow);
+                                        // The incomplete row has no association: ViewRowsRemoved
+                                        // must not delete those of the rows just selected.
+                                        Item[] selection = m_selection;
+                                        m_selection = null;
                                         m_view.Rows.RemoveAt (m_invalidRow);
+                                        m_selection = selection;
                                         m_invalidRow = -1;
+                                        m_addingRow = false;
                                 }
                                 if (m_editedRow != -1) {
                                         SaveRow();

@@ -343,9 +343,9 @@ namespace TimeTraveler
                 // 16-pixel "..." leave 260 pixels for text.
                 int maxWidth = m_messageLabel.Width - 24 - System.Windows.Forms.TextRenderer.MeasureText("...", m_messageLabel.Font).Width;
 
-                while (size.Width > maxWidth)
+                while (size.Width > maxWidth && safe.Length >= 2)
                 {
-                    // Two characters are removed per step until the text fits.
+                    // Two characters are removed per step until the text fits, or none is left.
                     safe = safe.Remove(safe.Length - 2);
                     size = System.Windows.Forms.TextRenderer.MeasureText(safe, m_messageLabel.Font);
                 }

@@ -113,9 +113,11 @@ namespace TimeTraveler
             this.MinimizeBox = false;
             this.TabStop = true;
 
-            TextRenderer.MeasureText(m_message, m_font);
+            // The message spans the last two columns (82% of the width) of the first row (60% of
+            // the height, below its top margin of 10): a longer one widens or heightens the form.
+            Size messageSize = TextRenderer.MeasureText(m_message, m_font);
 
-            this.ClientSize = new System.Drawing.Size(420, 140);
+            this.ClientSize = new System.Drawing.Size(Math.Max(420, messageSize.Width * 100 / 82 + 1), Math.Max(140, (messageSize.Height + 10) * 100 / 60 + 1));
             this.AutoSize = false;
             this.Controls.Add(this.m_backPanel);
             this.Font = this.m_font;

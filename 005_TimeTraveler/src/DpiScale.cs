@@ -40,10 +40,10 @@ namespace TimeTraveler
                 return logicalPoint;
             }
             Point point = new Point();
-            // Divides by the device DPI, the opposite direction to the Size overload and to
-            // ScaleX. At 192 DPI, a point at (100, 50) becomes (50, 25).
-            point.X = (int) ((s_defaultDpi / m_dpiX) * logicalPoint.X);
-            point.Y = (int) ((s_defaultDpi / m_dpiY) * logicalPoint.Y);
+            // Scales as the Size overload and ScaleX do. At 192 DPI, a point at (100, 50)
+            // becomes (200, 100).
+            point.X = (int) ((m_dpiX / s_defaultDpi) * logicalPoint.X);
+            point.Y = (int) ((m_dpiY / s_defaultDpi) * logicalPoint.Y);
             return point;
         }
 

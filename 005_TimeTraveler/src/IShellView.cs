@@ -147,9 +147,9 @@ namespace TimeTraveler
         /// <returns>This method returns a standard COM error value.</returns>
         [PreserveSig]
         int AddPropertySheetPages(
-          [In] long dwReserved,
-          [In, Out] ref IntPtr pfnPtr, // Actually a function pointer
-          [In] int lparam);
+          [In] uint dwReserved,
+          [In] IntPtr pfnPtr, // Actually a function pointer
+          [In] IntPtr lparam);
 
         /// <summary>Indicates to the Shell view that the view settings are about to change.</summary>
         /// <returns>This method returns S_OK.</returns>

@@ -15,8 +15,8 @@ namespace TimeTraveler
         /// </summary>
         public System.IntPtr hwnd;
         public uint message;
-        public uint wParam;
-        public int lParam;
+        public System.UIntPtr wParam;
+        public System.IntPtr lParam;
         public uint time;
         public POINT pt;
     }

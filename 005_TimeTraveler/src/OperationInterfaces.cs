@@ -114,10 +114,10 @@ namespace TimeTraveler
     public System.Drawing.Point ptIntegral;
     public System.Drawing.Point ptActual;
     /// <summary>
-    /// Title is inlined as a fixed buffer of 255 Unicode characters, so a longer title is truncated
+    /// Title is inlined as a fixed buffer of 256 Unicode characters, so a longer title is truncated
     /// by marshalling.
     /// </summary>
-    [ MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255) ]
+    [ MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256) ]
     public string wszTitle;
     public DBIMF dwModeFlags;
     /// <summary>
@@ -352,8 +352,10 @@ namespace TimeTraveler
       Guid("1AF3A467-214F-4298-908E-06B03E0B39F9")]         
       public interface IFolderView2 {
       /// <summary>
-      /// Only the first method is declared, so the vtable slot used is the first after IUnknown.
+      /// Only GetSelection is declared; the gap stands for the 14 methods of IFolderView and the 15
+      /// of IFolderView2 before it, so that its call takes its own vtable slot.
       /// </summary>
+      void _VtblGap1_29();
       void GetSelection([In] bool fNoneImpliesFolder, out IntPtr ppsia);
     }
     #endregion

@@ -71,9 +71,10 @@ namespace TimeTraveler
                 {
                     hex += mangledPath[idx];
 
-                    // Stops at the last character so the pre-increment above cannot read past the
-                    // end; idx then equals Length, ending the outer loop.
-                    if (idx == mangledPath.Length - 1)
+                    // Stops after the two digits of a code, or at the last character so the
+                    // pre-increment above cannot read past the end; idx then points past the
+                    // digits (at Length, ending the outer loop).
+                    if (idx == mangledPath.Length - 1 || hex.Length == 2)
                     {
                         ++idx;
                         break;

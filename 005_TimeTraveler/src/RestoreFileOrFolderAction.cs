@@ -49,6 +49,8 @@ namespace TimeTraveler
                         Trace.TraceInformation ("Invoking CopyDirectoryTransacted " + m_source + " " + m_destination);
                         char* errorMessage = null;
 
+                        // A failure overrides the true left by CreateParent, with or without a message.
+                        result.m_result = false;
                         if (CopyDirectoryTransacted (m_source, m_destination, out errorMessage)) {
                                 result.m_result = true;
                                 result.m_message = string.Format (s_resources.GetString("FileRestoreSucceeded"), TimePath.FileType (m_source));
@@ -65,6 +67,8 @@ namespace TimeTraveler
                         Trace.TraceInformation ("Invoking CopyLink  " + m_source + " " + m_destination);
                         char* errorMessage = null;
 
+                        // A failure overrides the true left by CreateParent, with or without a message.
+                        result.m_result = false;
                         if (CopyLink (m_source, m_destination, out errorMessage)) {
                                 result.m_result = true;
                                 result.m_message = string.Format (s_resources.GetString("FileRestoreSucceeded"), TimePath.FileType (m_source));

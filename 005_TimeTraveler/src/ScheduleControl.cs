@@ -443,19 +443,20 @@ namespace TimeTraveler
                 //
                 // Handle a minute interval by using seconds
                 //
-                if (m_pendingSchedule.m_period == "Minutes")
+                TimeInformation.VolumeSchedule schedule = m_pendingSchedule;
+                if (schedule.m_period == "Minutes")
                 {
                     // The minute schedule is sent in seconds. For example, every 15 "Minutes"
                     // becomes every 900 "Seconds". This runs after the comparison and after
-                    // GetScheduleData, so the comparison uses the form's "Minutes" units, but
-                    // m_pendingSchedule itself keeps the converted values afterwards.
-                    m_pendingSchedule.m_period = "Seconds";
-                    m_pendingSchedule.m_frequency *= 60;
+                    // GetScheduleData, so the comparison uses the form's "Minutes" units, and
+                    // only the copy sent is converted: m_pendingSchedule keeps the form's units.
+                    schedule.m_period = "Seconds";
+                    schedule.m_frequency *= 60;
                 }
 
                 op.Callback = new AsyncOperationCallback(ApplyButtonClickCompletion);
                 op.Name = m_pendingSchedule.m_volumeName;
-                op.Schedule = m_pendingSchedule;
+                op.Schedule = schedule;
                 m_ivolume.AddSchedule(op);
 
             }

@@ -315,7 +315,7 @@ namespace TimeTraveler
             m_sizeControl.Parent = m_subPanel;
             m_sizeControl.Size = new Size(60, 18);
 
-            m_sizeControl.Maximum = decimal.MaxValue;
+            m_sizeControl.Maximum = long.MaxValue;
             m_sizeControl.Minimum = -1;
             
             m_sizeControl.ValueChanged += new System.EventHandler(this.SizeControlValueChanged);
@@ -359,9 +359,9 @@ namespace TimeTraveler
     /// <param name="arguments"></param>
     private void  SizeControlValueChanged(object sender, System.EventArgs arguments)
     {
-            // Decimal to long through text; the editor's maximum is decimal.MaxValue, so a value
-            // beyond the long range makes this parse throw.
-            long size = long.Parse(m_sizeControl.Value.ToString());
+            // Decimal to long, a fraction cut off; the editor's maximum keeps the value in the long
+            // range.
+            long size = (long)m_sizeControl.Value;
 
             if (CheckChangedValues(size, m_unitDomainUpDown.Text)) {
                 m_applyButton.Enabled = true;
@@ -380,7 +380,7 @@ namespace TimeTraveler
     {
         string unit = (string)m_unitDomainUpDown.Text;
 
-        if (CheckChangedValues(long.Parse(m_sizeControl.Value.ToString()), unit)) {
+        if (CheckChangedValues((long)m_sizeControl.Value, unit)) {
             m_applyButton.Enabled = true;
         } else {
             m_applyButton.Enabled = false;

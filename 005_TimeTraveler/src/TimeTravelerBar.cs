@@ -377,6 +377,7 @@ namespace TimeTraveler
                // New selection
                if (args.Button == MouseButtons.Left)
                {
+                  m_selectionStart = args.Location.X;
                   m_selection = new Rectangle(args.Location.X,
                      DpiScaleY(2),
                      0,
@@ -565,15 +566,16 @@ namespace TimeTraveler
             {
                //
                // From left to right
-               if (arguments.Location.X >= m_selection.X)
+               if (arguments.Location.X >= m_selectionStart)
                {
-                  m_selection.Width = arguments.X - m_selection.X;
+                  m_selection.X = m_selectionStart;
+                  m_selection.Width = arguments.X - m_selectionStart;
                }
                //
                // From right to left
                else
                {
-                  m_selection.Width = m_selection.X - arguments.X + m_selection.Width;
+                  m_selection.Width = m_selectionStart - arguments.X;
                   m_selection.X = arguments.X;
                }
 
@@ -2600,6 +2602,8 @@ namespace TimeTraveler
       private bool m_testRunning = false;
       private StressTest m_stressTest;
       private Rectangle m_selection = s_nullRectangle;
+      // Where the zoom selection was started: its fixed end as the mouse moves.
+      private int m_selectionStart;
       protected static ComponentResourceManager s_resources = new ComponentResourceManager(typeof(TimeTraveler));
 
       /// <summary>

@@ -172,7 +172,7 @@ namespace TimeTraveler {
             m_publisher.Publish(s_resources.GetString("InactivityCannotBeEmpty"), true);
           }
           return;
-        } else if (m_ruleSet.Parameters == null || m_inactivityBox.Text != m_ruleSet.Parameters[Versioning.SignificantVersionsAlgorithm.InactivityPeriodParameterName]) {
+        } else if (m_ruleSet.Parameters == null || !m_ruleSet.Parameters.ContainsKey(Versioning.SignificantVersionsAlgorithm.InactivityPeriodParameterName) || m_inactivityBox.Text != m_ruleSet.Parameters[Versioning.SignificantVersionsAlgorithm.InactivityPeriodParameterName]) {
           // Validate the string.
           try {
             Versioning.SignificantVersionsAlgorithm.ValidateParameter(Versioning.SignificantVersionsAlgorithm.InactivityPeriodParameterName, m_inactivityBox.Text);
@@ -210,7 +210,7 @@ namespace TimeTraveler {
             m_publisher.Publish(s_resources.GetString("CheckpointCannotBeEmpty"), true);
           }
           return;
-        } else if (m_ruleSet.Parameters == null || m_checkpointBox.Text != m_ruleSet.Parameters[Versioning.SignificantVersionsAlgorithm.CheckpointNumberOfChangesParameterName]) {
+        } else if (m_ruleSet.Parameters == null || !m_ruleSet.Parameters.ContainsKey(Versioning.SignificantVersionsAlgorithm.CheckpointNumberOfChangesParameterName) || m_checkpointBox.Text != m_ruleSet.Parameters[Versioning.SignificantVersionsAlgorithm.CheckpointNumberOfChangesParameterName]) {
           // Validate the string.
           try {
             Versioning.SignificantVersionsAlgorithm.ValidateParameter(Versioning.SignificantVersionsAlgorithm.CheckpointNumberOfChangesParameterName, m_checkpointBox.Text);

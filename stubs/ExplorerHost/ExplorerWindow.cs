@@ -157,7 +157,7 @@ namespace ExplorerHost
         public int CreateViewWindow(IShellView psvPrevious, ref FOLDERSETTINGS pfs, IShellBrowser psb, ref RECT prcView, out IntPtr phWnd) { phWnd = IntPtr.Zero; return E_NOTIMPL; }
         public int DestroyViewWindow() { return E_NOTIMPL; }
         public int GetCurrentInfo(ref FOLDERSETTINGS pfs) { return E_NOTIMPL; }
-        public int AddPropertySheetPages(long dwReserved, ref IntPtr pfnPtr, int lparam) { return E_NOTIMPL; }
+        public int AddPropertySheetPages(uint dwReserved, IntPtr pfnPtr, IntPtr lparam) { return E_NOTIMPL; }
         public int SaveViewState() { return E_NOTIMPL; }
         public int SelectItem(IntPtr pidlItem, uint uFlags) { return E_NOTIMPL; }
 

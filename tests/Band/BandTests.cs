@@ -2,7 +2,9 @@ extern alias band;
 
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -93,6 +95,16 @@ namespace Tests.Band
                 timeTraveler.ZoomOutNotification(false);
                 Assert.Null(bar.View);
 
+                // Dragged leftwards past its start, then partly back: the selection spans from the
+                // mouse to its start.
+                Call(bar, "TimeTravelerBarMouseDown", bar, new MouseEventArgs(MouseButtons.Left, 1, 420, 30, 0));
+                Call(bar, "TimeTravelerBarMouseMove", bar, new MouseEventArgs(MouseButtons.Left, 0, 100, 30, 0));
+                Call(bar, "TimeTravelerBarMouseMove", bar, new MouseEventArgs(MouseButtons.Left, 0, 300, 30, 0));
+                Rectangle selection = (Rectangle)Field(bar, "m_selection");
+                Assert.Equal(new[] { 300, 420 }, new[] { selection.Left, selection.Right });
+                Call(bar, "TimeTravelerBarMouseUp", bar, new MouseEventArgs(MouseButtons.Left, 1, 300, 30, 0));
+                timeTraveler.ZoomOutNotification(false);
+
                 // Ctrl+Alt+V turns the change detector's version times on and off.
                 object changeDetector = Field(timeTraveler, "m_changeDetector");
                 bool versionTimes = (bool)changeDetector.GetType().GetProperty("DisplayFileVersionTimes").GetValue(changeDetector);
@@ -143,6 +155,8 @@ namespace Tests.Band
             Assert.Equal("", TimePath.StripHistory("D:/@GMT-2026.12.13-17.21.01"));
             Assert.False(TimePath.IsHistoryPath("file:///C:/Users"));
             Assert.Equal("file:///C:/100%/My Documents", TimePath.DemanglePathFromExplorer("file:///C:/100%/My%20Documents"));
+            // A code takes two digits: those after it stay in the path.
+            Assert.Equal("file:///C:/Trip 2024/Day 1", TimePath.DemanglePathFromExplorer("file:///C:/Trip%202024/Day%201"));
         }
 
         [Fact]
@@ -185,6 +199,89 @@ namespace Tests.Band
             Assert.Null(association.GetItem("doc"));
             string message;
             Assert.False(association.ContainsExtension("docx", out message));
+
+            // Modified to another extension, an item is known by the new one only.
+            association.ModifyItem(association.FindExt("txt log"), new Item("csv", "/usr/bin/cmp", "<path>"));
+            Assert.True(association.ContainsExtension("csv", out message));
+            Assert.False(association.ContainsExtension("log", out message));
+        }
+
+        [Fact]
+        public void AComparisonCommandStartsItsQuotedProgramWhosePathHasSpaces()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "tt compare " + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string program = Path.Combine(folder, "compare tool"), a = Path.Combine(folder, "a.ttq"), b = Path.Combine(folder, "b.ttq");
+            File.WriteAllText(program, "#!/bin/sh\necho \"$1|$2\" > \"$0.out\"\n");
+            Process.Start("chmod", "+x \"" + program + "\"").WaitForExit();
+            File.WriteAllText(a, "a");
+            File.WriteAllText(b, "b");
+            Item item = new Item("ttq", "", "\"" + program + "\" <path1> <path2>");
+            Association.Instance.AddItem(item);
+            try
+            {
+                Assert.Null(Answer(DialogResult.OK, () => CompareAction.Compare(a, b, null, null)));
+                Pump(() => File.Exists(program + ".out") && File.ReadAllText(program + ".out").Contains("|"));
+                Assert.Equal(a + "|" + b, File.ReadAllText(program + ".out").Trim());
+            }
+            finally
+            {
+                Association.Instance.DeleteItem(item);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void PointsAreScaledToTheDisplayAndALongConfirmationFitsItsBox()
+        {
+            using (Bitmap bitmap = new Bitmap(10, 10))
+            {
+                bitmap.SetResolution(192, 192);
+                DpiScale scale = new DpiScale(Graphics.FromImage(bitmap));
+                Assert.Equal(new Size(200, 100), scale.LogicalToPhysical(new Size(100, 50)));
+                Assert.Equal(new Point(200, 100), scale.LogicalToPhysical(new Point(100, 50)));
+            }
+
+            string message = string.Join(" ", Enumerable.Repeat("Restore the folder as it was at that point in time?", 3));
+            using (ConfirmationBox box = new ConfirmationBox(message))
+                Assert.InRange(TextRenderer.MeasureText(message, (Font)Field(box, "m_font")).Width, 0, box.ClientSize.Width * 82 / 100);
+        }
+
+        [Fact]
+        public void TheChangeDetectorComparesBothTimesOfTheVersionsOfAFile()
+        {
+            // A file alike in a point in time (through the mount point) and now (on the drive).
+            string root = Path.Combine(Path.GetTempPath(), "tt-changes-" + Guid.NewGuid().ToString("N"));
+            DateTime then = DateTime.Now.AddHours(-1), written = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            string snapshot = Path.Combine(root, "mount/$/@GMT-" + then.ToUniversalTime().ToString("yyyy'.'MM'.'dd'-'HH'.'mm'.'ss"));
+            foreach (string folder in new[] { snapshot, Path.Combine(root, "C:") })
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "notes.txt"), "same");
+                File.SetLastWriteTimeUtc(Path.Combine(folder, "notes.txt"), written);
+            }
+            TimeTravelerBar bar = null;
+            TraceForm traceForm = null;
+            ChangeDetector detector = new ChangeDetector(ref bar, null, null, ref traceForm);
+            SetField(detector, "m_drive", Path.Combine(root, "C"));
+            SetField(detector, "m_mountPoint", Path.Combine(root, "mount"));
+            SetField(detector, "m_pointsInTime", new ArrayList { then, DateTime.Now });
+            try
+            {
+                // Both ends of the span have the same write time: both creation times are read.
+                Type interval = detector.GetType().GetNestedType("Interval", System.Reflection.BindingFlags.NonPublic);
+                object[] arguments = { "notes.txt", Activator.CreateInstance(interval, 0, 1), null };
+                Assert.True((bool)Call(detector, "ScanTimelineForChanges", arguments));
+                Array points = (Array)arguments[2];
+                Assert.Equal(new object[] { written, written }, new[] { Field(points.GetValue(0), "m_creationTime"), Field(points.GetValue(1), "m_creationTime") });
+
+                // So the later version is seen as the same.
+                Assert.False((bool)Call(detector, "ScanNewestNeighborsForChange", "notes.txt", 0));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
 
         static string[] TimeScale(DateTime first, DateTime second, out Point[] points)

@@ -109,6 +109,13 @@ namespace Tests.Configuration
                 unit.SelectedItem = "Bytes";
                 Assert.NotNull(Answer(DialogResult.No, () => Call(storage, "ApplyButtonClick", null, EventArgs.Empty)));
                 Assert.Equal(700L * 1024 * 1024, Volume("D").m_maxForShadowCopiesSize);
+
+                // A fraction, or a size past the 64-bit range typed in, and then another unit.
+                size.Value = 1.5m;
+                size.Text = "100000000000000000000";
+                Call(size, "ValidateEditText");
+                unit.SelectedItem = "KB";
+                Assert.Equal(long.MaxValue, size.Value);
             });
         }
 
@@ -135,11 +142,25 @@ namespace Tests.Configuration
                 Assert.Equal("Drive D: every 5 minutes", read().m_scheduleName);
                 Assert.Equal("Seconds", read().m_period);
 
+                // The form keeps its minutes: shown again as 5, and an edit is applied.
+                Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
+                NumericUpDown every = (NumericUpDown)Field(schedule, "m_runEveryNumericUpDown");
+                Assert.Equal(5, every.Value);
+                every.Value = 10;
+                Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                Pump(() => read().m_frequency == 600);
+
                 // A stop time with no start time is refused.
                 ((DateTimePicker)Field(schedule, "m_startAtDateTimePicker")).Checked = false;
                 ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = true;
                 Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
                 Assert.Equal("A stop time needs a start time.", Status("m_schedulePanel"));
+                // In a status line narrower than its reserved pixels, the message is cut down to the ellipsis.
+                Label status = (Label)Field(Field(m_form, "m_schedulePanel"), "m_messageLabel");
+                status.Dock = DockStyle.None;
+                status.Width = 20;
+                Assert.EndsWith("...", (string)Call(Field(m_form, "m_schedulePanel"), "SetMessageText", "A stop time needs a start time."));
+                status.Dock = DockStyle.Bottom;
                 ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = false;
 
                 // None removes it.
@@ -221,6 +242,19 @@ namespace Tests.Configuration
                 Call(versioning, "ApplyButtonClick", null, EventArgs.Empty);
                 Pump(() => ReadRuleSet("D") != null && ReadRuleSet("D").AlgorithmName == "All Versions");
                 Assert.Equal(new[] { "*.ttx" }, ReadRuleSet("D").Rules.Cast<string>());
+
+                // A set whose parameters lack those of significant versions: a wrong value typed is refused.
+                ((band::TimeTraveler.VersioningControl)versioning).Update(new global::Versioning.RuleSet
+                {
+                    AlgorithmName = global::Versioning.SignificantVersionsAlgorithm.Name,
+                    Parameters = new System.Collections.Generic.Dictionary<string, string>()
+                });
+                foreach (string box in new[] { "Inactivity", "Checkpoint" })
+                {
+                    ((Control)Field(versioning, "m_" + box.ToLower() + "Box")).Text = "many";
+                    Call(versioning, box + "BoxTextLeave", null, EventArgs.Empty);
+                    Assert.False(((Control)Field(versioning, "m_applyButton")).Enabled);
+                }
             });
         }
 
@@ -260,6 +294,21 @@ namespace Tests.Configuration
                 // Edited, its old program is replaced.
                 Edit(view, row, 1, () => Browse(comparison, "/usr/bin/cmp"));
                 Pump(() => saved().Contains("m_executable=\"/usr/bin/cmp\""), "the edited row is saved");
+
+                // A new row left without its program is dropped when the user selects the program's
+                // row: that program stays, and its next edit replaces it.
+                int incomplete = view.NewRowIndex;
+                Edit(view, incomplete, 0, () => view.EditingControl.Text = "ttinc");
+                // Left, it is marked as ViewRowValidating marks it (Mono's grid, unlike Windows', no
+                // longer has the row dirty once its edit has ended).
+                SetField(comparison, "m_invalidRow", incomplete);
+                view.ClearSelection();
+                view.Rows[row].Selected = true;
+                Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
+                Assert.Equal(row + 2, view.Rows.Count);
+                Assert.NotNull(saved());
+                Edit(view, row, 1, () => Browse(comparison, "/usr/bin/diff"));
+                Pump(() => saved().Contains("m_executable=\"/usr/bin/diff\""), "the row edited after is saved");
 
                 // An empty extension is refused.
                 object[] arguments = { "", null };
