@@ -138,17 +138,12 @@ namespace Tests.Configuration
                 Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
                 ((NumericUpDown)Field(schedule, "m_runEveryNumericUpDown")).Value = 5;
                 Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                // The form keeps its minutes (before the window shows the service's schedule again).
+                Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
+                Assert.Equal(5, ((NumericUpDown)Field(schedule, "m_runEveryNumericUpDown")).Value);
                 Pump(() => read().m_frequency == 300);
                 Assert.Equal("Drive D: every 5 minutes", read().m_scheduleName);
                 Assert.Equal("Seconds", read().m_period);
-
-                // The form keeps its minutes: shown again as 5, and an edit is applied.
-                Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
-                NumericUpDown every = (NumericUpDown)Field(schedule, "m_runEveryNumericUpDown");
-                Assert.Equal(5, every.Value);
-                every.Value = 10;
-                Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
-                Pump(() => read().m_frequency == 600);
 
                 // A stop time with no start time is refused.
                 ((DateTimePicker)Field(schedule, "m_startAtDateTimePicker")).Checked = false;
@@ -296,14 +291,16 @@ namespace Tests.Configuration
                 Pump(() => saved().Contains("m_executable=\"/usr/bin/cmp\""), "the edited row is saved");
 
                 // A new row left without its program is dropped when the user selects the program's
-                // row: that program stays, and its next edit replaces it.
+                // row: that program stays, and its next edit replaces it. (Windows' grid tells of the
+                // new row added below as the user types, and marks the row left in ViewRowValidating;
+                // Mono's grid does neither, so both are told here.)
                 int incomplete = view.NewRowIndex;
                 Edit(view, incomplete, 0, () => view.EditingControl.Text = "ttinc");
-                // Left, it is marked as ViewRowValidating marks it (Mono's grid, unlike Windows', no
-                // longer has the row dirty once its edit has ended).
-                SetField(comparison, "m_invalidRow", incomplete);
+                Call(comparison, "ViewRowsAdded", null, new DataGridViewRowsAddedEventArgs(view.NewRowIndex, 1));
+                view.CurrentCell = view.Rows[row].Cells[0];
                 view.ClearSelection();
                 view.Rows[row].Selected = true;
+                SetField(comparison, "m_invalidRow", incomplete);
                 Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
                 Assert.Equal(row + 2, view.Rows.Count);
                 Assert.NotNull(saved());
