@@ -109,6 +109,13 @@ namespace Tests.Configuration
                 unit.SelectedItem = "Bytes";
                 Assert.NotNull(Answer(DialogResult.No, () => Call(storage, "ApplyButtonClick", null, EventArgs.Empty)));
                 Assert.Equal(700L * 1024 * 1024, Volume("D").m_maxForShadowCopiesSize);
+
+                // A fraction, or a size past the 64-bit range typed in, and then another unit.
+                size.Value = 1.5m;
+                size.Text = "100000000000000000000";
+                Call(size, "ValidateEditText");
+                unit.SelectedItem = "KB";
+                Assert.Equal(long.MaxValue, size.Value);
             });
         }
 
@@ -131,6 +138,9 @@ namespace Tests.Configuration
                 Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
                 ((NumericUpDown)Field(schedule, "m_runEveryNumericUpDown")).Value = 5;
                 Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
+                // The form keeps its minutes (before the window shows the service's schedule again).
+                Call(schedule, "MinuteScheduleSelected", null, EventArgs.Empty);
+                Assert.Equal(5, ((NumericUpDown)Field(schedule, "m_runEveryNumericUpDown")).Value);
                 Pump(() => read().m_frequency == 300);
                 Assert.Equal("Drive D: every 5 minutes", read().m_scheduleName);
                 Assert.Equal("Seconds", read().m_period);
@@ -140,6 +150,12 @@ namespace Tests.Configuration
                 ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = true;
                 Call(schedule, "ApplyButtonClick", null, EventArgs.Empty);
                 Assert.Equal("A stop time needs a start time.", Status("m_schedulePanel"));
+                // In a status line narrower than its reserved pixels, the message is cut down to the ellipsis.
+                Label status = (Label)Field(Field(m_form, "m_schedulePanel"), "m_messageLabel");
+                status.Dock = DockStyle.None;
+                status.Width = 20;
+                Assert.EndsWith("...", (string)Call(Field(m_form, "m_schedulePanel"), "SetMessageText", "A stop time needs a start time."));
+                status.Dock = DockStyle.Bottom;
                 ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = false;
 
                 // None removes it.
@@ -221,6 +237,19 @@ namespace Tests.Configuration
                 Call(versioning, "ApplyButtonClick", null, EventArgs.Empty);
                 Pump(() => ReadRuleSet("D") != null && ReadRuleSet("D").AlgorithmName == "All Versions");
                 Assert.Equal(new[] { "*.ttx" }, ReadRuleSet("D").Rules.Cast<string>());
+
+                // A set whose parameters lack those of significant versions: a wrong value typed is refused.
+                ((band::TimeTraveler.VersioningControl)versioning).Update(new global::Versioning.RuleSet
+                {
+                    AlgorithmName = global::Versioning.SignificantVersionsAlgorithm.Name,
+                    Parameters = new System.Collections.Generic.Dictionary<string, string>()
+                });
+                foreach (string box in new[] { "Inactivity", "Checkpoint" })
+                {
+                    ((Control)Field(versioning, "m_" + box.ToLower() + "Box")).Text = "many";
+                    Call(versioning, box + "BoxTextLeave", null, EventArgs.Empty);
+                    Assert.False(((Control)Field(versioning, "m_applyButton")).Enabled);
+                }
             });
         }
 
@@ -260,6 +289,23 @@ namespace Tests.Configuration
                 // Edited, its old program is replaced.
                 Edit(view, row, 1, () => Browse(comparison, "/usr/bin/cmp"));
                 Pump(() => saved().Contains("m_executable=\"/usr/bin/cmp\""), "the edited row is saved");
+
+                // A new row left without its program is dropped when the user selects the program's
+                // row: that program stays, and its next edit replaces it. (Windows' grid tells of the
+                // new row added below as the user types, and marks the row left in ViewRowValidating;
+                // Mono's grid does neither, so both are told here.)
+                int incomplete = view.NewRowIndex;
+                Edit(view, incomplete, 0, () => view.EditingControl.Text = "ttinc");
+                Call(comparison, "ViewRowsAdded", null, new DataGridViewRowsAddedEventArgs(view.NewRowIndex, 1));
+                view.CurrentCell = view.Rows[row].Cells[0];
+                view.ClearSelection();
+                view.Rows[row].Selected = true;
+                Field(comparison, "m_invalidRow", incomplete);
+                Call(comparison, "ViewSelectionChanged", null, EventArgs.Empty);
+                Assert.Equal(row + 2, view.Rows.Count);
+                Assert.NotNull(saved());
+                Edit(view, row, 1, () => Browse(comparison, "/usr/bin/diff"));
+                Pump(() => saved().Contains("m_executable=\"/usr/bin/diff\""), "the row edited after is saved");
 
                 // An empty extension is refused.
                 object[] arguments = { "", null };
