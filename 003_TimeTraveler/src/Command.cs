@@ -550,7 +550,7 @@ namespace TimeTraveler
             // Cleared first so a value left over from the caller cannot count as a service error.
             errorMessage = null;
             Status = client.SetVersioningInfo(m_stream, ref errorMessage);
-            return true;
+            return Status;
         }
     }
 

@@ -410,12 +410,13 @@ namespace TimeTraveler
                     try
                     {
                         retry = false;
-                        // A faulted or closed channel cannot be reused, so a new client is made
-                        // before each attempt.
+                        // A faulted or closed channel cannot be reused, so it is aborted, which
+                        // releases it, and a new client is made before the attempt.
                         if (m_timeGatewayClient == null ||
                                 (m_timeGatewayClient.State != CommunicationState.Opened &&
                                  m_timeGatewayClient.State != CommunicationState.Created))
                         {
+                            m_timeGatewayClient?.Abort();
                             m_timeGatewayClient = new TimeGatewayClient();
                         }
                         if (command.Timeout != TimeSpan.MinValue)
