@@ -335,10 +335,10 @@ namespace TimeTraveler
       [PreserveSig] int TranslateAcceleratorSB(IntPtr pmsg, Int16 wID);
 
       [PreserveSig] int BrowseObject(IntPtr pidl, uint wFlags);
-      [PreserveSig] int GetViewStateStream(Int64 grfMode, ref UCOMIStream ppStrm);
+      [PreserveSig] int GetViewStateStream(uint grfMode, ref UCOMIStream ppStrm);
       [PreserveSig] int GetControlWindow(uint id, ref IntPtr phwnd);
-      [PreserveSig] int SendControlMsg(uint id, uint uMsg, Int16 wParam, Int64 lParam,
-                                       ref Int64 pret);
+      [PreserveSig] int SendControlMsg(uint id, uint uMsg, UIntPtr wParam, IntPtr lParam,
+                                       ref IntPtr pret);
       [PreserveSig] int QueryActiveShellView(ref IShellView ppshv);
       [PreserveSig] int OnViewWindowActive(IShellView pshv);
       [PreserveSig] int SetToolbarItems(IntPtr lpButtons, uint nButtons, uint uFlags);

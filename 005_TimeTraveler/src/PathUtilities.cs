@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace TimeTraveler
 {
@@ -209,7 +210,7 @@ namespace TimeTraveler
 					{
 						// Swaps the share name for its local folder so the path can be located
 						// inside the snapshot.
-						localPath = localPath.Replace(hostName, (string)shares[hostName]);
+						localPath = new Regex(Regex.Escape(hostName)).Replace(localPath, match => (string)shares[hostName], 1);
 
 						localPath = localPath.Replace(@"\/", @"/");
 						localPath = localPath.TrimStart('/');

@@ -147,7 +147,7 @@ namespace TimeTraveler
                 }
 
                 // Set the value at the *real* last point in time
-                value = m_pointsInTime.Length - 1;
+                m_value = m_pointsInTime.Length - 1;
              }
          }
       }
@@ -1950,9 +1950,9 @@ namespace TimeTraveler
          {
             if (IsViewValid())
             {
-               // Points outside the view get c_nullPoint. Hit tests, painting and RectangleToView
-               // skip those entries.
-               if (index < m_view[0] || index > m_view[1])
+               // Times outside the view's first and last points in time get c_nullPoint (file
+               // version times too). Hit tests, painting and RectangleToView skip those entries.
+               if (pointsInTime[index] < FirstPointInTime || pointsInTime[index] > LastPointInTime)
                {
                   points[index] = c_nullPoint;
                   continue;

@@ -140,10 +140,10 @@ namespace ExplorerHost
         public int TranslateAcceleratorSB(IntPtr pmsg, short wID) { return E_NOTIMPL; }
         public int BrowseObject(IntPtr pidl, uint wFlags) { return E_NOTIMPL; }
 #pragma warning disable 618
-        public int GetViewStateStream(long grfMode, ref System.Runtime.InteropServices.UCOMIStream ppStrm) { return E_NOTIMPL; }
+        public int GetViewStateStream(uint grfMode, ref System.Runtime.InteropServices.UCOMIStream ppStrm) { return E_NOTIMPL; }
 #pragma warning restore 618
         public int GetControlWindow(uint id, ref IntPtr phwnd) { return E_NOTIMPL; }
-        public int SendControlMsg(uint id, uint uMsg, short wParam, long lParam, ref long pret) { return E_NOTIMPL; }
+        public int SendControlMsg(uint id, uint uMsg, UIntPtr wParam, IntPtr lParam, ref IntPtr pret) { return E_NOTIMPL; }
         public int QueryActiveShellView(ref IShellView ppshv) { ppshv = this; return S_OK; }
         public int OnViewWindowActive(IShellView pshv) { return E_NOTIMPL; }
         public int SetToolbarItems(IntPtr lpButtons, uint nButtons, uint uFlags) { return E_NOTIMPL; }

@@ -3,9 +3,15 @@ extern alias band;
 using System;
 using System.Collections;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using Message = System.ServiceModel.Channels.Message;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using band::TimeTraveler;
 using Xunit;
 using static Tests.Private;
@@ -35,6 +41,18 @@ namespace Tests.Band
             Assert.True(gateway.PopulateVolumes(ref volumes, null, out published));
             Assert.Equal(new[] { "C", "D", "E" }, volumes.Select(v => v.m_driveLetter));
             gateway.Close();
+        }
+
+        [Fact]
+        public void AShareFolderIsFoundInTheSnapshotUnderTheSharesLocalFolder()
+        {
+            // The service's shares: Documents=C:\Users\Documents (see ServiceFixture); a later folder holds the share's name.
+            // (Mono's Uri takes a UNC path as \\server\share, not as file://server/share.)
+            string mountPoint = Path.Combine(Path.GetTempPath(), "timetraveler-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(mountPoint, @"Users\Documents", "MyDocuments", "Reports"));
+            Assert.Equal(mountPoint + @"/Users\Documents/MyDocuments/Reports",
+                TimePath.ComputeHistoryPath(@"\\server\Documents\MyDocuments\Reports", mountPoint));
+            Directory.Delete(mountPoint, true);
         }
     }
 
@@ -89,6 +107,12 @@ namespace Tests.Band
                 // Mono keeps a control's own visibility in is_visible (Visible also asks its parents).
                 Assert.True((bool)Field(zoomButton, "is_visible"));
 
+                // File version times are shown by their time: only the one within the view's points.
+                DateTime[] versions = { points[bar.View[0]].AddMinutes(-1), points[bar.View[0]].AddMinutes(1), points[bar.View[1]].AddMinutes(1) };
+                object[] arguments = { Field(bar, "m_timeLineRectangle"), versions, null, false };
+                Call(bar, "ComputePointsInTimeLocations", arguments);
+                Assert.Equal(new[] { true, false, true }, ((Point[])arguments[2]).Select(p => p == new Point(-1, -1)));
+
                 // The zoom button's job: back to the whole history.
                 timeTraveler.ZoomOutNotification(false);
                 Assert.Null(bar.View);
@@ -132,6 +156,48 @@ namespace Tests.Band
 
     public class BandRulesTests
     {
+        [ServiceContract]
+        public interface IAnyCall
+        {
+            [OperationContract(Action = "*", ReplyAction = "*")]
+            Message Call(Message request);
+        }
+
+        /// <summary>A gateway that answers every call with false and no error text.</summary>
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+        public class FalseGateway : IAnyCall
+        {
+            public Message Call(Message request)
+            {
+                string action = request.Headers.Action, operation = action.Substring(action.LastIndexOf('/') + 1);
+                XNamespace ns = "http://tempuri.org/";
+                return Message.CreateMessage(request.Version, action + "Response",
+                    new XElement(ns + operation + "Response", new XElement(ns + operation + "Result", false)).CreateReader());
+            }
+        }
+
+        [Fact]
+        public void AServiceCallThatReturnsFalseWithoutATextFails()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Uri address = new Uri("net.tcp://localhost:" + ((IPEndPoint)free.LocalEndpoint).Port + "/TimeGatewayService");
+            free.Stop();
+            using (ServiceHost host = new ServiceHost(new FalseGateway(), address))
+            {
+                host.AddServiceEndpoint(typeof(IAnyCall), new NetTcpBinding(SecurityMode.None), "");
+                host.Open();
+                band::TimeGatewayClient client = new band::TimeGatewayClient(new NetTcpBinding(SecurityMode.None), new EndpointAddress(address));
+                // As the gateway runs a command: Status takes what Execute returns.
+                SetVersioningInfoCommand command = new SetVersioningInfoCommand(new MemoryStream(), null);
+                string error = null;
+                command.Status = command.Execute(client, ref error);
+                Assert.Null(error);
+                Assert.True(command.IsError());
+                client.Abort();
+            }
+        }
+
         [Fact]
         public void HistoryUrlsGiveTheirDriveAndTheirPathBelowTheSnapshot()
         {
