@@ -279,11 +279,11 @@ namespace TimeTraveler
       {
       lock(this)
       {
-      string[] ext = item.ParseExtension();
+      string[] ext = (index >= 0 && index < m_listAssociation.Count) ? item.ParseExtension() : new string[0];
       foreach (string s in ext)
       {
-        // Removes one occurrence per extension, even when no item matched and nothing is removed
-        // from m_listAssociation.
+        // Removes one occurrence per extension of an item that is found; an item not in
+        // m_listAssociation removes none.
         m_extensions.Remove(s);
       }
 

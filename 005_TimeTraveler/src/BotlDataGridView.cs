@@ -244,7 +244,9 @@ namespace TimeTraveler
                 }
                 Trace.TraceInformation("Cell display rectangle " + rectangle.ToString());
 
-                DpiScale scale = new DpiScale(System.Drawing.Graphics.FromHwnd(Handle));
+                DpiScale scale;
+                using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(Handle))
+                    scale = new DpiScale(graphics);
 
                 // Right-aligned with a 25 logical pixel inset and 1 pixel down. At 144 DPI,
                 // ScaleX(25) is 37 and ScaleY(1) is 1.

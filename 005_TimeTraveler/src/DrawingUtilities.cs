@@ -36,6 +36,7 @@ namespace TimeTraveler
                         Color.FromArgb(213, 220, 238), lightColor, 270.0F);
                     // Fills the whole rectangle; the bottom brush then paints over the lower part.
                     graphics.FillRectangle(brush, rectangle);
+                    brush.Dispose();
 
                     Rectangle r2 = rectangle;
                     r2.Y = r.Bottom;
@@ -45,18 +46,21 @@ namespace TimeTraveler
                     LinearGradientBrush bottomBrush = new LinearGradientBrush(r2,
                         Color.FromArgb(213, 220, 238), lightColor, 90.0F);
                     graphics.FillRectangle(bottomBrush, r2);
+                    bottomBrush.Dispose();
                 }
                 else
                 {
                     SolidBrush brush = new SolidBrush(Color.FromArgb(242, 242, 242));
                     graphics.FillRectangle(brush, rectangle);
+                    brush.Dispose();
                 }
                 if (drawBorder)
                 {
-                    Pen pen = new Pen(new SolidBrush(Color.FromArgb(200, 200, 200)));
+                    Pen pen = new Pen(Color.FromArgb(200, 200, 200));
                     // The border is a single top line that starts one scaled pixel left of the
                     // rectangle.
                     graphics.DrawLine(pen, rectangle.X - dpiScale.ScaleX(1), rectangle.Y, rectangle.Right, rectangle.Top);
+                    pen.Dispose();
                 }
             }
             catch (OutOfMemoryException)

@@ -130,6 +130,7 @@ namespace TimeTraveler
 			// Creating the key under HKLM is what registers the hook as a browser helper; this
 			// needs write access to the machine hive, so registration must run elevated.
 			RegistryKey bhoKeys = localMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects\\" + guidString);
+			bhoKeys.Close ();
 		}
 
 		[SuppressMessage ("Microsoft.Security", "CA2122:DoNotIndirectlyExposeMethodsWithLinkDemands", Justification="Unregistration is done once when the plugIn is built (and doesn't require full trust).")]
@@ -145,7 +146,7 @@ namespace TimeTraveler
 
 			// CreateSubKey opens the parent key, creating it if absent, so the delete below always
 			// has a key to work on.
-			RegistryKey bhoKey = localMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects");
+			using (RegistryKey bhoKey = localMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects"))
 			// With throwOnMissingSubKey false, unregistering twice or without prior registration
 			// does nothing instead of throwing.
 			bhoKey.DeleteSubKey (guidString, false);

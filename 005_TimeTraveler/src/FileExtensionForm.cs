@@ -88,6 +88,7 @@ namespace TimeTraveler
             object sender,
             EventArgs arguments)
         {
+            DialogResult = DialogResult.OK;
             Close();
         }
 

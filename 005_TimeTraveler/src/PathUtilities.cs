@@ -799,7 +799,7 @@ namespace TimeTraveler
 			try
 			{
 				// CreateSubKey opens the key or creates it, so reading can create an empty key.
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler");
+				using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler"))
 				if (key != null)
 				{
 					object val = key.GetValue("AutoLoad");
@@ -843,7 +843,7 @@ namespace TimeTraveler
 		{
 			try
 			{
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler");
+				using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler"))
 				if (key != null)
 				{
 					object val = key.GetValue("AutoLoad");

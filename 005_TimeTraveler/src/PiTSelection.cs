@@ -85,7 +85,7 @@ namespace TimeTraveler
             {
                 // CreateSubKey opens the key if it exists and creates it otherwise, so the first
                 // save also works.
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(c_registryKey);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(c_registryKey))
                 if (key != null)
                 {
                     // -1 is the "none selected" marker, so persisting it removes the stored value

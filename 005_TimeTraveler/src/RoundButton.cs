@@ -113,10 +113,15 @@ namespace TimeTraveler
 
                         Brush brush = new SolidBrush (Color.FromArgb (13, 13, 140));
                         if (!this.Enabled) {
+                                brush.Dispose ();
                                 brush = new SolidBrush (Color.FromArgb (13, 13, 50));
                         }
                         Pen pen = new Pen (brush, 1);
                         graphics.DrawEllipse (pen, rectangle);
+                        pen.Dispose ();
+                        brush.Dispose ();
+                        fill.Dispose ();
+                        graphicsPath.Dispose ();
                 }
 
                 /// <summary>

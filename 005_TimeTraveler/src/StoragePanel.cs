@@ -309,6 +309,7 @@ namespace TimeTraveler
 
             int borderSize = 1;
             Pen bluePen = new Pen(Brushes.Black, borderSize);
+            SolidBrush fill = new SolidBrush(color);
 
             // The upper piece runs from the top down to a wave near 17 px. The lower piece runs
             // from a wave near 22 px down to the bottom, and the strip between them marks the
@@ -326,8 +327,9 @@ namespace TimeTraveler
                                   rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y);
                 freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y,
                                   rectangle.rectangle.X, rectangle.rectangle.Y);
-                graphics.FillPath(new SolidBrush(color), freeSpace);
+                graphics.FillPath(fill, freeSpace);
                 graphics.DrawPath(bluePen, freeSpace);
+                freeSpace.Dispose();
 
                 freeSpace = new System.Drawing.Drawing2D.GraphicsPath();
                 freeSpace.AddLine(rectangle.rectangle.X, rectangle.rectangle.Y + rectangle.rectangle.Height,
@@ -340,14 +342,17 @@ namespace TimeTraveler
                                   rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + rectangle.rectangle.Height);
                 freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + rectangle.rectangle.Height,
                                   rectangle.rectangle.X, rectangle.rectangle.Y + rectangle.rectangle.Height);
-                graphics.FillPath(new SolidBrush(color), freeSpace);
+                graphics.FillPath(fill, freeSpace);
                 graphics.DrawPath(bluePen, freeSpace);
+                freeSpace.Dispose();
             }
             else
             {
-                graphics.FillRectangle(new SolidBrush(color), rectangle.rectangle);
+                graphics.FillRectangle(fill, rectangle.rectangle);
                 graphics.DrawRectangle(bluePen, rectangle.rectangle);
             }
+            fill.Dispose();
+            bluePen.Dispose();
 
             DrawStringsInLegend(ref rectangle, ref graphics, graphicSize, color);
         }

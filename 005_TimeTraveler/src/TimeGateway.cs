@@ -1307,7 +1307,7 @@ namespace TimeTraveler
                     stackTrace = e.StackTrace;
                 }
             }
-            m_timeGatewayClient.InnerChannel.OperationTimeout = new TimeSpan(0, 1, 0);
+            m_timeGatewayClient.InnerChannel.OperationTimeout = timeout;
 
             if (traceError != null || false == result)
             {
@@ -1323,7 +1323,7 @@ namespace TimeTraveler
                 {
                     messagePublisher.Publish(traceError, true);
                 }
-                m_tracer.Log(String.Format(s_resources.GetString("LogRemoveVolumeScheduleFail"), traceError), stackTrace, Tracer.TraceType.Error);
+                m_tracer.Log(String.Format(s_resources.GetString("LogAddVolumeScheduleFail"), traceError), stackTrace, Tracer.TraceType.Error);
 
                 return false;
             }

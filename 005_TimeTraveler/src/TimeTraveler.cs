@@ -400,7 +400,7 @@ namespace TimeTraveler
                   }
                   catch(HistoryOutOfSync)
                   {
-                     PopulateTimeTracker(true,true,null);
+                     PopulateTimeTracker(true,false,null);
                   }
                   m_timeNavigationTrackBar.Invalidate();
                   m_timeNavigationTrackBar.Update();
@@ -1984,7 +1984,7 @@ namespace TimeTraveler
          {
             try
             {
-               PopulateTimeTracker(true,true,null);
+               PopulateTimeTracker(true,false,null);
             }
             catch(HistoryOutOfSync)
             {

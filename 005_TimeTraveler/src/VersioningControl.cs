@@ -616,8 +616,8 @@ namespace TimeTraveler {
         var startLocation = PointToScreen(Parent.ClientRectangle.Location);
         form.StartPosition = FormStartPosition.Manual;
         form.Location = startLocation;
-        form.ShowDialog();
-        string extensions = form.Extension;
+        // Closed other than by its Select button, the dialog gives no extensions.
+        string extensions = form.ShowDialog() == DialogResult.OK ? form.Extension : null;
         // If it wasn't cancelled, insert the extensions as rows.
         if (extensions != null) {
           // The dialog result is comma separated, and each piece is taken as it is. For example,

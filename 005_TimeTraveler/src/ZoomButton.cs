@@ -161,11 +161,16 @@ public class ZoomButton : Label
     // Only the border turns grey when disabled; the bar was already drawn in the feature colour.
     if (!enabled)
     {
+      featureBrush.Dispose();
       featureBrush      = new SolidBrush(m_inactiveColor);
     }
 
     System.Drawing.Pen           borderPen    = new Pen(featureBrush, 1);
     graphics.DrawEllipse(borderPen, rectangle);
+    borderPen.Dispose();
+    featureBrush.Dispose();
+    fillingBrush.Dispose();
+    graphicsPath.Dispose();
   }
 
   void PaintBackground(Graphics graphics, Rectangle rectangle)
@@ -190,6 +195,7 @@ public class ZoomButton : Label
       SolidBrush solidBrush       = new SolidBrush(Color.FromArgb(246, 247, 251));
       // Fills the whole rectangle first, then the lower half is painted over it.
       graphics.FillRectangle(solidBrush, rectangle);
+      solidBrush.Dispose();
 
 
       Rectangle bottomRectangle     = rectangle;
@@ -199,11 +205,13 @@ public class ZoomButton : Label
 
       SolidBrush solidBrushBottom  = new SolidBrush(Color.FromArgb(236, 240, 248));
       graphics.FillRectangle(solidBrushBottom, bottomRectangle);
+      solidBrushBottom.Dispose();
     }
     else
     {
       SolidBrush solidBrush          = new SolidBrush(Color.FromArgb(242, 242, 242));
       graphics.FillRectangle(solidBrush, rectangle);
+      solidBrush.Dispose();
     }
     }catch(Exception e)
     {
