@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace TimeTraveler
 {
@@ -210,7 +211,7 @@ namespace TimeTraveler
 					{
 						// Swaps the share name for its local folder so the path can be located
 						// inside the snapshot.
-						localPath = localPath.Replace(hostName, (string)shares[hostName]);
+						localPath = new Regex(Regex.Escape(hostName)).Replace(localPath, match => (string)shares[hostName], 1);
 
 						localPath = localPath.Replace(@"\/", @"/");
 						localPath = localPath.TrimStart('/');
@@ -799,7 +800,7 @@ namespace TimeTraveler
 			try
 			{
 				// CreateSubKey opens the key or creates it, so reading can create an empty key.
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler");
+				using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler"))
 				if (key != null)
 				{
 					object val = key.GetValue("AutoLoad");
@@ -843,7 +844,7 @@ namespace TimeTraveler
 		{
 			try
 			{
-				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler");
+				using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Contoso Labs\\TimeTraveler"))
 				if (key != null)
 				{
 					object val = key.GetValue("AutoLoad");
