@@ -121,11 +121,11 @@ namespace ZenbeRix
       {
         System.Diagnostics.Trace.TraceInformation("Copying " + file.FullName);
 
-        string temppath = Path.Combine(destDirName, file.Name);
+        string destFilePath = Path.Combine(destDirName, file.Name);
 
         // Existing destination files are overwritten. Files found only in the destination are
         // kept, so this merges rather than mirrors.
-        file.CopyTo(temppath, true);
+        file.CopyTo(destFilePath, true);
       }
 
       // If copying subdirectories, copy them and their contents to new location.
@@ -135,9 +135,9 @@ namespace ZenbeRix
         // the source is therefore not copied into itself at this level.
         foreach (DirectoryInfo subdir in dirs)
         {
-          string temppath = Path.Combine(destDirName, subdir.Name);
+          string destSubDirPath = Path.Combine(destDirName, subdir.Name);
 
-          DirectoryCopy(subdir.FullName, temppath, copySubDirs);
+          DirectoryCopy(subdir.FullName, destSubDirPath, copySubDirs);
         }
       }
     }

@@ -9,15 +9,13 @@ namespace ZenbeRix
   {
     /// <summary>Gets the path to the log file beside the executable.</summary>
     /// <returns>The path.</returns>
-    public static string GetExecutablePath()
+    public static string GetLogFilePath()
     {
       string path = GetProgramPath();
 
       // Replaces the file's extension, whatever its case: "C:\App\Tool.exe" and
       // "C:\App\Tool.EXE" both become "C:\App\Tool.log".
-      path = System.IO.Path.ChangeExtension(path, ".log");
-      
-      return path;
+      return System.IO.Path.ChangeExtension(path, ".log");
     }
 
     /// <summary>Gets the install path.</summary>
@@ -56,9 +54,8 @@ namespace ZenbeRix
     {
       // The first module's FullyQualifiedName is the file path it was loaded from.
       Module[] mods = Assembly.GetExecutingAssembly().GetModules(false);
-      Module mod = mods[0];
 
-      return mod.FullyQualifiedName;
+      return mods[0].FullyQualifiedName;
     }
   }
 }

@@ -51,17 +51,17 @@ namespace ZenbeRix
       // Frame 1 is the caller, so its file and line get logged. Without symbols the file name is
       // null and the line is 0.
       StackFrame frame = new StackFrame(1, true);
-      string className = frame.GetFileName();
-      if (className == null)
+      string callerLocation = frame.GetFileName();
+      if (callerLocation == null)
       {
         // Falls back to the caller's method signature when no source file is known.
-        className = frame.GetMethod().ToString();
-        if (className == null)
-          className = "";
+        callerLocation = frame.GetMethod().ToString();
+        if (callerLocation == null)
+          callerLocation = "";
       }
       int lineNumber = frame.GetFileLineNumber();
 
-      logMessage(className, lineNumber, (int)severity, message);
+      logMessage(callerLocation, lineNumber, (int)severity, message);
     }
   }
 }
