@@ -61,8 +61,7 @@ namespace TimeInformation
 			
 			public override string ToString()
 			{
-				String str = "Task: " + m_name;
-				return str;
+				return "Task: " + m_name;
 			}
 
 			public virtual XmlSchema GetSchema()
@@ -318,7 +317,6 @@ namespace TimeInformation
 
 		static Scheduler()
 		{
-			m_instance = null;
 			m_instance = new Scheduler();
 		}
 

@@ -25,30 +25,30 @@ namespace TimeInformation
 			public void Run(string taskName)
 			{
 				Recorder.LogMessage(Recorder.Severity.Information, "Executing task " + taskName);
-				string rc;
+				string snapshotId;
 				string resultDescription;
-				int i = 0;
+				int attempts = 0;
 				bool success = false;
 
 				
 				// Makes at most three attempts. Only a failure reported exactly as "Operation
 				// timeout" leads to another try.
-				while ((success == false) && (i < 3))
+				while ((success == false) && (attempts < 3))
 				{
 					Recorder.LogMessage(Recorder.Severity.Information, "Creating snapshot for task " + taskName);
 					
-					success = TimeConnector.CreateSnapshot(m_volumeName, global::TimeInformation.WcfSnapshotInformation.TriggerType.ScheduleEvent, taskName, out rc, out resultDescription);
+					success = TimeConnector.CreateSnapshot(m_volumeName, WcfSnapshotInformation.TriggerType.ScheduleEvent, taskName, out snapshotId, out resultDescription);
 					if (!success)
 					{
 						Recorder.LogMessage(Recorder.Severity.Warning, "CreateSnapshot failed: " + resultDescription);
 						if (resultDescription == "Operation timeout")
 						{
-							++i;
+							++attempts;
 						}
 						else
 						{
 							// Any other failure ends the retries right away.
-							i = 3; // Get out, just stop retrying
+							attempts = 3; // Get out, just stop retrying
 						}
 					}
 				}

@@ -20,13 +20,13 @@ namespace TimeInformation
         Thread m_thread;
         AutoResetEvent m_shutdownEvent;
         bool m_shutdown;
-        bool m_running;
+        bool m_gathering;
 
         /// <summary>
         /// Both dictionaries use the one-character drive letter as the key. m_volumes maps it to
         /// the volume name that TimeConnector.GetVolumeSnapshots expects.
         /// </summary>
-        Dictionary<string, FileSystemWatcher> m_fileWatcher;
+        Dictionary<string, FileSystemWatcher> m_fileWatchers;
         Dictionary<string, string> m_volumes;
 
         /// <summary>
@@ -56,9 +56,9 @@ namespace TimeInformation
         {
             lock (this)
             {
-                if (m_fileWatcher != null)
+                if (m_fileWatchers != null)
                 {
-                    foreach (KeyValuePair<string, FileSystemWatcher> kvp in m_fileWatcher)
+                    foreach (KeyValuePair<string, FileSystemWatcher> kvp in m_fileWatchers)
                     {
                         kvp.Value.EnableRaisingEvents = false;
                     }
@@ -205,7 +205,7 @@ namespace TimeInformation
         /// <summary>
         /// Loads the file, installs one watcher per volume, then blocks until Stop and writes the
         /// file on the way out. If volume information fails or is empty, it returns with
-        /// m_fileWatcher still null; Stop and EnableFileWatcher allow for that.
+        /// m_fileWatchers still null; Stop and EnableFileWatcher allow for that.
         /// </summary>
         private void Run()
         {
@@ -227,7 +227,7 @@ namespace TimeInformation
                     return;
                 } 
                     
-                m_fileWatcher = new Dictionary<string, FileSystemWatcher>();
+                m_fileWatchers = new Dictionary<string, FileSystemWatcher>();
                 m_volumes = new Dictionary<string, string>();
 
                 foreach (VolumeInformation volume in volumes)
@@ -262,15 +262,15 @@ namespace TimeInformation
             try
             {
                 string volumeInformationPath = drive + ":" + "\\System Volume Information";
-                m_fileWatcher[drive] = new FileSystemWatcher(volumeInformationPath, "{*}{*}");
-                m_fileWatcher[drive].IncludeSubdirectories = false;
-                m_fileWatcher[drive].NotifyFilter = NotifyFilters.FileName |
+                m_fileWatchers[drive] = new FileSystemWatcher(volumeInformationPath, "{*}{*}");
+                m_fileWatchers[drive].IncludeSubdirectories = false;
+                m_fileWatchers[drive].NotifyFilter = NotifyFilters.FileName |
                                                           NotifyFilters.DirectoryName |
                                                           NotifyFilters.LastWrite;
-                m_fileWatcher[drive].Changed += new FileSystemEventHandler(Gather);
-                m_fileWatcher[drive].Created += new FileSystemEventHandler(Gather);
-                m_fileWatcher[drive].Deleted += new FileSystemEventHandler(Gather);
-                m_fileWatcher[drive].EnableRaisingEvents = true;
+                m_fileWatchers[drive].Changed += new FileSystemEventHandler(Gather);
+                m_fileWatchers[drive].Created += new FileSystemEventHandler(Gather);
+                m_fileWatchers[drive].Deleted += new FileSystemEventHandler(Gather);
+                m_fileWatchers[drive].EnableRaisingEvents = true;
                 m_volumes[drive] = volume.m_name;
 
                 // kick off a first gather operation
@@ -296,7 +296,7 @@ namespace TimeInformation
             lock (this)
             {
                 // Prevent recursive call
-                m_fileWatcher[drive].EnableRaisingEvents = false;
+                m_fileWatchers[drive].EnableRaisingEvents = false;
             }
             
             // A small delay for the file system to be back in a coherent state.
@@ -305,12 +305,12 @@ namespace TimeInformation
             lock (this)
             {
                 // in case of simultaneous or very close events.
-                if (m_running)
+                if (m_gathering)
                 {
                     return;
                 }
 
-                m_running = true;
+                m_gathering = true;
                 try
                 {
                     string errorMessage;
@@ -341,21 +341,21 @@ namespace TimeInformation
                         // One timestamp is shared by all snapshots in this pass.
                         DateTime now = DateTime.Now;
 
-                        foreach (WcfSnapshotInformation s in snapshots)
+                        foreach (WcfSnapshotInformation snapshot in snapshots)
                         {
                             // A size of ulong.MaxValue adds no point. The snapshot's history is
                             // kept, because the snapshot is still in the list that
                             // RemoveDeletedSnapshots checks against.
-                            if (s.m_size != ulong.MaxValue)
+                            if (snapshot.m_size != ulong.MaxValue)
                             {
-                                if (!m_data.m_diffAreas[drive].ContainsKey(s.m_snapshotId))
+                                if (!m_data.m_diffAreas[drive].ContainsKey(snapshot.m_snapshotId))
                                 {
-                                    m_data.m_diffAreas[drive][s.m_snapshotId] = new SortedList<DateTime, ulong>();
+                                    m_data.m_diffAreas[drive][snapshot.m_snapshotId] = new SortedList<DateTime, ulong>();
                                 }
                                 // DateTime.MinValue as the key means "no such point".
                                 KeyValuePair<DateTime, ulong> beforeLast = new KeyValuePair<DateTime, ulong>(DateTime.MinValue, 0);
                                 KeyValuePair<DateTime, ulong> last = new KeyValuePair<DateTime, ulong>(DateTime.MinValue, 0);
-                                foreach (KeyValuePair<DateTime, ulong> kvp in m_data.m_diffAreas[drive][s.m_snapshotId])
+                                foreach (KeyValuePair<DateTime, ulong> kvp in m_data.m_diffAreas[drive][snapshot.m_snapshotId])
                                 {
                                     beforeLast = last;
                                     last = kvp;
@@ -363,20 +363,19 @@ namespace TimeInformation
                                 // Flat runs keep only their first and latest point. Example:
                                 // 10:00=5 and 11:00=5, then size 5 at 12:00, leaves 10:00=5 and
                                 // 12:00=5.
-                                if (beforeLast.Key != DateTime.MinValue && last.Key != DateTime.MinValue && beforeLast.Value == s.m_size && last.Value == s.m_size)
+                                if (beforeLast.Key != DateTime.MinValue && last.Key != DateTime.MinValue && beforeLast.Value == snapshot.m_size && last.Value == snapshot.m_size)
                                 {
-                                    m_data.m_diffAreas[drive][s.m_snapshotId].Remove(last.Key);
+                                    m_data.m_diffAreas[drive][snapshot.m_snapshotId].Remove(last.Key);
                                 }
                                 // Records the previous size one second before now, so a change
                                 // shows as a step. Example: 11:00=5, then size 8 at 12:00, adds
                                 // 11:59:59=5 and 12:00=8.
-                                if (last.Key != DateTime.MinValue && s.m_size != last.Value)
+                                if (last.Key != DateTime.MinValue && snapshot.m_size != last.Value)
                                 {
-                                    DateTime beforeNow = now;
-                                    beforeNow = beforeNow.Subtract(new TimeSpan(0, 0, 1));
-                                    m_data.m_diffAreas[drive][s.m_snapshotId][beforeNow] = last.Value;
+                                    DateTime beforeNow = now.Subtract(new TimeSpan(0, 0, 1));
+                                    m_data.m_diffAreas[drive][snapshot.m_snapshotId][beforeNow] = last.Value;
                                 }
-                                m_data.m_diffAreas[drive][s.m_snapshotId][now] = s.m_size;
+                                m_data.m_diffAreas[drive][snapshot.m_snapshotId][now] = snapshot.m_size;
                             }
 
                         }
@@ -395,9 +394,9 @@ namespace TimeInformation
                 finally
                 {
                     // Runs even after the early return on a connector failure, so the watcher
-                    // comes back on (unless Stop turned it off meanwhile) and m_running is cleared.
+                    // comes back on (unless Stop turned it off meanwhile) and m_gathering is cleared.
                     EnableFileWatcher(drive);
-                    m_running = false;
+                    m_gathering = false;
                 }
             }
         }
@@ -406,9 +405,9 @@ namespace TimeInformation
         {
             try
             {
-                if (m_fileWatcher != null && m_fileWatcher.ContainsKey(drive) && !m_shutdown)
+                if (m_fileWatchers != null && m_fileWatchers.ContainsKey(drive) && !m_shutdown)
                 {
-                    m_fileWatcher[drive].EnableRaisingEvents = true;
+                    m_fileWatchers[drive].EnableRaisingEvents = true;
                 }
             }
             catch (OutOfMemoryException) { }

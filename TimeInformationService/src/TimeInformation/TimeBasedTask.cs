@@ -278,10 +278,10 @@ namespace TimeInformation
 				{
 					if (PeriodToMilliSeconds(m_period) == 0)
 						return TimeSpan.MaxValue;
-					// Converts milliseconds to ticks (10,000 per ms). For example, Hourly with
+					// Converts milliseconds to ticks. For example, Hourly with
 					// frequency 2 gives 3,600,000 × 10,000 × 2 = 72,000,000,000 ticks, which is
 					// two hours.
-					next += new TimeSpan( PeriodToMilliSeconds( m_period ) * 10000 * m_frequency );
+					next += new TimeSpan( PeriodToMilliSeconds( m_period ) * TimeSpan.TicksPerMillisecond * m_frequency );
 				}
 			
 				// If we're past stopOn, then just drop the task
@@ -290,8 +290,7 @@ namespace TimeInformation
 					return TimeSpan.MaxValue;
 				}
 
-				String dt = "NextRun: due time is " + (next - now).ToString();
-				Recorder.LogMessage(Recorder.Severity.Information, dt);
+				Recorder.LogMessage(Recorder.Severity.Information, "NextRun: due time is " + (next - now).ToString());
 				return next - now;
 			}
 
@@ -382,17 +381,17 @@ namespace TimeInformation
 					callback.Run( Name );
 
 					now = DateTime.Now;
-					TimeSpan timeToAlarm2 = NextRun( now ); // Schedule the next time.
+					TimeSpan timeToNextAlarm = NextRun( now ); // Schedule the next time.
 
-					if (timeToAlarm2 != TimeSpan.MaxValue)
+					if (timeToNextAlarm != TimeSpan.MaxValue)
 					{
 						TimeSpan indefinitely = new TimeSpan(0,0,0,0,-1);
-						m_dueTime = now + timeToAlarm2;
+						m_dueTime = now + timeToNextAlarm;
 						Recorder.LogMessage(Recorder.Severity.Information, "Due time for task <" + Name 
 							+ "> is " + m_dueTime.ToString());
-						timeToAlarm2 -= (DateTime.Now - now);
+						timeToNextAlarm -= (DateTime.Now - now);
 						// If the remaining time is zero or below, the timer fires at once.
-						m_timer.Change( TimerDueTime(timeToAlarm2), indefinitely );
+						m_timer.Change( TimerDueTime(timeToNextAlarm), indefinitely );
 					}
 					else
 					{

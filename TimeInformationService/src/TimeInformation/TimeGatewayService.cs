@@ -21,7 +21,7 @@ namespace TimeInformation
         private Versioning.PiTGenerator m_pitGenerator;
 
         /// <summary>
-        /// These properties are write-only. Program sets them before host.Open;
+        /// These properties are write-only. TimeInformationService.OnStart sets them before host.Open;
         /// GetSnapshotStatistics and the versioning calls dereference the fields.
         /// </summary>
         public Statistics Statistics
@@ -99,9 +99,9 @@ namespace TimeInformation
 
         public bool CreateSnapshot(string volumeName, ref string errorMessage)
         {
-            string pointInTime;
+            string snapshotId;
             // The new point in time is discarded; callers get only success and errorMessage.
-            bool success = TimeConnector.CreateSnapshot(volumeName, out pointInTime, out errorMessage);
+            bool success = TimeConnector.CreateSnapshot(volumeName, out snapshotId, out errorMessage);
 
             if (success)
             {
@@ -112,8 +112,8 @@ namespace TimeInformation
 
         public bool CreateSnapshotWithMeta(string volumeName, WcfSnapshotInformation.TriggerType triggerType, string rule, ref string errorMessage)
         {
-            string pointInTime;
-            bool success = TimeConnector.CreateSnapshot(volumeName, triggerType, rule, out pointInTime, out errorMessage);
+            string snapshotId;
+            bool success = TimeConnector.CreateSnapshot(volumeName, triggerType, rule, out snapshotId, out errorMessage);
 
             if (success)
             {
@@ -343,7 +343,6 @@ namespace TimeInformation
 
         public bool GetSnapshotStatistics(string drive, string snapshotId, out SortedList<DateTime, ulong> statistics)
         {
-            statistics = null;
             return m_statistics.GetSnapshotStatistics(drive, snapshotId, out statistics);
         }
 

@@ -95,11 +95,11 @@ namespace TimeInformation
                 // after the service ends or after an exception above.
                 ServiceBase.Run( new TimeInformationService() );
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string str2 = "TimeInformationService main method caught an exception: " + ex2;
-                Recorder.LogMessage(Recorder.Severity.Error, str2);
-                EventLog.WriteEntry("TimeInformationService", str2);
+                string exceptionMessage = "TimeInformationService main method caught an exception: " + ex;
+                Recorder.LogMessage(Recorder.Severity.Error, exceptionMessage);
+                EventLog.WriteEntry("TimeInformationService", exceptionMessage);
             }
 
             // The fields are checked for null because an exception in Main can leave Statistics or
@@ -122,17 +122,16 @@ namespace TimeInformation
         protected override void OnStart(string[] args)
         {
             IntPtr serviceHandle = this.ServiceHandle;
-            // The value 2 is passed to SetServiceStatus as the start-pending state and 4 as
-            // running, using the handle ServiceBase holds.
-            m_serviceStatus.currentState = 2;
+            // Reports start-pending, then running, through the handle ServiceBase holds.
+            m_serviceStatus.currentState = (int)State.SERVICE_START_PENDING;
             SetServiceStatus(serviceHandle, ref m_serviceStatus);
             EventLog.WriteEntry("TimeInformationService", "Service status is pending");
-            TimeGatewayService instanceProvider = new TimeGatewayService();
-            instanceProvider.Statistics = m_statistics;
-            instanceProvider.PiTGenerator = m_pitGenerator;
+            TimeGatewayService gatewayService = new TimeGatewayService();
+            gatewayService.Statistics = m_statistics;
+            gatewayService.PiTGenerator = m_pitGenerator;
             // Passing an instance makes WCF use this single object for every call, so it must be
             // built with Statistics and PiTGenerator set before Open.
-            m_selfHost = new ServiceHost(instanceProvider, new Uri[0]);
+            m_selfHost = new ServiceHost(gatewayService, new Uri[0]);
             try
             {
                 m_selfHost.Open();
@@ -143,7 +142,7 @@ namespace TimeInformation
                 EventLog.WriteEntry("TimeInformationService", "Caught a communication exception: " + exception.Message);
                 m_selfHost.Abort();
             }
-            m_serviceStatus.currentState = 4;
+            m_serviceStatus.currentState = (int)State.SERVICE_RUNNING;
             SetServiceStatus(serviceHandle, ref m_serviceStatus);
             // The scheduler starts only after the service is reported running, and reads its files
             // from the install folder.

@@ -14,13 +14,13 @@ namespace TimeInformation
     [RunInstaller(true)]
     public class TimeInformationServiceInstaller : Installer
     {
-        private ServiceInstaller m_TimeInformationServiceInstaller;
+        private ServiceInstaller m_serviceInstaller;
         private ServiceProcessInstaller m_processInstaller;
 
         public TimeInformationServiceInstaller()
         {
             // Instantiate the service installer object.
-            m_TimeInformationServiceInstaller = new ServiceInstaller();
+            m_serviceInstaller = new ServiceInstaller();
             m_processInstaller = new ServiceProcessInstaller();
 
             // Specify that the service is to run under the context
@@ -28,12 +28,12 @@ namespace TimeInformation
             m_processInstaller.Account = ServiceAccount.LocalSystem;
 
             // Start the service automatically with the system.
-            m_TimeInformationServiceInstaller.StartType = ServiceStartMode.Automatic;
+            m_serviceInstaller.StartType = ServiceStartMode.Automatic;
             // Unqiue name for the service.
-            m_TimeInformationServiceInstaller.ServiceName = "TimeInformationService";
+            m_serviceInstaller.ServiceName = "TimeInformationService";
 
             // Add our service installer to the process service installer.
-            Installers.Add(m_TimeInformationServiceInstaller);
+            Installers.Add(m_serviceInstaller);
             Installers.Add(m_processInstaller);
 
             // The service's registry key exists only after installation, so the description is
@@ -50,7 +50,7 @@ namespace TimeInformation
                 using (RegistryKey system = Registry.LocalMachine.OpenSubKey("System"))
                 using (RegistryKey currentControlSet = system.OpenSubKey("CurrentControlSet"))
                 using (RegistryKey services = currentControlSet.OpenSubKey("Services"))
-                using (RegistryKey key = services.OpenSubKey(m_TimeInformationServiceInstaller.ServiceName, true))
+                using (RegistryKey key = services.OpenSubKey(m_serviceInstaller.ServiceName, true))
                     key.SetValue("Description", "Provides a WCF interface to the system services used by TimeTraveler");
             }
             catch (Exception e)
