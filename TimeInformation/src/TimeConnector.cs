@@ -222,17 +222,17 @@ namespace TimeInformation
                 if (GetVolumeInformation(out volumes, out errorMessage))
                 {
                     List<WcfSnapshotInformation> snapshots;
-                    foreach (VolumeInformation v in volumes)
+                    foreach (VolumeInformation volume in volumes)
                     {
-                        if (GetVolumeSnapshots(v.m_driveLetter, out snapshots, out errorMessage))
+                        if (GetVolumeSnapshots(volume.m_driveLetter, out snapshots, out errorMessage))
                         {
                             // The cleaning is given the full snapshot list for each volume, keyed
                             // by drive letter.
-                            SnapshotMetaData.Clean(v.m_driveLetter, snapshots ?? new List<WcfSnapshotInformation>());
+                            SnapshotMetaData.Clean(volume.m_driveLetter, snapshots ?? new List<WcfSnapshotInformation>());
                         }
                         else
                         {
-                            ReportWarning("Clean snapshot metadata failed: cannot get snapshots for volume " + v.m_driveLetter);
+                            ReportWarning("Clean snapshot metadata failed: cannot get snapshots for volume " + volume.m_driveLetter);
                         }
                     }
                 }
@@ -332,8 +332,6 @@ namespace TimeInformation
                 void* pointerAddress = pointsInTimePointer;
                 // The native array is released even when it is null, on the success path.
                 TimeConnector.deleteArray(ref pointerAddress);
-
-                result = true;
             }
             else
             {
@@ -364,22 +362,20 @@ namespace TimeInformation
             errorMessage = null;
 
             char* mountPointPointer = null;
-            char* mountPointPointerBis = null;
+            char* errorPointer = null;
 
-            mountPoint = null;
             int bufferSize = 0; //The size of the buffer shouldn't exceed MAX_PATH
             try
             {
                 // On success the mount path is returned in mountPointPointer. On failure the error
-                // text comes back in mountPointPointerBis, and that buffer must be freed here.
-                bool success = TimeConnector.mountPointInTime(drive, pointInTimeIndex, out mountPointPointer, out bufferSize, out mountPointPointerBis);
-                if (!success)
+                // text comes back in errorPointer, and that buffer must be freed here.
+                if (!TimeConnector.mountPointInTime(drive, pointInTimeIndex, out mountPointPointer, out bufferSize, out errorPointer))
                 {
-                    if (mountPointPointerBis != null)
+                    if (errorPointer != null)
                     {
                         //Get the string of the error
-                        errorMessage = InteropUtilities.buildStringFromChars(mountPointPointerBis, false);
-                        void* pointerAddress = mountPointPointerBis;
+                        errorMessage = InteropUtilities.buildStringFromChars(errorPointer, false);
+                        void* pointerAddress = errorPointer;
                         TimeConnector.deleteArray(ref pointerAddress);
                     }
                     return false;
@@ -417,22 +413,20 @@ namespace TimeInformation
             errorMessage = null;
 
             char* mountPointPointer = null;
-            char* mountPointPointerBis = null;
+            char* errorPointer = null;
 
-            mountPoint = null;
             int bufferSize = 0; //The size of the buffer shouldn't exceed MAX_PATH
             try
             {
                 // This has the same contract as mountPointInTime: the path is returned on success,
                 // and an error buffer that must be freed is returned on failure.
-                bool success = TimeConnector.mountTime(drive, timestamp, out mountPointPointer, out bufferSize, out mountPointPointerBis);
-                if (!success)
+                if (!TimeConnector.mountTime(drive, timestamp, out mountPointPointer, out bufferSize, out errorPointer))
                 {
-                    if (mountPointPointerBis != null)
+                    if (errorPointer != null)
                     {
                         //Get the string of the error
-                        errorMessage = InteropUtilities.buildStringFromChars(mountPointPointerBis, false);
-                        void* pointerAddress = mountPointPointerBis;
+                        errorMessage = InteropUtilities.buildStringFromChars(errorPointer, false);
+                        void* pointerAddress = errorPointer;
                         TimeConnector.deleteArray(ref pointerAddress);
                     }
                     return false;
@@ -504,11 +498,11 @@ namespace TimeInformation
             volumeInformation = null;
             int nbVolumes = 0;
 
-            IntPtr inArray = IntPtr.Zero;
+            IntPtr volumeArray = IntPtr.Zero;
             try
             {
                 char* errorPointer = null;
-                bool result = TimeConnector.getVolumeInformation(out inArray, out nbVolumes, out errorPointer);
+                bool result = TimeConnector.getVolumeInformation(out volumeArray, out nbVolumes, out errorPointer);
 
                 // The error text is logged even when the call reports success, since a buffer may
                 // be returned in either case.
@@ -526,46 +520,45 @@ namespace TimeInformation
 
                 // On failure any partially returned array is freed, and volumeInformation stays
                 // null.
-                if (result == false)
+                if (!result)
                 {
                     //Delete the array of the volume information
-                    if (inArray != IntPtr.Zero)
+                    if (volumeArray != IntPtr.Zero)
                     {
-                        TimeConnector.deleteVolumeInformationArray(ref inArray);
+                        TimeConnector.deleteVolumeInformationArray(ref volumeArray);
                     }
                     return false;
                 }
 
                 volumeInformation = new List<VolumeInformation>();
                 //Use the marshalling class to get informations
-                IntPtr tmp = inArray;
+                IntPtr elementPointer = volumeArray;
                 for (int i = 0; i < nbVolumes; ++i)
                 {
-                    VolumeInformation info = new VolumeInformation();
-                    info = (VolumeInformation)Marshal.PtrToStructure(tmp, typeof(VolumeInformation));
+                    VolumeInformation info = (VolumeInformation)Marshal.PtrToStructure(elementPointer, typeof(VolumeInformation));
                     volumeInformation.Add(info);
                     // Each element is copied into managed memory first, and only then are its
                     // native members released through deleteVolumeInformation. The outer array is
                     // still needed after this and is freed once the loop ends.
-                    TimeConnector.deleteVolumeInformation(ref tmp);
+                    TimeConnector.deleteVolumeInformation(ref elementPointer);
                     // This steps to the next element by the marshalled size of the struct. For
                     // example, with a struct size of 40 and a base of 0x1000, the elements are
                     // read at 0x1000, 0x1028, 0x1050 and so on. The managed layout of
                     // VolumeInformation must therefore match the native element exactly.
-                    tmp = (IntPtr)((long)tmp + Marshal.SizeOf(info));
+                    elementPointer = (IntPtr)((long)elementPointer + Marshal.SizeOf(info));
                 }
 
                 //Delete the array of the volume information
-                TimeConnector.deleteVolumeInformationArray(ref inArray);
+                TimeConnector.deleteVolumeInformationArray(ref volumeArray);
                 // A successful read also refreshes the cache that GetDriveForVolume uses.
                 m_volumes = volumeInformation;
             }
             catch (Exception e)
             {
                 //Delete the array of the volume information
-                if (inArray != IntPtr.Zero)
+                if (volumeArray != IntPtr.Zero)
                 {
-                    TimeConnector.deleteVolumeInformationArray(ref inArray);
+                    TimeConnector.deleteVolumeInformationArray(ref volumeArray);
                 }
                 ReportError("GetVolumeInformation() failed: " + e.ToString());
                 return false;
@@ -627,7 +620,7 @@ namespace TimeInformation
             // The flag is set before the cleaning runs. CleanSnapshotMetadata calls
             // GetVolumeSnapshots itself, so setting the flag first stops that call from recursing,
             // and the cleaning happens at most once per process even if it fails.
-            if (m_isMetaDataCleaned == false)
+            if (!m_isMetaDataCleaned)
             {
                 m_isMetaDataCleaned = true;
                 CleanSnapshotMetadata();
@@ -657,7 +650,7 @@ namespace TimeInformation
                 Recorder.LogMessage(Recorder.Severity.Info, "C++ nb snapshots is " + size);
                 // The error text has already been read and freed above, so returning here does not
                 // leak it.
-                if (result == false)
+                if (!result)
                 {
                     return false;
                 }
@@ -668,11 +661,10 @@ namespace TimeInformation
                 {
                     snapshotInformation = new List<WcfSnapshotInformation>();
                     //Use the marshalling class to get informations
-                    IntPtr tmp = snapshots;
+                    IntPtr elementPointer = snapshots;
                     for (UInt32 i = 0; i < size; ++i)
                     {
-                        WcfSnapshotInformation info = new WcfSnapshotInformation();
-                        info = (WcfSnapshotInformation)Marshal.PtrToStructure(tmp, typeof(WcfSnapshotInformation));
+                        WcfSnapshotInformation info = (WcfSnapshotInformation)Marshal.PtrToStructure(elementPointer, typeof(WcfSnapshotInformation));
                         SnapshotMetaData.MetaData metaData;
                         // Metadata recorded by this component when it created a snapshot takes
                         // precedence. The system-restore-point match is only tried when none is
@@ -689,11 +681,11 @@ namespace TimeInformation
                             info.m_sequenceNumber = metaData.m_sequenceNumber;
                         }
                         snapshotInformation.Add(info);
-                        TimeConnector.deleteSnapshotInformation(ref tmp);
+                        TimeConnector.deleteSnapshotInformation(ref elementPointer);
                         // This uses the same stride rule as the volume loop.
                         // WcfSnapshotInformation's marshalled size must equal the native element
                         // size, or every element after the first will be read at the wrong offset.
-                        tmp = (IntPtr)((long)tmp + Marshal.SizeOf(info));
+                        elementPointer = (IntPtr)((long)elementPointer + Marshal.SizeOf(info));
                     }
                     //Delete the array of the snapshot information
                     TimeConnector.deleteSnapshotInformationArray(ref snapshots);
@@ -755,19 +747,19 @@ namespace TimeInformation
         /// <returns>true if successful. False otherwise</returns>
         private static bool GetMetaData(WcfSnapshotInformation snapInfo, ref SnapshotMetaData.MetaData metaData)
         {
-            foreach (SystemRestorePoint r in m_restorePoints)
+            foreach (SystemRestorePoint restorePoint in m_restorePoints)
             {
                 // Both times are read as FILETIME values in UTC, so the comparison is not affected
                 // by the local time zone.
-                DateTime systemRestoreTime = DateTime.FromFileTimeUtc(r.m_creationTime);
+                DateTime systemRestoreTime = DateTime.FromFileTimeUtc(restorePoint.m_creationTime);
                 DateTime snapshotTime = DateTime.FromFileTimeUtc(snapInfo.m_time);
                 // A restore point is taken to belong to a snapshot when their creation times are
                 // less than one minute apart. The first point in list order that matches wins.
-                if (Compare(systemRestoreTime, snapshotTime, new TimeSpan(0, 1, 0)))
+                if (IsWithinTolerance(systemRestoreTime, snapshotTime, new TimeSpan(0, 1, 0)))
                 {
                     metaData.m_trigger = WcfSnapshotInformation.TriggerType.SystemEvent; 
-                    metaData.m_rule = r.m_description;
-                    metaData.m_sequenceNumber = r.m_sequenceNumber;
+                    metaData.m_rule = restorePoint.m_description;
+                    metaData.m_sequenceNumber = restorePoint.m_sequenceNumber;
                     return true;
                 }
             }
@@ -775,13 +767,13 @@ namespace TimeInformation
         }
 
         /// <summary>
-        /// Compare to datetimes and returns true if less than a tolerance
+        /// Returns true if two date-times are less than a tolerance apart
         /// </summary>
         /// <param name="t1">Time 1</param>
         /// <param name="t2">Time 2</param>
         /// <param name="tolerance">the tolerance </param>
         /// <returns>true if less than tolerance</returns>
-        private static bool Compare(DateTime t1, DateTime t2, TimeSpan tolerance)
+        private static bool IsWithinTolerance(DateTime t1, DateTime t2, TimeSpan tolerance)
         {
             TimeSpan diff;
             if (t1 < t2)
@@ -824,13 +816,12 @@ namespace TimeInformation
                     // previous list remains in use.
                     m_restorePoints = new List<SystemRestorePoint>();
                     //Use the marshalling class to get informations
-                    IntPtr tmp = restorePoints;
+                    IntPtr elementPointer = restorePoints;
                     for (UInt32 i = 0; i < nbRestorePoints; ++i)
                     {
-                        SystemRestorePoint info = new SystemRestorePoint();
-                        info = (SystemRestorePoint)Marshal.PtrToStructure(tmp, typeof(SystemRestorePoint));
+                        SystemRestorePoint info = (SystemRestorePoint)Marshal.PtrToStructure(elementPointer, typeof(SystemRestorePoint));
                         m_restorePoints.Add(info);
-                        tmp = (IntPtr)((long)tmp + Marshal.SizeOf(info));
+                        elementPointer = (IntPtr)((long)elementPointer + Marshal.SizeOf(info));
                     }
 
                     return true;
@@ -960,8 +951,7 @@ namespace TimeInformation
             char* errorPointer = null;
             try
             {
-                bool result = TimeConnector.createRestorePoint(description, out errorPointer);
-                if (!result)
+                if (!TimeConnector.createRestorePoint(description, out errorPointer))
                 {
                     if (errorPointer != null)
                     {
@@ -1041,10 +1031,9 @@ namespace TimeInformation
                 // call tries again.
                 if (m_shares == null || m_sharesServer != serverName)
                 {
-                    bool result = DoGetNetShares(serverName, out m_shares, out errorMessage);
-                    if (!result)
+                    if (!DoGetNetShares(serverName, out m_shares, out errorMessage))
                     {
-                        return result;
+                        return false;
                     }
                     m_sharesServer = serverName;
                 }
@@ -1114,8 +1103,8 @@ namespace TimeInformation
                 }
 
                 //Delete the array of the shares
-                void* pointerAddress2 = dataPointer;
-                TimeConnector.deleteArray(ref pointerAddress2);
+                void* sharesArrayAddress = dataPointer;
+                TimeConnector.deleteArray(ref sharesArrayAddress);
 
             }
             catch (Exception e)
@@ -1204,8 +1193,7 @@ namespace TimeInformation
         {
             char* errorPointer = null;
             
-            bool result = restoreSystem(sequenceNumber, out errorPointer);
-            if (!result)
+            if (!restoreSystem(sequenceNumber, out errorPointer))
             {
                 // The resource text is only a fallback. A native error message, when one is
                 // returned, replaces it.
