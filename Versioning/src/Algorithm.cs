@@ -67,11 +67,11 @@ namespace Versioning
             {
                 // The display name ("Significant Versions") names the class
                 // Versioning.SignificantVersionsAlgorithm of this assembly.
-                Type algorithm = Type.GetType("Versioning." + algorithmName.Replace(" ", "") + "Algorithm");
-                if (algorithm != null)
+                Type algorithmType = Type.GetType("Versioning." + algorithmName.Replace(" ", "") + "Algorithm");
+                if (algorithmType != null)
                 {
                     // we know that this exists because we test it in the configuration
-                    MethodInfo validateParameter = algorithm.GetMethod("ValidateParameter",
+                    MethodInfo validateParameter = algorithmType.GetMethod("ValidateParameter",
                         BindingFlags.Public | BindingFlags.Static);
                     // Arguments must match the static method's (name, value) signature exactly, or
                     // Invoke throws.
@@ -137,8 +137,7 @@ namespace Versioning
         {
             // This goes through the public constructor, so the clone gets its own new FileMonitor
             // and watchers.
-            Algorithm retVal = new Algorithm(m_volume, m_rules, m_exclusions);
-            return retVal;
+            return new Algorithm(m_volume, m_rules, m_exclusions);
         }
 
         /// <summary>

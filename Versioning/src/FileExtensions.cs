@@ -46,17 +46,17 @@ namespace Versioning
 						if (extKey != null)
 						{
 							// file extension name
-							string extName = extKey.GetValue("") as string;
-							if (extName != null)
+							string className = extKey.GetValue("") as string;
+							if (className != null)
 							{
 								// file extension description and icon
-								RegistryKey infoKey = classesKey.OpenSubKey(extName);
-								if (infoKey != null)
+								RegistryKey classKey = classesKey.OpenSubKey(className);
+								if (classKey != null)
 								{
 									// description
-									ext.Description = infoKey.GetValue("") as string;
+									ext.Description = classKey.GetValue("") as string;
 									// icon
-									RegistryKey iconKey = infoKey.OpenSubKey("DefaultIcon");
+									RegistryKey iconKey = classKey.OpenSubKey("DefaultIcon");
 									if (iconKey != null)
 									{
 										ext.Icon = iconKey.GetValue("") as string;

@@ -37,13 +37,13 @@ namespace Versioning
             {
                 // One watcher per include rule, because a FileSystemWatcher takes a single Filter
                 // pattern; the array stays parallel to m_rules by index.
-                m_watcher = new FileSystemWatcher[m_rules.Count];
+                m_watchers = new FileSystemWatcher[m_rules.Count];
             }
             else
             {
                 // With no rules there are no watchers, and Initialize returns at once, so this
                 // monitor never raises events.
-                m_watcher = null;
+                m_watchers = null;
             }
             m_suspended = false;
             // Initialize logs and swallows its own failures, so a monitor can be built with some
@@ -66,8 +66,8 @@ namespace Versioning
         {
             Recorder.LogMessage(Recorder.Severity.kInformational,
                 "Initialize file monitor for " + m_volume);
-            // Null rules or a terminated monitor (m_watcher set to null) leave nothing to set up.
-            if (m_rules == null || m_watcher == null)
+            // Null rules or a terminated monitor (m_watchers set to null) leave nothing to set up.
+            if (m_rules == null || m_watchers == null)
             {
                 return;
             }
@@ -79,36 +79,36 @@ namespace Versioning
                     {
                         Recorder.LogMessage(Recorder.Severity.kInformational,
                             "Setting rule " + m_rules[i]);
-                        m_watcher[i] = new FileSystemWatcher();
+                        m_watchers[i] = new FileSystemWatcher();
                         // A null volume or one starting with '*' falls back to the root of the
                         // current drive.
                         if (m_volume != null && m_volume[0] != '*')
                         {
                             // Builds "<letter>:\" from the first character, for example "d" gives
                             // "d:\".
-                            m_watcher[i].Path = m_volume[0] + @":\";
+                            m_watchers[i].Path = m_volume[0] + @":\";
                         }
                         else
                         {
-                            m_watcher[i].Path = @"\";
+                            m_watchers[i].Path = @"\";
                         }
                         // Subdirectories are included so one watcher per rule covers the whole
                         // drive tree.
-                        m_watcher[i].IncludeSubdirectories = true;
+                        m_watchers[i].IncludeSubdirectories = true;
                         // Attribute and access-time changes are not in the filter; only names and
                         // last-write times raise events.
-                        m_watcher[i].NotifyFilter = NotifyFilters.FileName |
+                        m_watchers[i].NotifyFilter = NotifyFilters.FileName |
                             NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
 
-                        m_watcher[i].Filter = m_rules[i];
+                        m_watchers[i].Filter = m_rules[i];
                         // Events stay off until every watcher is configured, then SetRaisingEvents
                         // turns them all on together.
-                        m_watcher[i].EnableRaisingEvents = false;
-                        m_watcher[i].Changed += new
+                        m_watchers[i].EnableRaisingEvents = false;
+                        m_watchers[i].Changed += new
                             FileSystemEventHandler(OnChanged);
-                        m_watcher[i].Created += new
+                        m_watchers[i].Created += new
                             FileSystemEventHandler(OnChanged);
-                        m_watcher[i].Renamed += new
+                        m_watchers[i].Renamed += new
                             RenamedEventHandler(OnRenamed);
 
                         Recorder.LogMessage(Recorder.Severity.kInformational,
@@ -181,15 +181,15 @@ namespace Versioning
                     // ends up in the catch below and is only logged.
                     for (int i = 0; i < m_rules.Count; ++i)
                     {
-                        if (m_watcher[i] != null)
+                        if (m_watchers[i] != null)
                         {
-                            m_watcher[i].EnableRaisingEvents = false;
-                            m_watcher[i] = null;
+                            m_watchers[i].EnableRaisingEvents = false;
+                            m_watchers[i] = null;
                         }
                     }
-                    // Once m_watcher is null, SetRaisingEvents and Initialize do nothing, so a
+                    // Once m_watchers is null, SetRaisingEvents and Initialize do nothing, so a
                     // terminated monitor cannot be resumed.
-                    m_watcher = null;
+                    m_watchers = null;
                     // Any handler already waiting on the lock will then find m_command null, and
                     // its exception is only logged.
                     m_command = null;
@@ -294,7 +294,7 @@ namespace Versioning
                         Command.GetFileNameFromChange(rule);
                     // Unanchored, so any name containing "~wrl", digits and one more character
                     // before "tmp" matches.
-                    Regex powerPointWordTempFile = new Regex("~wrl[0-9]*.tmp");
+                    Regex wordTempFile = new Regex("~wrl[0-9]*.tmp");
                     // "[a-f0-9]*" may match zero characters, so this matches any name containing
                     // "tmp" after at least one character; the pptx check on the old name narrows
                     // it.
@@ -308,7 +308,7 @@ namespace Versioning
                                 "OldPath is " + arguments.OldFullPath);
                     // A rename to the temporary name is reported as a change to the original file,
                     // for example "c:\x.docx Renamed" becomes "c:\x.docx Changed".
-                    if (powerPointWordTempFile.IsMatch(fileNameToCheck))
+                    if (wordTempFile.IsMatch(fileNameToCheck))
                     {
                         Recorder.LogMessage(Recorder.Severity.kInformational,
                                 "Word file temp file recognized");
@@ -354,17 +354,17 @@ namespace Versioning
             try
             {
                 // Null after Terminate, and also when no rules were given.
-                if (m_watcher == null)
+                if (m_watchers == null)
                 {
                     return;
                 }
-                // Loops over m_rules.Count, so it relies on m_watcher having been sized from
+                // Loops over m_rules.Count, so it relies on m_watchers having been sized from
                 // m_rules.
                 for (int i = 0; i < m_rules.Count; ++i)
                 {
-                    if (m_watcher[i] != null)
+                    if (m_watchers[i] != null)
                     {
-                        m_watcher[i].EnableRaisingEvents = value;
+                        m_watchers[i].EnableRaisingEvents = value;
                     }
                 }
             }
@@ -378,9 +378,9 @@ namespace Versioning
         /// <summary>
         /// Helper method - check whether or not the file is in the exclusions list.
         /// </summary>
-        /// <param name="fileName">The change: the file name, a space and the change type.</param>
+        /// <param name="change">The change: the file name, a space and the change type.</param>
         /// <returns></returns>
-        private bool IsExcluded(string fileName)
+        private bool IsExcluded(string change)
         {
             if (m_exclusions == null)
             {
@@ -390,7 +390,7 @@ namespace Versioning
             bool isExcluded = false;
             // The exclusion patterns are matched against the reduced name from
             // GetFileNameFromChange, not against the full path.
-            string fileNameToCheck = Command.GetFileNameFromChange(fileName);
+            string fileNameToCheck = Command.GetFileNameFromChange(change);
             Recorder.LogMessage(Recorder.Severity.kInformational,
                 "fileName is <" + fileNameToCheck + ">");
             foreach (string exclusion in m_exclusions)
@@ -401,9 +401,8 @@ namespace Versioning
                 Regex exclusionRegex = new Regex(regExExpression);
                 Recorder.LogMessage(Recorder.Severity.kInformational,
                     "expression is <" + regExExpression + ">");
-                // The assignment inside the condition stores the match result; the first match
-                // ends the loop.
-                if (isExcluded = exclusionRegex.IsMatch(fileNameToCheck))
+                // The first match ends the loop.
+                if (exclusionRegex.IsMatch(fileNameToCheck))
                 {
                     Recorder.LogMessage(Recorder.Severity.kInformational,
                         "File is excluded");
@@ -422,8 +421,7 @@ namespace Versioning
         /// <returns>The transformed rule.</returns>
         private string RuleToRegEx(string rule)
         {
-            string retVal = rule;
-            retVal = rule.Replace("*", ".*");
+            string retVal = rule.Replace("*", ".*");
 
             retVal = retVal.Replace(@"\", @"\\");
             retVal = retVal.Replace(@"/", @"\\");
@@ -463,7 +461,7 @@ namespace Versioning
         /// <summary>
         /// The file system watcher object.
         /// </summary>
-        private FileSystemWatcher[] m_watcher;
+        private FileSystemWatcher[] m_watchers;
 
         /// <summary>
         /// Whether the file monitor is suspended or not.

@@ -115,7 +115,7 @@ namespace Versioning
 			}
 			finally
 			{
-				MoveTempFile(backupFile, tempFile);
+				RestoreBackupAndDeleteTempFile(backupFile, tempFile);
 
 				m_mutex.ReleaseMutex();
 			}
@@ -125,7 +125,7 @@ namespace Versioning
 			Start();
 		}
 
-		private void MoveTempFile(string backupFile, string tempFile)
+		private void RestoreBackupAndDeleteTempFile(string backupFile, string tempFile)
 		{
 			try
 			{
@@ -161,14 +161,14 @@ namespace Versioning
 		private RuleSets ReadFile(string path)
 		{
 			FileStream inFile = null;
-			RuleSets rules = null;
+			RuleSets ruleSets = null;
 
 			try
 			{
 				Recorder.LogMessage(Recorder.Severity.Information, "Read configuration");
 				inFile = new FileStream(path, FileMode.Open);
 				XmlSerializer xmlSerializer = new XmlSerializer(typeof(RuleSets));
-				rules = (RuleSets)xmlSerializer.Deserialize(inFile);
+				ruleSets = (RuleSets)xmlSerializer.Deserialize(inFile);
 			}
 			catch (OutOfMemoryException)
 			{
@@ -184,7 +184,7 @@ namespace Versioning
 					inFile.Close();
 				}
 			}
-			return rules;
+			return ruleSets;
 		}
 
 		/// <summary>

@@ -77,9 +77,9 @@ namespace Versioning
 		public RuleSet Clone()
 		{
 			RuleSet result = new RuleSet();
-			result.m_name = m_name != null ? (string)m_name.Clone() : null;
-			result.m_drive = m_drive != null ? (string)m_drive.Clone() : null;
-			result.m_algorithmName = m_algorithmName != null ? (string)m_algorithmName.Clone() : null;
+			result.m_name = m_name;
+			result.m_drive = m_drive;
+			result.m_algorithmName = m_algorithmName;
 			result.m_algorithm = m_algorithm != null ? m_algorithm.Clone() : null;
 			if (m_rules != null)
 			{
@@ -163,11 +163,8 @@ namespace Versioning
 					// case-insensitively; for example "D:\docs" fails when Drive is "c".
 					if (rule.Length >= 2 && rule[1] == ':')
 					{
-						string ruleDrive = "";
-						ruleDrive += rule[0];
-						ruleDrive = ruleDrive.ToLower();
-						string drive = m_drive;
-						drive = drive.ToLower();
+						string ruleDrive = rule.Substring(0, 1).ToLower();
+						string drive = m_drive.ToLower();
 
 						if (ruleDrive != drive)
 						{
@@ -197,25 +194,25 @@ namespace Versioning
 			{
 				int index = 0;
 				invalid = true;
-				string temp = rule;
-				while ((index = temp.IndexOf('*', index)) != -1)
+				string substituted = rule;
+				while ((index = substituted.IndexOf('*', index)) != -1)
 				{
 					invalid = false;
 					if (index == 0)
 					{
-						temp = temp.Remove(index, 1);
-						temp = temp.Insert(index, @"C:\b");
+						substituted = substituted.Remove(index, 1);
+						substituted = substituted.Insert(index, @"C:\b");
 						// Skips past the inserted "C:\b" so the search resumes after it.
 						index += 3;
 					}
 					else
 					{
-						temp = temp.Remove(index, 1);
-						temp = temp.Insert(index, "b");
+						substituted = substituted.Remove(index, 1);
+						substituted = substituted.Insert(index, "b");
 					}
 					index++;
 				}
-				if (!IsValidPath(temp))
+				if (!IsValidPath(substituted))
 				{
 					invalid = true;
 				}
@@ -467,9 +464,9 @@ namespace Versioning
 				}
 				if (m_exclusions != null && m_exclusions.Count > 0)
 				{
-					foreach (string exlcusion in m_exclusions)
+					foreach (string exclusion in m_exclusions)
 					{
-						xmlWriter.WriteElementString("Exclusion", exlcusion);
+						xmlWriter.WriteElementString("Exclusion", exclusion);
 					}
 				}
 				xmlWriter.WriteEndElement();
@@ -491,8 +488,7 @@ namespace Versioning
 		private static bool IsValidPath(string path)
 		{
 			Regex regEx = new Regex(@"^(([a-zA-Z]\:)|(\\))(\\{1}|((\\{1})([^/:*?<>""|]*))+)$");
-			bool result = regEx.IsMatch(path);
-			return result;
+			return regEx.IsMatch(path);
 		}
 	}
 }

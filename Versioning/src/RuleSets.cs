@@ -86,14 +86,14 @@ namespace Versioning
            // need to crete a list of rulssets.
            try
            {
-               List<VolumeInformation> vi = null;
+               List<VolumeInformation> volumes = null;
                string error;
                bool done = false;
                // There is no retry limit. The loop waits 5 seconds after a failure with no error
                // text or with "Operation timeout". Any other error returns with nothing added.
                while (!done)
                {
-                   if (!TimeConnector.GetVolumeInformation(out vi, out error))
+                   if (!TimeConnector.GetVolumeInformation(out volumes, out error))
                    {
                        if (error != null)
                        {
@@ -110,8 +110,8 @@ namespace Versioning
                        done = true;
                    }
                }
-               if (vi == null) { return; }
-               foreach (VolumeInformation vol in vi)
+               if (volumes == null) { return; }
+               foreach (VolumeInformation vol in volumes)
                {
                    RuleSet newRuleSet = ruleSet.Clone();
                    newRuleSet.Drive = vol.m_driveLetter;

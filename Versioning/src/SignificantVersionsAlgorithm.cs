@@ -113,25 +113,25 @@ namespace Versioning
             m_inactivityPeriod = new TimeSpan(0, int.Parse(DefaultInactivityPeriod), 0);
             m_numberOfChanges = int.Parse(DefaultCheckpointNumberOfChanges);
             m_activityPeriod = new TimeSpan(0, int.Parse(DefaultActivityPeriod), 0);
-            int temp;
+            int parsed;
             if (m_parameters != null)
             {
                 if (m_parameters.ContainsKey(InactivityPeriodParameterName) &&
-                int.TryParse(m_parameters[InactivityPeriodParameterName], out temp))
+                int.TryParse(m_parameters[InactivityPeriodParameterName], out parsed))
                 {
                     // Minutes; for example "45" gives 45 minutes.
-                    m_inactivityPeriod = new TimeSpan(0, temp, 0);
+                    m_inactivityPeriod = new TimeSpan(0, parsed, 0);
                 }
                 if (m_parameters.ContainsKey(CheckpointNumberOfChangesParameterName) &&
-                    int.TryParse(m_parameters[CheckpointNumberOfChangesParameterName], out temp))
+                    int.TryParse(m_parameters[CheckpointNumberOfChangesParameterName], out parsed))
                 {
                     // Zero turns off count-based checkpoints in Execute.
-                    m_numberOfChanges = temp;
+                    m_numberOfChanges = parsed;
                 }
                 if (m_parameters.ContainsKey(ActivityPeriodParameterName) &&
-                    int.TryParse(m_parameters[ActivityPeriodParameterName], out temp))
+                    int.TryParse(m_parameters[ActivityPeriodParameterName], out parsed))
                 {
-                    m_activityPeriod = new TimeSpan(0, temp, 0);
+                    m_activityPeriod = new TimeSpan(0, parsed, 0);
                 }
             }
             // create a timer - will call the timer object every 'due time' which
