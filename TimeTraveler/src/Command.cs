@@ -272,16 +272,16 @@ namespace TimeTraveler
     /// </summary>
     public class GetMountPointCommand : Command
     {
-        private ITime m_ITime;
+        private ITime m_time;
         private int m_timeValue;
         private string m_mountPoint;
 
-        public GetMountPointCommand(ITime timeTraveler, int timeValue, MessagePublisher publisher)
+        public GetMountPointCommand(ITime time, int timeValue, MessagePublisher publisher)
             : base(TimeSpan.MinValue,
                  publisher,
                  "LogGetMountPointFail")
         {
-            m_ITime = timeTraveler;
+            m_time = time;
             m_timeValue = timeValue;
         }
 
@@ -308,9 +308,9 @@ namespace TimeTraveler
         /// </summary>
         public override void OnConnectionAbort()
         {
-            if (m_ITime != null)
+            if (m_time != null)
             {
-                m_ITime.TimeValue = m_timeValue;
+                m_time.TimeValue = m_timeValue;
             }
         }     
     }
@@ -338,8 +338,7 @@ namespace TimeTraveler
 
         public override bool Execute(TimeGatewayClient client, ref string errorMessage)
         {
-            bool volumeScheduleSet = client.AddVolumeSchedule(m_volumeName, ref m_volumeSchedule, ref errorMessage);
-            return volumeScheduleSet;
+            return client.AddVolumeSchedule(m_volumeName, ref m_volumeSchedule, ref errorMessage);
         }
     }
 
@@ -365,8 +364,7 @@ namespace TimeTraveler
 
         public override bool Execute(TimeGatewayClient client, ref string errorMessage)
         {
-            bool volumeScheduleSet = client.GetSnapshotStatistics(out m_statistics, m_drive, m_snapshotId);
-            return volumeScheduleSet;
+            return client.GetSnapshotStatistics(out m_statistics, m_drive, m_snapshotId);
         }
     }
 

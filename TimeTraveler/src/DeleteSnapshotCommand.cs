@@ -14,7 +14,7 @@ namespace TimeTraveler
             get { return m_nbDeletedSnapshots; }
         }
 
-        public DeleteSnapshotCommand(string snapshotId) : base(new TimeSpan(Int64.MinValue), null, "LogDeleteSnapshotFail")
+        public DeleteSnapshotCommand(string snapshotId) : base(TimeSpan.MinValue, null, "LogDeleteSnapshotFail")
         {
             m_snapshotId = snapshotId;
         }

@@ -60,8 +60,8 @@ namespace TimeTraveler
         /// </summary>
         public void Log(string message, TraceType traceType)
         {
-            string tempMessage = DateTime.Now.ToLongTimeString() + ": " + message;
-            EventLog.WriteEntry(m_componentName, tempMessage, EventType(traceType));
+            string entryText = DateTime.Now.ToLongTimeString() + ": " + message;
+            EventLog.WriteEntry(m_componentName, entryText, EventType(traceType));
             if (m_traceForm != null)
             {
                 m_traceForm.Trace(traceType.ToString(), message);
@@ -70,10 +70,10 @@ namespace TimeTraveler
 
         public void Log(string message, string callStack, TraceType traceType)
         {
-            string tempMessage = DateTime.Now.ToLongTimeString() + ": " + message + "\r\n";
-            tempMessage += callStack;
+            string entryText = DateTime.Now.ToLongTimeString() + ": " + message + "\r\n";
+            entryText += callStack;
             
-            EventLog.WriteEntry(m_componentName, tempMessage, EventType(traceType));
+            EventLog.WriteEntry(m_componentName, entryText, EventType(traceType));
 
             if (m_traceForm != null)
             {

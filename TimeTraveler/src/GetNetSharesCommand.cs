@@ -13,7 +13,7 @@ namespace TimeTraveler
         }
 
         public GetNetSharesCommand(MessagePublisher publisher) :
-            base(new TimeSpan(Int64.MinValue), publisher, "LogGetNetSharesFail")
+            base(TimeSpan.MinValue, publisher, "LogGetNetSharesFail")
         {
         }
 

@@ -10,7 +10,7 @@ namespace TimeTraveler
         WcfSnapshotInformation[] m_snapshots;
 
         public GetSnapshotInformationCommand(MessagePublisher publisher, string volumeName) :
-                                            base(new TimeSpan(Int64.MinValue), publisher, "LogGetSnapshotInformationFail")
+                                            base(TimeSpan.MinValue, publisher, "LogGetSnapshotInformationFail")
         {
             m_volumeName = volumeName;
         }
@@ -26,8 +26,7 @@ namespace TimeTraveler
         /// </summary>
         public override bool Execute(TimeGatewayClient client, ref string errorMessage)
         {
-            bool result = client.GetVolumeSnapshots(m_volumeName, ref m_snapshots, ref errorMessage);
-            return result;
+            return client.GetVolumeSnapshots(m_volumeName, ref m_snapshots, ref errorMessage);
         }
     }
 }

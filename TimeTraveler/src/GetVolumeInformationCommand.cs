@@ -10,7 +10,7 @@ namespace TimeTraveler
     {
         global::TimeInformation.VolumeInformation[] m_volumes;
         public GetVolumeInformationCommand(MessagePublisher publisher) :
-            base(new TimeSpan(Int64.MinValue), publisher, "LogGetVolumeInformationFail")
+            base(TimeSpan.MinValue, publisher, "LogGetVolumeInformationFail")
         {
         }
 
@@ -34,7 +34,7 @@ namespace TimeTraveler
         {
             global::TimeInformation.VolumeInformation[] volumes = null;
             bool ret = client.GetVolumeInformation(ref volumes, ref errorMessage);
-            if (true == ret)
+            if (ret)
             {
                 Volumes = volumes;
             }

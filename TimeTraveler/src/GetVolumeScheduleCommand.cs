@@ -13,7 +13,7 @@ namespace TimeTraveler
         bool m_found;
 
         public GetVolumeScheduleCommand(MessagePublisher publisher, string volumeName) :
-                                            base(new TimeSpan(Int64.MinValue), publisher, "LogGetVolumeScheduleFail")
+                                            base(TimeSpan.MinValue, publisher, "LogGetVolumeScheduleFail")
         {
             m_volumeName = volumeName;
         }

@@ -10,7 +10,7 @@ namespace TimeTraveler
     {
         string m_drive;
         public ResumeVersioningCommand(string drive, MessagePublisher publisher) :
-                                    base(new TimeSpan(Int64.MinValue), publisher, "LogResumeVersioningFail")
+                                    base(TimeSpan.MinValue, publisher, "LogResumeVersioningFail")
         {
             m_drive = drive;
         }

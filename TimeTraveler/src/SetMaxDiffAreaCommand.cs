@@ -13,7 +13,7 @@ namespace TimeTraveler
         /// unchanged.
         /// </summary>
         public SetMaxDiffAreaCommand(string volumeName, string diffAreaName, long newSize) :
-                                            base(new TimeSpan(Int64.MinValue), null, "LogSetVolumeDiffAreaFail")
+                                            base(TimeSpan.MinValue, null, "LogSetVolumeDiffAreaFail")
         {
             m_volumeName = volumeName;
             m_diffAreaName = diffAreaName;

@@ -27,21 +27,21 @@ namespace TimeTraveler
         /// <summary>
         /// The match is exact and case-sensitive; any other text, and null, gives None.
         /// </summary>
-        public static TriggerType StringToTrigger(string str)
+        public static TriggerType StringToTrigger(string triggerName)
         {
-            if (str == "UserEvent")
+            if (triggerName == "UserEvent")
             {
                 return TriggerType.UserEvent;
             }
-            if (str == "ScheduleEvent")
+            if (triggerName == "ScheduleEvent")
             {
                 return TriggerType.ScheduleEvent;
             }
-            if (str == "UserRequest")
+            if (triggerName == "UserRequest")
             {
                 return TriggerType.UserRequest;
             }
-            if (str == "SystemEvent")
+            if (triggerName == "SystemEvent")
             {
                 return TriggerType.SystemEvent;
             }

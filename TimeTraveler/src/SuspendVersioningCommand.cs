@@ -10,7 +10,7 @@ namespace TimeTraveler
     {
         string m_drive;
         public SuspendVersioningCommand(string drive, MessagePublisher publisher) :
-                                    base(new TimeSpan(Int64.MinValue), publisher, "LogSuspendVersioningFail")
+                                    base(TimeSpan.MinValue, publisher, "LogSuspendVersioningFail")
         {
             m_drive = drive;
         }

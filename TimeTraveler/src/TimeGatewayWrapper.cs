@@ -36,9 +36,9 @@ namespace TimeTraveler
             m_timeGatewayClient.Close();
         }
 
-        public string GetMountPoint(ITime ITime, int timeValue, MessagePublisher messagePublisher)
+        public string GetMountPoint(ITime time, int timeValue, MessagePublisher messagePublisher)
         {
-            GetMountPointCommand getMountPointCommand = new GetMountPointCommand(ITime, timeValue, messagePublisher);
+            GetMountPointCommand getMountPointCommand = new GetMountPointCommand(time, timeValue, messagePublisher);
 
             if (RemoteOperation(getMountPointCommand))
             {
@@ -220,28 +220,28 @@ namespace TimeTraveler
 
         public bool PopulateVolumes(ref TimeInformation.VolumeInformation[] volumes, MessagePublisher messagePublisher, out bool messagePublished)
         {
-            GetVolumeInformationCommand getInformationCommand = new GetVolumeInformationCommand(messagePublisher);
-            bool result = RemoteOperation(getInformationCommand);
-            volumes = getInformationCommand.Volumes;
-            messagePublished = getInformationCommand.MessagePublished;
+            GetVolumeInformationCommand getVolumeInformationCommand = new GetVolumeInformationCommand(messagePublisher);
+            bool result = RemoteOperation(getVolumeInformationCommand);
+            volumes = getVolumeInformationCommand.Volumes;
+            messagePublished = getVolumeInformationCommand.MessagePublished;
             return result;
         }
 
         public bool SetMaxDiffArea(String volumeName, String diffAreaName, Int64 newSize, out string errorMessage)
         {
             errorMessage = null;
-            SetMaxDiffAreaCommand address = new SetMaxDiffAreaCommand(volumeName, diffAreaName, newSize);
+            SetMaxDiffAreaCommand setMaxDiffAreaCommand = new SetMaxDiffAreaCommand(volumeName, diffAreaName, newSize);
 
-            bool result = RemoteOperation(address);
+            bool result = RemoteOperation(setMaxDiffAreaCommand);
             if (!result)
             {
-                if (address.UserMessage != null)
+                if (setMaxDiffAreaCommand.UserMessage != null)
                 {
-                    errorMessage = address.UserMessage;
+                    errorMessage = setMaxDiffAreaCommand.UserMessage;
                 }
                 else
                 {
-                    errorMessage = address.ErrorMessage;
+                    errorMessage = setMaxDiffAreaCommand.ErrorMessage;
                 }
             }
             return result;
@@ -340,54 +340,52 @@ namespace TimeTraveler
 
         public bool RemoveVolumeSchedule(String name, MessagePublisher messagePublisher)
         {
-            RemoveVolumeScheduleCommand address = new RemoveVolumeScheduleCommand(messagePublisher, name);
-            return RemoteOperation(address);
+            RemoveVolumeScheduleCommand removeVolumeScheduleCommand = new RemoveVolumeScheduleCommand(messagePublisher, name);
+            return RemoteOperation(removeVolumeScheduleCommand);
         }
         
         public bool AddVolumeSchedule(string volumeName, ref TimeInformation.VolumeSchedule volumeSchedule, MessagePublisher messagePublisher)
         {
-            AddVolumeScheduleCommand address = new AddVolumeScheduleCommand(new TimeSpan(0, 0, 15), messagePublisher, volumeName);
-            address.VolumeSchedule = volumeSchedule;
-            bool result = RemoteOperation(address);
-            return result;
+            AddVolumeScheduleCommand addVolumeScheduleCommand = new AddVolumeScheduleCommand(new TimeSpan(0, 0, 15), messagePublisher, volumeName);
+            addVolumeScheduleCommand.VolumeSchedule = volumeSchedule;
+            return RemoteOperation(addVolumeScheduleCommand);
         }
 
         public bool GetSnapshotStatistics(string drive, string snapshotId, out Dictionary<DateTime, ulong> statistics, MessagePublisher messagePublisher)
         {
             statistics = null;
-            GetSnapshotStatisticsCommand address = new GetSnapshotStatisticsCommand(messagePublisher, drive, snapshotId);
+            GetSnapshotStatisticsCommand getSnapshotStatisticsCommand = new GetSnapshotStatisticsCommand(messagePublisher, drive, snapshotId);
 
-            bool result = RemoteOperation(address);
-            statistics = address.Statistics;
+            bool result = RemoteOperation(getSnapshotStatisticsCommand);
+            statistics = getSnapshotStatisticsCommand.Statistics;
             return result;
         }
 
         public bool GetVersioningInfo(out MemoryStream stream, MessagePublisher messagePublisher)
         {
-            GetVersioningInfoCommand address = new GetVersioningInfoCommand(messagePublisher);
+            GetVersioningInfoCommand getVersioningInfoCommand = new GetVersioningInfoCommand(messagePublisher);
 
-            bool result = RemoteOperation(address);
-            stream = address.Stream;
+            bool result = RemoteOperation(getVersioningInfoCommand);
+            stream = getVersioningInfoCommand.Stream;
             return result;
         }
 
         public bool SetVersioningInfo(MemoryStream stream, MessagePublisher messagePublisher)
         {
-            SetVersioningInfoCommand address = new SetVersioningInfoCommand(stream, messagePublisher);
-            bool result = RemoteOperation(address);
-            return result;
+            SetVersioningInfoCommand setVersioningInfoCommand = new SetVersioningInfoCommand(stream, messagePublisher);
+            return RemoteOperation(setVersioningInfoCommand);
         }
 
         public void SuspendVersioning(string drive, MessagePublisher messagePublisher)
         {
-            SuspendVersioningCommand address = new SuspendVersioningCommand(drive, messagePublisher);
-            RemoteOperation(address);
+            SuspendVersioningCommand suspendVersioningCommand = new SuspendVersioningCommand(drive, messagePublisher);
+            RemoteOperation(suspendVersioningCommand);
         }
 
         public void ResumeVersioning(string drive, MessagePublisher messagePublisher)
         {
-            ResumeVersioningCommand address = new ResumeVersioningCommand(drive, messagePublisher);
-            RemoteOperation(address);
+            ResumeVersioningCommand resumeVersioningCommand = new ResumeVersioningCommand(drive, messagePublisher);
+            RemoteOperation(resumeVersioningCommand);
         }
 
         /// <summary>

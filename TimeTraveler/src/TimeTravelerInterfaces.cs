@@ -22,7 +22,7 @@ namespace TimeTraveler
     /// </summary>
     public interface MessagePublisher
     {
-        void Publish(string Message, bool error);
+        void Publish(string message, bool error);
         /// <summary>
         /// Busy(true) and Busy(false) are expected to come in pairs around a long operation.
         /// </summary>
@@ -63,10 +63,10 @@ namespace TimeTraveler
         void RestoreSystem(uint sequenceNumber);
 
         //Restore to a specific time
-        void RestoreFileOrFolder(string selection, string time, int value);
+        void RestoreFileOrFolder(string selection, string time, int pointInTimeIndex);
 
         // Compare content of a specified folder on 2 different dates
-        void CompareFileOrFolder(string selection, string time1, string time2, int value1, int value2);
+        void CompareFileOrFolder(string selection, string time1, string time2, int firstPointInTimeIndex, int secondPointInTimeIndex);
 
         //Populate time tracker (for new hard drive)
         void PopulateTimeTracker();

@@ -48,8 +48,7 @@ namespace TimeTraveler
             traceObject.m_severity = severity;
             traceObject.m_location = location;
             traceObject.m_message = message;
-            InvokeDelegate d = new InvokeDelegate(LocalTrace);
-            this.BeginInvoke(d, traceObject);
+            this.BeginInvoke(new InvokeDelegate(LocalTrace), traceObject);
         }
 
         private void LocalTrace(object arg)
