@@ -90,16 +90,15 @@ namespace TimeTraveler
       {
         // A null array keeps the current list untouched instead of clearing it.
         if (value == null) return;
-        Item[] tabItems = value;
         // Both lists are cleared together to keep them in step before reloading through AddItem.
         m_listAssociation.Clear();
         m_extensions.Clear();
-        foreach (Item c in tabItems)
+        foreach (Item item in value)
           try
           {
             // An item sharing an extension with an earlier one is dropped, so the first entry in
             // the file wins.
-            AddItem(c);
+            AddItem(item);
           }
           catch (DuplicateException)
           {
@@ -213,7 +212,7 @@ namespace TimeTraveler
     }
     public int FindItem(Item item)
     {
-      int iFind = -1;
+      int foundIndex = -1;
       lock(this)
       {
         for (int i = 0; i < m_listAssociation.Count; ++i)
@@ -223,16 +222,16 @@ namespace TimeTraveler
           if (item.m_extension == ((Item)m_listAssociation[i]).m_extension &&
             item.m_executable == ((Item)m_listAssociation[i]).m_executable)
           {
-            iFind = i; break;
+            foundIndex = i; break;
           }
         }
       }
-      return iFind;
+      return foundIndex;
     }
 
     public int FindExt(string extension)
     {
-      int iFind = -1;
+      int foundIndex = -1;
       lock(this)
       {
         for (int i = 0; i < m_listAssociation.Count; ++i)
@@ -241,12 +240,12 @@ namespace TimeTraveler
           // extension is not found inside a multi-extension item.
           if (extension == ((Item)m_listAssociation[i]).m_extension)
           {
-            iFind = i;
+            foundIndex = i;
             break;
           }
         }
       }
-      return iFind;
+      return foundIndex;
     }
 
     public void ModifyItem(int index, Item newItem)
@@ -431,19 +430,18 @@ namespace TimeTraveler
         if (result)
         {
           List<DiffProgramInfo> programs = new List<DiffProgramInfo>();
-          IntPtr _outArray = outArray;
+          IntPtr element = outArray;
 
           for (int i = 0; i < size; ++i)
           {
-            DiffProgramInfo temp = new DiffProgramInfo();
-            temp = (DiffProgramInfo)Marshal.PtrToStructure(_outArray, typeof(DiffProgramInfo));
+            DiffProgramInfo program = (DiffProgramInfo)Marshal.PtrToStructure(element, typeof(DiffProgramInfo));
 
-            programs.Add(temp);
+            programs.Add(program);
 
             // Moves to the next element by the managed size of the struct, which must equal the
             // native element size. The pointer is widened to Int64 so the arithmetic also works in
             // 64-bit processes.
-            _outArray = (IntPtr)((Int64)_outArray + (Int64)Marshal.SizeOf(temp));
+            element = (IntPtr)((Int64)element + Marshal.SizeOf(program));
           }
           // Frees the native array after every element has been copied into managed strings.
           deleteDiffPrograms(outArray, size);

@@ -34,7 +34,7 @@ namespace TimeTraveler {
         //HRESULT return values
         private const int E_FAIL = unchecked((int) 0x80004005);
         private const int E_NOTINTERFACE = unchecked((int) 0x80004002);
-        private const int S_OK = unchecked((int) 0x00000000);
+        private const int S_OK = 0;
         private const int DV_E_LINDEX = unchecked((int) 0x8004006A);
         private const int DV_E_TYMED = unchecked((int) 0x80040069);
         private const int DV_E_FORMATETC = unchecked((int) 0x80040064);
@@ -71,15 +71,15 @@ namespace TimeTraveler {
         protected IShellBrowser m_shellBrowser = null;
         protected IShellView m_shellView = null;
         private Tracer m_tracer;
-        private string _title;
+        private string m_title;
 
         /// <summary>
         /// -1 in every size field is the starting value, and the DefaultValue attributes below
         /// repeat it so the designer leaves it out of generated code.
         /// </summary>
-        private Size _minSize = new Size(-1, -1);
-        private Size _maxSize = new Size(-1, -1);
-        private Size _integralSize = new Size(-1, -1);
+        private Size m_minSize = new Size(-1, -1);
+        private Size m_maxSize = new Size(-1, -1);
+        private Size m_integralSize = new Size(-1, -1);
 
         public BandObject() {
             InitializeComponent();
@@ -99,26 +99,26 @@ namespace TimeTraveler {
 
         [Browsable(true), DefaultValue("")]
         public string Title {
-            get { return _title; }
-            set { _title = value; }
+            get { return m_title; }
+            set { m_title = value; }
         }
 
         [DefaultValue(typeof(Size), "-1,-1"), Browsable(true)]
         public Size MinSize {
-            get { return _minSize; }
-            set { _minSize = value; }
+            get { return m_minSize; }
+            set { m_minSize = value; }
         }
 
         [DefaultValue(typeof(Size), "-1,-1"), Browsable(true)]
         public Size MaxSize {
-            get { return _maxSize; }
-            set { _maxSize = value; }
+            get { return m_maxSize; }
+            set { m_maxSize = value; }
         }
 
         [DefaultValue(typeof(Size), "-1,-1"), Browsable(true)]
         public Size IntegralSize {
-            get { return _integralSize; }
-            set { _integralSize = value; }
+            get { return m_integralSize; }
+            set { m_integralSize = value; }
         }
         
         #region IDeskBand Members
@@ -209,8 +209,7 @@ namespace TimeTraveler {
         #endregion
 
         public void Navigate(String url) {
-            IntPtr nullObject = (IntPtr) 0;
-            Marshal.GetNativeVariantForObject(Explorer, nullObject);
+            Marshal.GetNativeVariantForObject(Explorer, IntPtr.Zero);
         }
 
         #region IObjectWithSite Members
@@ -265,12 +264,12 @@ namespace TimeTraveler {
                 Marshal.ThrowExceptionForHR(E_FAIL);
             }
 
-            IServiceProviderCOM oleCmdTarget = BandObjectSite as IServiceProviderCOM;
-            Guid guidNull = ExplorerGUIDs.IID_IUnknown;
+            IServiceProviderCOM serviceProvider = BandObjectSite as IServiceProviderCOM;
+            Guid iidUnknown = ExplorerGUIDs.IID_IUnknown;
 
             try {
                 // riid is passed as the service id, and the interface asked for is IUnknown.
-                oleCmdTarget.QueryService(ref riid, ref guidNull, out ppvSite);
+                serviceProvider.QueryService(ref riid, ref iidUnknown, out ppvSite);
             }
             catch (COMException e) {
                 Trace.TraceError("GetSite() failed: " + e.Message);
@@ -315,8 +314,8 @@ namespace TimeTraveler {
         }
 
         public virtual int HasFocusIO() {
-            // 1 is S_FALSE, which tells the host the band does not hold focus.
-            return (ContainsFocus ? S_OK : 1);
+            // S_FALSE tells the host the band does not hold focus.
+            return (ContainsFocus ? S_OK : (int)S.FALSE);
         }
 
         public virtual int TranslateAcceleratorIO(ref MSG msg) {
@@ -328,7 +327,7 @@ namespace TimeTraveler {
                         // The method then returns S_FALSE and the host moves focus out of the
                         // band.
                         if (SelectNextControl(ActiveControl,
-                            (Control.ModifierKeys == Keys.Shift) ? false : true, true, true, false)) {
+                            Control.ModifierKeys != Keys.Shift, true, true, false)) {
                             return S_OK;
                         }
                     }
@@ -339,7 +338,7 @@ namespace TimeTraveler {
             }
 
             // S_FALSE: the key was not handled and the host processes it itself.
-            return 1;
+            return (int)S.FALSE;
         }
 
         #endregion
@@ -358,19 +357,19 @@ namespace TimeTraveler {
                 //Get the CLSID
                 string clsid = t.GUID.ToString("B");
                 //Create the subkey
-                string subkey1 = "CLSID\\" + clsid;
-                RegistryKey rk1 = Registry.ClassesRoot.CreateSubKey(subkey1);
+                string subkey = "CLSID\\" + clsid;
+                RegistryKey clsidKey = Registry.ClassesRoot.CreateSubKey(subkey);
 
-                if (rk1 == null) {
-                    EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                if (clsidKey == null) {
+                    EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                     return;
                 }
 
                 //Create implemented categories subkey
-                subkey1 = "Implemented Categories";
-                RegistryKey rk2 = rk1.CreateSubKey(subkey1);
-                if (rk2 == null) {
-                    EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                subkey = "Implemented Categories";
+                RegistryKey categoriesKey = clsidKey.CreateSubKey(subkey);
+                if (categoriesKey == null) {
+                    EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                     Unregister(t);
                     return;
                 }
@@ -401,61 +400,61 @@ namespace TimeTraveler {
                 }
 
                 //Set Defaults of name, and helptext
-                rk1.SetValue(null, name);
+                clsidKey.SetValue(null, name);
 
                 //Menu text is the same as name.
-                rk1.SetValue("MenuText", name);
-                rk1.SetValue("HelpText", helpText);
+                clsidKey.SetValue("MenuText", name);
+                clsidKey.SetValue("HelpText", helpText);
 
-                RegistryKey rk3;
+                RegistryKey verticalCategoryKey;
                 if ((style & BandObjectStyle.Vertical) != 0) {
                     // A category is marked by an empty subkey named with its GUID; its presence is
                     // all that is written.
-                    subkey1 = "{00021493-0000-0000-C000-000000000046}";
-                    rk3 = rk2.CreateSubKey(subkey1);
-                    if (rk3 == null) {
-                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                    subkey = "{00021493-0000-0000-C000-000000000046}";
+                    verticalCategoryKey = categoriesKey.CreateSubKey(subkey);
+                    if (verticalCategoryKey == null) {
+                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                         Unregister(t);
                         return;
                     }
                 }
 
-                RegistryKey rk4;
+                RegistryKey horizontalCategoryKey;
                 if ((style & BandObjectStyle.Horizontal) != 0) {
-                    subkey1 = "{00021494-0000-0000-C000-000000000046}";
-                    rk4 = rk2.CreateSubKey(subkey1);
-                    if (rk4 == null) {
-                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                    subkey = "{00021494-0000-0000-C000-000000000046}";
+                    horizontalCategoryKey = categoriesKey.CreateSubKey(subkey);
+                    if (horizontalCategoryKey == null) {
+                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                         Unregister(t);
                         return;
                     }
                 }
 
-                RegistryKey rk5;
+                RegistryKey taskbarCategoryKey;
                 if ((style & BandObjectStyle.TaskbarToolBar) != 0) {
-                    subkey1 = "{00021492-0000-0000-C000-000000000046}";
-                    rk5 = rk2.CreateSubKey(subkey1);
-                    if (rk5 == null) {
-                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                    subkey = "{00021492-0000-0000-C000-000000000046}";
+                    taskbarCategoryKey = categoriesKey.CreateSubKey(subkey);
+                    if (taskbarCategoryKey == null) {
+                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                         Unregister(t);
                         return;
                     }
                 }
 
-                RegistryKey rk7;
+                RegistryKey toolbarKey;
                 if ((style & BandObjectStyle.ExplorerToolbar) != 0) {
-                    subkey1 = c_ieToolbarRegistryKey;
-                    rk7 = Registry.LocalMachine.CreateSubKey(subkey1);
+                    subkey = c_ieToolbarRegistryKey;
+                    toolbarKey = Registry.LocalMachine.CreateSubKey(subkey);
 
-                    if (rk7 == null) {
-                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey1), EventLogEntryType.Error);
+                    if (toolbarKey == null) {
+                        EventLog.WriteEntry(s_name, string.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogRegistryKeyFailure"), subkey), EventLogEntryType.Error);
                         Unregister(t);
                         return;
                     }
 
                     // The value name is the CLSID and its data is the display name; Unregister
                     // deletes this same value.
-                    rk7.SetValue(clsid, name);
+                    toolbarKey.SetValue(clsid, name);
                 }
             }
             catch (Exception e) {
@@ -489,15 +488,15 @@ namespace TimeTraveler {
                     style = attributes[0].Style;
                 }
 
-                RegistryKey rk7;
+                RegistryKey toolbarKey;
                 if ((style & BandObjectStyle.ExplorerToolbar) != 0) {
-                    rk7 = Registry.LocalMachine.CreateSubKey(c_ieToolbarRegistryKey);
-                    if (rk7 != null) {
+                    toolbarKey = Registry.LocalMachine.CreateSubKey(c_ieToolbarRegistryKey);
+                    if (toolbarKey != null) {
                         EventLog.WriteEntry(s_name,
                             @"Deleting SOFTWARE\Microsoft\Internet Explorer\Toolbar" + clsid);
                         // throwOnMissingValue is true, so a missing value throws. The catch below
                         // then logs it, and the success entry is not written.
-                        rk7.DeleteValue(clsid, true);
+                        toolbarKey.DeleteValue(clsid, true);
                         EventLog.WriteEntry(s_name, c_ieToolbarRegistryKey + clsid + " has been deleted");
                     } else {
                         EventLog.WriteEntry(s_name, c_ieToolbarRegistryKey + clsid + " has NOT been deleted",
@@ -521,7 +520,7 @@ namespace TimeTraveler {
 
             // On any failure the list returned holds only the paths collected before the error. If
             // there is no shell browser it is empty.
-            List<string> ret = new List<string>();
+            List<string> selectedPaths = new List<string>();
             try {
                 //Get current view
                 m_shellBrowser.QueryActiveShellView(ref m_shellView);
@@ -535,21 +534,21 @@ namespace TimeTraveler {
                     System.Runtime.InteropServices.ComTypes.IDataObject dataObject = (System.Runtime.InteropServices.ComTypes.IDataObject) Marshal.GetObjectForIUnknown(ptDataObject);
 
                     //this should work for Windows Explorer.  It will fail gracefully.
-                    FORMATETC fe = new FORMATETC();
-                    fe.cfFormat = CF_HDROP;
-                    fe.ptd = IntPtr.Zero;
-                    fe.dwAspect = DVASPECT.DVASPECT_CONTENT;
-                    fe.lindex = -1;     //all
-                    fe.tymed = TYMED.TYMED_HGLOBAL;
+                    FORMATETC format = new FORMATETC();
+                    format.cfFormat = CF_HDROP;
+                    format.ptd = IntPtr.Zero;
+                    format.dwAspect = DVASPECT.DVASPECT_CONTENT;
+                    format.lindex = -1;     //all
+                    format.tymed = TYMED.TYMED_HGLOBAL;
 
-                    STGMEDIUM se = new STGMEDIUM();
-                    int ret2 = dataObject.QueryGetData(ref fe);
-                    if (ret2 == S_OK) {
+                    STGMEDIUM medium = new STGMEDIUM();
+                    int queryResult = dataObject.QueryGetData(ref format);
+                    if (queryResult == S_OK) {
                         //if here, this is an Explorer directory selection
-                        dataObject.GetData(ref fe, out se);
+                        dataObject.GetData(ref format, out medium);
 
                         unsafe {
-                            void* ptr = (void*) se.unionmember;
+                            void* ptr = (void*) medium.unionmember;
 
                             if (ptr != null) {
                                 //DROPFILES part of clipboard format, so offset past this
@@ -568,7 +567,7 @@ namespace TimeTraveler {
                                 //we hit an empty string, which indicates the double-null.
                                 string szFile = ZenbeRix.InteropUtilities.buildStringFromChars(buffer, false);
                                 while (szFile.Length != 0) {
-                                    ret.Add(szFile);
+                                    selectedPaths.Add(szFile);
                                     currentAdr = (long)buffer;
                                     // Pointer arithmetic is in chars. For example, "C:\a.txt" has
                                     // length 8, so the pointer moves 9 chars, past the string and
@@ -581,20 +580,20 @@ namespace TimeTraveler {
                     }
                     else {
                         //didn't find an HDROP format, try another format
-                        fe.cfFormat = (short) (NativeFunctions.RegisterClipboardFormat(CFSTR_SHELLIDLIST));
-                        fe.ptd = IntPtr.Zero;
-                        fe.dwAspect = DVASPECT.DVASPECT_CONTENT;
-                        fe.lindex = -1;     //all
-                        fe.tymed = TYMED.TYMED_HGLOBAL;
+                        format.cfFormat = (short) (NativeFunctions.RegisterClipboardFormat(CFSTR_SHELLIDLIST));
+                        format.ptd = IntPtr.Zero;
+                        format.dwAspect = DVASPECT.DVASPECT_CONTENT;
+                        format.lindex = -1;     //all
+                        format.tymed = TYMED.TYMED_HGLOBAL;
 
-                        ret2 = dataObject.QueryGetData(ref fe);
-                        if (ret2 == S_OK) {
-                            dataObject.GetData(ref fe, out se);
+                        queryResult = dataObject.QueryGetData(ref format);
+                        if (queryResult == S_OK) {
+                            dataObject.GetData(ref format, out medium);
 
                             //this should be a CIDA clipboard format, with an array of PIDLs
                             //in the STGMEDIUM.
                             unsafe {
-                                void* ptr = (void*) se.unionmember;
+                                void* ptr = (void*) medium.unionmember;
 
                                 if (ptr != null) {
                                     //count of number of objects
@@ -603,16 +602,16 @@ namespace TimeTraveler {
                                     //the following IDLIST is a single directory, where the last byte
                                     //is the 'uSERIALNUM', which probably helps match IDLISTS to their
                                     //doc objects.
-                                    IntPtr selection = (IntPtr)((long)ptr + *(uint*)((long)ptr+4));
+                                    IntPtr folderPidl = (IntPtr)((long)ptr + *(uint*)((long)ptr+4));
 
-                                    //pidlFolder is the directory which the selection are in.
+                                    //folderPath is the directory which the selection are in.
                                     //use this if we don't get back a list of selected items
-                                    StringBuilder pidlFolder = new StringBuilder(32768);
+                                    StringBuilder folderPath = new StringBuilder(32768);
                                     // The folder path is resolved once and reused for any item
                                     // that gives no path of its own.
-                                    NativeFunctions.SHGetPathFromIDList(selection, pidlFolder);
+                                    NativeFunctions.SHGetPathFromIDList(folderPidl, folderPath);
 
-                                    m_tracer.Trace("selection is " + pidlFolder, "BandObject.GetViewSelection()", Tracer.TraceType.Verbose);
+                                    m_tracer.Trace("selection is " + folderPath, "BandObject.GetViewSelection()", Tracer.TraceType.Verbose);
 
                                     //first is path.length/item count, second is path to containing
                                     //folder, additional items are path to selected items.
@@ -622,19 +621,19 @@ namespace TimeTraveler {
                                         // offset is at byte (i+2)*4. With count 2, offsets are
                                         // read at bytes 8 and 12.
                                         IntPtr pidl = (IntPtr)((long)ptr + *(uint*)((long)ptr+(i+2)*4));
-                                        StringBuilder sb = new StringBuilder(32768);
-                                        NativeFunctions.SHGetPathFromIDList(pidl, sb);
+                                        StringBuilder itemPath = new StringBuilder(32768);
+                                        NativeFunctions.SHGetPathFromIDList(pidl, itemPath);
 
-                                        m_tracer.Trace("selection is " + sb, "BandObject.GetViewSelection()", Tracer.TraceType.Verbose);
-                                        if (sb.Length > 0) {
-                                            ret.Add(sb.ToString());
+                                        m_tracer.Trace("selection is " + itemPath, "BandObject.GetViewSelection()", Tracer.TraceType.Verbose);
+                                        if (itemPath.Length > 0) {
+                                            selectedPaths.Add(itemPath.ToString());
                                         }
                                         else{
                                             // An item with no file-system path is replaced by the
                                             // folder path, and only if that is non-empty. So the
                                             // list can hold the folder more than once.
-                                            if (pidlFolder.Length > 0){
-                                                ret.Add(pidlFolder.ToString());
+                                            if (folderPath.Length > 0){
+                                                selectedPaths.Add(folderPath.ToString());
                                             }
                                         }
                                     }
@@ -655,7 +654,7 @@ namespace TimeTraveler {
             catch (Exception e) {
                 m_tracer.Log(String.Format(CultureInfo.CurrentCulture, s_resources.GetString("LogGetViewSelection"), e.Message), Tracer.TraceType.Error);
             }
-            return ret;
+            return selectedPaths;
         }
 
         #region overrides
@@ -719,9 +718,9 @@ namespace TimeTraveler {
         protected static string GetInstallationPath() {
             string installLocation = "";
             try {
-                RegistryKey rkInstallDirValue = Registry.LocalMachine.OpenSubKey(c_timeTravelerRegistryKey);
-                if (rkInstallDirValue != null) {
-                    installLocation = rkInstallDirValue.GetValue(c_installDirValue) as string;
+                RegistryKey timeTravelerKey = Registry.LocalMachine.OpenSubKey(c_timeTravelerRegistryKey);
+                if (timeTravelerKey != null) {
+                    installLocation = timeTravelerKey.GetValue(c_installDirValue) as string;
                 }
                 installLocation = (installLocation == null) ? "" : installLocation;
             }

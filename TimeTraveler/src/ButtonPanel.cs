@@ -6,23 +6,19 @@ using System.Windows.Forms;
 
 namespace TimeTraveler
 {
-	// ButtonPanel
 	internal class ButtonPanel : Panel
 	{
 
-		// ButtonPanel
 		public ButtonPanel(ref Control neighbor)
 		{
 			m_neighbor = neighbor;
 		}
 
-		// AddSlave
 		public void AddSlave( ref Control slave )
 		{
 			m_slaveControls.Add( slave );
 		}
 
-		// OnPaint
 		protected override void OnPaint( PaintEventArgs arguments )
 		{
 
@@ -88,10 +84,6 @@ namespace TimeTraveler
 			if ( liveViewPictureBox != null && liveViewPictureBox.Visible ) liveViewPictureBox.Invalidate();
 			else if ( restoreButton != null && restoreButton.Visible ) restoreButton.Invalidate();
 		}
-
-		//
-		// OnPaintBackground
-		//
 
 		protected override void OnPaintBackground( PaintEventArgs pevent )
 		{

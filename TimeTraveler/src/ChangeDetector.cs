@@ -163,27 +163,27 @@ namespace TimeTraveler
 		/// </summary>
 		private DateTime[] getFileVersionTimes( ref Point[] points )
 		{
-			uint numSame = 0;
+			uint numVersions = 0;
 			DateTime last = DateTime.MinValue;
-			for ( uint dstIndex = 0; dstIndex < points.Length; ++dstIndex )
+			for ( uint pointIndex = 0; pointIndex < points.Length; ++pointIndex )
 			{
-				if (( points[ dstIndex ].m_lastModifiedTime != DateTime.MinValue ) &&
-					( points[ dstIndex ].m_lastModifiedTime != last ))
+				if (( points[ pointIndex ].m_lastModifiedTime != DateTime.MinValue ) &&
+					( points[ pointIndex ].m_lastModifiedTime != last ))
 				{
-					last = points[ dstIndex ].m_lastModifiedTime;
-					++numSame;
+					last = points[ pointIndex ].m_lastModifiedTime;
+					++numVersions;
 				}
 			}
-			DateTime[] dates = new DateTime[ numSame ];
+			DateTime[] dates = new DateTime[ numVersions ];
 			uint i = 0;
 			last = DateTime.MinValue;
-			for ( uint dstIndex = 0; dstIndex < points.Length; ++dstIndex )
+			for ( uint pointIndex = 0; pointIndex < points.Length; ++pointIndex )
 			{
-				if (( points[ dstIndex ].m_lastModifiedTime != DateTime.MinValue ) &&
-					( points[ dstIndex ].m_lastModifiedTime != last ))
+				if (( points[ pointIndex ].m_lastModifiedTime != DateTime.MinValue ) &&
+					( points[ pointIndex ].m_lastModifiedTime != last ))
 				{
-					last = points[ dstIndex ].m_lastModifiedTime;
-					dates[ i++ ] = points[ dstIndex ].m_lastModifiedTime.ToLocalTime();
+					last = points[ pointIndex ].m_lastModifiedTime;
+					dates[ i++ ] = points[ pointIndex ].m_lastModifiedTime.ToLocalTime();
 				}
 			}
 			return dates;
@@ -229,8 +229,7 @@ namespace TimeTraveler
 					string localPath = TimePath.DemanglePathFromExplorer( m_path );
 
 					// tracing
-					string msg = "Change detector is processing " + localPath;
-					Trace.TraceInformation( msg, (object)"ChangeDetector.run()"  );
+					Trace.TraceInformation( "Change detector is processing " + localPath, "ChangeDetector.run()"  );
 
 					// Returns false when interrupted by new data or on a read failure; the bar is
 					// then left untouched and the loop waits for the next signal.
@@ -281,8 +280,7 @@ namespace TimeTraveler
 						// Version?
 						if ( m_displayFileVersionTimes )
 						{
-							DateTime[] fileVersionTimes = getFileVersionTimes( ref points );
-							m_timeTravelerBar.FileVersionTimes = fileVersionTimes;
+							m_timeTravelerBar.FileVersionTimes = getFileVersionTimes( ref points );
 						}
 						else
 						{
@@ -465,14 +463,14 @@ namespace TimeTraveler
 					return false; // be sure to return as subsequent code assumes loop completion
 				}
 
-				Point test = new Point();
-				if ( !GetLastWriteTime( timelineIndex, ref localPath, ref test, false ) || !GetLastWriteTime( timelineIndex, ref localPath, ref test, true ) )
+				Point neighborPoint = new Point();
+				if ( !GetLastWriteTime( timelineIndex, ref localPath, ref neighborPoint, false ) || !GetLastWriteTime( timelineIndex, ref localPath, ref neighborPoint, true ) )
 				{
 					Trace.TraceWarning( "Failed to get creation time in ChangeDetector.ScanNewestNeighborsForChange()" );
 					return false;
 				}
 
-				if ( startPoint.m_lastModifiedTime != test.m_lastModifiedTime || startPoint.m_creationTime != test.m_creationTime )
+				if ( startPoint.m_lastModifiedTime != neighborPoint.m_lastModifiedTime || startPoint.m_creationTime != neighborPoint.m_creationTime )
 				{
 					return true;
 				}
@@ -521,7 +519,7 @@ namespace TimeTraveler
 					else
 					{
 						// Check for mid interval change
-						bool changed = false;
+						bool intervalMoved = false;
 						// Equal write and creation times at both ends treat the whole span as
 						// unchanged, so it is dropped without probing the middle.
 						if ( points[ interval.Start ].m_lastModifiedTime == points[ interval.End ].m_lastModifiedTime )
@@ -531,11 +529,11 @@ namespace TimeTraveler
 							if ( points[ interval.Start ].m_creationTime == points[ interval.End ].m_creationTime )
 							{
 								moveInterval( ref stack, ref interval );
-								changed = true;
+								intervalMoved = true;
 							}
 						}
 
-						if ( !changed )
+						if ( !intervalMoved )
 						{
 							// Otherwise the span is bisected: the upper half is pushed and the
 							// lower half processed first. A span of 0..5 gives mid 2, pushes 2..5

@@ -33,7 +33,6 @@ namespace TimeTraveler
 					source = source.Replace ('/', Path.DirectorySeparatorChar);
 					destination = destination.Replace ('/', Path.DirectorySeparatorChar);
 
-					string comparisonCommand = string.Empty;
 					Item item = null;
 
 					// The source path decides folder versus file; a missing source throws
@@ -71,7 +70,7 @@ namespace TimeTraveler
 						}
 					}
 
-					comparisonCommand = GetComparisonCommand (item, source, destination, time1, time2);
+					string comparisonCommand = GetComparisonCommand (item, source, destination, time1, time2);
 					Trace.TraceInformation ("Comparison command is " + comparisonCommand);
 					ProcessStartInfo startInfo = new ProcessStartInfo ();
 					// Without an executable, or for WinWord.exe, the command line is split at the

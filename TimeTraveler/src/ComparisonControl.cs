@@ -105,7 +105,7 @@ namespace TimeTraveler {
                                                 ++i;
                                         }
                                 }
-                                m_publisher.Publish ((string)null, false);                                 
+                                m_publisher.Publish (null, false);                                 
                                 // The last row is excluded because in a grid that allows adding
                                 // rows it is the placeholder new row, which cannot be removed.
                                 if ((m_invalidRow != -1) && (m_invalidRow < m_view.Rows.Count - 1)) {
@@ -251,13 +251,9 @@ namespace TimeTraveler {
                                                 }
                                                 else
                                                 {
-                                                        string extension = m_currentValue;
-                                                        // In this branch the edited column is the
-                                                        // executable, so m_currentValue holds the old
-                                                        // executable even though it is stored in a variable
-                                                        // named extension.
-                                                        deleteItem = new Item (Item.NormalizeExtensions ((string)m_view.CurrentRow.Cells[0].Value), extension,
-                                                                               GetCommand (extension));
+                                                        string oldExecutable = m_currentValue;
+                                                        deleteItem = new Item (Item.NormalizeExtensions ((string)m_view.CurrentRow.Cells[0].Value), oldExecutable,
+                                                                               GetCommand (oldExecutable));
                                                 }
                                                 Association.Instance.DeleteItem (deleteItem);
                                                 if (m_view.CurrentRow != null) {
@@ -282,14 +278,13 @@ namespace TimeTraveler {
                 void ButtonClick (object sender, EventArgs arguments)
                 {
                         try {
-                                OpenFileDialog ofd = new OpenFileDialog();
+                                OpenFileDialog fileDialog = new OpenFileDialog();
 
-                                if (ofd.ShowDialog() == DialogResult.OK) {
-                                        DataGridViewCell cell = m_view.CurrentCell;                    
+                                if (fileDialog.ShowDialog() == DialogResult.OK) {
                                         DataGridViewTextBoxEditingControl dataGridTextEdit = (m_view.EditingControl as DataGridViewTextBoxEditingControl);
 
                                         if (dataGridTextEdit != null) {
-                                                dataGridTextEdit.Text = ofd.FileName;
+                                                dataGridTextEdit.Text = fileDialog.FileName;
                                         }
                                 }
                         } catch (Exception e) {
@@ -309,7 +304,6 @@ namespace TimeTraveler {
                         for (int i = 0; i < association.Items.GetLength (0); i++) {
 
                                 Item item = association.Items [i];
-                                string[] row = {item.m_extension, item.m_executable};
                                 DataGridViewRow dataGridRow = new DataGridViewRow();
                                 DataGridViewTextBoxCell cell = new DataGridViewTextBoxCell ();
                                 cell.Value = item.m_extension;
@@ -420,12 +414,12 @@ namespace TimeTraveler {
                         // When editing an existing cell, only extensions newly added relative to
                         // the old value are checked for duplicates. Without this, the row's own
                         // previous extensions would be reported as already registered.
-                        string normalized = Item.NormalizeExtensions ((string)extensions);
+                        string normalized = Item.NormalizeExtensions (extensions);
                         string difference = normalized;
                         if (!string.IsNullOrEmpty (m_currentValue))
                         {
                                 string oldNormalized = Item.NormalizeExtensions (m_currentValue);
-                                difference = Item.Substract (normalized, oldNormalized);
+                                difference = Item.Subtract (normalized, oldNormalized);
                         }
 
                         if (!string.IsNullOrEmpty (difference) && Association.Instance.ContainsExtension (difference, out error)) {

@@ -317,16 +317,16 @@ namespace TimeTraveler
                         {
                             while (m_queue.Count > 0)
                             {
-                                Object obj = m_queue.Dequeue();
-                                currentQueue.Enqueue(obj);
+                                Object operation = m_queue.Dequeue();
+                                currentQueue.Enqueue(operation);
                             }
                         }
 
                         // Process all operations
                         while (currentQueue.Count > 0)
                         {
-                            Object obj = currentQueue.Dequeue();
-                            ((AsyncOperation)obj).Execute();
+                            Object operation = currentQueue.Dequeue();
+                            ((AsyncOperation)operation).Execute();
                         }
                     }
                     catch (Exception e)
@@ -416,8 +416,7 @@ namespace TimeTraveler
                 }
 
                 // Get versioning info
-                RuleSets ruleSets = null;
-                ruleSets = new RuleSets();
+                RuleSets ruleSets = new RuleSets();
 
                 MemoryStream versioningStream;
                 // Rule sets stay empty when the gateway has no versioning data. The stream is
@@ -494,7 +493,6 @@ namespace TimeTraveler
                                  Tracer.TraceType.Exception);
                     return;
                 }
-                errorMessage = null;
                 if (m_timeGateway == null)
                 {
                     m_timeGateway = new TimeGateway();
@@ -502,7 +500,7 @@ namespace TimeTraveler
                 // The snapshot is recorded as a manual trigger under the current Windows account
                 // name.
                 op.Result = m_timeGateway.CreateSnapshot(m_volumes[m_currentVolume].m_name, SnapshotInformation.TriggerType.UserRequest,
-                                                          WindowsIdentity.GetCurrent().Name.ToString(), ref errorMessage);
+                                                          WindowsIdentity.GetCurrent().Name, ref errorMessage);
                 op.ErrorMessage = errorMessage;
                 if (op.Result)
                 {
@@ -533,7 +531,6 @@ namespace TimeTraveler
                 {
                     m_timeGateway = new TimeGateway();
                 }
-                errorMessage = null;
                 op.Result = m_timeGateway.CreateRestorePoint(op.Description, ref errorMessage);
                 op.ErrorMessage = errorMessage;
                 if (op.Result)
@@ -581,7 +578,7 @@ namespace TimeTraveler
                 if (op.Result)
                 {
                     GetDataFromGateway();
-                    string statusMessage = deleted.ToString();
+                    string statusMessage;
                     if (deleted == 1)
                     {
                         statusMessage = String.Format(s_resources.GetString("SnapshotDeletedOne"), DriveLetter);

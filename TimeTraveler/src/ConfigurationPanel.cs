@@ -70,7 +70,7 @@ namespace TimeTraveler
             // earlier state.
             if((volumes == null) || (volumes.Length == 0))
             {
-                m_nbVolumesLabel.Text = String.Format(s_resources.GetString("NoVolumeLabel"));
+                m_nbVolumesLabel.Text = s_resources.GetString("NoVolumeLabel");
                 return;
             }
             if(currentVolume > volumes.Length - 1)
@@ -104,16 +104,16 @@ namespace TimeTraveler
                 m_nextButton.Enabled = true;
             }
 
-            string temp;
+            string volumeCountText;
             if (volumes.Length == 1)
             {
-                temp = s_resources.GetString("ThereIsOneVolume");
+                volumeCountText = s_resources.GetString("ThereIsOneVolume");
             }
             else
             {
-                temp = String.Format(s_resources.GetString("ThereAreVolumes"), volumes.Length);
+                volumeCountText = String.Format(s_resources.GetString("ThereAreVolumes"), volumes.Length);
             }
-            m_nbVolumesLabel.Text = temp;
+            m_nbVolumesLabel.Text = volumeCountText;
 
             // Clears any earlier status message once the drive data is shown.
             SetStatusText("", MessageState.None);
@@ -199,15 +199,14 @@ namespace TimeTraveler
                     // line stays visible.
                     if (arguments.Row == 0)
                     {
-                        Rectangle gradientRectangle = new Rectangle();
-                        gradientRectangle = rectangle;
+                        Rectangle gradientRectangle = rectangle;
                         gradientRectangle.X += 1;
                         gradientRectangle.Y += 1;
                         gradientRectangle.Height -= 1;
                         gradientRectangle.Width -= 1;
 
-                        System.Drawing.Drawing2D.LinearGradientBrush lgb = new System.Drawing.Drawing2D.LinearGradientBrush(gradientRectangle, Color.FromArgb(211, 215, 228), Color.White, 0F);
-                        graphics.FillRectangle(lgb, gradientRectangle);
+                        System.Drawing.Drawing2D.LinearGradientBrush gradientBrush = new System.Drawing.Drawing2D.LinearGradientBrush(gradientRectangle, Color.FromArgb(211, 215, 228), Color.White, 0F);
+                        graphics.FillRectangle(gradientBrush, gradientRectangle);
                     }
                 }
             }
@@ -273,7 +272,7 @@ namespace TimeTraveler
             {
                 return;
             }
-            m_messageLabel.Text = SetMessageText(m_tooltip.GetToolTip(m_messageLabel));
+            m_messageLabel.Text = FitMessageText(m_tooltip.GetToolTip(m_messageLabel));
         }
 
         public void SetStatusText(string message, MessageState state)
@@ -294,10 +293,10 @@ namespace TimeTraveler
             if (m_messageLabel == null)
             {
                 m_messageLabel = new Label();
-                m_messageLabel.Parent = m_statusStrip;
+                m_messageLabel.Parent = m_statusBar;
                 m_messageLabel.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
                 m_messageLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-                m_messageLabel.Size = new Size(m_statusStrip.Size.Width - 32, m_statusStrip.Size.Height - 3);
+                m_messageLabel.Size = new Size(m_statusBar.Size.Width - 32, m_statusBar.Size.Height - 3);
                 m_messageLabel.Padding = new Padding(6, 0, 0, 3);
                 m_messageLabel.Dock = System.Windows.Forms.DockStyle.Bottom;
             }
@@ -320,7 +319,7 @@ namespace TimeTraveler
             }
             else
             {
-                m_messageLabel.Text = SetMessageText(message);
+                m_messageLabel.Text = FitMessageText(message);
                 // The tooltip holds the full text of a truncated message and is the source used
                 // when the panel is resized.
                 if (m_messageLabel.Text.EndsWith("..."))
@@ -331,11 +330,11 @@ namespace TimeTraveler
             }
         }
 
-        private string SetMessageText(string message)
+        private string FitMessageText(string message)
         {
             // The leading spaces leave room for the status icon drawn at the left of the label.
-            string safe = "      " + message;
-            Size size = System.Windows.Forms.TextRenderer.MeasureText(safe, m_messageLabel.Font);
+            string text = "      " + message;
+            Size size = System.Windows.Forms.TextRenderer.MeasureText(text, m_messageLabel.Font);
 
             if (size.Width > m_messageLabel.Size.Width)
             {
@@ -343,15 +342,15 @@ namespace TimeTraveler
                 // 16-pixel "..." leave 260 pixels for text.
                 int maxWidth = m_messageLabel.Width - 24 - System.Windows.Forms.TextRenderer.MeasureText("...", m_messageLabel.Font).Width;
 
-                while (size.Width > maxWidth && safe.Length >= 2)
+                while (size.Width > maxWidth && text.Length >= 2)
                 {
                     // Two characters are removed per step until the text fits, or none is left.
-                    safe = safe.Remove(safe.Length - 2);
-                    size = System.Windows.Forms.TextRenderer.MeasureText(safe, m_messageLabel.Font);
+                    text = text.Remove(text.Length - 2);
+                    size = System.Windows.Forms.TextRenderer.MeasureText(text, m_messageLabel.Font);
                 }
-                safe += "...";
+                text += "...";
             }
-            return safe;
+            return text;
         }
 
         protected override void Dispose(bool disposing)
@@ -366,16 +365,16 @@ namespace TimeTraveler
         {
             this.Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
            
-            m_statusStrip = new System.Windows.Forms.StatusBar();
-            this.Controls.Add(m_statusStrip);
+            m_statusBar = new System.Windows.Forms.StatusBar();
+            this.Controls.Add(m_statusBar);
 
             //
-            // m_statusStrip
+            // m_statusBar
             // 
-            m_statusStrip.Dock = System.Windows.Forms.DockStyle.Bottom;
+            m_statusBar.Dock = System.Windows.Forms.DockStyle.Bottom;
 
-            m_statusStrip.ForeColor = Color.Black;
-            m_statusStrip.SizingGrip = false;
+            m_statusBar.ForeColor = Color.Black;
+            m_statusBar.SizingGrip = false;
           
 
             m_panel = new System.Windows.Forms.TableLayoutPanel();
@@ -467,7 +466,7 @@ namespace TimeTraveler
         string m_resourceName;
         string m_title;
         private static System.ComponentModel.ComponentResourceManager s_resources = new System.ComponentModel.ComponentResourceManager(typeof(TimeTraveler));
-        private StatusBar m_statusStrip;
+        private StatusBar m_statusBar;
         private TableLayoutPanel m_panel;
         private TableLayoutPanel m_subPanel;
         private Button m_previousButton;

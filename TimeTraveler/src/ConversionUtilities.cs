@@ -12,44 +12,42 @@ namespace TimeTraveler
             pointsInTime = new DateTime[source.Count - 1];
             for (int i = 0; i < source.Count - 1; i++)
             {
-                pointsInTime[i] = (DateTime)source[(int)i];
+                pointsInTime[i] = (DateTime)source[i];
             }
         }
 
         /// <summary>
         /// Returns the scaled value and unit name, plus the unit's size in bytes. For example,
-        /// 3145728 gives 3.0, "MB" and 1048576. Any other unit name leaves unit at 1.
+        /// 3145728 gives 3.0, "MB" and 1048576. Any other unit name leaves bytesPerUnit at 1.
         /// </summary>
-        public static void FormatSize(double size, out double unitSize, out string sunit, out double unit)
+        public static void FormatSize(double size, out double unitSize, out string unitName, out double bytesPerUnit)
         {
-            unitSize = 0.0;
-            sunit = "Bytes";
-            unit = 1;
+            bytesPerUnit = 1;
             
-            FormatSize(size, out unitSize, out sunit);
+            FormatSize(size, out unitSize, out unitName);
 
-            switch (sunit)
+            switch (unitName)
             {
                 case "Bytes":
-                    unit = System.Math.Pow(1024, 0);
+                    bytesPerUnit = System.Math.Pow(1024, 0);
                     break;
                 case "KB":
-                    unit = System.Math.Pow(1024, 1);
+                    bytesPerUnit = System.Math.Pow(1024, 1);
                     break;
                 case "MB":
-                    unit = System.Math.Pow(1024, 2);
+                    bytesPerUnit = System.Math.Pow(1024, 2);
                     break;
                 case "GB":
-                    unit = System.Math.Pow(1024, 3);
+                    bytesPerUnit = System.Math.Pow(1024, 3);
                     break;
                 case "TB":
-                    unit = System.Math.Pow(1024, 4);
+                    bytesPerUnit = System.Math.Pow(1024, 4);
                     break;
                 case "PB":
-                    unit = System.Math.Pow(1024, 5);
+                    bytesPerUnit = System.Math.Pow(1024, 5);
                     break;
                 case "EB":
-                    unit = System.Math.Pow(1024, 6);
+                    bytesPerUnit = System.Math.Pow(1024, 6);
                     break;
             }
         }

@@ -30,22 +30,22 @@ namespace TimeTraveler
                 DpiScale dpiScale = new DpiScale(graphics);
                 if (focused)
                 {
-                    Rectangle r = rectangle;
-                    r.Height /= 2;
-                    LinearGradientBrush brush = new LinearGradientBrush(r,
+                    Rectangle topHalf = rectangle;
+                    topHalf.Height /= 2;
+                    LinearGradientBrush topBrush = new LinearGradientBrush(topHalf,
                         Color.FromArgb(213, 220, 238), lightColor, 270.0F);
                     // Fills the whole rectangle; the bottom brush then paints over the lower part.
-                    graphics.FillRectangle(brush, rectangle);
-                    brush.Dispose();
+                    graphics.FillRectangle(topBrush, rectangle);
+                    topBrush.Dispose();
 
-                    Rectangle r2 = rectangle;
-                    r2.Y = r.Bottom;
+                    Rectangle bottomHalf = rectangle;
+                    bottomHalf.Y = topHalf.Bottom;
                     // For example, at height 21 the top half is 10 px, and the bottom part starts
                     // at 10 and is 12 px tall, ending one pixel past the rectangle.
-                    r2.Height = rectangle.Height - r.Height + 1;
-                    LinearGradientBrush bottomBrush = new LinearGradientBrush(r2,
+                    bottomHalf.Height = rectangle.Height - topHalf.Height + 1;
+                    LinearGradientBrush bottomBrush = new LinearGradientBrush(bottomHalf,
                         Color.FromArgb(213, 220, 238), lightColor, 90.0F);
-                    graphics.FillRectangle(bottomBrush, r2);
+                    graphics.FillRectangle(bottomBrush, bottomHalf);
                     bottomBrush.Dispose();
                 }
                 else

@@ -41,8 +41,7 @@ namespace TimeTraveler
 		/// </summary>
 		private void ShowTimeTraveler()
 		{
-			bool autoLoad = AutoLoad.AutoLoadEnabled ();
-			if (autoLoad && ExplorerPlugIn.IsWindowsExplorer (ref explorer))
+			if (AutoLoad.AutoLoadEnabled () && ExplorerPlugIn.IsWindowsExplorer (ref explorer))
 			{
 				bool visible = true;
 				TimeTraveler bar = TimeTraveler.GetBarFromExplorer (explorer);
@@ -126,11 +125,10 @@ namespace TimeTraveler
 			// Browser Helper Objects.
 			string guidString = t.GUID.ToString ("B");
 
-			RegistryKey localMachine = Registry.LocalMachine;
 			// Creating the key under HKLM is what registers the hook as a browser helper; this
 			// needs write access to the machine hive, so registration must run elevated.
-			RegistryKey bhoKeys = localMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects\\" + guidString);
-			bhoKeys.Close ();
+			RegistryKey bhoKey = Registry.LocalMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects\\" + guidString);
+			bhoKey.Close ();
 		}
 
 		[SuppressMessage ("Microsoft.Security", "CA2122:DoNotIndirectlyExposeMethodsWithLinkDemands", Justification="Unregistration is done once when the plugIn is built (and doesn't require full trust).")]
@@ -142,11 +140,9 @@ namespace TimeTraveler
 		{
 			string guidString = t.GUID.ToString ("B");
 
-			RegistryKey localMachine = Registry.LocalMachine;
-
 			// CreateSubKey opens the parent key, creating it if absent, so the delete below always
 			// has a key to work on.
-			using (RegistryKey bhoKey = localMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects"))
+			using (RegistryKey bhoKey = Registry.LocalMachine.CreateSubKey ("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Browser Helper Objects"))
 			// With throwOnMissingSubKey false, unregistering twice or without prior registration
 			// does nothing instead of throwing.
 			bhoKey.DeleteSubKey (guidString, false);

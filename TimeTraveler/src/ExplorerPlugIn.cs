@@ -82,7 +82,7 @@ namespace TimeTraveler
             }
 
             // Get the current color of the background
-            if (s_explorerBackgroupColor == 0)
+            if (s_explorerBackgroundColor == 0)
             {
                 // The original color is read only once, before any tint is applied, so a restore
                 // never picks up the tint. A black background reads as 0 and takes the bail-out
@@ -92,7 +92,7 @@ namespace TimeTraveler
                 {
                     // Static, so this first value is shared by all later calls and by every
                     // Explorer window.
-                    s_explorerBackgroupColor = currentColor;
+                    s_explorerBackgroundColor = currentColor;
                 }
                 else
                 {
@@ -102,7 +102,7 @@ namespace TimeTraveler
             }
             // The original color is the default, so inThePast false restores it. A failed
             // system-color lookup in the past also falls back to it.
-            IntPtr color = new IntPtr(s_explorerBackgroupColor);
+            IntPtr color = new IntPtr(s_explorerBackgroundColor);
 
             // Change the background color, if we are in the past
             if (inThePast)
@@ -166,23 +166,22 @@ namespace TimeTraveler
         {
             // FullName is the path of the hosting executable; only its file name is compared,
             // case-insensitively.
-            string fullName = explorer.FullName;
-            string lowerName = fullName.ToLower();
+            string lowerName = explorer.FullName.ToLower();
 
             // Get the file name
-            int i = lowerName.LastIndexOf('/');
-            int j = lowerName.LastIndexOf('\\');
+            int lastSlash = lowerName.LastIndexOf('/');
+            int lastBackslash = lowerName.LastIndexOf('\\');
             string fileName;
             // Either separator is accepted. With neither present both indexes are -1, and
             // Substring(0) keeps the whole name. For example, "C:\Windows\Explorer.EXE" gives
             // "explorer.exe".
-            if (i > j)
+            if (lastSlash > lastBackslash)
             {
-                fileName = lowerName.Substring(i + 1);
+                fileName = lowerName.Substring(lastSlash + 1);
             }
             else
             {
-                fileName = lowerName.Substring(j + 1);
+                fileName = lowerName.Substring(lastBackslash + 1);
             }
 
             // Is it Windows Explorer?
@@ -262,7 +261,7 @@ namespace TimeTraveler
         /// <summary>
         /// Zero means the original color has not been captured yet.
         /// </summary>
-        private static int s_explorerBackgroupColor;
+        private static int s_explorerBackgroundColor;
         private static Dictionary<string,Win32SystemColors> s_systemColorMapping;
     }
 }

@@ -204,8 +204,7 @@ namespace TimeTraveler
                     String[] listEntries = new String[2];
                     listEntries[0] = entry.Key;
                     listEntries[1] = entry.Value.Description;
-                    ListViewItem item = null;
-                    item = new ListViewItem(listEntries);
+                    ListViewItem item = new ListViewItem(listEntries);
                     m_list.Items.Add(item);
                 }
             }
@@ -214,16 +213,16 @@ namespace TimeTraveler
         // Comparer class to sort the list entries
         private class ListViewItemComparer : System.Collections.IComparer
         {
-            private int m_col;
+            private int m_column;
             private SortOrder m_order;
 
             public ListViewItemComparer()
             {
-                m_col = 0;
+                m_column = 0;
             }
             public ListViewItemComparer(int column, SortOrder order)
             {
-                m_col = column;
+                m_column = column;
                 m_order = order;
             }
             public int Compare(
@@ -232,11 +231,11 @@ namespace TimeTraveler
             {
                 if (m_order == SortOrder.Ascending)
                 {
-                    return String.Compare(((ListViewItem)x).SubItems[m_col].Text, ((ListViewItem)y).SubItems[m_col].Text);
+                    return String.Compare(((ListViewItem)x).SubItems[m_column].Text, ((ListViewItem)y).SubItems[m_column].Text);
                 }
                 else
                 {
-                    return String.Compare(((ListViewItem)y).SubItems[m_col].Text, ((ListViewItem)x).SubItems[m_col].Text);
+                    return String.Compare(((ListViewItem)y).SubItems[m_column].Text, ((ListViewItem)x).SubItems[m_column].Text);
                 }
             }
         }
@@ -245,6 +244,5 @@ namespace TimeTraveler
         private int m_sortedOnColumn;
         private Tracer m_tracer;
         private static ComponentResourceManager s_resources = new ComponentResourceManager(typeof(TimeTraveler));
-        private static ComponentResourceManager m_resources = new ComponentResourceManager(typeof(TimeTraveler));
     }
 }

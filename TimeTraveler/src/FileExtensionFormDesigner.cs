@@ -58,8 +58,8 @@ namespace TimeTraveler
             this.m_list.View = View.Details;
 
             // Set up columns
-            this.m_list.Columns.Add(m_resources.GetString("Name"), 140);
-            this.m_list.Columns.Add(m_resources.GetString("Description"), 467);
+            this.m_list.Columns.Add(s_resources.GetString("Name"), 140);
+            this.m_list.Columns.Add(s_resources.GetString("Description"), 467);
             this.m_list.Sorting = SortOrder.Ascending;
             this.m_list.MultiSelect = true;
             //
@@ -96,8 +96,8 @@ namespace TimeTraveler
             this.MinimumSize = this.ClientSize;
             this.SizeGripStyle = SizeGripStyle.Hide;
             this.Name = "FileExtensionForm";
-            this.Text = m_resources.GetString("FileExtensionFormTitle");
-            this.Icon = (Icon)m_resources.GetObject("TimeTravelerWindowIcon");
+            this.Text = s_resources.GetString("FileExtensionFormTitle");
+            this.Icon = (Icon)s_resources.GetObject("TimeTravelerWindowIcon");
             this.Font = new Font("Segoe UI", 9, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.m_panel.ResumeLayout(false);
             

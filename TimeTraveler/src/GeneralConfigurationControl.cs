@@ -32,7 +32,7 @@ namespace TimeTraveler
 		/// created first in the constructor.
 		/// </summary>
 		private Tracer m_tracer;	// ensure the tracer is instantiated after resource manager
-		private Color s_lineGray = Color.FromArgb (204, 204, 204);
+		private Color m_lineGray = Color.FromArgb (204, 204, 204);
 
 		public GeneralConfigurationControl (TraceForm traceForm, ITimeTraveler iTimeTraveler, MessagePublisher publisher)
 		{
@@ -50,7 +50,7 @@ namespace TimeTraveler
 			m_panel.Paint += new PaintEventHandler (PanelPaint);
 			// Subscribing after InitializeComponent means setting the initial Checked value from
 			// AutoLoadEnabled does not fire a toggle.
-			m_autoLoadBox.CheckedChanged += new EventHandler (AutoLoadBoCheckedChanged);
+			m_autoLoadBox.CheckedChanged += new EventHandler (AutoLoadBoxCheckedChanged);
 			m_activationButton.Click += new EventHandler (ActivationButtonClick);
 
 			ZenbeRix.ActivationState state;
@@ -126,7 +126,7 @@ namespace TimeTraveler
 				DpiScale dpi = new DpiScale (g);
 
 				Rectangle bounds = m_panel.ClientRectangle;
-				using (Pen pen = new Pen (s_lineGray, 0.0f))
+				using (Pen pen = new Pen (m_lineGray, 0.0f))
 				{
 					pen.Alignment = PenAlignment.Outset;
 					pen.DashStyle = DashStyle.Solid;
@@ -159,7 +159,7 @@ namespace TimeTraveler
 		}
 
 		[SuppressMessage ("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification="Exceptions displayed with trace form or message box.")]
-		private void AutoLoadBoCheckedChanged (object sender, EventArgs arguments)
+		private void AutoLoadBoxCheckedChanged (object sender, EventArgs arguments)
 		{
 			try
 			{

@@ -41,62 +41,62 @@ namespace TimeTraveler
 
 			ZedGraph.GraphPane graphPane = m_graphControl.GraphPane;
 			ZedGraph.PointPairList pointPairList = new ZedGraph.PointPairList();
-			double minSize = double.MaxValue;
-			string unitString = "";
+			double minUnitBytes = double.MaxValue;
+			string axisUnit = "";
 			foreach (KeyValuePair<DateTime, ulong> pair in m_data) {
-				double sizeDouble;
-				string sizeString;
-				double size;
-				ConversionUtilities.FormatSize((double)pair.Value, out sizeDouble, out sizeString, out size);
+				double scaledSize;
+				string unitName;
+				double unitBytes;
+				ConversionUtilities.FormatSize(pair.Value, out scaledSize, out unitName, out unitBytes);
 				// The smallest divisor over all readings sets the one unit for the axis. With no
-				// data, minSize stays double.MaxValue and the unit stays empty.
-				if (size < minSize) {
-					minSize = size;
-					unitString = sizeString;
+				// data, minUnitBytes stays double.MaxValue and the unit stays empty.
+				if (unitBytes < minUnitBytes) {
+					minUnitBytes = unitBytes;
+					axisUnit = unitName;
 				}
 			}
-			double size2 = 0;
+			double scaledValue = 0;
 			foreach (KeyValuePair<DateTime, ulong> pair in m_data) {
 				if (pair.Value != ulong.MaxValue) {
 					// Times are OLE Automation dates, as the Date axis expects.
 					double time = pair.Key.ToOADate();
-					size2 = pair.Value / minSize;
-					pointPairList.Add(time, size2);
+					scaledValue = pair.Value / minUnitBytes;
+					pointPairList.Add(time, scaledValue);
 				}
 			}
 			// A single reading is repeated at the current time so a line appears. This is skipped
-			// when that reading is zero or equal to ulong.MaxValue, since size2 stays 0.
-			if (m_data.Count == 1 && size2 != 0) // add the future data point
+			// when that reading is zero or equal to ulong.MaxValue, since scaledValue stays 0.
+			if (m_data.Count == 1 && scaledValue != 0) // add the future data point
 			{
 				double time = DateTime.Now.ToOADate();
-				pointPairList.Add(time, size2);
+				pointPairList.Add(time, scaledValue);
 			}
 			graphPane.Title.Text = "Shadow Copy of ";
 			graphPane.Title.Text += timeId;
 
 			graphPane.XAxis.Title.Text = "Time";
 			graphPane.YAxis.Title.Text = "Size (";
-			graphPane.YAxis.Title.Text += unitString;
+			graphPane.YAxis.Title.Text += axisUnit;
 			graphPane.YAxis.Title.Text += ")";
-			string format = CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern;
+			string dateFormat = CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern;
 			// Only the first run of 'y' is removed, with one separator before it. "M/d/yyyy"
 			// becomes "M/d", but "yyyy-MM-dd" keeps its leading dash as "-MM-dd".
-			int index = format.IndexOf('y'); // just remove the year part
+			int index = dateFormat.IndexOf('y'); // just remove the year part
 			if (index != -1) {
 				// and extra separators
 				if (index > 0
-					&& !char.IsLetter(format[index - 1])
-					&& format[index - 1] != ' ') {
+					&& !char.IsLetter(dateFormat[index - 1])
+					&& dateFormat[index - 1] != ' ') {
 					index--;
 				}
 				int end = index + 1;
-				while (end < format.Length && format[end] == 'y') {
+				while (end < dateFormat.Length && dateFormat[end] == 'y') {
 					end++;
 				}
-				format = format.Remove(index, end - index);
+				dateFormat = dateFormat.Remove(index, end - index);
 			}
-			string format2 = CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern;
-			graphPane.XAxis.Scale.Format = format + " " + format2;
+			string timeFormat = CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern;
+			graphPane.XAxis.Scale.Format = dateFormat + " " + timeFormat;
 
 			graphPane.Legend.IsVisible = false;
 

@@ -42,8 +42,7 @@ namespace TimeTraveler
         public static string[] ParseExtensions(string extensions)
         {            
             char[] separators = {',', ' ', '\t'};
-            string[] tokens = extensions.Split(separators);
-            return tokens;
+            return extensions.Split(separators);
         }
 
         /// <summary>
@@ -73,27 +72,27 @@ namespace TimeTraveler
         }
 
         /// <summary>
-        /// Returns the tokens of s1 not found in s2, comma-joined. The match is case-sensitive and
+        /// Returns the tokens of extensions not found in excludedExtensions, comma-joined. The match is case-sensitive and
         /// exact, e.g. ("a,b c", "b") gives "a,c".
         /// </summary>
-        public static string Substract(string s1, string s2)
+        public static string Subtract(string extensions, string excludedExtensions)
         {
-            string[] s1_table = ParseExtensions(s1);
+            string[] tokens = ParseExtensions(extensions);
 
-            string[] s2_table = ParseExtensions(s2);
+            string[] excludedTokens = ParseExtensions(excludedExtensions);
 
-            List<string> stemp = new List<string>();
+            List<string> remainingTokens = new List<string>();
 
-            foreach (string s1_token in s1_table)
+            foreach (string token in tokens)
             {
-                if (s1_token.Length != 0 && Array.IndexOf(s2_table, s1_token) < 0)
+                if (token.Length != 0 && Array.IndexOf(excludedTokens, token) < 0)
                 {
-                    stemp.Add(s1_token);
+                    remainingTokens.Add(token);
                 }
             }
 
             string result = string.Empty;
-            foreach (string s in stemp)
+            foreach (string s in remainingTokens)
             {
                 if (result.Length != 0)
                     result += ",";

@@ -121,13 +121,12 @@ namespace TimeTraveler
 
 		public static string NormalizePath(string path)
 		{
-			string hpath = path.Replace('\\', '/');
-			return hpath.ToLowerInvariant();
+			return path.Replace('\\', '/').ToLowerInvariant();
 		}
 
 		static public string ComputeHistoryPath(string url, string mountPoint)
         {
-            string hpath = mountPoint;
+            string historyPath = mountPoint;
 
             url = DemanglePathFromExplorer(url);
 
@@ -135,24 +134,24 @@ namespace TimeTraveler
 
             // Ensures a separator so the appended relative path does not fuse with the mount
             // point's last name.
-            if (hpath[hpath.Length - 1] != '\\' && hpath[hpath.Length - 1] != '/')
-                hpath += '/';
+            if (historyPath[historyPath.Length - 1] != '\\' && historyPath[historyPath.Length - 1] != '/')
+                historyPath += '/';
 
             if (url.Contains(c_historyMarker))
             {
 				// /c:/timeTraveler/@GMT-2004.11.08-17.28.56/
-				// hpath -> c:/timeTraveler
-				int lastIndex = url.IndexOf(c_historyMarker, 0, url.Length);		// find the start of the time stamp
+				// historyPath -> c:/timeTraveler
+				int markerIndex = url.IndexOf(c_historyMarker, 0, url.Length);		// find the start of the time stamp
 				// The 24 skips the fixed-width marker and timestamp, as in
 				// "@GMT-2004.11.08-17.28.56", plus 1 for the separator after it, so only the part
 				// below the snapshot root is appended to the mount point.
-				if (url.Length > lastIndex + 24 + 1)								// if this is longer than the timestamp
-					hpath += url.Substring(lastIndex + 24 + 1);						// manage the append
+				if (url.Length > markerIndex + 24 + 1)								// if this is longer than the timestamp
+					historyPath += url.Substring(markerIndex + 24 + 1);						// manage the append
 			}
 			else
 			{
 				string localPath = url;
-				string hostName = "";
+				string shareName = "";
 
 				bool treatAsLocal = false;
 
@@ -169,19 +168,19 @@ namespace TimeTraveler
 				}
 				if (!success)
 				{
-					hostName = localPath;
+					shareName = localPath;
 
 					int first = localPath.IndexOf(@"/");
 					if (first == -1)
 						first = localPath.IndexOf(@"\");
 
-					// A position of 0 means "no host part", so the whole string stays as hostName
+					// A position of 0 means "no host part", so the whole string stays as shareName
 					// only if it starts with a separator or has none.
 					if (first == -1 || first == localPath.Length - 1)						// if there's no slashes or the last char is slash (so next is zero length), then there is no real local path
 						first = 0;
 
 					if (first != 0)
-						hostName = localPath.Substring(0, first);
+						shareName = localPath.Substring(0, first);
 
 					treatAsLocal = true;
 				}
@@ -194,24 +193,24 @@ namespace TimeTraveler
 						string[] localSegments = uri.Segments;
 						if (localSegments.Length > 1)
 						{
-							hostName = DemanglePathFromExplorer(localSegments[1]);
-							hostName = hostName.TrimEnd('\\');
-							hostName = hostName.TrimEnd('/');
+							shareName = DemanglePathFromExplorer(localSegments[1]);
+							shareName = shareName.TrimEnd('\\');
+							shareName = shareName.TrimEnd('/');
 						}
 
 						treatAsLocal = true;
 					}
 				}
 
-				if (treatAsLocal && hostName.Length > 0)
+				if (treatAsLocal && shareName.Length > 0)
 				{
 					SortedList shares = null;
 
-					if (m_timeGateway.GetNetShares(ref shares, null) && shares.ContainsKey(hostName))
+					if (m_timeGateway.GetNetShares(ref shares, null) && shares.ContainsKey(shareName))
 					{
 						// Swaps the share name for its local folder so the path can be located
 						// inside the snapshot.
-						localPath = new Regex(Regex.Escape(hostName)).Replace(localPath, match => (string)shares[hostName], 1);
+						localPath = new Regex(Regex.Escape(shareName)).Replace(localPath, match => (string)shares[shareName], 1);
 
 						localPath = localPath.Replace(@"\/", @"/");
 						localPath = localPath.TrimStart('/');
@@ -226,14 +225,14 @@ namespace TimeTraveler
 						localPath = localPath.Substring(3);							// if there is a disk designator, trash it since it's useless with history
 				}
 
-				hpath += localPath;
+				historyPath += localPath;
 			}
 
 			// Falls back to the deepest folder that exists in the snapshot, since later parts may
 			// not have existed at that time.
-			hpath = RemoveUnexistentComponents(hpath);
+			historyPath = RemoveUnexistentComponents(historyPath);
 
-            return hpath;
+            return historyPath;
         }
 
 		static public string GetDriveFromUncUri(ref Uri uri)
@@ -247,16 +246,16 @@ namespace TimeTraveler
 				string[] localSegments = uri.Segments;
 				if (localSegments.Length > 1)
 				{
-					string hostName = DemanglePathFromExplorer(localSegments[1]);
+					string shareName = DemanglePathFromExplorer(localSegments[1]);
 
 					// Segments keep their trailing '/', which would stop the share lookup from
 					// matching.
-					if (hostName.EndsWith("/"))
-						hostName = hostName.TrimEnd('/');
+					if (shareName.EndsWith("/"))
+						shareName = shareName.TrimEnd('/');
 
-					if (shares.ContainsKey(hostName))
+					if (shares.ContainsKey(shareName))
 					{
-						drive = Path.GetPathRoot((string)shares[hostName]);
+						drive = Path.GetPathRoot((string)shares[shareName]);
 						drive = drive.Replace("\\", "");							// I don't know why GetPathRoot 
 						drive = drive.Replace("/", "");								// isn't returning just the root
 						drive = drive.Replace(":", "");								// without characters - is this a bug?
@@ -426,7 +425,7 @@ namespace TimeTraveler
 					}
 					else
 					{
-						if (host.ToLowerInvariant() == "localhost".ToLowerInvariant())
+						if (host.ToLowerInvariant() == "localhost")
 						{
 							//source points to a share on local machine
 							return true;
@@ -487,25 +486,25 @@ namespace TimeTraveler
 				int index = path.IndexOf(c_historyMarker);
 				// The snapshot segment ends at the first separator of either kind; with none,
 				// nothing remains below it and "" is returned.
-				int index2 = path.IndexOf('\\', index);
-				int index3 = path.IndexOf('/', index);
+				int backslashIndex = path.IndexOf('\\', index);
+				int separatorIndex = path.IndexOf('/', index);
 
-				if (index2 == -1 && index3 == -1)
+				if (backslashIndex == -1 && separatorIndex == -1)
 					return "";
 
-				if (index2 != -1)
+				if (backslashIndex != -1)
 				{
-					if (index3 == -1)
-						index3 = index2;
+					if (separatorIndex == -1)
+						separatorIndex = backslashIndex;
 					else
-						index3 = index2 < index3 ? index2 : index3;
+						separatorIndex = backslashIndex < separatorIndex ? backslashIndex : separatorIndex;
 				}
 				else
 				{
-					if (index3 == -1)
+					if (separatorIndex == -1)
 						return "";
 				}
-				result = path.Substring(index3 + 1);
+				result = path.Substring(separatorIndex + 1);
 			}
 
             return result;
@@ -609,8 +608,7 @@ namespace TimeTraveler
             if (displayedPath[indexClose - 1] != ':')
                 return displayedPath;
 
-            string result = displayedPath.Substring(indexOpen + 1, 2);
-            return result;
+            return displayedPath.Substring(indexOpen + 1, 2);
         }
 
         public static bool IsDrive(string path)
@@ -706,9 +704,9 @@ namespace TimeTraveler
 				if (m_mountPoint != null)
 				{
 					string normalizedMountPoint = NormalizePath(m_mountPoint);
-					string normalizedPtoA = NormalizePath(pathToActualize);
+					string normalizedPath = NormalizePath(pathToActualize);
 
-					int found = normalizedPtoA.IndexOf(normalizedMountPoint);
+					int found = normalizedPath.IndexOf(normalizedMountPoint);
 					path = pathToActualize;
 					
 					if (found != -1)
@@ -727,8 +725,7 @@ namespace TimeTraveler
 							// Nothing below the mount point means the path is the snapshot root,
 							// so the first three characters of the mount point, like "c:\", are
 							// returned.
-							result = m_mountPoint.Substring(0, 3);
-							return result;
+							return m_mountPoint.Substring(0, 3);
 						}
 					}
 				}
@@ -809,7 +806,7 @@ namespace TimeTraveler
 						// Assumes a DWORD value; another stored type makes this cast throw, which
 						// is logged, and the default stays true.
 						int autoLoad = (int)val;
-						autoLoadEnabled = (autoLoad == 1) ? true : false;
+						autoLoadEnabled = autoLoad == 1;
 					}
 				}
 			}

@@ -21,7 +21,7 @@ namespace TimeTraveler
         /// </summary>
         private System.ComponentModel.IContainer components = null;
 
-        private Label m_message;
+        private Label m_messageLabel;
         private ProgressBar m_progressBar;
 
         protected override void Dispose(bool disposing)
@@ -42,7 +42,7 @@ namespace TimeTraveler
         {
             this.m_progressBar = new ProgressBar();
 
-            m_message = new System.Windows.Forms.Label();
+            m_messageLabel = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // progressBar
             m_progressBar.Location = new Point(12, 35);
@@ -53,13 +53,13 @@ namespace TimeTraveler
 
             this.m_progressBar.BackColor = SystemColors.ControlLightLight;
             
-            this.m_message.Location = new System.Drawing.Point(10, 10);
-            this.m_message.Name = "m_message";
-            this.m_message.Size = new System.Drawing.Size(100, 23);
-            this.m_message.TabIndex = 0;
-            this.m_message.Text = message;
-            this.m_message.AutoSize = true;
-            this.m_message.BackColor = SystemColors.ControlLightLight;
+            this.m_messageLabel.Location = new System.Drawing.Point(10, 10);
+            this.m_messageLabel.Name = "m_message";
+            this.m_messageLabel.Size = new System.Drawing.Size(100, 23);
+            this.m_messageLabel.TabIndex = 0;
+            this.m_messageLabel.Text = message;
+            this.m_messageLabel.AutoSize = true;
+            this.m_messageLabel.BackColor = SystemColors.ControlLightLight;
             // ProgressForm
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -68,7 +68,7 @@ namespace TimeTraveler
             ControlBox = false;
             this.BackColor = SystemColors.ControlLightLight;
             this.ClientSize = new System.Drawing.Size(width, 80);
-            this.Controls.Add(this.m_message);
+            this.Controls.Add(this.m_messageLabel);
             this.Text = s_resources.GetString("TimeTraveler");
             this.Controls.Add(this.m_progressBar);
             this.Name = "ProgressForm";

@@ -55,7 +55,6 @@ namespace TimeTraveler
                                 result.m_result = true;
                                 result.m_message = string.Format (s_resources.GetString("FileRestoreSucceeded"), TimePath.FileType (m_source));
                         } else if (errorMessage != null) {
-                                result.m_result = false;
                                 result.m_message = InteropUtilities.buildStringFromChars (errorMessage, false);
                                 void* voidErrorMessage = errorMessage;
                                 deleteBOTLArray (ref voidErrorMessage);                 
@@ -73,7 +72,6 @@ namespace TimeTraveler
                                 result.m_result = true;
                                 result.m_message = string.Format (s_resources.GetString("FileRestoreSucceeded"), TimePath.FileType (m_source));
                         } else if (errorMessage != null) {
-                                result.m_result = false;
                                 result.m_message = InteropUtilities.buildStringFromChars (errorMessage, false);
                                 void* voidErrorMessage = errorMessage;
                                 deleteBOTLArray (ref voidErrorMessage);                 
@@ -94,11 +92,11 @@ namespace TimeTraveler
 
                         try {
                                 char[] delimiterChars = { '/', '\\' };
-                                string[] temp = m_destination.Split (delimiterChars);
+                                string[] pathParts = m_destination.Split (delimiterChars);
                                 string directoryName = string.Empty;
 
-                                for (int i = 0; i < temp.Length - 1; ++i) {
-                                        directoryName += temp [i];
+                                for (int i = 0; i < pathParts.Length - 1; ++i) {
+                                        directoryName += pathParts [i];
                                         if (i > 0 && !Directory.Exists (directoryName)) {
                                                 Directory.CreateDirectory (directoryName);
                                         }

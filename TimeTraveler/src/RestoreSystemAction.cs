@@ -18,8 +18,6 @@ namespace TimeTraveler
         static RestoreSystemAction()
         {
             s_resources = new System.ComponentModel.ComponentResourceManager(typeof(TimeTraveler));
-            m_timeGateway = null;
-
             m_timeGateway = new TimeGateway();
         }
 
@@ -48,7 +46,7 @@ namespace TimeTraveler
             // restore fails.
             result.m_result = m_timeGateway.RestoreSystem(m_sequenceNumber, ref message);
 
-            if(result.m_result == false)
+            if(!result.m_result)
             {
                 // Fall back to the generic resource text when the gateway gave no reason, so the
                 // error box still has a message.
@@ -74,7 +72,7 @@ namespace TimeTraveler
             // WorkerDoRestoreSystem stores a WorkerResult on every path that returns normally.
             WorkerResult result = (WorkerResult)arguments.Result;
 
-            if(result.m_result == true)
+            if(result.m_result)
             {
                 SystemManagement.Reboot();
             }
@@ -91,10 +89,10 @@ namespace TimeTraveler
         public string AsyncRun()
         {
             // No is the default button, so pressing Enter does not start a restore.
-            DialogResult buttondResult = MessageBox.Show(s_resources.GetString("ConfirmSystemRestore"), s_resources.GetString("ProductName"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
-            string safeMessage = null;
+            DialogResult answer = MessageBox.Show(s_resources.GetString("ConfirmSystemRestore"), s_resources.GetString("ProductName"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+            string statusMessage = null;
 
-            if(buttondResult == DialogResult.Yes)
+            if(answer == DialogResult.Yes)
             {
                 BackgroundWorker worker = new BackgroundWorker();
 
@@ -102,10 +100,10 @@ namespace TimeTraveler
                 worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RunWorkerRestoreSystemCompleted);
                 worker.RunWorkerAsync();
 
-                safeMessage = String.Format(s_resources.GetString("PreparingToRestore"));
+                statusMessage = s_resources.GetString("PreparingToRestore");
             }
             // Null when the user declines; otherwise a status text to show while the worker runs.
-            return safeMessage;
+            return statusMessage;
         }
         #endregion
 

@@ -90,11 +90,11 @@ namespace TimeTraveler
                         // radial gradient so the centre is light.
                         if (m_hovered && !pressed)
                         {
-                                System.Drawing.Drawing2D.PathGradientBrush bush = new System.Drawing.Drawing2D.PathGradientBrush (graphicsPath);
-                                bush.CenterPoint = new PointF ((ClientRectangle.Left + ClientRectangle.Right) / 2, (ClientRectangle.Top + ClientRectangle.Bottom) / 2);
-                                bush.CenterColor = buttonColor;
-                                bush.SurroundColors = new Color[1] { neighborColor };
-                                fill = bush;
+                                System.Drawing.Drawing2D.PathGradientBrush hoverBrush = new System.Drawing.Drawing2D.PathGradientBrush (graphicsPath);
+                                hoverBrush.CenterPoint = new PointF ((ClientRectangle.Left + ClientRectangle.Right) / 2, (ClientRectangle.Top + ClientRectangle.Bottom) / 2);
+                                hoverBrush.CenterColor = buttonColor;
+                                hoverBrush.SurroundColors = new Color[1] { neighborColor };
+                                fill = hoverBrush;
                         }
                         else if (!m_hovered)
                         {
@@ -102,11 +102,11 @@ namespace TimeTraveler
                         }
                         else
                         {
-                                System.Drawing.Drawing2D.PathGradientBrush gradientBrush = new System.Drawing.Drawing2D.PathGradientBrush(graphicsPath);
-                                gradientBrush.CenterPoint = new PointF((ClientRectangle.Left + ClientRectangle.Right) / 2, (ClientRectangle.Top + ClientRectangle.Bottom) / 2);
-                                gradientBrush.CenterColor = neighborColor;
-                                gradientBrush.SurroundColors = new Color[1] { buttonColor };
-                                fill = gradientBrush; 
+                                System.Drawing.Drawing2D.PathGradientBrush pressedBrush = new System.Drawing.Drawing2D.PathGradientBrush(graphicsPath);
+                                pressedBrush.CenterPoint = new PointF((ClientRectangle.Left + ClientRectangle.Right) / 2, (ClientRectangle.Top + ClientRectangle.Bottom) / 2);
+                                pressedBrush.CenterColor = neighborColor;
+                                pressedBrush.SurroundColors = new Color[1] { buttonColor };
+                                fill = pressedBrush; 
                         }
 
                         graphics.FillEllipse(fill, rectangle);

@@ -18,9 +18,6 @@ namespace TimeTraveler
         //
         private const Int64 c_maxMinuteFrequency = (60 * 24);   // 1 day
         private const Int64 c_maxHourFrequency = (24 * 7);      // 7 days
-        /// <summary>
-        /// Matches the daily control's fixed Maximum of 30 set in CreateScheduleDetailsForDaily.
-        /// </summary>
         private const Int64 c_maxDailyFrequency = 30;           // 1 month
 
         //
@@ -116,8 +113,8 @@ namespace TimeTraveler
             m_startAtDailyDateTimePicker.ValueChanged   += new System.EventHandler(SetApplyButton);
 
             // Both details panels share one painter, which draws their grey border.
-            m_detailsLayout.Paint       += new PaintEventHandler(ManageFlowLayoutPanelPaint);
-            m_detailsDailyLayout.Paint  += new PaintEventHandler(ManageFlowLayoutPanelPaint);
+            m_detailsLayout.Paint       += new PaintEventHandler(DetailsLayoutPaint);
+            m_detailsDailyLayout.Paint  += new PaintEventHandler(DetailsLayoutPaint);
         }
         # endregion Constructors
 
@@ -378,7 +375,7 @@ namespace TimeTraveler
                 // Check the initial schedule
                 //
                 TimeInformation.VolumeSchedule volumeSchedule;
-                bool havevolumeSchedule = m_ivolume.GetVolumeSchedule(
+                bool haveVolumeSchedule = m_ivolume.GetVolumeSchedule(
                     out volumeSchedule);
 
                 //
@@ -420,7 +417,7 @@ namespace TimeTraveler
 
                 // Verify that current does not equal pending
                 //
-                if (havevolumeSchedule)
+                if (haveVolumeSchedule)
                 {
                     // An unchanged schedule is reported as an informational message, not an error,
                     // and no operation is started.
@@ -549,11 +546,11 @@ namespace TimeTraveler
         # region Graphical support functions
 
         /// <summary>
-        /// Draws a line around the flow layout panel
+        /// Draws a line around the details layout panel
         /// </summary>
         /// <param name="sender">Sender object reference</param>
         /// <param name="arguments">Variables with drawing information</param>
-        private void ManageFlowLayoutPanelPaint(
+        private void DetailsLayoutPaint(
             object sender,
             PaintEventArgs arguments)
         {
@@ -970,7 +967,7 @@ namespace TimeTraveler
             this.m_runEveryDailyLabel.Text = s_resources.GetString("ScheduleRunEveryLabel");
             this.m_runEveryDailyLabel.AutoSize = true;
             this.m_runEveryDailyNumericUpDown.Minimum = 1;
-            this.m_runEveryDailyNumericUpDown.Maximum = 30;
+            this.m_runEveryDailyNumericUpDown.Maximum = c_maxDailyFrequency;
             this.m_runEveryDailyNumericUpDown.Size = new System.Drawing.Size(42, 30);
             this.m_runEveryDailyNumericUpDown.Margin = new System.Windows.Forms.Padding(4, 5, 0, 0);
             this.m_runEveryDailyNumericUpDown.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
@@ -995,7 +992,7 @@ namespace TimeTraveler
 
             // The maximum must be set before ShowScheduleData assigns the value, because the clamp
             // there reads this maximum. That allows 1440 minutes, one day.
-            m_runEveryNumericUpDown.Maximum = (Decimal)c_maxMinuteFrequency;
+            m_runEveryNumericUpDown.Maximum = c_maxMinuteFrequency;
             ShowScheduleHeader(true);
             ShowScheduleDetails(true);
             ShowScheduleData("Minutes");
@@ -1010,7 +1007,7 @@ namespace TimeTraveler
 
             // Up to 168 hours, seven days. Switching from Minutes to Hourly clamps any larger
             // value shown.
-            m_runEveryNumericUpDown.Maximum = (Decimal)c_maxHourFrequency;
+            m_runEveryNumericUpDown.Maximum = c_maxHourFrequency;
             ShowScheduleHeader(true);
             ShowScheduleDetails(true);
             ShowScheduleData("Hourly");            
@@ -1166,9 +1163,9 @@ namespace TimeTraveler
             // throws.
             everyFrequency = (everyFrequency == 0) ? 1 : everyFrequency;
             everyFrequency =
-              ((Decimal)(everyFrequency) > m_runEveryNumericUpDown.Maximum) ? (Int64)m_runEveryNumericUpDown.Maximum : everyFrequency;
+              (everyFrequency > m_runEveryNumericUpDown.Maximum) ? (Int64)m_runEveryNumericUpDown.Maximum : everyFrequency;
 
-            m_runEveryNumericUpDown.Value = (Decimal)(everyFrequency);
+            m_runEveryNumericUpDown.Value = everyFrequency;
 
             if (period  == "Minutes")
             {
@@ -1209,10 +1206,10 @@ namespace TimeTraveler
                 // Same clamp as the minute and hourly path, but against the daily control's fixed
                 // maximum of 30.
                 everyFrequency =
-                  ((Decimal)(everyFrequency) > this.m_runEveryDailyNumericUpDown.Maximum) ? (Int64)m_runEveryDailyNumericUpDown.Maximum : everyFrequency;
-                m_runEveryDailyNumericUpDown.Value = (Decimal)(everyFrequency);
+                  (everyFrequency > this.m_runEveryDailyNumericUpDown.Maximum) ? (Int64)m_runEveryDailyNumericUpDown.Maximum : everyFrequency;
+                m_runEveryDailyNumericUpDown.Value = everyFrequency;
 
-                if ((Decimal)(m_pendingSchedule.m_frequency) > m_runEveryDailyNumericUpDown.Maximum)
+                if (m_pendingSchedule.m_frequency > m_runEveryDailyNumericUpDown.Maximum)
                 {
                     m_runEveryDailyNumericUpDown.Value = m_runEveryDailyNumericUpDown.Maximum;
                 }                

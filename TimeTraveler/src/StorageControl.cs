@@ -27,7 +27,7 @@ namespace TimeTraveler
     /// </summary>
     private Label[] m_configureTableLabels = new Label[13];
 
-    private Label m_configureTableErrorIcon = new Label();
+    private Label m_configureTableStatusIcon = new Label();
 
     private System.Windows.Forms.TableLayoutPanel m_panel;
 
@@ -62,12 +62,12 @@ namespace TimeTraveler
     ulong m_previousNumberOfShadowCopies;
 
     // Data to check change values
-    private long m_beginNumberOfShadowCopies;
+    private long m_beginMaxStorageSize;
     /// <summary>
     /// Unit last loaded from the volume; together with the number above it decides whether Apply is
     /// enabled.
     /// </summary>
-    private string m_beginTypeOfShadowCopies;
+    private string m_beginMaxStorageUnit;
         
     public StorageControl(IVolume ivolume, MessagePublisher messagePublisher, TraceForm traceForm)
     {
@@ -76,8 +76,8 @@ namespace TimeTraveler
         m_tracer = new Tracer(s_resources.GetString("ProductName"), traceForm);
 
         m_previousNumberOfShadowCopies = 0;
-        m_beginNumberOfShadowCopies = 0;
-        m_beginTypeOfShadowCopies = "GB";
+        m_beginMaxStorageSize = 0;
+        m_beginMaxStorageUnit = "GB";
 
         InitializeComponent();
         m_applyButton.Click += new System.EventHandler(this.ApplyButtonClick);
@@ -94,12 +94,12 @@ namespace TimeTraveler
     {
         // Clears the ok icon left from a previous successful change so it only shows until the
         // next refresh.
-        m_configureTableErrorIcon.Image = null;
+        m_configureTableStatusIcon.Image = null;
 
         // Update the table statistic values
         double adjustedSize;
         string unit;
-        m_configureTableLabels[1].Text = ConversionUtilities.FormatSize(((double)volume.m_volumeSize),
+        m_configureTableLabels[1].Text = ConversionUtilities.FormatSize(volume.m_volumeSize,
                                                                         out adjustedSize,
                                                                         out unit);
         // Data is what remains after free space and the space allocated to shadow copies are taken
@@ -109,16 +109,16 @@ namespace TimeTraveler
                                                                                  - volume.m_allocatedForShadowCopiesSize)),
                                                                         out adjustedSize,
                                                                         out unit);
-        m_configureTableLabels[5].Text = ConversionUtilities.FormatSize(((double)volume.m_freeSpaceAvailable),
+        m_configureTableLabels[5].Text = ConversionUtilities.FormatSize(volume.m_freeSpaceAvailable,
                                                                         out adjustedSize,
                                                                         out unit);
         // adjustedSize or unit is actually used here. 
-        if ((long)volume.m_maxForShadowCopiesSize == (-1)) {
+        if (volume.m_maxForShadowCopiesSize == -1) {
           // A max size of -1 means unbounded; it is shown as -1 in the editor, which is why the
           // editor's minimum is -1.
           adjustedSize = (-1);
         } else {
-          ConversionUtilities.FormatSize(((double)volume.m_maxForShadowCopiesSize),
+          ConversionUtilities.FormatSize(volume.m_maxForShadowCopiesSize,
                                              out adjustedSize,
                                              out unit);
         }
@@ -129,7 +129,7 @@ namespace TimeTraveler
         // Setting the editor's value above raises ValueChanged before this baseline is updated, so
         // the Apply state is settled only by the line that disables the button at the end of this
         // method.
-        m_beginNumberOfShadowCopies = (long)adjustedSize;
+        m_beginMaxStorageSize = (long)adjustedSize;
 
         if (adjustedSize == (-1)) {
             m_unboundLabel.Visible = true;
@@ -141,10 +141,10 @@ namespace TimeTraveler
         SetMaximumStorageUnit(unit);
 
 
-        m_configureTableLabels[7].Text = ConversionUtilities.FormatSize(((double)volume.m_allocatedForShadowCopiesSize),
+        m_configureTableLabels[7].Text = ConversionUtilities.FormatSize(volume.m_allocatedForShadowCopiesSize,
                                                                         out adjustedSize,
                                                                         out unit);
-        m_configureTableLabels[9].Text = ConversionUtilities.FormatSize(((double)volume.m_occupiedByShadowCopiesSize),
+        m_configureTableLabels[9].Text = ConversionUtilities.FormatSize(volume.m_occupiedByShadowCopiesSize,
                                                                         out adjustedSize,
                                                                         out unit);
         m_configureTableLabels[11].Text = volume.m_numberOfShadowCopies.ToString();
@@ -162,19 +162,19 @@ namespace TimeTraveler
                                    System.EventArgs arguments)
     {
         try {
-            TimeInformation.VolumeInformation vi;
-            m_ivolume.GetVolumeInformation(out vi);
+            TimeInformation.VolumeInformation volume;
+            m_ivolume.GetVolumeInformation(out volume);
 
-            double ids;
+            double currentMaxSize;
 
             string unit;
 
             // The current limit is read again from the volume rather than the baseline, so a
             // change made elsewhere since the last refresh is compared against correctly.
-            ConversionUtilities.FormatSize(((double)vi.m_maxForShadowCopiesSize),
-                                           out ids, out unit);
-            if (((m_sizeControl.Value == -1) && ((m_sizeControl.Value) != (long)ids)) ||
-                ((m_sizeControl.Value != (long)ids) || unit != (string)m_unitDomainUpDown.SelectedItem)) {
+            ConversionUtilities.FormatSize(volume.m_maxForShadowCopiesSize,
+                                           out currentMaxSize, out unit);
+            if (((m_sizeControl.Value == -1) && ((m_sizeControl.Value) != (long)currentMaxSize)) ||
+                ((m_sizeControl.Value != (long)currentMaxSize) || unit != (string)m_unitDomainUpDown.SelectedItem)) {
                 // Busy is reported here; on a declined warning it is followed by a cleared
                 // message, otherwise the completion publishes the result.
                 m_messagePublisher.Busy(true);
@@ -185,7 +185,7 @@ namespace TimeTraveler
 
                 // Show a warning dialog
                 if (bytesSize != -1 &&
-                    bytesSize < (long)vi.m_allocatedForShadowCopiesSize) {
+                    bytesSize < (long)volume.m_allocatedForShadowCopiesSize) {
                     // Lowering the limit below the space already allocated can make existing
                     // snapshots be removed, so the user must confirm.
                     string warningMessage = s_resources.GetString("ConfigureMaxStorageWarnring");
@@ -201,7 +201,7 @@ namespace TimeTraveler
                     }
                 }
 
-                SetMaxDiffArea(vi);
+                SetMaxDiffArea(volume);
                 m_applyButton.Enabled = false;
             }
         } catch (Exception e) {
@@ -270,7 +270,7 @@ namespace TimeTraveler
             m_applyButton = new System.Windows.Forms.Button();
             m_panel.Controls.Add(m_applyButton, 2, 8);
             m_applyButton.Location = new Point(525, 105);
-            m_applyButton.Anchor = ((AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Right));
+            m_applyButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             m_applyButton.Margin = new Padding(0, 0, 14, 12);
             m_applyButton.Name = "m_applyButton";
             m_applyButton.TabIndex = 0;
@@ -280,13 +280,13 @@ namespace TimeTraveler
             m_applyButton.Enabled = false;
 
             m_panel.Margin = new Padding(3, 6, 3, 3);
-            m_panel.Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Left)); 
+            m_panel.Anchor = AnchorStyles.Top | AnchorStyles.Left; 
 
             for (uint i = 0; i < 7 * 2; i += 2) {
                 m_configureTableLabels[i] = new Label();
                 int index = (int)i / 2;
                 m_panel.Controls.Add(m_configureTableLabels[i], 0, index);
-                m_configureTableLabels[i].Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Right));
+                m_configureTableLabels[i].Anchor = AnchorStyles.Top | AnchorStyles.Right;
                 m_configureTableLabels[i].AutoSize = true;
                 m_configureTableLabels[i].TextAlign = ContentAlignment.TopRight;
                 m_configureTableLabels[i].Text = m_fixedLabels[i / 2];
@@ -295,7 +295,7 @@ namespace TimeTraveler
                 if (i != 6 * 2) {
                     m_configureTableLabels[i + 1] = new Label();
                     m_panel.Controls.Add(m_configureTableLabels[i + 1], 1, index);
-                    m_configureTableLabels[i + 1].Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Left));
+                    m_configureTableLabels[i + 1].Anchor = AnchorStyles.Top | AnchorStyles.Left;
                     m_configureTableLabels[i + 1].AutoSize = true;
                     m_configureTableLabels[i + 1].TextAlign = ContentAlignment.TopLeft;
                     m_configureTableLabels[i + 1].Margin = new Padding(0, 2, 0, 0);
@@ -347,9 +347,9 @@ namespace TimeTraveler
             m_unboundLabel.Margin = new Padding(3, 5, 3, 3);
             m_unboundLabel.Visible = false;
 
-            m_configureTableErrorIcon.Parent = m_subPanel;
-            m_configureTableErrorIcon.ClientSize = new System.Drawing.Size(25, 25);
-            m_configureTableErrorIcon.Anchor = AnchorStyles.Right;
+            m_configureTableStatusIcon.Parent = m_subPanel;
+            m_configureTableStatusIcon.ClientSize = new System.Drawing.Size(25, 25);
+            m_configureTableStatusIcon.Anchor = AnchorStyles.Right;
         }
 
     /// <summary>
@@ -378,7 +378,7 @@ namespace TimeTraveler
     private void UnitTextChanged(object sender,
                                  System.EventArgs arguments)
     {
-        string unit = (string)m_unitDomainUpDown.Text;
+        string unit = m_unitDomainUpDown.Text;
 
         if (CheckChangedValues((long)m_sizeControl.Value, unit)) {
             m_applyButton.Enabled = true;
@@ -390,12 +390,12 @@ namespace TimeTraveler
     /// <summary>
     /// Check values changed or not
     /// </summary>
-    /// <param name="numShadow"></param>
+    /// <param name="size"></param>
     /// <param name="unit"></param>
     /// <returns></returns>
-    private bool CheckChangedValues(long numShadow, string unit) {
+    private bool CheckChangedValues(long size, string unit) {
         // Apply is enabled when either the number or the unit differs from what was last loaded.
-        if ((numShadow != m_beginNumberOfShadowCopies) || (unit != m_beginTypeOfShadowCopies)) {
+        if ((size != m_beginMaxStorageSize) || (unit != m_beginMaxStorageUnit)) {
             return true;
         } else {
             return false;
@@ -425,7 +425,7 @@ namespace TimeTraveler
         // The unit picker stays disabled until the first refresh has selected a unit.
         m_unitDomainUpDown.Enabled = true;
         // An unrecognised unit leaves the selection unchanged but still becomes the baseline.
-        m_beginTypeOfShadowCopies = unit;
+        m_beginMaxStorageUnit = unit;
     }
 
     /// <summary>
@@ -434,15 +434,15 @@ namespace TimeTraveler
     /// <param name="volume"></param>
     private void SetMaxDiffArea(TimeInformation.VolumeInformation volume)
     {
-        double ids;
+        double currentMaxSize;
         string unit = "";
-        ConversionUtilities.FormatSize(((double)volume.m_maxForShadowCopiesSize),
-                                       out ids,
+        ConversionUtilities.FormatSize(volume.m_maxForShadowCopiesSize,
+                                       out currentMaxSize,
                                        out unit);
 
         // Rechecks against the volume's current limit so an unchanged value starts no operation.
-        if (((m_sizeControl.Value == (-1)) && (ids != (-1))) 
-            || ((m_sizeControl.Value != (int)ids) 
+        if (((m_sizeControl.Value == (-1)) && (currentMaxSize != (-1))) 
+            || ((m_sizeControl.Value != (int)currentMaxSize) 
             || ((string)m_unitDomainUpDown.SelectedItem != unit))) {
             m_applyButton.Enabled = false;
             long value = ConversionUtilities.ToBytes((long)m_sizeControl.Value,
@@ -459,7 +459,7 @@ namespace TimeTraveler
             // on another thread.
             m_ivolume.SetMaxDiffArea(op);
         } else {
-            m_configureTableErrorIcon.Image = null;
+            m_configureTableStatusIcon.Image = null;
         }
 
     }
@@ -497,7 +497,7 @@ namespace TimeTraveler
             m_applyButton.Enabled = false;
             if (op.Result) {
 
-                m_configureTableErrorIcon.Image = (Bitmap)s_resources.GetObject("ok_25x25");
+                m_configureTableStatusIcon.Image = (Bitmap)s_resources.GetObject("ok_25x25");
                 TimeInformation.VolumeInformation volume;
                 m_ivolume.GetVolumeInformation(out volume);
                 ulong newNumberOfShadowCopies = volume.m_numberOfShadowCopies;

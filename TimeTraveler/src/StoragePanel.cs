@@ -163,24 +163,23 @@ namespace TimeTraveler
             // control's Name.
             try
             {
-                Graphics args = arguments.Graphics;
+                Graphics graphics = arguments.Graphics;
                 // Created from the first paint's Graphics and then kept. Until then DpiScaleX and
                 // DpiScaleY return unscaled values.
                 if (m_dpiScale == null)
                 {
-                    m_dpiScale = new DpiScale(args);
+                    m_dpiScale = new DpiScale(graphics);
                 }
 
                 // Reset on every paint so legend rows stack from the first slot again. Each drawn
                 // segment moves the next row down one text height.
                 m_nbLegendEntries = 0;
                 Rectangle region = this.ClientRectangle;
-                Brush backgroundBrush = new SolidBrush(Color.FromArgb(211, 215, 228));
-                backgroundBrush = Brushes.White;
-                args.FillRectangle(backgroundBrush, region);
-                Pen penBlack = new Pen(new SolidBrush(Color.FromArgb(145, 145, 145)));
+                Brush backgroundBrush = Brushes.White;
+                graphics.FillRectangle(backgroundBrush, region);
+                Pen edgePen = new Pen(new SolidBrush(Color.FromArgb(145, 145, 145)));
 
-                args.DrawLine(penBlack, region.Location, new Point(region.Left, region.Bottom));
+                graphics.DrawLine(edgePen, region.Location, new Point(region.Left, region.Bottom));
                 // The bar is 70 px wide (DPI scaled) and 70% of the panel height. For example, a
                 // 300 px tall panel gives a 210 px bar.
                 Size graphicSize = new Size(DpiScaleX(70), (int)(0.7f * region.Height));
@@ -279,12 +278,12 @@ namespace TimeTraveler
 
                 // Draw order also sets legend order, because each drawn segment adds one legend
                 // row.
-                DrawRectangle(rectangles[0], Color.CornflowerBlue, ref args, graphicSize);
-                DrawRectangle(rectangles[1], Color.Yellow, ref args, graphicSize);
-                DrawRectangle(rectangles[2], Color.Lavender, ref args, graphicSize);
-                DrawRectangle(rectangles[3], Color.Lime, ref args, graphicSize);
+                DrawRectangle(rectangles[0], Color.CornflowerBlue, ref graphics, graphicSize);
+                DrawRectangle(rectangles[1], Color.Yellow, ref graphics, graphicSize);
+                DrawRectangle(rectangles[2], Color.Lavender, ref graphics, graphicSize);
+                DrawRectangle(rectangles[3], Color.Lime, ref graphics, graphicSize);
                 // Markers come last because they read the finished segment rectangles.
-                DrawMarkerLines(ref rectangles, ref args, graphicSize);
+                DrawMarkerLines(ref rectangles, ref graphics, graphicSize);
             }
             catch (OutOfMemoryException)
             {
@@ -308,7 +307,7 @@ namespace TimeTraveler
             }
 
             int borderSize = 1;
-            Pen bluePen = new Pen(Brushes.Black, borderSize);
+            Pen outlinePen = new Pen(Brushes.Black, borderSize);
             SolidBrush fill = new SolidBrush(color);
 
             // The upper piece runs from the top down to a wave near 17 px. The lower piece runs
@@ -316,43 +315,43 @@ namespace TimeTraveler
             // break.
             if (rectangle.discontinuous)
             {
-                System.Drawing.Drawing2D.GraphicsPath freeSpace = new System.Drawing.Drawing2D.GraphicsPath();
-                freeSpace.AddLine(rectangle.rectangle.X, rectangle.rectangle.Y,
+                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
+                path.AddLine(rectangle.rectangle.X, rectangle.rectangle.Y,
                                   rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(17));
-                freeSpace.AddBezier(rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(17),
+                path.AddBezier(rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(17),
                                      rectangle.rectangle.X + (int)(0.25 * rectangle.rectangle.Width), rectangle.rectangle.Y + DpiScaleY(4),
                                      rectangle.rectangle.X + (int)(0.75 * rectangle.rectangle.Width), rectangle.rectangle.Y + DpiScaleY(30),
                                      rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(17));
-                freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(17),
+                path.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(17),
                                   rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y);
-                freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y,
+                path.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y,
                                   rectangle.rectangle.X, rectangle.rectangle.Y);
-                graphics.FillPath(fill, freeSpace);
-                graphics.DrawPath(bluePen, freeSpace);
-                freeSpace.Dispose();
+                graphics.FillPath(fill, path);
+                graphics.DrawPath(outlinePen, path);
+                path.Dispose();
 
-                freeSpace = new System.Drawing.Drawing2D.GraphicsPath();
-                freeSpace.AddLine(rectangle.rectangle.X, rectangle.rectangle.Y + rectangle.rectangle.Height,
+                path = new System.Drawing.Drawing2D.GraphicsPath();
+                path.AddLine(rectangle.rectangle.X, rectangle.rectangle.Y + rectangle.rectangle.Height,
                                   rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(22));
-                freeSpace.AddBezier(rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(22),
+                path.AddBezier(rectangle.rectangle.X, rectangle.rectangle.Y + DpiScaleY(22),
                                     rectangle.rectangle.X + (int)(0.25 * rectangle.rectangle.Width), rectangle.rectangle.Y + DpiScaleY(7),
                                     rectangle.rectangle.X + (int)(0.75 * rectangle.rectangle.Width), rectangle.rectangle.Y + DpiScaleY(35),
                                     rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(22));
-                freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(22),
+                path.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + DpiScaleY(22),
                                   rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + rectangle.rectangle.Height);
-                freeSpace.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + rectangle.rectangle.Height,
+                path.AddLine(rectangle.rectangle.X + rectangle.rectangle.Width, rectangle.rectangle.Y + rectangle.rectangle.Height,
                                   rectangle.rectangle.X, rectangle.rectangle.Y + rectangle.rectangle.Height);
-                graphics.FillPath(fill, freeSpace);
-                graphics.DrawPath(bluePen, freeSpace);
-                freeSpace.Dispose();
+                graphics.FillPath(fill, path);
+                graphics.DrawPath(outlinePen, path);
+                path.Dispose();
             }
             else
             {
                 graphics.FillRectangle(fill, rectangle.rectangle);
-                graphics.DrawRectangle(bluePen, rectangle.rectangle);
+                graphics.DrawRectangle(outlinePen, rectangle.rectangle);
             }
             fill.Dispose();
-            bluePen.Dispose();
+            outlinePen.Dispose();
 
             DrawStringsInLegend(ref rectangle, ref graphics, graphicSize, color);
         }
@@ -416,9 +415,9 @@ namespace TimeTraveler
             }
             for (int k = 0; k < strings.Length; k++)
             {
-                Size s_size = TextRenderer.MeasureText(strings[k], m_font);
-                int x = rectangle.X + (rectangle.Width - s_size.Width) / 2;
-                int y = rectangle.Y + (int)(middle + (k - n + 0.5) * s_size.Height);
+                Size lineSize = TextRenderer.MeasureText(strings[k], m_font);
+                int x = rectangle.X + (rectangle.Width - lineSize.Width) / 2;
+                int y = rectangle.Y + (int)(middle + (k - n + 0.5) * lineSize.Height);
                 graphics.DrawString(strings[k], m_font, Brushes.Black, new Point(x, y));
             }
         }
@@ -485,15 +484,15 @@ namespace TimeTraveler
             }
             // The upward extent is the limit minus what is already occupied, measured from the
             // occupied segment's top and capped at the bar's top.
-            double height2 = (tempMaxForShadowCopiesSize - OccupiedByShadowCopiesSize) / scale;
+            double upwardHeight = (tempMaxForShadowCopiesSize - OccupiedByShadowCopiesSize) / scale;
             int maxTop;
-            if (height2 > Int32.MaxValue)
+            if (upwardHeight > Int32.MaxValue)
             {
                 maxTop = rectangles[0].rectangle.Top;
             }
             else
             {
-                maxTop = Math.Max((int)(rectangles[2].rectangle.Top - height2), rectangles[0].rectangle.Top);
+                maxTop = Math.Max((int)(rectangles[2].rectangle.Top - upwardHeight), rectangles[0].rectangle.Top);
             }
             strings = new string[3];
             strings[0] = s_resources.GetString("MaxShadow");
@@ -553,7 +552,7 @@ namespace TimeTraveler
 
             int lineCount = strings.Length;
 
-            string[] strings2 = null;
+            string[] shownStrings = null;
             int labelTop = 0;
             int labelHeight = 0;
 
@@ -573,10 +572,10 @@ namespace TimeTraveler
             // lines fit.
             if (nbLines >= lineCount)
             {
-                strings2 = strings;
+                shownStrings = strings;
 
                 // the label is placed between the two cross-bar
-                // strings2.Length entries and strings2.Length+1 lines
+                // shownStrings.Length entries and shownStrings.Length+1 lines
                 labelHeight = (1 + strings.Length) * size.Height;
                 labelTop = (p1.Y - p2.Y - labelHeight) / 2;
                 // A gap under 4 px leaves no room for the split line. A labelTop of 0 means the
@@ -588,15 +587,15 @@ namespace TimeTraveler
             }
             else
             {
-                strings2 = new string[nbLines];
+                shownStrings = new string[nbLines];
                 if (nbLines == 1)
                 {
-                    strings2[0] = strings[strings.Length - 1];
+                    shownStrings[0] = strings[strings.Length - 1];
                 }
                 else if (nbLines == 2)
                 {
-                    strings2[0] = strings[0];
-                    strings2[1] = strings[strings.Length - 1];
+                    shownStrings[0] = strings[0];
+                    shownStrings[1] = strings[strings.Length - 1];
                 }
             }
 
@@ -617,10 +616,10 @@ namespace TimeTraveler
                 DrawLineEnd(p2.X, p2.Y + labelTop, p2.X, p2.Y + lineWidth, color, false, ref graphics);
             }
 
-            lineCount = strings2.Length;
+            lineCount = shownStrings.Length;
             for (int k = 0; k < lineCount; k++)
             {
-                string s = strings2[k];
+                string s = shownStrings[k];
                 size = TextRenderer.MeasureText(s, m_font);
                 int x = p2.X - size.Width / 2;
                 double n;

@@ -109,7 +109,7 @@ namespace TimeTraveler
 
       private PointInTimeListener m_pointInTimeListener;
 
-      private bool m_selectionDelagateDisengaged = false;
+      private bool m_selectionDelegateDisengaged = false;
 
       private System.Threading.Mutex m_lock;
       private bool m_tearDown;
@@ -285,10 +285,10 @@ namespace TimeTraveler
          if(explorer != null)
          {
             // Same GUID as the class attribute; ShowBrowserBar identifies the band by it.
-            object obj1 = "{689D6F73-35CA-4e16-8D88-6FE23ABD371B}";
-            object obj2 = show;
-            object obj3 = false;
-            explorer.ShowBrowserBar(ref obj1, ref obj2, ref obj3);
+            object bandClsid = "{689D6F73-35CA-4e16-8D88-6FE23ABD371B}";
+            object visible = show;
+            object size = false;
+            explorer.ShowBrowserBar(ref bandClsid, ref visible, ref size);
          }
       }
 
@@ -306,7 +306,7 @@ namespace TimeTraveler
             if(GetShellFolderView())
             {
                EnableSelectionDelegates();
-               m_selectionDelagateDisengaged = false;
+               m_selectionDelegateDisengaged = false;
             }
          }
          catch(OutOfMemoryException)
@@ -334,7 +334,7 @@ namespace TimeTraveler
          }
       }
 
-      private void GetInstallationPath()
+      private void LoadInstallationPath()
       {
          if(m_installPath == "")
          {
@@ -347,7 +347,7 @@ namespace TimeTraveler
       {
          try
          {
-            GetInstallationPath();
+            LoadInstallationPath();
             System.Diagnostics.Process.Start(m_installPath + @"/" + s_resources.GetString("HelpFile"));
          }
          catch(OutOfMemoryException)
@@ -605,7 +605,7 @@ namespace TimeTraveler
          }
       }
 
-      private void ConfigButtonClick(object objectSource, System.EventArgs arguments)
+      private void ConfigButtonClick(object sender, System.EventArgs arguments)
       {
          try
          {
@@ -797,21 +797,21 @@ namespace TimeTraveler
       private bool VerbInvoked()
       {
          DisableSelectionDelegates();
-         m_selectionDelagateDisengaged = true;
+         m_selectionDelegateDisengaged = true;
          return true;
       }
 
       private bool DefaultVerbInvoked()
       {
          DisableSelectionDelegates();
-         m_selectionDelagateDisengaged = true;
+         m_selectionDelegateDisengaged = true;
          return true;
       }
 
       private bool BeginDrag()
       {
          DisableSelectionDelegates();
-         m_selectionDelagateDisengaged = true;
+         m_selectionDelegateDisengaged = true;
          return true;
       }
 
@@ -820,10 +820,10 @@ namespace TimeTraveler
          Trace.TraceInformation("DownloadComplete()");
          try
          {
-            if(m_selectionDelagateDisengaged && m_shellFolderView != null)
+            if(m_selectionDelegateDisengaged && m_shellFolderView != null)
             {
                EnableSelectionDelegates();
-               m_selectionDelagateDisengaged = false;
+               m_selectionDelegateDisengaged = false;
             }
 
             if(TimePath.IsHistoryPath(Explorer.LocationURL))
@@ -1004,10 +1004,8 @@ namespace TimeTraveler
          try
          {
             //Find the drive of the new location
-            string newDrive;
-
             string url = Explorer.LocationURL;
-            newDrive = TimePath.GetDriveFromUrl(url);
+            string newDrive = TimePath.GetDriveFromUrl(url);
 
             //Shut off the bar if the url has no drive component
             if(newDrive == null || newDrive == "")
@@ -1147,8 +1145,7 @@ namespace TimeTraveler
             // exception is reported by the caller.
             string error = string.Format(s_resources.GetString("ExceptionPiTnotInHistory"),timestamp.ToString(),Drive);
 
-         Exception excep = new Exception(error);
-         throw excep;
+         throw new Exception(error);
       }
 
       private void PopulateTimeTracker(bool getHistory,bool keepValue,ArrayList newPointsInTime)
@@ -1302,32 +1299,32 @@ namespace TimeTraveler
       private string GetSelection(String explorerPath)
       {
          List<string> viewSelection = GetViewSelection();
-         string m_selection;
+         string selection;
          // Anything but exactly one selected item falls back to the current folder path.
          if(viewSelection.Count == 1)
          {
-            m_selection = viewSelection[0];
-            if(m_selection.Length > 0)
+            selection = viewSelection[0];
+            if(selection.Length > 0)
             {
-               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Selection is " + m_selection);
-                  m_selection = TimePath.ResolveNetworkShares(m_selection);
-               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Name resolved selection is " + m_selection);
+               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Selection is " + selection);
+                  selection = TimePath.ResolveNetworkShares(selection);
+               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Name resolved selection is " + selection);
             }
             else
             {
                Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): No selection");
-               m_selection = explorerPath;
-               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Defaulting to " + m_selection);
+               selection = explorerPath;
+               Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Defaulting to " + selection);
             }
          }
          else
          {
             Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): No selection");
-            m_selection = explorerPath;
-            Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Defaulting to " + m_selection);
+            selection = explorerPath;
+            Trace.TraceInformation("TimeTraveler.SetPointsInTimeState(): Defaulting to " + selection);
          }
 
-         return m_selection;
+         return selection;
       }
 
       // Get/Set the state of the diamonds in the track bar
@@ -1358,7 +1355,7 @@ namespace TimeTraveler
          string selection = GetSelection(currentPath);
 
          // If the url and selection have already been set, don't do it again
-         // Also, don't take into account cached history       ====> COMPARE STATES
+         // Also, don't take into account cached history
          if(!getHistory && selection == m_selection && currentPath == m_currentUrl)
          {
             return null;
@@ -1538,9 +1535,9 @@ namespace TimeTraveler
 
          // Get all the volumes
          TimeInformation.VolumeInformation[] volumes = null;
-         bool needNewMutex;
+         bool messagePublished;
 
-         if(!m_timeGateway.PopulateVolumes(ref volumes,this,out needNewMutex))
+         if(!m_timeGateway.PopulateVolumes(ref volumes,this,out messagePublished))
          {
             // 253 volumes can't fit in a tool bar
             return;
@@ -1642,8 +1639,8 @@ namespace TimeTraveler
                   // format under the invariant culture so parsing never depends on user locale.
                   string dateString = pathComponents[i].Substring(5);
 
-                  CultureInfo enUsCulture = new CultureInfo("");
-                  DateTime date = DateTime.ParseExact(dateString, ConversionUtilities.s_urlTimeFormat, enUsCulture);
+                  CultureInfo invariantCulture = new CultureInfo("");
+                  DateTime date = DateTime.ParseExact(dateString, ConversionUtilities.s_urlTimeFormat, invariantCulture);
 
                   // Gotta go local
                   date = date.ToLocalTime();
@@ -2027,13 +2024,13 @@ namespace TimeTraveler
                if(getPointsInTimeSucceeded && Explorer != null)
                {
                //Start an asynch method to invalidate the points in time
-               TimeTravelerEventArgs myArgs = new TimeTravelerEventArgs();
-               myArgs.Drive = Drive;
+               TimeTravelerEventArgs eventArgs = new TimeTravelerEventArgs();
+               eventArgs.Drive = Drive;
                //It will be picked up by TimeTravelerInvalidated
                InvokeDelegate invokeDelegate = new InvokeDelegate(TimeTravelerInvalidated);
                // Called from a listener thread; the update is marshalled to the UI thread and the
                // new list travels as the sender.
-               this.BeginInvoke(invokeDelegate ,new object[] {pointsInTime,myArgs});
+               this.BeginInvoke(invokeDelegate ,new object[] {pointsInTime,eventArgs});
                }
             }
          }
@@ -2166,7 +2163,7 @@ namespace TimeTraveler
          }
       }
 
-      public void CloseProgramForm()
+      public void CloseProgressForm()
       {
          m_progressForm.Close();
       }
@@ -2174,7 +2171,7 @@ namespace TimeTraveler
       public void RestoreSystem(uint sequenceNumber)
       {
          DpiScale dpiScale = new DpiScale(Graphics.FromHwnd(Handle));
-         RestoreSystemAction restoreSystemAction = new RestoreSystemAction(sequenceNumber,CloseProgramForm);
+         RestoreSystemAction restoreSystemAction = new RestoreSystemAction(sequenceNumber,CloseProgressForm);
          string error = restoreSystemAction.AsyncRun();
          if(error != null)
          {
@@ -2183,7 +2180,7 @@ namespace TimeTraveler
       }
 
       // Install an old driver; restore from backup
-      public void RestoreFileOrFolder(string selection,string time, int value)
+      public void RestoreFileOrFolder(string selection,string time, int pointInTimeIndex)
       {
          if(selection == null || selection.Length == 0)
          {
@@ -2198,7 +2195,7 @@ namespace TimeTraveler
          // Mount a history path that works on the file system driver
          string mountPoint = null;
          // The snapshot must be mounted before its history path can be read from.
-         if(!m_timeGateway.MountPointInTime(value, Drive, m_pointsInTime, this, ref mountPoint, this, true))
+         if(!m_timeGateway.MountPointInTime(pointInTimeIndex, Drive, m_pointsInTime, this, ref mountPoint, this, true))
          {
             return;
          }
@@ -2213,9 +2210,9 @@ namespace TimeTraveler
          string fullPath = TimePath.PathWithoutHistory(sourcePath);
 
          // This is the path to restore
-         sourcePath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,value);
+         sourcePath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,pointInTimeIndex);
 
-         RestoreFileOrFolderAction restoreFileOrFolderAction = new RestoreFileOrFolderAction(sourcePath,fullPath,selection,time,CloseProgramForm);
+         RestoreFileOrFolderAction restoreFileOrFolderAction = new RestoreFileOrFolderAction(sourcePath,fullPath,selection,time,CloseProgressForm);
          string error = restoreFileOrFolderAction.AsyncRun();
          if(error != null)
          {
@@ -2271,7 +2268,7 @@ namespace TimeTraveler
       }
 
       // Compare a file or folder from two points in time in
-      public void CompareFileOrFolder(string selection,string time1, string time2, int value1, int value2)
+      public void CompareFileOrFolder(string selection,string time1, string time2, int firstPointInTimeIndex, int secondPointInTimeIndex)
       {
          string sourcePath = TimePath.GetPathFromDisplay(selection);
 
@@ -2282,8 +2279,8 @@ namespace TimeTraveler
          string fullPath = TimePath.PathWithoutHistory(sourcePath);
 
          // This is the path to the first point in time
-         sourcePath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,value1);
-         string destinationPath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,value2);
+         sourcePath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,firstPointInTimeIndex);
+         string destinationPath = TimePath.PathWithHistory(Drive,m_pointsInTime,fullPath,secondPointInTimeIndex);
 
          CompareAction.Compare(sourcePath,destinationPath,time1,time2);
       }
@@ -2297,7 +2294,7 @@ namespace TimeTraveler
       }
 
       // Recompute the states, retrying once if the history got out of sync
-      private void SetPointsInTimeStateWithCatch(bool entryPoint)
+      private void SetPointsInTimeStateWithCatch(bool retryOnOutOfSync)
       {
          try
          {
@@ -2307,7 +2304,7 @@ namespace TimeTraveler
          catch(HistoryOutOfSync)
          {
             // Retries exactly once; the second HistoryOutOfSync is swallowed.
-            if(entryPoint)
+            if(retryOnOutOfSync)
             {
                SetPointsInTimeStateWithCatch(false);
             }
@@ -2351,19 +2348,18 @@ namespace TimeTraveler
          this.m_status = new TransparentLabel();
          this.m_helpLink = new TransparentLinkLabel();
          this.m_timeNavigationTrackBar = new TimeTravelerBar(this, ref m_traceForm);
-         Control slave = m_timeNavigationTrackBar;
+         Control neighbor = m_timeNavigationTrackBar;
          this.m_nowButton = new TransparentLinkLabel();
          this.m_busyIndicator = new TransparentLinkLabel();
-         this.m_buttonPanel = new ButtonPanel(ref slave);
+         this.m_buttonPanel = new ButtonPanel(ref neighbor);
          this.m_zoomButton =  new ZoomButton(m_timeNavigationTrackBar);
 
          this.m_configButton = new TransparentLabel();
 
-         Control master =  m_buttonPanel;
-         m_timeNavigationTrackBar.AddSlave(master);
+         m_timeNavigationTrackBar.AddSlave(m_buttonPanel);
 
-         Control configSlave =  m_nowButton;
-         m_buttonPanel.AddSlave(ref configSlave);
+         Control nowButtonSlave =  m_nowButton;
+         m_buttonPanel.AddSlave(ref nowButtonSlave);
 
          this.m_timePanel.SuspendLayout();
          ((System.ComponentModel.ISupportInitialize)(this.m_timeNavigationTrackBar)).BeginInit();
@@ -2412,7 +2408,7 @@ namespace TimeTraveler
          this.m_zoomButton.Padding = new System.Windows.Forms.Padding(0);
          this.m_zoomButton.Location = new System.Drawing.Point(this.m_timeNavigationTrackBar.Width-20,3);
 
-         // m_statusLabel
+         // m_status
          this.m_status.BorderStyle = System.Windows.Forms.BorderStyle.None;
          this.m_status.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
          this.m_status.Location = new System.Drawing.Point(2, 2);

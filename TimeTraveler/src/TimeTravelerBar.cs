@@ -21,7 +21,7 @@ namespace TimeTraveler
    /// </summary>
    public partial class TimeTravelerBar : TrackBar, ForwardIterator, ITime
    {
-      public TimeTravelerBar(ITimeTraveler activation, ref TraceForm traceForm)
+      public TimeTravelerBar(ITimeTraveler timeTraveler, ref TraceForm traceForm)
       {
          m_traceForm = traceForm;
 
@@ -33,7 +33,7 @@ namespace TimeTraveler
          TabStop = true;
 
          // Initialize data members
-         m_timeTraveler = activation;
+         m_timeTraveler = timeTraveler;
          m_mouseLocation.X     = -1;
          m_mouseLocation.Y     = -1;
          m_realTimeMouseLocation = new Point(-1, -1);
@@ -164,7 +164,7 @@ namespace TimeTraveler
          {
             // The internal array itself is returned, so changes made by the caller affect painting
             // directly.
-            return (PointInTimeState[])m_pointsInTimeState;
+            return m_pointsInTimeState;
          }
          set 
          {
@@ -1010,7 +1010,7 @@ namespace TimeTraveler
 
                //-----------------------------
                // Green line
-               Pen greenLine = new Pen( Color.FromArgb(146,208,80), (float)DpiScaleX(3) );
+               Pen greenLine = new Pen( Color.FromArgb(146,208,80), DpiScaleX(3) );
                graphics.DrawLine( greenLine, 
                   m_timeLineRectangle.X,
                   m_timeLineRectangle.Y  + m_timeLineRectangle.Height,
@@ -1033,7 +1033,7 @@ namespace TimeTraveler
                if (timeScalePoints != null)
                {
                   Pen greenThinLine = new Pen( Color.FromArgb(146, 208, 80), 
-                     (float)DpiScaleY(2) );
+                     DpiScaleY(2) );
 
                   for (uint index = 0; index < timeScalePoints.Length; index ++)
                   {
@@ -1266,11 +1266,11 @@ namespace TimeTraveler
                //--------------------------------
                // Top border
                DpiScale scale = new DpiScale(graphics);
-               Pen brightBlue = new Pen(
+               Pen borderPen = new Pen(
                   new SolidBrush(
                   Color.FromArgb(200, 200, 200)));
                graphics.DrawLine(
-                  brightBlue, 
+                  borderPen, 
                   rect.X,
                   rect.Y,
                   rect.Right,
@@ -1280,25 +1280,25 @@ namespace TimeTraveler
                // Paint the m_selecion rectangle
                if (m_selection != s_nullRectangle)
                {
-                  Rectangle rectangle1 = m_selection;
+                  Rectangle selectionRectangle = m_selection;
                   // The selection is clipped to the timeline's right edge. For example, a right
                   // edge of 500 against a timeline right of 480 shrinks the width by 21.
-                  if (rectangle1.Right >= m_timeLineRectangle.Right)
+                  if (selectionRectangle.Right >= m_timeLineRectangle.Right)
                   {
-                     rectangle1.Width -= 
-                        rectangle1.Right - m_timeLineRectangle.Right + 1;
+                     selectionRectangle.Width -= 
+                        selectionRectangle.Right - m_timeLineRectangle.Right + 1;
                   }
                   SolidBrush blueBrush =
                      new SolidBrush(SystemColors.MenuHighlight);
                   LinearGradientBrush brush = new LinearGradientBrush(
-                     new Point(rectangle1.X, rectangle1.Y + rectangle1.Height - 1),
-                     new Point(rectangle1.X, rectangle1.Y + 1),
+                     new Point(selectionRectangle.X, selectionRectangle.Y + selectionRectangle.Height - 1),
+                     new Point(selectionRectangle.X, selectionRectangle.Y + 1),
                      Color.FromArgb(60, SystemColors.MenuHighlight),
                      Color.FromArgb(60, Color.White));
                   Pen blueBorder = 
                      new Pen(blueBrush);
-                  graphics.FillRectangle(brush, rectangle1);
-                  graphics.DrawRectangle(blueBorder, rectangle1);
+                  graphics.FillRectangle(brush, selectionRectangle);
+                  graphics.DrawRectangle(blueBorder, selectionRectangle);
                }
             } // Lock
          }
@@ -1370,7 +1370,7 @@ namespace TimeTraveler
                m_realTimeMouseLocation = arguments.Location;
 
                // Plain hover stops here. Only a held button can move the thumb.
-               if (arguments.Button == 0)
+               if (arguments.Button == MouseButtons.None)
                {
                   return;
                }
@@ -1459,7 +1459,7 @@ namespace TimeTraveler
                {
                   if (!m_testRunning)
                   {
-                     startTest();
+                     StartTest();
                   }
                }
 
@@ -1468,7 +1468,7 @@ namespace TimeTraveler
                {
                   if (m_testRunning)
                   {
-                     stopTest();
+                     StopTest();
                   }
                }
 
@@ -1682,36 +1682,36 @@ namespace TimeTraveler
       /// </summary>
       private bool IsPointInPolygon(Point point, Point[] polygon)
       {
-         Point lowerLeft = polygon[0];
-         Point topRight = polygon[0];
+         Point topLeft = polygon[0];
+         Point bottomRight = polygon[0];
 
          for (int i = 0; i < polygon.Length; i++)
          {
-            if (polygon[i].X < lowerLeft.X)
+            if (polygon[i].X < topLeft.X)
             {
-               lowerLeft.X = polygon[i].X;
+               topLeft.X = polygon[i].X;
             }
 
-            if (polygon[i].Y < lowerLeft.Y)
+            if (polygon[i].Y < topLeft.Y)
             {
-               lowerLeft.Y = polygon[i].Y;
+               topLeft.Y = polygon[i].Y;
             }
 
-            if (polygon[i].X > topRight.X)
+            if (polygon[i].X > bottomRight.X)
             {
-               topRight.X = polygon[i].X;
+               bottomRight.X = polygon[i].X;
             }
 
-            if (polygon[i].Y > topRight.Y)
+            if (polygon[i].Y > bottomRight.Y)
             {
-               topRight.Y = polygon[i].Y;
+               bottomRight.Y = polygon[i].Y;
             }
          }
 
-         if (point.X >= lowerLeft.X &&
-            point.X <= topRight.X &&
-            point.Y >= lowerLeft.Y &&
-            point.Y <= topRight.Y)
+         if (point.X >= topLeft.X &&
+            point.X <= bottomRight.X &&
+            point.Y >= topLeft.Y &&
+            point.Y <= bottomRight.Y)
          {
             return true;
          }
@@ -1817,7 +1817,7 @@ namespace TimeTraveler
          Point[] pointsInTimeLocations, 
          PointInTimeState state)
       {
-         SolidBrush paintBrush =
+         SolidBrush nowBrush =
             new SolidBrush(Color.Purple);
 
          // Missing points and LightLightGreen points get no plain marker.
@@ -1840,7 +1840,7 @@ namespace TimeTraveler
                if (index ==  pointsInTimeLocations.Length - 1 &&
                      m_pointsInTime[index] == DateTime.MaxValue)
                {
-                  brush = paintBrush;
+                  brush = nowBrush;
                }
                if (index == m_pitSelection)
                { 
@@ -1892,23 +1892,23 @@ namespace TimeTraveler
          {
             X -= X +  DpiScaleX(6) - (m_timeLineRectangle.X + m_timeLineRectangle.Width);
          }
-         Rectangle rect1 = new Rectangle(X,
+         Rectangle gradientBounds = new Rectangle(X,
             point.Y - DpiScaleY(4),
             DpiScaleX(6),
             height);
-         Rectangle rect2 = new Rectangle(X,
+         Rectangle fillBounds = new Rectangle(X,
             point.Y - DpiScaleY(3),
             DpiScaleX(6),
             height - 1);
          Brush colorShift = new LinearGradientBrush(
-            rect1,
+            gradientBounds,
             paintSolidBrush.Color,
             lightSolidBrush.Color,
             270.0f);
 
          graphics.FillRectangle(
             colorShift,
-            rect2);
+            fillBounds);
       }
 
       private void PaintFileVersionMarkers(Graphics graphics, ref Point[] points)
@@ -2036,8 +2036,7 @@ namespace TimeTraveler
          }
          if (markerUnit == MarkerUnit.Weeks)
          {
-            DayOfWeek day = time.DayOfWeek;
-            switch (day)
+            switch (time.DayOfWeek)
             {
             case DayOfWeek.Sunday:
                break;
@@ -2187,8 +2186,8 @@ namespace TimeTraveler
       /// </summary>
       private int NearestValue()
       {
-         int minIndex = 0;
-         int minValue = -1;
+         int nearestIndex = 0;
+         int nearestDistance = -1;
 
          for (int index = FirstIndex;
             index <= LastIndex;
@@ -2196,26 +2195,26 @@ namespace TimeTraveler
          {
             if (m_pointsInTimeState[index] != PointInTimeState.SelectionDoesNotExist)
             {
-               int value = Math.Abs(m_points[index].X - m_mouseLocation.X);
-               if (minValue == -1 || value < minValue)
+               int distance = Math.Abs(m_points[index].X - m_mouseLocation.X);
+               if (nearestDistance == -1 || distance < nearestDistance)
                {
-                  minValue = value;
-                  minIndex = index;
+                  nearestDistance = distance;
+                  nearestIndex = index;
                }
             }
          }
 
-         return minIndex;
+         return nearestIndex;
       }
 
-      private void startTest()
+      private void StartTest()
       {
          m_stressTest = new StressTest(this);
          m_stressTest.Start();
          m_testRunning = true;
       }
 
-      private void stopTest()
+      private void StopTest()
       {
          m_stressTest.Stop();
          m_testRunning = false;
@@ -2436,7 +2435,7 @@ namespace TimeTraveler
             return true;
          }
 
-         return index >= m_view[0] && !(index > m_view[1]);
+         return index >= m_view[0] && index <= m_view[1];
       }
 
       private bool IsVisible(int index)

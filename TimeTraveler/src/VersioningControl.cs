@@ -481,8 +481,7 @@ namespace TimeTraveler {
         // Controls may only be touched on the thread that owns them. BeginInvoke queues the typed
         // overload on the UI thread without blocking the caller.
         if (this.InvokeRequired) {
-          ApplyButtonClickDelegate dlg = new ApplyButtonClickDelegate(ApplyButtonClickCompletion);
-          this.BeginInvoke(dlg, new object[] { op });
+          this.BeginInvoke(new ApplyButtonClickDelegate(ApplyButtonClickCompletion), new object[] { op });
         } else {
           // Because op is typed as SetVersioningAsyncOperation, this call resolves to the typed
           // overload below rather than recursing into this one.
@@ -628,12 +627,11 @@ namespace TimeTraveler {
             if (first) {
               first = false;
               // Use the first value to set the current cell.
-              DataGridViewCell cell = m_view.CurrentCell;
-              DataGridViewTextBoxEditingControl text = m_view.EditingControl as DataGridViewTextBoxEditingControl;
-              if (text != null) {
+              DataGridViewTextBoxEditingControl textEditor = m_view.EditingControl as DataGridViewTextBoxEditingControl;
+              if (textEditor != null) {
                 // The first value is written into the active text editor, if there is one, so it
                 // is committed through normal editing and validation.
-                text.Text = extension;
+                textEditor.Text = extension;
               }
               m_view.CurrentRow.Cells[0].Value = RuleType.Inclusion;
             } else {
@@ -863,18 +861,18 @@ namespace TimeTraveler {
 
     /// <summary>Create a new combo box column used by the data grid view.</summary>
     private DataGridViewComboBoxColumn CreateComboBoxColumn() {
-      DataGridViewComboBoxColumn col = new DataGridViewComboBoxColumn();
+      DataGridViewComboBoxColumn column = new DataGridViewComboBoxColumn();
       // Binding the column to the enum values with ValueType RuleType makes each cell's Value a
       // RuleType. The casts in ApplyButtonClick rely on this.
-      col.DataSource = Enum.GetValues(typeof(RuleType));
-      col.ValueType = typeof(RuleType);
-      col.Name = "Type";
-      col.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
-      col.Width = 80;
+      column.DataSource = Enum.GetValues(typeof(RuleType));
+      column.ValueType = typeof(RuleType);
+      column.Name = "Type";
+      column.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      column.Width = 80;
       // With DisplayStyle Nothing, the drop-down arrow is shown only while the cell is being
       // edited.
-      col.DisplayStyle = DataGridViewComboBoxDisplayStyle.Nothing;
-      return col;
+      column.DisplayStyle = DataGridViewComboBoxDisplayStyle.Nothing;
+      return column;
     }
 
     /// <summary>Definition for the row types.</summary>

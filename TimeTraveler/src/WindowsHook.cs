@@ -30,7 +30,7 @@ namespace TimeTraveler
 		protected void Hook(int idHook)
 		{
 			GC.KeepAlive(this);
-			hookDelegate = new WindowsHookCallBack(this.hookCallBack);
+			hookDelegate = new WindowsHookCallBack(this.NativeHookCallBack);
 			// A null module with the current thread's id installs a hook for this thread only.
 			hhook = SetWindowsHookEx(idHook, hookDelegate, IntPtr.Zero, NativeFunctions.GetCurrentThreadId());
 		}
@@ -66,7 +66,7 @@ namespace TimeTraveler
 		{
 			Dispose(false);
 		}
-		private int hookCallBack(int ncode, int wParam, int lParam)
+		private int NativeHookCallBack(int ncode, int wParam, int lParam)
 		{
 			GC.KeepAlive(this);
 			// Windows requires negative codes to pass straight to the next hook without

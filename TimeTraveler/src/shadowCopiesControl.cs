@@ -147,7 +147,7 @@ namespace TimeTraveler
                 {
                     double amount;
                     string unit;
-                    ConversionUtilities.FormatSize((double)shadowCopies[i].m_size, out amount, out unit);
+                    ConversionUtilities.FormatSize(shadowCopies[i].m_size, out amount, out unit);
                     // "N2" gives two decimals with group separators in the current culture, for
                     // example 1234.5 becomes "1,234.50" in en-US.
                     columnItems[3] = amount.ToString("N2") + " " + unit;
@@ -210,11 +210,11 @@ namespace TimeTraveler
             // UI thread without blocking the caller.
             if (this.InvokeRequired)
             {
-                this.BeginInvoke(new CreateShadowCopyDelegate(this.CreateButtonClickCompletionAsync), argument);
+                this.BeginInvoke(new CreateShadowCopyDelegate(this.CreateButtonClickCompletionOnUIThread), argument);
             }
             else
             {
-                this.CreateButtonClickCompletionAsync(argument);
+                this.CreateButtonClickCompletionOnUIThread(argument);
             }
         }
 
@@ -222,7 +222,7 @@ namespace TimeTraveler
         /// Handle the shadow copy creation completion.
         /// </summary>
         /// <param name="op">The completed create operation.</param>
-        private void CreateButtonClickCompletionAsync(AsyncOperation op)
+        private void CreateButtonClickCompletionOnUIThread(AsyncOperation op)
         {
             try
             {
@@ -262,7 +262,7 @@ namespace TimeTraveler
             {
                 // Each item's Name is set to its text so that ContainsKey can find it and the item
                 // is not added twice while the menu is open.
-                string option = string.Format(this.m_resources.GetString("StorageUsage"));
+                string option = this.m_resources.GetString("StorageUsage");
                 if (!this.m_contextMenu.Items.ContainsKey(option))
                 {
                     ToolStripMenuItem item = new ToolStripMenuItem(option);
@@ -270,7 +270,7 @@ namespace TimeTraveler
                     this.m_contextMenu.Items.Add(item);
                 }
 
-                option = string.Format(this.m_resources.GetString("Delete"));
+                option = this.m_resources.GetString("Delete");
                 if (!this.m_contextMenu.Items.ContainsKey(option))
                 {
                     ToolStripMenuItem item = new ToolStripMenuItem(option);
@@ -284,7 +284,7 @@ namespace TimeTraveler
             }
         }
 
-        private void ContextMenuClosing(object sender, ToolStripDropDownClosingEventArgs arguements)
+        private void ContextMenuClosing(object sender, ToolStripDropDownClosingEventArgs arguments)
         {
             try
             {
@@ -302,15 +302,15 @@ namespace TimeTraveler
         {
             try
             {
-                string clickedItem = arguments.ClickedItem.Text;
+                string clickedText = arguments.ClickedItem.Text;
                 // Menu items are matched by their localized text. Both checks run, so an item
                 // whose text contains both strings would trigger both actions.
-                if (clickedItem.Contains(this.m_resources.GetString("StorageUsage")))
+                if (clickedText.Contains(this.m_resources.GetString("StorageUsage")))
                 {
                     this.ShowStorageForSelection();
                 }
 
-                if (clickedItem.Contains(this.m_resources.GetString("Delete")))
+                if (clickedText.Contains(this.m_resources.GetString("Delete")))
                 {
                     this.DeleteSelection();
                 }

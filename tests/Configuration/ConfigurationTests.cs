@@ -154,7 +154,7 @@ namespace Tests.Configuration
                 Label status = (Label)Field(Field(m_form, "m_schedulePanel"), "m_messageLabel");
                 status.Dock = DockStyle.None;
                 status.Width = 20;
-                Assert.EndsWith("...", (string)Call(Field(m_form, "m_schedulePanel"), "SetMessageText", "A stop time needs a start time."));
+                Assert.EndsWith("...", (string)Call(Field(m_form, "m_schedulePanel"), "FitMessageText", "A stop time needs a start time."));
                 status.Dock = DockStyle.Bottom;
                 ((DateTimePicker)Field(schedule, "m_stopAtDateTimePicker")).Checked = false;
 
@@ -353,9 +353,9 @@ namespace Tests.Configuration
                 Assert.Equal("TimeTraveler activition state is unknown", ((Label)Field(general, "m_activationLabel")).Text);
                 Assert.Contains("TimeTraveler", ((Label)Field(general, "m_productLabel")).Text);
                 bool autoLoad = band::TimeTraveler.AutoLoad.AutoLoadEnabled();
-                Call(general, "AutoLoadBoCheckedChanged", null, EventArgs.Empty);
+                Call(general, "AutoLoadBoxCheckedChanged", null, EventArgs.Empty);
                 Assert.NotEqual(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
-                Call(general, "AutoLoadBoCheckedChanged", null, EventArgs.Empty);
+                Call(general, "AutoLoadBoxCheckedChanged", null, EventArgs.Empty);
                 Assert.Equal(autoLoad, band::TimeTraveler.AutoLoad.AutoLoadEnabled());
 
                 // The Activation button opens the activation form.
