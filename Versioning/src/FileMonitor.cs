@@ -459,7 +459,7 @@ namespace Versioning
         private List<string> m_exclusions;
 
         /// <summary>
-        /// The file system watcher object.
+        /// The file system watchers, one per rule.
         /// </summary>
         private FileSystemWatcher[] m_watchers;
 
