@@ -31,22 +31,23 @@ namespace Tests.Band
             start.RedirectStandardError = true;
             start.EnvironmentVariables["MONO_TRACE_LISTENER"] = "Console.Error";
             StringBuilder trace = new StringBuilder();
+            Func<string> read = () => { lock (trace) return trace.ToString(); };
             using (Process explorer = Process.Start(start))
             {
                 explorer.ErrorDataReceived += (sender, line) => { lock (trace) trace.AppendLine(line.Data); };
                 explorer.BeginErrorReadLine();
-                for (int i = 0; i < 300 && !trace.ToString().Contains(until); i++)
+                for (int i = 0; i < 300 && !read().Contains(until); i++)
                     Thread.Sleep(100);
                 if (then != null)
                 {
                     then();
-                    for (int i = 0; i < 300 && trace.ToString().Split(new[] { until }, StringSplitOptions.None).Length < 3; i++)
+                    for (int i = 0; i < 300 && read().Split(new[] { until }, StringSplitOptions.None).Length < 3; i++)
                         Thread.Sleep(100);
                 }
                 explorer.Kill();
                 explorer.WaitForExit();
             }
-            return trace.ToString();
+            return read();
         }
 
         [Fact]
